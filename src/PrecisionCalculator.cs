@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Windows;
-using Power_Quality_Analyser.UsrClass;
 using static System.Math;
 using static Power_Quality_Analyser.Utils;
 //精度计算类
@@ -1252,7 +1251,7 @@ namespace Power_Quality_Analyser
         /// <param name="precision_no">精度编号，根据功率数据显示功率显示精度</param>
         /// <param name="data">功率数据</param>
         /// <param name="with_unit_flag">带单位显示</param>
-        public static string PowerDataToStr(byte test_type, byte precision_no, float data, byte with_unit_flag)
+        public static string PowerDataToStr(byte test_type, byte precision_no, float data, byte with_unit_flag = 0)
         {
             string disp_str;
             float tmpdata = data;

@@ -3,7 +3,6 @@ using OxyPlot;
 using OxyPlot.Annotations;
 using OxyPlot.Axes;
 using OxyPlot.Series;
-using Power_Quality_Analyser.Common;
 using Power_Quality_Analyser.Views;
 using System;
 using System.Collections.Generic;

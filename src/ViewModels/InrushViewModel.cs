@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Input;
-using Power_Quality_Analyser.Utilitys;
 using Power_Quality_Analyser.Views;
 
 namespace Power_Quality_Analyser.ViewModels

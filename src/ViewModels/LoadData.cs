@@ -286,6 +286,16 @@ namespace Power_Quality_Analyser.ViewModels
         public byte[] v_precision { get; set; }
 
     }
+    /// <summary>
+    /// 截图列表（0x22/0x08）中的一项；No 为下载请求所用的行号。
+    /// </summary>
+    public class PhotoRecord
+    {
+        public int No { get; set; }
+        public int Id { get; set; }
+        public string PhotoType { get; set; }
+        public string Time { get; set; }
+    }
     [MessagePackObject]
     public class XieBoInfo
     {

@@ -32,7 +32,7 @@ namespace Power_Quality_Analyser.ViewModels
         private string[] xieboParams = { "", "Uh", "Vh", "Ah", "VAh" };
         public Dictionary<string, Color> LineColors = new Dictionary<string, Color>();
         public List<TranRecord> TranObjects = new List<TranRecord>();
-        public List<object> PhotoObjects = new List<object>();
+        public List<PhotoRecord> PhotoObjects = new List<PhotoRecord>();
         public List<TrendRecord> TrendObjects = new List<TrendRecord>();
         public readonly ISerialPortService _serialPortService;
         public ICommand WindowLoadedCommand { get; }
@@ -206,20 +206,20 @@ namespace Power_Quality_Analyser.ViewModels
             }
         }
         /// <summary>
-        /// dataToSend set to null keeps the current packet. proTime &gt; 0 reschedules the timer
-        /// with a dutTime delay, proTime &lt; 0 stops it, and 0 leaves the timer as it is.
+        /// dataToSend set to null keeps the current packet. maxResponseTime &gt; 0 reschedules the
+        /// timer with a dutTime delay, &lt; 0 (the default) stops it, and 0 leaves the timer as it is.
         /// </summary>
-        public void otherViewChangeSend(byte[] dataToSend, int proTime = 0, int dutTime = 10)
+        public void otherViewChangeSend(byte[] dataToSend = null, int maxResponseTime = -1, int dutTime = 10)
         {
             if (dataToSend != null)
             {
                 _dataToSend = dataToSend;
             }
-            if (proTime > 0)
+            if (maxResponseTime > 0)
             {
-                _timer.Change(dutTime, proTime); t_interval = proTime;
+                _timer.Change(dutTime, maxResponseTime); t_interval = maxResponseTime;
             }
-            else if (proTime < 0)
+            else if (maxResponseTime < 0)
             {
                 _timer.Change(-1, -1); t_interval = -1;
             }
@@ -251,9 +251,9 @@ namespace Power_Quality_Analyser.ViewModels
             {
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
-                    (int Id, string Name)[] items = {
-                    (1, "导入保存的数据"),
-                    (2, "继续等待设备连接")};
+                    var items = new[] {
+                    new { Id = 1, Name = "导入保存的数据" },
+                    new { Id = 2, Name = "继续等待设备连接" }};
                     string title = "是否导入保存的数据";
                     SelectionWindow dialog = new SelectionWindow(items, title);
                     if (dialog.ShowDialog() == true)
@@ -418,7 +418,7 @@ namespace Power_Quality_Analyser.ViewModels
                     // state is reset.
                     System.Threading.Thread.Sleep(1000);
                     IsConnected = false; LoadingOver = false; NoHandshake = true; isGetInfo = false;
-                    LineColors = new Dictionary<string, Color>(); TranObjects = new List<TranRecord>(); PhotoObjects = new List<object>();
+                    LineColors = new Dictionary<string, Color>(); TranObjects = new List<TranRecord>(); PhotoObjects = new List<PhotoRecord>();
                     TrendObjects = new List<TrendRecord>(); InrushObjects = null;
                     foreach (var childItem in TreeItems[2].Children)
                     {
@@ -791,9 +791,10 @@ namespace Power_Quality_Analyser.ViewModels
                                 string normalTime = string.Format("{0}/{1:00}/{2:00} {3:00}:{4:00}", Convert.ToInt32(data[i * 7 + 4])
                                     , Convert.ToInt32(data[i * 7 + 5]), Convert.ToInt32(data[i * 7 + 6])
                                     , Convert.ToInt32(data[i * 7 + 7]), Convert.ToInt32(data[i * 7 + 8]));
-                                PhotoObjects.Add(new {
+                                PhotoObjects.Add(new PhotoRecord {
+                                    No = i,
                                     Id = id,
-                                    Type = type,
+                                    PhotoType = type,
                                     Time = normalTime,
                                 });
                             }
@@ -828,7 +829,7 @@ namespace Power_Quality_Analyser.ViewModels
             // The current page is remembered so T_SendData can return to it once the refresh
             // completes.
             oldselectedItem = SelectedItem;
-            TranObjects = new List<TranRecord>(); PhotoObjects = new List<object>();
+            TranObjects = new List<TranRecord>(); PhotoObjects = new List<PhotoRecord>();
             TrendObjects = new List<TrendRecord>(); InrushObjects = null;
             LoadingOver = false;
             // Restarts the list read at id 3. The timer keeps its current interval, and T_SendData

@@ -498,8 +498,8 @@ namespace Power_Quality_Analyser.ViewModels
             string str = "";
             // The offset is calculated as a long, so l_p × dots does not overflow int.
             long dots = TrendVM.currentRecord.AllDots;
-            if (param_type == (byte)PqComParaType.COM_VOL) str = PrecisionCalculator.VoltageDataToStr(l_p, TrendVM.recodeData[type_name][l_p * dots + i], 1, 1, TrendVM.currentRecord.v_precision);
-            else if (param_type >= (byte)PqComParaType.COM_POW && param_type <= (byte)PqComParaType.COM_POW_FACTOR)
+            if (param_type == PrecisionCalculator.PARA_TYPE_VOLTAGE) str = PrecisionCalculator.VoltageDataToStr(l_p, TrendVM.recodeData[type_name][l_p * dots + i], 1, 1, TrendVM.currentRecord.v_precision);
+            else if (param_type >= PrecisionCalculator.PARA_TYPE_W && param_type <= PrecisionCalculator.PARA_TYPE_VA)
             {
                 if (col_name == "∑")
                 {
@@ -513,15 +513,15 @@ namespace Power_Quality_Analyser.ViewModels
                 }
 
             }
-            else if (param_type == (byte)PqComParaType.COM_CUR) str = PrecisionCalculator.CurrentDataToStr(l_p, TrendVM.recodeData[type_name][(l_p) * dots + i], 1, 1, TrendVM.currentRecord.a_precision);
+            else if (param_type == PrecisionCalculator.PARA_TYPE_CURRENT) str = PrecisionCalculator.CurrentDataToStr(l_p, TrendVM.recodeData[type_name][(l_p) * dots + i], 1, 1, TrendVM.currentRecord.a_precision);
             else
             {
                 // Every other type goes through the generic formatter. Two types also get a unit
                 // appended after formatting.
                 str = PrecisionCalculator.TestDataToString(param_type, TrendVM.recodeData[type_name][l_p * dots + i]);
-                if (param_type == (byte)PqComParaType.COM_ASYMU)
+                if (param_type == PrecisionCalculator.PARA_TYPE_PERCENT)
                     str += "%";
-                else if (param_type == (byte)PqComParaType.COM_FLUC)
+                else if (param_type == PrecisionCalculator.PARA_TYPE_FREQ)
                      str += "Hz";
             }
             return str;

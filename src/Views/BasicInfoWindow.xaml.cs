@@ -141,7 +141,7 @@ namespace Power_Quality_Analyser.Views
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             // Closing with the title bar button leaves the reason NONE, and it counts as Cancel.
-            if (CloseReason == DialogCloseReason.NONE)
+            if (CloseReason == DialogCloseReason.None)
             {
                 CloseReason = DialogCloseReason.Cancel;
             }

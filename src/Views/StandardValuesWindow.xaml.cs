@@ -418,7 +418,7 @@ namespace Power_Quality_Analyser.Views
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             // If CloseReason hasn't been set yet (e.g. user clicked X), set to Cancel
-            if (CloseReason == DialogCloseReason.NULL)
+            if (CloseReason == DialogCloseReason.None)
             {
                 CloseReason = DialogCloseReason.Cancel;
             }
