@@ -81,17 +81,17 @@ namespace Power_Quality_Analyser.ViewModels
             {
                 if (_selectedItem != value)
                 {
-                    // IsSelected is changed only when the new item is collapsed, so a hidden entry
-                    // such as the home view still reports selection. Visible items are left
-                    // untouched here.
-                    if (_selectedItem != null && value != null && value.Visible == Visibility.Collapsed)
+                    // IsSelected follows every change, so the tree highlights the page shown even
+                    // when it was opened from the menu or by code, and a click on another entry
+                    // always raises SelectedItemChanged.
+                    if (_selectedItem != null && value != null)
                     {
                         _selectedItem.IsSelected = false;
                     }
 
                     _selectedItem = value;
 
-                    if (_selectedItem != null && value != null && _selectedItem.Visible == Visibility.Collapsed)
+                    if (_selectedItem != null && value != null)
                     {
                         _selectedItem.IsSelected = true;
                     }
