@@ -256,7 +256,7 @@ namespace Power_Quality_Analyser
                     }
                     _bufferIndex = remainingBytes;
 
-                } while (foundFrame && _bufferIndex >= MinFrameSize);
+                } while (_bufferIndex >= MinFrameSize);
             }
         }
         /// <summary>
