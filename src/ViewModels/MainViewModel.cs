@@ -832,11 +832,12 @@ namespace Power_Quality_Analyser.ViewModels
             TranObjects = new List<TranRecord>(); PhotoObjects = new List<PhotoRecord>();
             TrendObjects = new List<TrendRecord>(); InrushObjects = null;
             LoadingOver = false;
-            // Restarts the list read at id 3. The timer keeps its current interval, and T_SendData
-            // moves on to the next ids.
+            // Restarts the list read at id 3, and the timer too, since a page may have stopped it
+            // and the home page does not start it. T_SendData moves on to the next ids.
             _dataToSend = new byte[] { 0xA5, 0x03,0x21, 0x03, 0x00, 0x00 };
             //0x21 读取指定列表操作 00000011 暂稳态录波 4 5 6 0x21 读取照片回放列表
             isRefresh = true;  //开启刷新     
+            _timer.Change(0, 1000); t_interval = 1000;
             navigationViewModel.NavigateTo(TreeItems[0].Children[0]);
         }
         public byte[] GetSendBytes() { return _dataToSend; }
