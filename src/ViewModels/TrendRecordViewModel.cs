@@ -1006,14 +1006,14 @@ namespace Power_Quality_Analyser.ViewModels
                         {
                             _peak_min_data = -32.768f;
                             if (peak_max_data < -32.768f)     //最大值小于-32.768   
-                                _peak_min_data -= 26.2144f;
+                                _peak_max_data -= 26.2144f;
                             else
-                                _peak_min_data = (float)peak_min_data * 0.8f;
+                                _peak_max_data = (float)peak_max_data * 0.8f;
                         }
                         else
                         {
                             _peak_min_data = peak_min_data * 1.2f;
-                            _peak_min_data = peak_min_data * 0.8f;
+                            _peak_max_data = peak_max_data * 0.8f;
                         }
                     }
                     else
