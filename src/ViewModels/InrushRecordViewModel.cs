@@ -1242,11 +1242,11 @@ namespace Power_Quality_Analyser.ViewModels
                     valueList.Add(PrecisionCalculator.VoltageDataToStr(0, inrushViewModel.recodeData["V1"][j], 1, 1, vPrecision));
                     valueList.Add(PrecisionCalculator.VoltageDataToStr(1, inrushViewModel.recodeData["V2"][j], 1, 1, vPrecision));
                     valueList.Add(PrecisionCalculator.VoltageDataToStr(2, inrushViewModel.recodeData["V3"][j], 1, 1, vPrecision));
-                    valueList.Add(PrecisionCalculator.VoltageDataToStr(2, inrushViewModel.recodeData["VN"][j], 1, 1, vPrecision));
+                    valueList.Add(PrecisionCalculator.VoltageDataToStr(3, inrushViewModel.recodeData["VN"][j], 1, 1, vPrecision));
                     valueList.Add(PrecisionCalculator.CurrentDataToStr(0, inrushViewModel.recodeData["A1"][j], 1, 1, aPrecision));
                     valueList.Add(PrecisionCalculator.CurrentDataToStr(1, inrushViewModel.recodeData["A2"][j], 1, 1, aPrecision));
                     valueList.Add(PrecisionCalculator.CurrentDataToStr(2, inrushViewModel.recodeData["A3"][j], 1, 1, aPrecision));
-                    valueList.Add(PrecisionCalculator.CurrentDataToStr(2, inrushViewModel.recodeData["AN"][j], 1, 1, aPrecision));
+                    valueList.Add(PrecisionCalculator.CurrentDataToStr(3, inrushViewModel.recodeData["AN"][j], 1, 1, aPrecision));
                     writer.WriteLine(string.Join(",", valueList));
                 }
             }), "inrush", newFileName, progress);
