@@ -274,7 +274,7 @@ namespace Power_Quality_Analyser.ViewModels
                             byteData = new byte[640 * 480 * 2];
                             Application.Current.Dispatcher.Invoke(() =>
                             {
-                                loadingDialog.changeText($"正在读取第{recordNo + 1}张截图，已完成 ", 75);
+                                loadingDialog.changeText($"正在读取第{recordNo + 1}张截图，已完成 ", allPackageNum);
                             });
                         }
                         else
