@@ -1006,7 +1006,7 @@ namespace Power_Quality_Analyser.ViewModels
                         {
                             _peak_min_data = -32.768f;
                             if (peak_max_data < -32.768f)     //最大值小于-32.768   
-                                _peak_max_data -= 26.2144f;
+                                _peak_max_data = -26.2144f;
                             else
                                 _peak_max_data = (float)peak_max_data * 0.8f;
                         }
