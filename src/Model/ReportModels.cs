@@ -75,9 +75,9 @@ namespace Power_Quality_Analyser.Model
     {
         public double Max { get; set; } = double.MinValue;
         /// <summary>
-        /// Unlike Max, Min has no sentinel start value and begins at 0.
+        /// Like Max, Min starts from the opposite extreme, so the first sample sets it.
         /// </summary>
-        public double Min { get; set; }
+        public double Min { get; set; } = double.MaxValue;
         public double Avg { get; set; }
         public double Percent95 { get; set; } // 95%概率不超标的数值
         public string Conclusion { get; set; }
