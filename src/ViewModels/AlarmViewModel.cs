@@ -206,12 +206,13 @@ namespace Power_Quality_Analyser.ViewModels
                 // with allPackage.
                 int currentPackage = (data[4] << 8 | data[5]) + 1;
                 bool isLast = currentPackage == allPackage;
-                // With an 8192 buffer every package but the last must be exactly 7680 bytes; the
-                // last may be shorter, e.g. 250 alarms give 8000 % 7680 = 320 data bytes plus 8.
+                // With an 8192 buffer every package but the last must carry exactly 7680 data
+                // bytes plus 8; the last may be shorter, e.g. 250 alarms give 8000 % 7680 = 320
+                // data bytes plus 8.
                 if (maxPackageByte == 8192)
                 {
                     long remainingDots = (mainViewModel.AlarmCount * 32) % 7680;
-                    if (data.Length != 7680 && (remainingDots == 0 ||
+                    if (data.Length != 7680 + 8 && (remainingDots == 0 ||
                         !isLast || (isLast && data.Length != remainingDots + 8)))
                     {
                         StopAndShowError(data.Length - 8);

@@ -40,8 +40,6 @@ namespace Power_Quality_Analyser.Views
                 // a fresh instance after the old one was disposed.
                 ViewModel = new AlarmViewModel(_serialPortService,mainViewModel);
                 this.DataContext = ViewModel; // 设置 DataContext
-                listBox.SelectedIndex = 0; // 设置初始选中项
-                PagesNum.SelectedIndex = 0;
                 // 检查是否需要加载数据
                 if (navParamData!=null&&navParamData.alarmData.Count > 0)
                 {
@@ -50,9 +48,10 @@ namespace Power_Quality_Analyser.Views
                     // Export is turned off while showing records that came in as a navigation
                     // parameter.
                     ExportButton.IsEnabled = false;
-                    ViewModel.getPages("All");
                 }
-                
+                // Selecting "All" pages the records (imported ones too) and shows page 1.
+                listBox.SelectedIndex = 0; // 设置初始选中项
+                PagesNum.SelectedIndex = 0;
             }
         }
 
@@ -61,7 +60,9 @@ namespace Power_Quality_Analyser.Views
             if (e.AddedItems.Count>0)
             {
                 string typeName= e.AddedItems[0].ToString();
-                
+                // Cleared first: a page number also in the new Pages stays selected without a
+                // SelectionChanged, so selecting page 1 below would not refresh the table.
+                PagesNum.SelectedIndex = -1;
                 ViewModel.getPages(typeName);
                 PagesNum.SelectedIndex = 0;
             }
@@ -91,9 +92,8 @@ namespace Power_Quality_Analyser.Views
 
         private void nextButton_Click(object sender, RoutedEventArgs e)
         {
-            // The bound is Items.Count, not Count - 1, so on the last page this sets an index one
-            // past the end.
-            PagesNum.SelectedIndex = PagesNum.SelectedIndex + 1 > PagesNum.Items.Count ? PagesNum.SelectedIndex: PagesNum.SelectedIndex + 1;
+            // Stays on the last page (index Items.Count - 1) instead of moving past the end.
+            PagesNum.SelectedIndex = PagesNum.SelectedIndex + 1 > PagesNum.Items.Count - 1 ? PagesNum.SelectedIndex: PagesNum.SelectedIndex + 1;
         }
 
         private void PagesNum_TextInput(object sender, TextCompositionEventArgs e)
