@@ -58,6 +58,9 @@ namespace Power_Quality_Analyser.Views
             ViewModel?.Dispose();
             ViewModel = null;
             this.DataContext = null;
+            // A TransientViewModel built by an import has no TransientView to unhook it from the
+            // serial port; after a TransientView it is already unhooked and this does nothing.
+            mainViewModel?.Dispose();
         }
 
         private void listBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
