@@ -738,8 +738,8 @@ namespace Power_Quality_Analyser.ViewModels
                 WaveChartShow = Visibility.Collapsed;
                 WaveDataShow = Visibility.Collapsed;
                 TableDataShow = Visibility.Visible;
-                // currentType must already be set by GenerateData. This runs before any type has
-                // been requested, so a null type here throws.
+                // currentType must already be set by GenerateData, which the view's Loaded calls
+                // before it checks any radio; a null type here would throw.
                 if (currentType.IndexOf("L") >= 0 || currentType == "N")//单项
                 {
                     TabelData[0].P1 = "(V)";
@@ -1347,13 +1347,13 @@ namespace Power_Quality_Analyser.ViewModels
                     currentParams = new string[3] { "U1", "U2", "U3" };
                     break;
                 case "2V":
-                    currentParams = new string[4] { "V1", "V3", "A1", "A2" };
+                    currentParams = new string[4] { "V1", "V3", "A1", "A3" };
                     break;
                 case "3V":
                     currentParams = new string[6] { "V1", "V2", "V3", "A1", "A2", "A3" };
                     break;
                 case "2A":
-                    currentParams = new string[4] { "A1", "A3", "V1", "V2" };
+                    currentParams = new string[4] { "A1", "A3", "V1", "V3" };
                     break;
                 case "3A":
                     currentParams = new string[6] { "A1", "A2", "A3", "V1", "V2", "V3" };
@@ -1648,7 +1648,7 @@ namespace Power_Quality_Analyser.ViewModels
                     }
                     if (showAunb == 0)
                     {
-                        PolarData[8].P1 = PrecisionCalculator.TestDataToString(2, currentParmData[36]) + "%";
+                        PolarData[8].P1 = PrecisionCalculator.TestDataToString(2, currentParmData[136]) + "%";
                     }
                     else
                     {
@@ -1682,7 +1682,7 @@ namespace Power_Quality_Analyser.ViewModels
                     PolarData[8].Label = "Vunb";
                     if (PrecisionCalculator.vunb_notdis_flag == 0 && modeArray.Min() > 0)
                     {
-                        PolarData[8].P1 = PrecisionCalculator.TestDataToString(2, currentParmData[36]) + "%";
+                        PolarData[8].P1 = PrecisionCalculator.TestDataToString(2, currentParmData[88]) + "%";
                     }
                     else
                     {

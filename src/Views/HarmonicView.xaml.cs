@@ -41,10 +41,6 @@ namespace Power_Quality_Analyser.Views
                 this.DataContext = ViewModel;
             }
 
-            // This must come after the view model exists: checking the button raises
-            // RadioButton_Checked, which does nothing while ViewModel is null.
-            VRadioButton.IsChecked = true;
-
             // When options exist, selecting "L1" raises SelectionChanged, which calls
             // GenerateData. With no options there is nothing to select, so data for "L1" is
             // generated directly.
@@ -56,6 +52,11 @@ namespace Power_Quality_Analyser.Views
             {
                 ViewModel.GenerateData("L1");
             }
+
+            // This must come after the view model exists (checking the button raises
+            // RadioButton_Checked, which does nothing while ViewModel is null) and after a
+            // channel group is chosen: offline, checkTypeChange draws that group at once.
+            VRadioButton.IsChecked = true;
 
 
         }
@@ -82,7 +83,7 @@ namespace Power_Quality_Analyser.Views
                     // 滚动到相应位置
                     switch (type)
                     {
-                        case "0": // 电压数据
+                        case "0": // 线电压数据
                                   // 确保在UI线程中执行滚动操作
                             this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background,
                                 new Action(() =>
@@ -97,7 +98,7 @@ namespace Power_Quality_Analyser.Views
                                 }));
                             break;
 
-                        case "1": // 电流数据
+                        case "1": // 相电压数据
                                   // 确保在UI线程中执行滚动操作
                             this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background,
                                 new Action(() =>
@@ -109,7 +110,7 @@ namespace Power_Quality_Analyser.Views
                                 }));
                             break;
 
-                        case "2": // 根数总值占比数据
+                        case "2": // 电流数据
                                     // 确保在UI线程中执行滚动操作
                             this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background,
                                 new Action(() =>
@@ -122,7 +123,7 @@ namespace Power_Quality_Analyser.Views
                                 }));
                             break;
 
-                        case "3": // RMS值
+                        case "3": // 功率数据
                                     // 确保在UI线程中执行滚动操作
                             this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background,
                                 new Action(() =>

@@ -36,8 +36,9 @@ namespace Power_Quality_Analyser.Views
                 ViewModel = new WTableViewModel(_serialPortService, mainViewModel);
                 this.DataContext = ViewModel;
             }
-            // Checking Sum after the view model exists raises RadioButton_Checked, which pushes
-            // the initial "Sum" type to it.
+            // Checking this radio (energy set "2") after the view model exists raises
+            // RadioButton_Checked, which pushes its set to it. If it is still checked from an
+            // earlier load, no event comes, and the view model's default "2" already matches.
             SumRadioButton.IsChecked = true;
         }
 
@@ -49,7 +50,7 @@ namespace Power_Quality_Analyser.Views
                 // that call is skipped.
                 if (radioButton.IsChecked == true && ViewModel != null)
                 {
-                    // The XAML Tag ("Sum" or "Phase") is passed on, not the displayed Content.
+                    // The XAML Tag (energy set "1" or "2") is passed on, not the displayed Content.
                     string s = radioButton.Tag.ToString();
                     ViewModel.checkTypeChange(s);
                 }

@@ -41,11 +41,6 @@ namespace Power_Quality_Analyser.Views
             }
 
 
-            // Must follow creation of the view model: checking this button raises
-            // RadioButton_Checked, which is ignored while ViewModel is null.
-            RMSRadioButton.IsChecked = true;
-
-
             if (ViewModel.OptionType.Count > 0)
             {
                 // Restores the view model's oldType as the selection, which raises
@@ -56,6 +51,12 @@ namespace Power_Quality_Analyser.Views
             {
                 ViewModel.GenerateData("L1");
             }
+
+
+            // Must follow creation of the view model (RadioButton_Checked is ignored while
+            // ViewModel is null) and the choice of a channel group: offline, checkTypeChange
+            // draws the current group at once, and RadioButton_Checked keeps the selection.
+            RMSRadioButton.IsChecked = true;
 
            
         }
