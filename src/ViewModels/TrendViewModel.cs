@@ -95,7 +95,7 @@ namespace Power_Quality_Analyser.ViewModels
                     });
                 }
                 else
-                    ExportReport();
+                    Application.Current.Dispatcher.Invoke(ExportReport);
             });
         }
 
