@@ -793,16 +793,15 @@ namespace Power_Quality_Analyser
                 string finalReportFilePath = Path.Combine(reportDirectory, finalFileName);
                 // Sheets not selected in the wizard are passed as-is, and their items keep
                 // whatever defaults they were created with.
-                report.GenerateReport(finalReportFilePath, SelectedSheets, true);
-
-                // Only OK opens the folder. The report is already saved either way.
-                if (MessageBox.Show("保存成功,并同时打开文件夹", "提示", MessageBoxButton.OKCancel, MessageBoxImage.Information) == MessageBoxResult.OK)
+                // The success message follows only a report that was written, and only OK opens
+                // the folder.
+                if (report.GenerateReport(finalReportFilePath, SelectedSheets, true) &&
+                    MessageBox.Show("保存成功,并同时打开文件夹", "提示", MessageBoxButton.OKCancel, MessageBoxImage.Information) == MessageBoxResult.OK)
                 {
                     FolderOpener.OpenFolder(reportDirectory);
                 }
 
-                // The flag is cleared only after the report is written and the message is
-                // dismissed.
+                // The flag is cleared only after the report attempt and its messages are over.
                 _isWizardRunning = false;
             };
 

@@ -290,7 +290,7 @@ namespace Power_Quality_Analyser.ViewModels
                         thresoldStr=PrecisionCalculator.TestDataToString(ParaType, Extremum_Thresold[0]);
                     }
 
-                    var extremum_precision = PrecisionCalculator.CalRecPowerDisPrecision(a_precision,PrecisionCalculator.v_precision);
+                    var extremum_precision = PrecisionCalculator.CalRecPowerDisPrecision(a_precision,v_precision);
 
                     var extremum = "";
                     if (ParaType == 1)

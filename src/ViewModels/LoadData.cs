@@ -287,7 +287,7 @@ namespace Power_Quality_Analyser.ViewModels
 
     }
     /// <summary>
-    /// 截图列表（0x22/0x08）中的一项；No 为下载请求所用的行号。
+    /// 截图列表（0x22/0x08）中的一项；No 为列表序号，只用于保存的文件名，下载请求用表格行号。
     /// </summary>
     public class PhotoRecord
     {

@@ -323,6 +323,8 @@ namespace Power_Quality_Analyser.ViewModels
 
                     reset_time_flag = false;
                     _timer.Change(500, t_interval);
+                    // The list packet was not sent this tick, so the list walk does not move on.
+                    return;
                 }
                 else
                 {
@@ -382,6 +384,7 @@ namespace Power_Quality_Analyser.ViewModels
             if (ports.Length == 0)
             {
                 System.Windows.MessageBox.Show("未找到串口！");
+                ShowSelect = true; CurrentTime = string.Empty;
                 InitializeTimer();
                 UpdateTime(0);
                 return;
@@ -419,7 +422,7 @@ namespace Power_Quality_Analyser.ViewModels
                     System.Threading.Thread.Sleep(1000);
                     IsConnected = false; LoadingOver = false; NoHandshake = true; isGetInfo = false;
                     LineColors = new Dictionary<string, Color>(); TranObjects = new List<TranRecord>(); PhotoObjects = new List<PhotoRecord>();
-                    TrendObjects = new List<TrendRecord>(); InrushObjects = null;
+                    TrendObjects = new List<TrendRecord>(); InrushObjects = null; AlarmCount = 0;
                     foreach (var childItem in TreeItems[2].Children)
                     {
                         childItem.Visible = Visibility.Collapsed;
@@ -442,7 +445,7 @@ namespace Power_Quality_Analyser.ViewModels
             {
                 // When cancelled without a connection, the clock still starts and the import
                 // prompt comes up on the first tick.
-                if (!_serialPortService.IsConnected) { InitializeTimer(); UpdateTime(0); }
+                if (!_serialPortService.IsConnected) { ShowSelect = true; CurrentTime = string.Empty; InitializeTimer(); UpdateTime(0); }
             }
         }
         //连接仪器
@@ -830,7 +833,7 @@ namespace Power_Quality_Analyser.ViewModels
             // completes.
             oldselectedItem = SelectedItem;
             TranObjects = new List<TranRecord>(); PhotoObjects = new List<PhotoRecord>();
-            TrendObjects = new List<TrendRecord>(); InrushObjects = null;
+            TrendObjects = new List<TrendRecord>(); InrushObjects = null; AlarmCount = 0;
             LoadingOver = false;
             // Restarts the list read at id 3, and the timer too, since a page may have stopped it
             // and the home page does not start it. T_SendData moves on to the next ids.

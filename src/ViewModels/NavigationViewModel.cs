@@ -115,6 +115,8 @@ namespace Power_Quality_Analyser.ViewModels
         /// <param name="view"></param>
         public void NavigateTo(TreeItem view) 
         {
+            // The page already shown is not pushed again, so repeated picks cannot fill the stack.
+            if (view == SelectedItem) { return; }
             // 将视图添加到导航历史堆栈，用于导航返回
             _navigationStack.Add(view); 
 

@@ -271,7 +271,7 @@ namespace Power_Quality_Analyser.ViewModels
                             byteData = new byte[32768];
                             Application.Current.Dispatcher.Invoke(() =>
                             {
-                                loadingDialog.changeText($"正在读取第{no + 1}条记录，已完成 ", 4);
+                                loadingDialog.changeText($"正在读取第{no + 1}条记录，已完成 ", allPackageNum);
                             });
                         }
                         else

@@ -1698,7 +1698,9 @@ namespace Power_Quality_Analyser.ViewModels
                 {
                     if (groupsType.Contains("Avg"))
                     {
-                        Items[1].MainText = dataString;
+                        // One channel shows Min, Avg, Max in items 0 to 2; with several channels
+                        // only the Avg series are drawn, each with its own item.
+                        Items[new string[] { "2L", "3L", "4L" }.Contains(currentType) ? i : 1].MainText = dataString;
                     }
                     else if (groupsType.Contains("Min"))
                     {

@@ -408,8 +408,9 @@ namespace Power_Quality_Analyser.ViewModels
                 currentParmData = actualViewData.currentParmData;
                 setBytes = mainViewModel.actualLoadData.byteData;
                 // The saved index points into OptionType, so the record is only valid against the
-                // same connection type list it was saved with.
-                oldType = OptionType[actualViewData.currentTypeIndex];
+                // same connection type list it was saved with. A single-phase file has no list and
+                // saves -1; its view draws "L1".
+                oldType = actualViewData.currentTypeIndex >= 0 ? OptionType[actualViewData.currentTypeIndex] : "L1";
                 PrecisionCalculator.UpdataPrecision(setBytes);
             }
         }
@@ -453,7 +454,10 @@ namespace Power_Quality_Analyser.ViewModels
         /// </summary>
         private void SaveData()
         {
-            int selectTypeIndex = OptionType.IndexOf(currentType);
+            // The index is taken in the list that loadImport reads. "3V" and "3A" exist only in the
+            // narrowed list, at the same place as "4V" and "4A", whose data they share.
+            int selectTypeIndex = LineTypeOption[mainViewModel.lintype].IndexOf(currentType);
+            if (selectTypeIndex < 0) { selectTypeIndex = OptionType.IndexOf(currentType); }
             LoadData importData = new LoadData
             {
                 type = "wave",
@@ -1280,8 +1284,9 @@ namespace Power_Quality_Analyser.ViewModels
                             P2 = "",
                             P4 = ""
                         };
-                        // Index 3 is N. For N only the RMS and DC rows are filled, and rows 3 to 7
-                        // keep their previous contents.
+                        // Index 3 is N. For N only the RMS and DC rows are filled, and rows 3 to 5
+                        // are cleared like rows 6 and 7.
+                        TabelData[3] = new WaveData(); TabelData[4] = new WaveData(); TabelData[5] = new WaveData();
                         if (PrecisionCalculator.keyValuePairs[type] != 3)
                         {
                             TabelData[3] = new WaveData
@@ -1500,11 +1505,11 @@ namespace Power_Quality_Analyser.ViewModels
                 angle.Add(0);
                 if (type == "2V")
                 {
-                    // For "2V" the currents are placed relative to the voltages, using the negated
-                    // V1–A1 angle at index 138.
+                    // For "2V" A1 is placed at the negated V1–A1 angle at index 138, and A3 is A1
+                    // turned by φA3A1 at index 135, as in "3V".
                     angle.Add(currentParmData[87]);
                     angle.Add(-currentParmData[138]);
-                    angle.Add((currentParmData[138] + currentParmData[135]));
+                    angle.Add((-currentParmData[138] + currentParmData[135]));
                     PolarData[6].Label = "ɸ31";
                     PolarData[6].P1 = PrecisionCalculator.TestDataToString(4, currentParmData[87]) + "°"; ;
                 }
