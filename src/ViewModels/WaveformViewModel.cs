@@ -407,9 +407,8 @@ namespace Power_Quality_Analyser.ViewModels
                 var actualViewData = mainViewModel.actualLoadData.GetCurrentRecord<AsyncRecord>();
                 currentParmData = actualViewData.currentParmData;
                 setBytes = mainViewModel.actualLoadData.byteData;
-                // The saved index points into OptionType, so the record is only valid against the
-                // same connection type list it was saved with. A single-phase file has no list and
-                // saves -1; its view draws "L1".
+                // The saved index points into the list the constructor chose for the file's
+                // connection type. A single-phase file has no list and saves -1; its view draws "L1".
                 oldType = actualViewData.currentTypeIndex >= 0 ? OptionType[actualViewData.currentTypeIndex] : "L1";
                 PrecisionCalculator.UpdataPrecision(setBytes);
             }
