@@ -1285,7 +1285,6 @@ namespace Power_Quality_Analyser.ViewModels
                         };
                         // Index 3 is N. For N only the RMS and DC rows are filled, and rows 3 to 5
                         // are cleared like rows 6 and 7.
-                        TabelData[3] = new WaveData(); TabelData[4] = new WaveData(); TabelData[5] = new WaveData();
                         if (PrecisionCalculator.keyValuePairs[type] != 3)
                         {
                             TabelData[3] = new WaveData
@@ -1329,6 +1328,7 @@ namespace Power_Quality_Analyser.ViewModels
                                 P4 = ""
                             };
                         }
+                        else { TabelData[3] = new WaveData(); TabelData[4] = new WaveData(); TabelData[5] = new WaveData(); }
                     }
                     break;
             }
