@@ -16,8 +16,8 @@ namespace Power_Quality_Analyser
         {
             // Truncates toward zero. For example, 2.479 with 2 places gives "2.47" and -2.479
             // gives "-2.47".
-            double multiplier = Math.Pow(10, decimalPlaces);
-            return (Math.Truncate(value * multiplier) / multiplier).ToString($"F{decimalPlaces}");
+            decimal multiplier = (decimal)Math.Pow(10, decimalPlaces);
+            return (Math.Truncate((decimal)value * multiplier) / multiplier).ToString($"F{decimalPlaces}");
         }
     }
 }
