@@ -208,10 +208,10 @@ namespace Power_Quality_Analyser
                 clamp_aratio[i].aratio_n = macset_para.clamp_sel[5 * i + 3] * 256 + macset_para.clamp_sel[5 * i + 4];
                 g_clamp_sel[i] = clamp_aratio[i].clamp_no;
             }
-            // The order matters. CalPowerDisPrecision reads v_precision, so the voltage precision
-            // must be computed first.
-            CalVPrecision();
+            // The order matters. CalVPrecision sets the current unbalance flag from g_a_precision,
+            // and CalPowerDisPrecision reads v_precision, so current comes first, then voltage.
             CalAPrecision();
+            CalVPrecision();
             CalPowerDisPrecision();
         }
 
@@ -1729,7 +1729,7 @@ namespace Power_Quality_Analyser
             {
                 intunit = UNIT_LMW;
                 unitstr = "M";
-                newdata = newdata / 1000000000.0f;
+                newdata = newdata / 1000000.0f;
             }
             else
             {
