@@ -155,9 +155,10 @@ namespace Power_Quality_Analyser
         /// </summary>
         private void SerialPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
-            if (_serialPort != null && _serialPort.IsOpen)
+            SerialPort port = _serialPort;
+            if (port != null && port.IsOpen)
             {
-                int bytesToRead = _serialPort.BytesToRead;
+                int bytesToRead = port.BytesToRead;
                 if (bytesToRead == 0) return;
                 lock (_bufferLock)
                 {
@@ -165,11 +166,11 @@ namespace Power_Quality_Analyser
                     if (_bufferIndex + bytesToRead > _buffer.Length &&
                         _buffer.Length - _bufferIndex < bytesToRead)
                     {
-                        System.Array.Copy(_buffer, 0, _buffer, 0, _bufferIndex);
+                        System.Array.Resize(ref _buffer, _bufferIndex + bytesToRead);
                     }
                     // Read can return fewer bytes than requested, so the index moves by the count
                     // actually read.
-                    int bytesRead = _serialPort.Read(_buffer, _bufferIndex, bytesToRead);
+                    int bytesRead = port.Read(_buffer, _bufferIndex, bytesToRead);
                     _bufferIndex += bytesRead;
                 }
                 ProcessBuffer();
