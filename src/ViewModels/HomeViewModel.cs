@@ -42,6 +42,10 @@ namespace Power_Quality_Analyser.ViewModels
             if(data[0] == 0xF0)
             {
                 LoadingVisible = Visibility.Visible;
+                // A new start packet stops the running countdown and starts again from "5.0".
+                t?.Change(Timeout.Infinite, Timeout.Infinite);
+                t?.Dispose();
+                Second = "5.0";
                 // Timer callbacks run on a thread-pool thread; the first tick comes after 1000 ms,
                 // then one every 500 ms.
                 t = new Timer(s =>

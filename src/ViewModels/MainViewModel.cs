@@ -150,6 +150,8 @@ namespace Power_Quality_Analyser.ViewModels
 
         private void InitializeTimer()
         {
+            // The port dialog can run again from the menu; the clock of the last run is stopped.
+            _timer1?.Stop();
             _timer1 = new DispatcherTimer(DispatcherPriority.Render)
             {
                 Interval = TimeSpan.FromSeconds(1)
@@ -279,7 +281,9 @@ namespace Power_Quality_Analyser.ViewModels
         {
             // Runs on a thread-pool thread every t_interval ms. Nothing is sent until a port is
             // connected and a packet is set. Any UI work is marshalled through the dispatcher.
-            if (IsConnected && _dataToSend != null)
+            // The packet is read once: the port dialog may set the field to null meanwhile.
+            byte[] dataToSend = _dataToSend;
+            if (IsConnected && dataToSend != null)
             {
                 // LoadingOver ends a load. After the initial load the timer stops and the view
                 // moves to the waveform page. After a refresh the packet is cleared and the
@@ -328,7 +332,7 @@ namespace Power_Quality_Analyser.ViewModels
                 }
                 else
                 {
-                    _serialPortService.SendData(_dataToSend);
+                    _serialPortService.SendData(dataToSend);
                 }
 
 
@@ -338,29 +342,29 @@ namespace Power_Quality_Analyser.ViewModels
                     // goes 3, 4, 5, 6 and then jumps to 8, skipping 7. A 0x22 reply puts 0x22 with
                     // the current id into _dataToSend, so this step turns it back into a 0x21
                     // request for the next id.
-                    if (_dataToSend[2] == 0x21 || _dataToSend[2] == 0x22)     //不能波特率变更发送83包要等到过滤器波形数据之后，再进行发83
+                    if (dataToSend[2] == 0x21 || dataToSend[2] == 0x22)     //不能波特率变更发送83包要等到过滤器波形数据之后，再进行发83
                     {
-                        if (_dataToSend[3] < 0x06)
+                        if (dataToSend[3] < 0x06)
                         {
-                            _dataToSend[2] = 0x21;
-                            _dataToSend[3] += 1;
+                            dataToSend[2] = 0x21;
+                            dataToSend[3] += 1;
                             return;
                         }
-                        else if (_dataToSend[3] == 0x06)
+                        else if (dataToSend[3] == 0x06)
                         {
-                            _dataToSend[2] = 0x21;
-                            _dataToSend[3] += 2;
+                            dataToSend[2] = 0x21;
+                            dataToSend[3] += 2;
                             return;
                         }
                     }
-                    else if (_dataToSend[2] == 0x52)     //波特率变更发送82;
+                    else if (dataToSend[2] == 0x52)     //波特率变更发送82;
                     {
                         if (_serialPortService.GetPortRate() == 921600)
                         {
-                            _dataToSend[2] = 0x53;          //波特率变更发送82;
+                            dataToSend[2] = 0x53;          //波特率变更发送82;
                         }
                     }
-                    else if (_dataToSend[2] == 0x24)      //获取设备信息刷新波特率
+                    else if (dataToSend[2] == 0x24)      //获取设备信息刷新波特率
                     {
                         _dataToSend = new byte[] { 0xA5, 0x03, 0x21, 0x03, 0x00, 0x00 };
                     }
@@ -460,6 +464,7 @@ namespace Power_Quality_Analyser.ViewModels
                     IsConnected = true;
                     SendTestData();
                 }
+                else { StatusMessage = "连接状态：连接失败"; }
             }
             catch (Exception ex)
             {

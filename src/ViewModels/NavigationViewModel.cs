@@ -225,7 +225,9 @@ namespace Power_Quality_Analyser.ViewModels
                 TreeItem treeItem = _navigationStack[i];
                 _navigationStack.RemoveAt(i);  //页面从栈里减去
 
-                if (treeItem.Content is FrameworkElement frameworkElement &&
+                // An earlier entry of the page now shown (menu page M, special page S, then M
+                // again) is only dropped: its view model is still in use.
+                if (treeItem != _selectedItem && treeItem.Content is FrameworkElement frameworkElement &&
                        frameworkElement.DataContext is ICleanable cleanableViewModel)
                 {
                     cleanableViewModel.Cleanup();
