@@ -151,7 +151,10 @@ namespace Power_Quality_Analyser
         public async Task<bool> ExecuteExportAsync(WorksheetProcessor processor, string filePath,
             IProgress<(string message, bool isWorking)> progress = null)
         {
-            _cancellationTokenSource = new CancellationTokenSource();
+            var cancellationTokenSource = new CancellationTokenSource();
+            var token = cancellationTokenSource.Token;
+            _cancellationTokenSource = cancellationTokenSource;
+            _disposed = false;
             string tempFilePath = null;
 
             // The work runs on a pool thread, so the processor must not touch UI objects. If the
@@ -167,17 +170,17 @@ namespace Power_Quality_Analyser
                     tempFilePath = Path.ChangeExtension(tempFilePath, ".xlsx");
                     if (!File.Exists(tempFilePath))
                     {
-                        File.Delete(Path.ChangeExtension(tempFilePath, null));
+                        File.Delete(Path.ChangeExtension(tempFilePath, ".tmp"));
                         tempFilePath = Path.GetTempFileName();
                         tempFilePath = Path.ChangeExtension(tempFilePath, ".xlsx");
                     }
                     using (var workbook = new XLWorkbook())
                     {
                         var worksheet = workbook.Worksheets.Add("Sheet1");
-                        ExecuteProcessorWithPumping(processor, worksheet, progress, _cancellationTokenSource.Token);
+                        ExecuteProcessorWithPumping(processor, worksheet, progress, token);
 
                         // 检查是否有取消请求
-                        _cancellationTokenSource.Token.ThrowIfCancellationRequested();
+                        token.ThrowIfCancellationRequested();
 
                         // Cancellation is checked before and after saving. A cancel at either
                         // point leaves any existing file at the target path untouched.
@@ -186,7 +189,7 @@ namespace Power_Quality_Analyser
                     }
 
                     // 检查是否有取消请求
-                    _cancellationTokenSource.Token.ThrowIfCancellationRequested();
+                    token.ThrowIfCancellationRequested();
 
                     progress?.Report(("导出完成", false));
 
@@ -218,16 +221,22 @@ namespace Power_Quality_Analyser
                 {
                     // 无论成功失败，都清理临时文件
                     CleanupTempFile(tempFilePath);
-                    // Dispose cancels and disposes the token source and marks the instance
-                    // disposed, whether the export succeeded or not.
-                    Dispose();
+                    CleanupTempFile(Path.ChangeExtension(tempFilePath, ".tmp"));
+                    // While this export's source is the current one, Dispose cancels and disposes
+                    // it and marks the instance disposed, whether the export succeeded or not. A
+                    // source replaced by a later export is only disposed.
+                    if (_cancellationTokenSource == cancellationTokenSource) Dispose();
+                    else cancellationTokenSource.Dispose();
                 }
             });
         }
         public async Task<bool> ExecuteExportCSVAsync(WorksheetCSVProcessor processor, string filePath,
             IProgress<(string message, bool isWorking)> progress = null)
         {
-            _cancellationTokenSource = new CancellationTokenSource();
+            var cancellationTokenSource = new CancellationTokenSource();
+            var token = cancellationTokenSource.Token;
+            _cancellationTokenSource = cancellationTokenSource;
+            _disposed = false;
             string tempFilePath = null;
 
             return await Task.Run(() =>
@@ -238,7 +247,7 @@ namespace Power_Quality_Analyser
                     tempFilePath = Path.ChangeExtension(tempFilePath, ".xlsx");
                     if (!File.Exists(tempFilePath))
                     {
-                        File.Delete(Path.ChangeExtension(tempFilePath, null));
+                        File.Delete(Path.ChangeExtension(tempFilePath, ".tmp"));
                         tempFilePath = Path.GetTempFileName();
                         tempFilePath = Path.ChangeExtension(tempFilePath, ".xlsx");
                     }
@@ -246,13 +255,13 @@ namespace Power_Quality_Analyser
                     // file.
                     using (var writer = new StreamWriter(tempFilePath, false, Encoding.UTF8))
                     {
-                        processor(writer, _cancellationTokenSource.Token, progress);
+                        processor(writer, token, progress);
 
                         // 检查是否有取消请求
-                        _cancellationTokenSource.Token.ThrowIfCancellationRequested();
+                        token.ThrowIfCancellationRequested();
                     }
                     // 检查是否有取消请求
-                    _cancellationTokenSource.Token.ThrowIfCancellationRequested();
+                    token.ThrowIfCancellationRequested();
 
                     progress?.Report(("导出完成", false));
 
@@ -281,7 +290,9 @@ namespace Power_Quality_Analyser
                 {
                     // 无论成功失败，都清理临时文件
                     CleanupTempFile(tempFilePath);
-                    Dispose();
+                    CleanupTempFile(Path.ChangeExtension(tempFilePath, ".tmp"));
+                    if (_cancellationTokenSource == cancellationTokenSource) Dispose();
+                    else cancellationTokenSource.Dispose();
                 }
             });
         }
@@ -349,7 +360,7 @@ namespace Power_Quality_Analyser
         {
             if (!_disposed)
             {
-                _cancellationTokenSource.Token.ThrowIfCancellationRequested();
+                _cancellationTokenSource?.Cancel();
             }
             Dispose();
         }

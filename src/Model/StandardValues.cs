@@ -32,8 +32,8 @@ namespace Power_Quality_Analyser.Model
         public double NominalFrequency { get; set; } = 50;                // 标称频率
 
         public double VoltageUnbalanceStandard1 { get; set; } = 2.0;      // A1级三相电压不平衡度
-        public double VoltageUnbalanceStandard2 { get; set; } = 5.0;      // B2级三相电压不平衡度
-        public double VoltageUnbalanceStandard3 { get; set; } = 72.0;          // C3级三相电压不平衡度
+        public double VoltageUnbalanceStandard2 { get; set; } = 5.0;      // 每30分钟内超出限值1的累计时间限值(分钟)
+        public double VoltageUnbalanceStandard3 { get; set; } = 72.0;          // 每日超出限值1的累计时间限值(分钟)
 
         public double THDStandard { get; set; } = 4.0;                    // 电压总谐波畸变率
         public double OddHarmonicStandard { get; set; } = 3.2;            // 奇次谐波含有率

@@ -66,7 +66,7 @@ namespace Power_Quality_Analyser.Views
 
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            // Closing from the title bar counts as Cancel, so callers never see NONE.
+            // Closing from the title bar counts as Cancel, so callers never see None.
             if (CloseReason == DialogCloseReason.None)
             {
                 CloseReason = DialogCloseReason.Cancel;

@@ -102,9 +102,9 @@ namespace Power_Quality_Analyser.Views
 
             try
             {
-                // Set so that selection changes made below do not trigger the linkage methods,
-                // which would overwrite the restored text boxes with the defaults for that level.
-                isInitializing = true;
+                // Selection changes made below run the linkage methods, which set each field's
+                // Tag, the default its reset button restores, for the restored level. Each group's
+                // fields are restored after its combo box, so they keep the earlier input.
 
                 // Only 0 and 1 are accepted, matching the two compare mode items. Any other value
                 // keeps the current selection.
@@ -412,7 +412,7 @@ namespace Power_Quality_Analyser.Views
         }
 
         /// <summary>
-        /// This covers closes that do not go through a button, so CloseReason is never left as NULL
+        /// This covers closes that do not go through a button, so CloseReason is never left as None
         /// after closing.
         /// </summary>
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
