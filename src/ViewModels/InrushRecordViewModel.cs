@@ -1071,7 +1071,7 @@ namespace Power_Quality_Analyser.ViewModels
             double offset = (max - min)  / 2;
             // Cursor within one step of the left edge: the view shifts left by half its width,
             // stopping at xAxis.Minimum, and the data is regenerated for the new window.
-            if (Math.Abs(xCurrent.X - min) < moveStep && xCurrent.X > xAxis.Minimum)
+            if (Math.Abs(xCurrent.X - min) < moveStep && min > xAxis.Minimum)
             {
                 if (min - offset < xAxis.Minimum)
                 {
@@ -1089,7 +1089,7 @@ namespace Power_Quality_Analyser.ViewModels
                     GenerateData(currentType);
                 });
             }
-            else if (Math.Abs(max - xCurrent.X) <= moveStep && xCurrent.X < xAxis.Maximum)
+            else if (Math.Abs(max - xCurrent.X) <= moveStep && max < xAxis.Maximum)
             {
                 if (max + offset > xAxis.Maximum)
                 {
@@ -1364,6 +1364,9 @@ namespace Power_Quality_Analyser.ViewModels
                 {
                     for (int j = 0; j < line_num; j++)
                     {
+                        // With two lines the channels are L1 and L3, as in the voltage branch.
+                        if (line_num == 2 && j == 1)
+                            j++;
                         if (aprecision[j] > pre_last)
                         {
                             pre_last = aprecision[j];
