@@ -329,13 +329,13 @@ namespace Power_Quality_Analyser.ViewModels
                         lastTime = hold.ToString("0.00") + "s";
                     }else if (hold < 3600)
                     {
-                        lastTime = ((int)hold / 60).ToString()+"min"+(hold%60).ToString()+"s";
+                        lastTime = ((int)hold / 60).ToString()+"min"+(hold%60).ToString("0.00")+"s";
                     }else if (hold < 86400)
                     {
-                        lastTime = ((int)hold / 3600).ToString()+"h"+(hold%3600/60).ToString()+"min";
+                        lastTime = ((int)hold / 3600).ToString()+"h"+((int)hold%3600/60).ToString()+"min";
                     }else if (hold < 42336000)
                     {
-                        lastTime = ((int)hold / 86400).ToString()+"d"+(hold%86400/3600).ToString()+"h";
+                        lastTime = ((int)hold / 86400).ToString()+"d"+((int)hold%86400/3600).ToString()+"h";
                     }
                     else
                     {

@@ -273,11 +273,14 @@ namespace Power_Quality_Analyser.ViewModels
             {
                 byte[] trends = new byte[] { 0xA5, 7, 0x23, 6, 0, 0, 0, 0, 0, 0 };
 
-                mainViewModel.otherViewChangeSend(trends, 600, 10);
                 Application.Current.Dispatcher.Invoke(() =>
                 {
                     loadingDialog = new LoadingDialog("正在传输数据", packageNum, "请等待数据传送，传送已完成");
                     recodeData = new Dictionary<string, List<float>>();
+                    // Bytes left by an aborted transfer would push the first block past its size.
+                    receivebytes.Clear();
+                    // Requested only now, so the first reply finds the new dialog and record.
+                    mainViewModel.otherViewChangeSend(trends, 600, 10);
                     // ShowDialog blocks until the dialog closes. A false result means the user
                     // cancelled, so a stop frame is sent to the device.
                     isDataLoading = loadingDialog.ShowDialog().Value;

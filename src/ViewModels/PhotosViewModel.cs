@@ -97,13 +97,14 @@ namespace Power_Quality_Analyser.ViewModels
                     byte num_low = (byte)(recordNo & 0xFF);
                     byte num_high = (byte)((recordNo >> 8) & 0xFF);
                     byte[] allphotosByte = [0xA5, 0x07, 0x23, 0x08, num_high, num_low, 0x00, 0x00, 0x00, 0x00];
-                    mainViewModel.otherViewChangeSend(allphotosByte, 600, 10);
                     Application.Current.Dispatcher.Invoke(() =>
                     {                        
                         // allPackageNum sets the progress range; ProgressAdd advances it once per
                         // accepted packet.
                         loadingDialog = new LoadingDialog("正在传输数据", allPackageNum, $"正在读取第{recordNo+1}张截图，已完成 ");
                         byteData = new byte[640 * 480 * 2];
+                        // Requested only now, so the first reply finds the new dialog and buffer.
+                        mainViewModel.otherViewChangeSend(allphotosByte, 600, 10);
                         // ShowDialog blocks until the dialog closes. A false or null result clears
                         // isDataLoading, so any late frames are ignored, and the stop command is
                         // sent.

@@ -106,13 +106,14 @@ namespace Power_Quality_Analyser.ViewModels
                     // The record number goes big-endian in bytes 4–5, and packet index 0 goes in
                     // bytes 6–7, which requests the first packet.
                     bytes = new byte[] { 0xA5, 0x07, 0x23, 0x05, highByte, lowByte, 0, 0, 0, 0 };
-                    mainViewModel.otherViewChangeSend(bytes, 500, 10);
                     // Invoke keeps this worker blocked until the dialog closes. Meanwhile replies
                     // drive the dialog's progress through OnTranDataReceived.
                     Application.Current.Dispatcher.Invoke(() =>
                     {
                         loadingDialog = new LoadingDialog("正在传输数据", allPackageNum, $"正在读取第{recordNo + 1}条记录，已完成 ");
                         recodeData = new Dictionary<string, float[]>();
+                        // Requested only now, so the first reply finds the new dialog and record.
+                        mainViewModel.otherViewChangeSend(bytes, 500, 10);
                         isDataLoading = (bool)loadingDialog.ShowDialog();
                         // A false result ends the batch and tells the device to stop sending.
                         if (!isDataLoading)
@@ -293,6 +294,9 @@ namespace Power_Quality_Analyser.ViewModels
         /// <param name="row">行数</param>
         public void getRecordData(int row)
         {
+            // Clearing isSaveAll makes the final packet open the viewer instead of moving on to
+            // the next record.
+            isSaveAll = false;
             isDataLoading = true;
             // currentRecord must be set before a download, because the saved package and the
             // viewer take it from here.
