@@ -99,9 +99,9 @@ namespace Power_Quality_Analyser.Views
         private void PagesNum_TextInput(object sender, TextCompositionEventArgs e)
         {
             int num;
-            // TextInput delivers only the newly typed characters, so a multi-digit page number is
-            // parsed one keystroke at a time.
-            if (int.TryParse(e.Text, out num))
+            // TextInput delivers only the newly typed characters, so the whole page number is
+            // read from the box's text.
+            if (int.TryParse(PagesNum.Text, out num))
             {
                 if (PagesNum.Items.Contains(num) && ViewModel.currentTypeList.Count > 0)
                 {
@@ -132,13 +132,12 @@ namespace Power_Quality_Analyser.Views
                 // 自动生成带日期的文件名
                 string fileName = "alarm" + DateTime.Now.ToString("yyyyMMdd_HHmmss");
 
-                // Failures are only written to the console; the user gets no message.
                 DataService.SaveBitmapSource(bitmap, "alarm", fileName);
 
             }
             catch (Exception ex)
             {
-                Console.WriteLine("截图失败: " + ex.Message);
+                MessageBox.Show("截图失败: " + ex.Message);
             }
         }
 

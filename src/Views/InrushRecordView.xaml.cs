@@ -80,11 +80,13 @@ namespace Power_Quality_Analyser.Views
             IsLeftDown = true;
             t = new System.Threading.Timer(o =>
             {
-                if (t != null)
+                // Read once: a mouse-up on the UI thread may null the field during this tick.
+                var timer = t;
+                if (timer != null)
                 {
                     if (!IsLeftDown)
                     {
-                        t.Dispose();
+                        timer.Dispose();
                         t = null;
                         return;
                     }
@@ -92,7 +94,7 @@ namespace Power_Quality_Analyser.Views
                     // step.
                     if (ViewModel?.LeftMoveCommand?.CanExecute(null) == true)
                     {
-                        ViewModel.LeftBigMoveCommand.Execute(20);
+                        Dispatcher.Invoke(() => ViewModel?.LeftBigMoveCommand.Execute(20));
                     }
                 }
             }, null, 500, 1000);
@@ -110,11 +112,13 @@ namespace Power_Quality_Analyser.Views
             IsRightDown = true;
             t = new System.Threading.Timer(o =>
             {
-                if (t != null)
+                // Read once: a mouse-up on the UI thread may null the field during this tick.
+                var timer = t;
+                if (timer != null)
                 {
                     if (!IsRightDown)
                     {
-                        t.Dispose();
+                        timer.Dispose();
                         t = null;
                         return;
                     }
@@ -122,7 +126,7 @@ namespace Power_Quality_Analyser.Views
                     // step.
                     if (ViewModel?.RightMoveCommand?.CanExecute(null) == true)
                     {
-                        ViewModel.RightBigMoveCommand.Execute(20);
+                        Dispatcher.Invoke(() => ViewModel?.RightBigMoveCommand.Execute(20));
                     }
                 }
             }, null, 500, 1000);
@@ -206,7 +210,7 @@ namespace Power_Quality_Analyser.Views
             }
             catch (Exception ex)
             {
-                Console.WriteLine($"截图失败: {ex.Message}");
+                MessageBox.Show($"截图失败: {ex.Message}");
             }
         }
 

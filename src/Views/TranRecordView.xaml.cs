@@ -81,11 +81,13 @@ namespace Power_Quality_Analyser.Views
             // pool thread, so it rechecks the flag and the field each time.
             t = new System.Threading.Timer(s =>
             {
-                if (t != null)
+                // Read once: a mouse-up on the UI thread may null the field during this tick.
+                var timer = t;
+                if (timer != null)
                 {
                     if (!IsLeftDown)
                     {
-                        t.Dispose();
+                        timer.Dispose();
                         t = null;
                         return;
                     }
@@ -93,7 +95,7 @@ namespace Power_Quality_Analyser.Views
                     {
                         // CanExecute is checked on the plain move command, but the big move
                         // command runs, with a step of 20.
-                        ViewModel.LeftBigMoveCommand.Execute(20);
+                        Dispatcher.Invoke(() => ViewModel?.LeftBigMoveCommand.Execute(20));
                     }
                 }
             }, null, 500, 1000);
@@ -115,17 +117,19 @@ namespace Power_Quality_Analyser.Views
             IsRightDown = true;
             t = new System.Threading.Timer(s =>
             {
-                if (t != null)
+                // Read once: a mouse-up on the UI thread may null the field during this tick.
+                var timer = t;
+                if (timer != null)
                 {
                     if (!IsRightDown)
                     {
-                        t.Dispose();
+                        timer.Dispose();
                         t = null;
                         return;
                     }
                     if (ViewModel?.RightMoveCommand?.CanExecute(null) == true)
                     {
-                        ViewModel.RightBigMoveCommand.Execute(20);
+                        Dispatcher.Invoke(() => ViewModel?.RightBigMoveCommand.Execute(20));
                     }
                 }
             }, null, 500, 1000);
@@ -162,7 +166,7 @@ namespace Power_Quality_Analyser.Views
             }
             catch (Exception ex)
             {
-                Console.WriteLine("截图失败: " + ex.Message);
+                MessageBox.Show("截图失败: " + ex.Message);
             }
         }
     }
