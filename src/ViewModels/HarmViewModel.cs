@@ -329,7 +329,8 @@ namespace Power_Quality_Analyser.ViewModels
         {
             if (data[0] == 0x11 && data[1] == 0x01 && Convert.ToInt32(data[2]) == 0)
             {
-                harmData.Clear();
+                // 新数据填入新字典，填完再替换，界面线程绘制时不会读到半空的字典
+                var harmData = new Dictionary<string, float[]>();
                 for (int j = 0; j < 4; j++)
                 {
                     float[] floats;
@@ -400,9 +401,10 @@ namespace Power_Quality_Analyser.ViewModels
                 }
                 for (int j = 0; j < 3; j++)
                 {
-                    var floats = Utils.ConvertBytesToFloatsFast(data, 6735, 12);
+                    var floats = Utils.ConvertBytesToFloatsFast(data, 6735 + 12 * j, 12);
                     harmData.Add(string.Format("{0}thd", j), floats);
                 }
+                this.harmData = harmData;
 
                 setBytes = new byte[111];
                 Array.Copy(data, 6801, setBytes, 0, 111);
