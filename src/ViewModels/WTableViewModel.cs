@@ -266,6 +266,9 @@ namespace Power_Quality_Analyser.ViewModels
             // handled here. Every other frame on the shared port is ignored.
             if (data[0] == 0x11 && data[1] == 0x02 && Convert.ToInt32(data[2]) == 0)
             {
+                // The frame is built in a copy that replaces the dictionary only when complete, so
+                // the UI thread never reads it half filled or while it changes.
+                var WInfoData = new Dictionary<string, float[]>(this.WInfoData);
                 // Dictionary.Add throws on a duplicate key, so the previous frame's live entries
                 // have to be removed before the new ones are added below.
                 WInfoData.Remove("w");
@@ -338,6 +341,7 @@ namespace Power_Quality_Analyser.ViewModels
                     WInfoData["varh_c2"] = varh_c2.ToArray();
                     WInfoData["vah2"] = vah2.ToArray();
                 }
+                this.WInfoData = WInfoData;
                 
                 // The settings block starts at byte 249, two bytes after the float payload ends (3
                 // + 244 = 247). It covers bytes 249-359, so a matching frame must be at least 360
@@ -361,12 +365,13 @@ namespace Power_Quality_Analyser.ViewModels
 
         /// <summary>
         /// The selection is always stored. The table is only redrawn right away here when
-        /// mainViewModel.NoHandshake is set; otherwise the next frame redraws it with the new set.
+        /// mainViewModel.NoHandshake is set and a loaded record supplied the live values; otherwise
+        /// the next frame redraws it with the new set.
         /// </summary>
         public void checkTypeChange(String selectedValue)
         {
             CurrentRedioType = selectedValue;
-            if (mainViewModel.NoHandshake && WInfoData.Count>0)
+            if (mainViewModel.NoHandshake && WInfoData.ContainsKey("w"))
             {
                 DrawTable();
             }
