@@ -652,15 +652,21 @@ namespace Power_Quality_Analyser.ViewModels
                 int numWave = Convert.ToInt32(data[2] - 1);
                 if (numWave >= 0)
                 {
-                    // Only when the reply matches the last request does the drawn type switch.
-                    // Late replies to an earlier request still redraw, but under the old type.
+                    // Only a reply to the last request is drawn, and it switches the drawn type.
+                    // A late reply to an earlier request may carry another group's channels,
+                    // which the drawn type would look up in vain, so it is dropped.
                     if (currentCode == data[2])
                     {
                         oldType = string.Copy(currentType);
                     }
-                    // The dictionary is cleared and refilled in place. The export and the cursor
-                    // readout hold the same instance, so they see the new samples immediately.
-                    waveData.Clear();
+                    else
+                    {
+                        return;
+                    }
+                    // The samples go into a new dictionary that replaces the old one once it is
+                    // full. The export and the cursor readout read the property, so they see the
+                    // new samples from then on, never a half-filled dictionary.
+                    var waveData = new Dictionary<string, float[]>();
                     // The code in data[2] must be 1 to 7, matching optionParams. Any other value
                     // indexes past the list.
                     var currentParams = optionParams[Convert.ToInt32(data[2]) - 1];
@@ -686,6 +692,7 @@ namespace Power_Quality_Analyser.ViewModels
                             mainViewModel.UpdateDeviceInfo(setBytes);
                         }
                     }
+                    this.waveData = waveData;
                     // The redraw is marshalled to the UI dispatcher, because it touches the plot
                     // model and bound collections.
                     System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() =>
