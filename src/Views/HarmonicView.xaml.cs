@@ -150,6 +150,9 @@ namespace Power_Quality_Analyser.Views
         private void UserControl_Unloaded(object sender, System.Windows.RoutedEventArgs e)
         {
             // 清理资源
+            // A move button still held when the page goes would leave its timer ticking.
+            t?.Dispose();
+            t = null;
             ViewModel?.Dispose();
             ViewModel = null;
             DataContext = null;
@@ -163,6 +166,8 @@ namespace Power_Quality_Analyser.Views
         private void LeftMoveButton_PreviewMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             IsLeftDown = true;
+            // A press whose release was never seen leaves its timer here; it is stopped first.
+            t?.Dispose();
             // 使用线程计时器
             t = new Timer(o =>
             {
@@ -172,15 +177,18 @@ namespace Power_Quality_Analyser.Views
                 {
                     if (!IsLeftDown)
                     {
-                        t.Dispose();
-                        t = null;
+                        // The field is taken and cleared in one step: mouse-up on the UI thread
+                        // may null it between the check above and this line.
+                        Interlocked.Exchange(ref t, null)?.Dispose();
                     }
                     else
                     {
                         if (ViewModel?.LeftMoveCommand?.CanExecute(null) == true)
                         {
                             // Each tick moves by a step of 10.
-                            ViewModel.LeftBigMoveCommand.Execute(10);
+                            // The move redraws the chart, so it runs on the UI thread, where Unloaded
+                            // also nulls ViewModel.
+                            this.Dispatcher.BeginInvoke(new Action(() => ViewModel?.LeftBigMoveCommand.Execute(10)));
                         }
                     }
                 }
@@ -212,6 +220,8 @@ namespace Power_Quality_Analyser.Views
         private void RightMoveButton_PreviewMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             IsRightDown = true;
+            // A press whose release was never seen leaves its timer here; it is stopped first.
+            t?.Dispose();
             // 使用线程计时器
             t = new Timer(o =>
             {
@@ -219,15 +229,18 @@ namespace Power_Quality_Analyser.Views
                 {
                     if (!IsRightDown)
                     {
-                        t.Dispose();
-                        t = null;
+                        // The field is taken and cleared in one step: mouse-up on the UI thread
+                        // may null it between the check above and this line.
+                        Interlocked.Exchange(ref t, null)?.Dispose();
                     }
                     else
                     {
                         if (ViewModel?.RightMoveCommand?.CanExecute(null) == true)
                         {
                             // Each tick moves right by a step of 10.
-                            ViewModel.RightBigMoveCommand.Execute(10);
+                            // The move redraws the chart, so it runs on the UI thread, where Unloaded
+                            // also nulls ViewModel.
+                            this.Dispatcher.BeginInvoke(new Action(() => ViewModel?.RightBigMoveCommand.Execute(10)));
                         }
                     }
                 }
@@ -282,8 +295,7 @@ namespace Power_Quality_Analyser.Views
             catch (Exception ex)
             {
 
-                // Failures are only written to the console; nothing is shown to the user.
-                Console.WriteLine("截图失败: " + ex.Message);
+                System.Windows.MessageBox.Show("截图失败: " + ex.Message, "提示");
             }
         }
 

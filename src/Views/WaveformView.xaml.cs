@@ -105,6 +105,9 @@ namespace Power_Quality_Analyser.Views
         private void UserControl_Unloaded(object sender, System.Windows.RoutedEventArgs e)
         {
             // 清理资源
+            // A move button still held when the page goes would leave its timer ticking.
+            t?.Dispose();
+            t = null;
             ViewModel?.Dispose();
             ViewModel = null;
             DataContext = null;
@@ -118,6 +121,8 @@ namespace Power_Quality_Analyser.Views
         private void LeftMoveButton_PreviewMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             IsLeftDown = true;
+            // A press whose release was never seen leaves its timer here; it is stopped first.
+            t?.Dispose();
             // 使用线程计时器
             t = new Timer(o =>
             {
@@ -125,8 +130,9 @@ namespace Power_Quality_Analyser.Views
                 {
                     if (!IsLeftDown)
                     {
-                        t.Dispose();
-                        t = null;
+                        // The field is taken and cleared in one step: mouse-up on the UI thread
+                        // may null it between the check above and this line.
+                        Interlocked.Exchange(ref t, null)?.Dispose();
                     }
                     else
                     {
@@ -134,7 +140,9 @@ namespace Power_Quality_Analyser.Views
                         {
                             // Each tick moves by a step of 20, twice the step used in the harmonic
                             // view.
-                            ViewModel.LeftBigMoveCommand.Execute(20);
+                            // The move redraws the chart, so it runs on the UI thread, where Unloaded
+                            // also nulls ViewModel.
+                            this.Dispatcher.BeginInvoke(new Action(() => ViewModel?.LeftBigMoveCommand.Execute(20)));
                         }
 
                     }
@@ -166,6 +174,8 @@ namespace Power_Quality_Analyser.Views
         private void RightMoveButton_PreviewMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             IsRightDown = true;
+            // A press whose release was never seen leaves its timer here; it is stopped first.
+            t?.Dispose();
             // 使用线程计时器
             t = new Timer(o =>
             {
@@ -173,15 +183,18 @@ namespace Power_Quality_Analyser.Views
                 {
                     if (!IsRightDown)
                     {
-                        t.Dispose();
-                        t = null;
+                        // The field is taken and cleared in one step: mouse-up on the UI thread
+                        // may null it between the check above and this line.
+                        Interlocked.Exchange(ref t, null)?.Dispose();
                     }
                     else
                     {
                         if (ViewModel?.RightMoveCommand?.CanExecute(null) == true)
                         {
                             // Each tick moves right by a step of 20.
-                            ViewModel.RightBigMoveCommand.Execute(20);
+                            // The move redraws the chart, so it runs on the UI thread, where Unloaded
+                            // also nulls ViewModel.
+                            this.Dispatcher.BeginInvoke(new Action(() => ViewModel?.RightBigMoveCommand.Execute(20)));
                         }
                     }
                 }
@@ -238,7 +251,7 @@ namespace Power_Quality_Analyser.Views
             catch (Exception ex)
             {
 
-                Console.WriteLine("截图失败: " + ex.Message);
+                System.Windows.MessageBox.Show("截图失败: " + ex.Message, "提示");
             }
 
 
