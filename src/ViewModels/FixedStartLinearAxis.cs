@@ -45,10 +45,10 @@ namespace Power_Quality_Analyser.ViewModels
             var newMajorLabels = new List<double>();
 
             double current = actualMin;
-            while (current <= actualMax)
+            while (Math.Round(current, 10) <= Math.Round(actualMax, 10))
             {
                 // Rounding to 10 decimals drops float drift from repeated addition, e.g.
-                // 0.1+0.1+0.1 gives 0.30000000000000004 but is stored as 0.3.
+                // 0.1+0.1+0.1 gives 0.30000000000000004 but is tested and stored as 0.3.
                 double rounded = Math.Round(current, 10);
                 newMajorTicks.Add(rounded);
                 newMajorLabels.Add(rounded);
@@ -101,7 +101,7 @@ namespace Power_Quality_Analyser.ViewModels
                 // Covers the gap between the last major tick and the maximum, which the pairwise
                 // loop above never reaches.
                 double nextMinorTick = lastMajorTick + minorStep;
-                while (nextMinorTick <= actualMax)
+                while (Math.Round(nextMinorTick, 10) <= Math.Round(actualMax, 10))
                 {
                     if (Math.Abs(nextMinorTick - lastMajorTick) > minorStep * 0.1)
                     {
