@@ -78,13 +78,15 @@ namespace Power_Quality_Analyser.ViewModels
                 if (num < mainViewModel.TrendObjects.Count)
                 {
                     byte[] sendBytes = new byte[] { 0XA5, 7, 35, 3, Convert.ToByte(num), 0x00, 0x00, 0x00, 0x00, 0x00 };
-                    mainViewModel.otherViewChangeSend(sendBytes, maxResponseTime: 600);
                     Application.Current.Dispatcher.Invoke(() =>
                     {
                         loadingDialog = new LoadingDialog("正在传输数据", allNum,
                             $"正在读取第{num + 1}条记录，已完成 ");
                         recodeData = new Dictionary<string, float[]>();
                         getCurrentDataDictionary();
+                        // The request goes out only now, so the first reply finds the dialog,
+                        // the fresh dictionary and the Layout in place.
+                        mainViewModel.otherViewChangeSend(sendBytes, maxResponseTime: 600);
                         isDataLoading = loadingDialog.ShowDialog().Value;
                         if (!isDataLoading)
                         {
@@ -323,12 +325,14 @@ namespace Power_Quality_Analyser.ViewModels
                 return;
             }
             byte[] sendBytes = new byte[] { 0XA5, 7, 35, 3, Convert.ToByte(row), 0x00, 0x00, 0x00, 0x00, 0x00 };
-            mainViewModel.otherViewChangeSend(sendBytes, maxResponseTime: 600);
             Application.Current.Dispatcher.Invoke(() =>
             {
                 loadingDialog = new LoadingDialog("正在传输数据", allNum, "请等待数据传送，传送已完成");
                 recodeData = new Dictionary<string, float[]>();
                 getCurrentDataDictionary();
+                // The request goes out only once the dialog, dictionary and Layout are ready for
+                // its first reply.
+                mainViewModel.otherViewChangeSend(sendBytes, maxResponseTime: 600);
                 // ShowDialog blocks inside the dispatcher call until the dialog closes. Data keeps
                 // arriving on the serial event meanwhile. A false result means the user stopped,
                 // and a stop command is sent.
