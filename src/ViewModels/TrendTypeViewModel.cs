@@ -1,6 +1,7 @@
 using Power_Quality_Analyser.Views;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -327,7 +328,7 @@ namespace Power_Quality_Analyser.ViewModels
 
                 // StartTime has no seconds, so ":00" is appended to match the "yy/MM/dd HH:mm:ss"
                 // format. A StartTime in any other shape makes ParseExact throw.
-                DateTime lastTime = DateTime.ParseExact(TrendVM.currentRecord.StartTime + ":00", "yy/MM/dd HH:mm:ss", null);
+                DateTime lastTime = DateTime.ParseExact(TrendVM.currentRecord.StartTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
                 var beginTime = DateTime.Now;
                 // Cancellation is checked once per data row, so the export stops before the next
                 // row is written.
@@ -346,7 +347,7 @@ namespace Power_Quality_Analyser.ViewModels
                     List<string> line = new List<string>();
                     // Each row's time is the start time plus Duration × i seconds. The value is
                     // quoted so it stays a single CSV field.
-                    line.Add($"\"{lastTime.AddSeconds(TrendVM.currentRecord.Duration * i).ToString("yy/MM/dd HH:mm:ss")}\"");
+                    line.Add($"\"{lastTime.AddSeconds(TrendVM.currentRecord.Duration * i).ToString("yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture)}\"");
                     line.Add("");
                     // 数据行处理
                     for (int j = 0; j < TrendVM.currentRecord.ParamList.Count; j++)
