@@ -638,8 +638,8 @@ namespace Power_Quality_Analyser.ViewModels
             if (PlotModel.Series[0] is RectangleBarSeries && rectangleAnnotation.MinimumX > xAxis.Minimum && rectangleAnnotation.MinimumX <= xAxis.Maximum - moveStep)
             {
                 var series = PlotModel.Series[0] as RectangleBarSeries;
-                var parseStartTime = DateTime.ParseExact(StartTime, "yy/MM/dd HH:mm:ss", null);
-                var startTime2 = DateTime.ParseExact(TypeViewModel.TrendVM.currentRecord.StartTime + ":00", "yy/MM/dd HH:mm:ss", null);
+                var parseStartTime = DateTime.ParseExact(StartTime, "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
+                var startTime2 = DateTime.ParseExact(TypeViewModel.TrendVM.currentRecord.StartTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
                 var annoStartX = (parseStartTime - startTime2).TotalSeconds + xAxis.Minimum;
                 if (IsClickSum)
                 {
@@ -874,9 +874,7 @@ namespace Power_Quality_Analyser.ViewModels
                     float currentData = data[j];
                     if (JudgeTrendReadDataValid(currentData, param_type))
                     {
-                        // This is true only for the first valid sample in a bucket. A bucket with
-                        // no valid sample adds nothing to original, so that array can be shorter
-                        // than the other three.
+                        // This is true only for the first valid sample in a bucket.
                         if (max == float.MinValue && min == float.MaxValue && count == 0)
                         {
                             original.Add(data[j]);
@@ -898,10 +896,11 @@ namespace Power_Quality_Analyser.ViewModels
                 else
                 {
                     // A bucket with no valid sample still takes a slot, filled with 0, so bucket j
-                    // stays at x = Min + j×moveStep in every result except original.
+                    // stays at x = Min + j×moveStep in every result.
                     averages.Add(0);
                     maxValues.Add(0);
                     minValues.Add(0);
+                    original.Add(0);
                 }
                 currentPosition = nextPosition;
                 i = nextIndex;
@@ -1257,7 +1256,7 @@ namespace Power_Quality_Analyser.ViewModels
                         valid = false;
                     break;
                 case 5:
-                    if ((flo_data < -32.786) || (flo_data > 32.768))
+                    if ((flo_data < -32.768) || (flo_data > 32.768))
                         valid = false;
                     break;
                 case 6:
@@ -1326,9 +1325,9 @@ namespace Power_Quality_Analyser.ViewModels
             currentType = type;
             PlotModel.Series.Clear();
             Items.Clear();
-            // Annotations past the first two are dropped. Any extra sum shading is cleared before
-            // the series is redrawn.
-            while (PlotModel.Annotations.Count > 2)
+            // Only annotation 0, the cursor, is kept, so any sum shading is cleared before the
+            // series is redrawn.
+            while (PlotModel.Annotations.Count >= 2)
             {
                 PlotModel.Annotations.RemoveAt(PlotModel.Annotations.Count - 1);
             }
@@ -1650,9 +1649,9 @@ namespace Power_Quality_Analyser.ViewModels
             // This finds the bucket index from the axis start. For example, with step 5 and v =
             // Min+17, idx is 3 and the shown time is start + 15 s.
             int idx = (int)((v - xAxis.Minimum) / moveStep);
-            DateTime startTime2 = DateTime.ParseExact(TypeViewModel.TrendVM.currentRecord.StartTime + ":00", "yy/MM/dd HH:mm:ss", null);
+            DateTime startTime2 = DateTime.ParseExact(TypeViewModel.TrendVM.currentRecord.StartTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
             DateTime newTime = startTime2.AddSeconds(moveStep * idx);
-            this.StartTime = newTime.ToString("yy/MM/dd HH:mm:ss");
+            this.StartTime = newTime.ToString("yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
             for (int i = 0; i < PlotModel.Series.Count; i++)
             {
                 string groupsType = PlotModel.Series[i].Title;
@@ -1773,8 +1772,8 @@ namespace Power_Quality_Analyser.ViewModels
                 PlotModel.Annotations.RemoveAt(PlotModel.Annotations.Count - 1);
             }
 
-            var parseStartTime = DateTime.ParseExact(StartTime, "yy/MM/dd HH:mm:ss", null);
-            var startTime2 = DateTime.ParseExact(TypeViewModel.TrendVM.currentRecord.StartTime + ":00", "yy/MM/dd HH:mm:ss", null);
+            var parseStartTime = DateTime.ParseExact(StartTime, "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
+            var startTime2 = DateTime.ParseExact(TypeViewModel.TrendVM.currentRecord.StartTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
             // StartTime holds the anchor bucket where summing began, so idx1 is the anchor bucket
             // and idx2, below, is the cursor bucket. The shaded span and the energy total both run
             // from idx1 up to and including idx2.
@@ -1809,7 +1808,7 @@ namespace Power_Quality_Analyser.ViewModels
             // EndTime marks the end of the cursor bucket, which is one step past its start, hence
             // idx2 + 1.
             DateTime newTime = startTime2.AddSeconds(time * (idx2 + 1));
-            this.EndTime = newTime.ToString("yy/MM/dd HH:mm:ss");
+            this.EndTime = newTime.ToString("yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
 
             #region 计算总和
             // Any Avg, Max or Min suffix on the title is removed, so the sum always uses the raw
@@ -1817,8 +1816,10 @@ namespace Power_Quality_Analyser.ViewModels
             var paramDataKey = PlotModel.Series[0].Title.Replace("Avg", "").Replace("Max", "").Replace("Min", "") + "Data";
             var data = paramData[paramDataKey];
             // 计算idx2在秒数上是相当于几个点，做计算意义
-            var newIdx2 = (idx2 + 1) * (moveStep / duration);
-            var newIdx1 = idx1 * (moveStep / duration);
+            // The samples per bucket may be fractional (900 s over 600 s is 1.5), as in
+            // CalculateFloatStepStatistics, and the last bucket can end past the data.
+            var newIdx2 = Math.Min((int)((idx2 + 1) * ((float)moveStep / duration)), data.Length);
+            var newIdx1 = (int)(idx1 * ((float)moveStep / duration));
             float sum = 0;
             for (int i = newIdx1; i < newIdx2; i++)
             {
