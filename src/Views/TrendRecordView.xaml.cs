@@ -69,16 +69,18 @@ namespace Power_Quality_Analyser.Views
         {
             IsLeftDown = true;
             // The callback runs on a thread-pool thread, not the UI thread.
-            t = new System.Threading.Timer(o =>
+            System.Threading.Timer own = null;
+            t = own = new System.Threading.Timer(o =>
             {
                 // The callback can still run after MouseUp has disposed the timer; the null and
-                // flag checks stop it from moving further.
+                // flag checks stop it from moving further. It disposes only its own timer, never
+                // one that a later press of the other button put in t.
                 if (t != null)
                 {
                     if (!IsLeftDown)
                     {
-                        t.Dispose();
-                        t = null;
+                        own.Dispose();
+                        Interlocked.CompareExchange(ref t, null, own);
                         return;
                     }
                     if (ViewModel?.LeftMoveCommand?.CanExecute(null) == true)
@@ -99,14 +101,15 @@ namespace Power_Quality_Analyser.Views
         private void RightMoveButton_PreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
             IsRightDown = true;
-            t = new System.Threading.Timer(o =>
+            System.Threading.Timer own = null;
+            t = own = new System.Threading.Timer(o =>
             {
                 if (t != null)
                 {
                     if (!IsRightDown)
                     {
-                        t.Dispose();
-                        t = null;
+                        own.Dispose();
+                        Interlocked.CompareExchange(ref t, null, own);
                         return;
                     }
                     if (ViewModel?.RightMoveCommand?.CanExecute(null) == true)
