@@ -8,16 +8,21 @@ namespace Power_Quality_Analyser.Tests
     // The trend chart's x axis lists its own major ticks from ActualMinimum up to ActualMaximum.
     public class TrendAxisTests
     {
+        // An axis from 0 to 0.3, laid out by a render as the chart does.
+        private static FixedStartLinearAxis RenderedAxis(double majorStep, double minorStep)
+        {
+            var axis = new FixedStartLinearAxis { Position = AxisPosition.Bottom, Minimum = 0, Maximum = 0.3, MajorStep = majorStep, MinorStep = minorStep };
+            var model = new PlotModel();
+            model.Axes.Add(axis);
+            SvgExporter.ExportToString(model, 400, 300, false);
+            return axis;
+        }
+
         [Fact]
         public void MajorTickAtMaximumIsKeptWhenRepeatedStepsDriftAboveIt()
         {
             // 0.1 + 0.1 + 0.1 is 0.30000000000000004, a hair above the 0.3 maximum.
-            var axis = new FixedStartLinearAxis { Position = AxisPosition.Bottom, Minimum = 0, Maximum = 0.3, MajorStep = 0.1, MinorStep = 0.05 };
-            var model = new PlotModel();
-            model.Axes.Add(axis);
-            SvgExporter.ExportToString(model, 400, 300, false);
-
-            axis.GetTickValues(out var labels, out var ticks, out _);
+            RenderedAxis(0.1, 0.05).GetTickValues(out var labels, out var ticks, out _);
 
             Assert.Equal(new[] { 0, 0.1, 0.2, 0.3 }, ticks);
             Assert.Equal(new[] { 0, 0.1, 0.2, 0.3 }, labels);
@@ -27,12 +32,7 @@ namespace Power_Quality_Analyser.Tests
         public void MinorTickAtMaximumAfterLastMajorIsKeptWhenStepsDriftAboveIt()
         {
             // Majors 0 and 0.2; past the last major, 0.2 + 0.1 is 0.30000000000000004.
-            var axis = new FixedStartLinearAxis { Position = AxisPosition.Bottom, Minimum = 0, Maximum = 0.3, MajorStep = 0.2, MinorStep = 0.1 };
-            var model = new PlotModel();
-            model.Axes.Add(axis);
-            SvgExporter.ExportToString(model, 400, 300, false);
-
-            axis.GetTickValues(out _, out _, out var minor);
+            RenderedAxis(0.2, 0.1).GetTickValues(out _, out _, out var minor);
 
             Assert.Equal(new[] { 0.1, 0.3 }, minor);
         }
