@@ -71,8 +71,8 @@ namespace Power_Quality_Analyser.ViewModels
             lock (_lockObject)
             {
                 // Only frames that start with 0x23 and have type 0x06 belong to the inrush
-                // transfer. All other frames are ignored.
-                if (data[0] != 0x23)
+                // transfer. All other frames are ignored, and so is every frame after Cleanup.
+                if (data[0] != 0x23 || mainViewModel == null)
                 {
                     return;
                 }
@@ -320,11 +320,13 @@ namespace Power_Quality_Analyser.ViewModels
         }
 
     /// <summary>
-    /// This releases the event subscription and all references. After Cleanup, a frame arriving on
-    /// the serial thread would find mainViewModel null.
+    /// This releases the event subscription and all references. It holds the handler's lock, so a
+    /// frame being handled on the serial thread finishes first, and a later one is ignored.
     /// </summary>
     public void Cleanup()
         {
+          lock (_lockObject)
+          {
             // 清理所有事件订阅和引用
             if (_serialPortService != null)
             {
@@ -345,6 +347,7 @@ namespace Power_Quality_Analyser.ViewModels
             
             receivebytes?.Clear();
             receivebytes = null;
+          }
         }
     }
     public class Inrush : ViewModelBase
