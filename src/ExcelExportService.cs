@@ -102,7 +102,7 @@ namespace Power_Quality_Analyser
             try
             {
                 string fileName = defaultFileName ?? $"file_{DateTime.Now:yyyyMMdd_HHmmss}";
-                string filePath = GetSaveSCVFilePath(fileName, type); // 获取保存文件路径
+                string filePath = GetSaveCSVFilePath(fileName, type); // 获取保存文件路径
                 if (string.IsNullOrEmpty(filePath))
                 {
                     progress?.Report(("导出已取消", false));
@@ -121,7 +121,7 @@ namespace Power_Quality_Analyser
                 ShowErrorMessage("导出过程发生错误", ex);
             }
         }
-        private string GetSaveSCVFilePath(string defaultFileName, string type)
+        private string GetSaveCSVFilePath(string defaultFileName, string type)
         {
             string initialDir = System.IO.Path.Combine(Utils.defaultPath, type);
             Directory.CreateDirectory(initialDir);
@@ -177,7 +177,7 @@ namespace Power_Quality_Analyser
                     using (var workbook = new XLWorkbook())
                     {
                         var worksheet = workbook.Worksheets.Add("Sheet1");
-                        ExecuteProcessorWithPumping(processor, worksheet, progress, token);
+                        ExecuteProcessor(processor, worksheet, progress, token);
 
                         // 检查是否有取消请求
                         token.ThrowIfCancellationRequested();
@@ -319,7 +319,7 @@ namespace Power_Quality_Analyser
         /// <param name="worksheet"></param>
         /// <param name="progress"></param>
         /// <param name="cancellationToken"></param>
-        private void ExecuteProcessorWithPumping(WorksheetProcessor processor, IXLWorksheet worksheet,
+        private void ExecuteProcessor(WorksheetProcessor processor, IXLWorksheet worksheet,
             IProgress<(string message, bool isWorking)> progress, CancellationToken cancellationToken)
         {
        
