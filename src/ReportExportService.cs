@@ -159,8 +159,8 @@ namespace Power_Quality_Analyser
 
                 // These buckets are shared across all selected files, so recordings that cover the
                 // same half hour or day add into the same key.
-                var voltageUnbalance1Num = new Dictionary<DateTime, double>();
-                var voltageUnbalance2Num = new Dictionary<DateTime, double>();
+                var halfHourExcessMinutes = new Dictionary<DateTime, double>();
+                var dailyExcessMinutes = new Dictionary<DateTime, double>();
 
                 // Only the last processed file's Duration remains here once the loop finishes.
                 int duration = 0;
@@ -236,7 +236,7 @@ namespace Power_Quality_Analyser
                             frequencyDeviationDataItem.Standard = standard;
 
                             // 计算频率偏差：实际频率 - 标准频率
-                            double frequencyStandard = standardValues.NominalFrequency;
+                            double nominalFrequency = standardValues.NominalFrequency;
 
                             // The offset stores frequency as a deviation from nominal. For
                             // example, 50.02 Hz against 50 Hz is recorded as 0.02, and the max,
@@ -245,13 +245,13 @@ namespace Power_Quality_Analyser
                                 frequenceBuffer,
                                 frequencyDeviationDataItem.Max, val => frequencyDeviationDataItem.Max = val,
                                 frequencyDeviationDataItem.Min, val => frequencyDeviationDataItem.Min = val,
-                                offset: frequencyStandard);
+                                offset: nominalFrequency);
                         }
 
                         if (SelectedSheets.Contains("电压不平衡度"))
                         {
                             // Only phase 0 is read, since unbalance is a single value per sample.
-                            var data = (FindParameterValuesWithName(currentRecordLocal, recodeDataLocal, "Uunb", 0));
+                            var data = FindParameterValuesWithName(currentRecordLocal, recodeDataLocal, "Uunb", 0);
 
                             UpdateMetric(data,
                                 voltageUnbalanceBuffer,
@@ -269,7 +269,7 @@ namespace Power_Quality_Analyser
 
                             // Each sample above the limit adds duration / 60.0 to its buckets. For
                             // example, a duration of 60 adds 1.0 per exceeding sample.
-                            var durationHours = duration / 60.0;
+                            var durationMinutes = duration / 60.0;
 
                             double voltageUnbalanceStandard1 = standardValues.VoltageUnbalanceStandard1;
 
@@ -293,14 +293,14 @@ namespace Power_Quality_Analyser
 
                                 var dayKey = dataTime.Date;
 
-                                if (!voltageUnbalance1Num.ContainsKey(halfAnHourKey))
+                                if (!halfHourExcessMinutes.ContainsKey(halfAnHourKey))
                                 {
-                                    voltageUnbalance1Num[halfAnHourKey] = 0;
+                                    halfHourExcessMinutes[halfAnHourKey] = 0;
                                 }
 
-                                if (!voltageUnbalance2Num.ContainsKey(dayKey))
+                                if (!dailyExcessMinutes.ContainsKey(dayKey))
                                 {
-                                    voltageUnbalance2Num[dayKey] = 0;
+                                    dailyExcessMinutes[dayKey] = 0;
                                 }
 
                                 // Only samples strictly above VoltageUnbalanceStandard1 add time.
@@ -308,9 +308,9 @@ namespace Power_Quality_Analyser
                                 // show up as 0.
                                 if (data.Array[data.Offset + i] > voltageUnbalanceStandard1)
                                 {
-                                    voltageUnbalance1Num[halfAnHourKey] += durationHours;
+                                    halfHourExcessMinutes[halfAnHourKey] += durationMinutes;
 
-                                    voltageUnbalance2Num[dayKey] += durationHours;
+                                    dailyExcessMinutes[dayKey] += durationMinutes;
                                 }
                             }
                         }
@@ -491,17 +491,17 @@ namespace Power_Quality_Analyser
                 if (SelectedSheets.Contains("供电电压偏差"))
                 {
                     // 获取电压偏差的上下限阈值
-                    double votageDeviationUpperStandardA = standardValues.VoltageDeviationUpperStandard;
-                    double votageDeviationLowerStandardA = standardValues.VoltageDeviationLowerStandard;
+                    double upperStandard = standardValues.VoltageDeviationUpperStandard;
+                    double lowerStandard = standardValues.VoltageDeviationLowerStandard;
 
                     // 三相A - 利用对象属性直接存储结果
-                    if (Math.Abs(votageDeviationUpperStandardA) == Math.Abs(votageDeviationLowerStandardA))
+                    if (Math.Abs(upperStandard) == Math.Abs(lowerStandard))
                     {
-                        voltageDeviationDataItem.StandardDescription = $"+/-{Math.Abs(votageDeviationUpperStandardA)}%";
+                        voltageDeviationDataItem.StandardDescription = $"+/-{Math.Abs(upperStandard)}%";
                     }
                     else
                     {
-                        voltageDeviationDataItem.StandardDescription = $"+{votageDeviationUpperStandardA}%,{votageDeviationLowerStandardA}%";
+                        voltageDeviationDataItem.StandardDescription = $"+{upperStandard}%,{lowerStandard}%";
                     }
 
                     // An empty buffer reports an average of 0 instead of dividing by zero.
@@ -516,8 +516,8 @@ namespace Power_Quality_Analyser
                         votageDeviationBufferA.Histogram.GetPercentile(5) : voltageDeviationDataItem.MinA;
 
                     // 评判逻辑：上侧值 <= 上限 且 下侧值 >= 下限 => 通过
-                    bool deviationCheckA = votageDeviationMaxA95 <= votageDeviationUpperStandardA &&
-                                          votageDeviationMinA95 >= votageDeviationLowerStandardA;
+                    bool deviationCheckA = votageDeviationMaxA95 <= upperStandard &&
+                                          votageDeviationMinA95 >= lowerStandard;
                     voltageDeviationDataItem.ConclusionA = deviationCheckA ? "通过" : "不通过";
 
                     // B相计算 - 利用对象属性直接存储结果
@@ -531,8 +531,8 @@ namespace Power_Quality_Analyser
                         votageDeviationBufferB.Histogram.GetPercentile(5) : voltageDeviationDataItem.MinB;
 
                     // Phase B is judged against the same limits as phase A.
-                    bool deviationCheckB = votageDeviationMaxB95 <= votageDeviationUpperStandardA &&
-                                          votageDeviationMinB95 >= votageDeviationLowerStandardA;
+                    bool deviationCheckB = votageDeviationMaxB95 <= upperStandard &&
+                                          votageDeviationMinB95 >= lowerStandard;
                     voltageDeviationDataItem.ConclusionB = deviationCheckB ? "通过" : "不通过";
 
                     // C相计算 - 利用对象属性直接存储结果
@@ -546,8 +546,8 @@ namespace Power_Quality_Analyser
                         votageDeviationBufferC.Histogram.GetPercentile(5) : voltageDeviationDataItem.MinC;
 
                     // Phase C is judged against the same limits as phase A.
-                    bool deviationCheckC = votageDeviationMaxC95 <= votageDeviationUpperStandardA &&
-                                          votageDeviationMinC95 >= votageDeviationLowerStandardA;
+                    bool deviationCheckC = votageDeviationMaxC95 <= upperStandard &&
+                                          votageDeviationMinC95 >= lowerStandard;
                     voltageDeviationDataItem.ConclusionC = deviationCheckC ? "通过" : "不通过";
                 }
 
@@ -589,9 +589,9 @@ namespace Power_Quality_Analyser
                     voltageUnbalanceDataItems[0].Conclusion = passStandard ? "通过" : "不通过";
 
                     // 计算30分钟超标次数的均值和95%概率大值
-                    if (voltageUnbalance1Num.Any())
+                    if (halfHourExcessMinutes.Any())
                     {
-                        var halfHourData = voltageUnbalance1Num.Values.ToList();
+                        var halfHourData = halfHourExcessMinutes.Values.ToList();
 
                         voltageUnbalanceDataItems[1].Max = halfHourData.Max();
                         voltageUnbalanceDataItems[1].Min = halfHourData.Min();
@@ -611,9 +611,9 @@ namespace Power_Quality_Analyser
                     }
 
                     // 计算日累计超标次数的均值和95%概率大值
-                    if (voltageUnbalance2Num.Any())
+                    if (dailyExcessMinutes.Any())
                     {
-                        var dayData = voltageUnbalance2Num.Values.ToList();
+                        var dayData = dailyExcessMinutes.Values.ToList();
 
                         voltageUnbalanceDataItems[2].Max = dayData.Max();
                         voltageUnbalanceDataItems[2].Min = dayData.Min();
@@ -772,13 +772,13 @@ namespace Power_Quality_Analyser
                     voltageDeviationDataItem, frequencyDeviationDataItem, voltageUnbalanceDataItems,
                    harmonicVoltageDataItems, harmonicCurrentDataItems, flickerDataItems);
 
-                string rpName = "电能质量报告";
+                string reportName = "电能质量报告";
 
                 // The timestamp is accurate to the second, so two reports made within the same
                 // second share one file name.
-                string tempPpMainName = DateTime.Now.ToString("yyyyMMdd_HHmmss");
+                string timestamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
                 // 生成Excel后缀名称
-                string finalFileName = rpName + "_" + tempPpMainName + ".xlsx";
+                string finalFileName = reportName + "_" + timestamp + ".xlsx";
 
                 // 确定报告保存目录，根据当前应用程序的工作目录。
                 string reportDirectory = Path.Combine(Directory.GetCurrentDirectory(), "Reports");
@@ -816,9 +816,9 @@ namespace Power_Quality_Analyser
         /// <param name="currentRecord">当前记录</param>
         /// <param name="recodeData">记录数据</param>
         /// <param name="name">参数名称（如"Urms"、"Hz"等）</param>
-        /// <param name="type">相序索引</param>
+        /// <param name="phase">相序索引</param>
         /// <returns>匹配的数据段，如果未找到返回空数据段</returns>
-        public static ArraySegment<float> FindParameterValuesWithName(TrendRecord currentRecord, Dictionary<string, float[]> recodeData, string name, int type)
+        public static ArraySegment<float> FindParameterValuesWithName(TrendRecord currentRecord, Dictionary<string, float[]> recodeData, string name, int phase)
         {
             // AllDots is taken as the sample count of one phase, and it sets both the slice length
             // and the phase stride.
@@ -828,13 +828,13 @@ namespace Power_Quality_Analyser
             if (recodeData.ContainsKey(name))
             {
 
-                if ((currentRecord.LineType < 3 || type==0))
+                if (currentRecord.LineType < 3 || phase == 0)
                 {
                     // All phases of a parameter sit back to back in one array, each AllDots long,
-                    // so phase `type` starts at length × type. For example, with AllDots = 1440,
-                    // phase B (type 1) covers elements 1440–2879. Phases 1 and 2 are returned only
+                    // so phase `phase` starts at length × phase. For example, with AllDots = 1440,
+                    // phase B (phase 1) covers elements 1440–2879. Phases 1 and 2 are returned only
                     // when LineType is below 3; otherwise only phase 0 is returned.
-                    return new ArraySegment<float>(recodeData[name], length * type, length);
+                    return new ArraySegment<float>(recodeData[name], length * phase, length);
                 }
 
             }
