@@ -116,9 +116,9 @@ namespace Power_Quality_Analyser.Model
             return false;
         }
 
-        public void SetFiles(Dictionary<string, string> selectFile)
+        public void SetFiles(Dictionary<string, string> selectedFiles)
         {
-            this.SelectedFiles = selectFile;
+            this.SelectedFiles = selectedFiles;
         }
 
         private bool? ShowReportSelectionStep()
@@ -274,18 +274,18 @@ namespace Power_Quality_Analyser.Model
         {
             // Step numbers come from the enum order. BasicInfo has index 3, so a normal run shows
             // "(4/5)". Type 0 skips file selection, so it shows "(3/4)".
-            int num = (int)step + 1;
+            int stepNumber = (int)step + 1;
             // 在后退时保持相同的步骤号计算方式
-            int count = 5;
+            int stepCount = 5;
             string stepTitle = GetStepTitle(step);
             
             if (reportType == 0)
             {
-                return $"{stepTitle} ({num-1}/{count-1})";
+                return $"{stepTitle} ({stepNumber-1}/{stepCount-1})";
             }
             else
             {
-                return $"{stepTitle} ({num}/{count})";
+                return $"{stepTitle} ({stepNumber}/{stepCount})";
             }
         }
 
@@ -378,8 +378,7 @@ namespace Power_Quality_Analyser.Model
             if (SelectedFiles == null || SelectedSheets == null || BasicInfo == null)
                 return "向导未完成。";
 
-            string text = "";
-            text = "=== 报告生成汇总 ===";
+            string text = "=== 报告生成汇总 ===";
             text += newLine;
             text += $"已选文件 ({SelectedFiles.Count} 个):";
             text += newLine;
