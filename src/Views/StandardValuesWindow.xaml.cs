@@ -433,7 +433,6 @@ namespace Power_Quality_Analyser.Views
                 // refresh any level whose index did not change.
                 InitializeData();
 
-                isInitializing = true;
                 isInitializing = false;
 
                 if (this.CbVoltageClassDev != null) this.CbVoltageClassDev.SelectedIndex = 1; // Default usually 三相20kV及以下
@@ -590,9 +589,8 @@ namespace Power_Quality_Analyser.Views
         {
             if (isInitializing || CbVoltageLevelHV == null || TxtTHDStandard == null) return;
 
-            double voltage;
             // A missing or unparsable level counts as 10 kV.
-            voltage = double.TryParse(CbVoltageLevelHV.SelectedItem?.ToString() ?? "10", out double v) ? v : 10;
+            double voltage = double.TryParse(CbVoltageLevelHV.SelectedItem?.ToString() ?? "10", out double v) ? v : 10;
 
             // The three values are total distortion, odd and even limits, in that order. For
             // example, 35 kV gives 3.0, 2.4 and 1.2. Any level not matched below keeps the 6 and
@@ -634,8 +632,7 @@ namespace Power_Quality_Analyser.Views
         {
             if (isInitializing || CbVoltageLevelHC == null || CbShortCircuitCapacityHC == null || HarmonicCurrentItemsControl == null) return;
 
-            double voltage;
-            voltage = double.TryParse(CbVoltageLevelHC.SelectedItem?.ToString() ?? "10", out double vHC) ? vHC : 10;
+            double voltage = double.TryParse(CbVoltageLevelHC.SelectedItem?.ToString() ?? "10", out double vHC) ? vHC : 10;
 
             // The flag is raised while the capacity selection changes so that any linkage reached
             // during the change returns early. It is cleared again before the table is applied.
@@ -670,10 +667,9 @@ namespace Power_Quality_Analyser.Views
 
             isInitializing = false;
 
-            double capacity;
             // The capacity is read back from the combo box, so a target missing from the list uses
             // the existing selection instead.
-            capacity = double.TryParse(CbShortCircuitCapacityHC.SelectedItem?.ToString() ?? "100", out double vCap) ? vCap : 100;
+            double capacity = double.TryParse(CbShortCircuitCapacityHC.SelectedItem?.ToString() ?? "100", out double vCap) ? vCap : 100;
 
             double[] refHC = GetReferenceHarmonicCurrents(voltage, capacity);
 
