@@ -78,7 +78,7 @@ namespace Power_Quality_Analyser.Model
                 {
                     // Every line gets the same "10-33" prefix. Only the order number i + 2 changes
                     // from line to line.
-                    sb.AppendLine($"10-{33}: {i + 2}次电流谐波国标值 = {HarmonicCurrentStandards[i]}");
+                    sb.AppendLine($"10-33: {i + 2}次电流谐波国标值 = {HarmonicCurrentStandards[i]}");
                 }
             }
 
