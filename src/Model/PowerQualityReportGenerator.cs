@@ -700,7 +700,6 @@ namespace Power_Quality_Analyser.Model
             // 6. 生成页脚信息
             GenerateFooterInfo(worksheet);
         }
-        #region 各Sheet生成方法
 
         /// <summary>生成频率偏差Sheet</summary>
         private void GenerateFrequencyDeviationSheet(IXLWorksheet worksheet)
@@ -797,7 +796,6 @@ namespace Power_Quality_Analyser.Model
             // 生成页脚信息
             GenerateFooterInfo(worksheet);
         }
-        #endregion
         #endregion
     }
 }
