@@ -32,18 +32,18 @@ namespace Power_Quality_Analyser.Model
             ReportBasicInfo basicInfo,
             VoltageDeviationDataItem voltageDeviationDataItem,
             FrequencyDeviationDataItem frequencyDeviationDataItem,
-            List<VoltageUnbalanceDataItem> voltageUnbalanceDataItem,
-            List<HarmonicVoltageDataItem> harmonicVoltageDataItem,
-            List<HarmonicCurrentDataItem> harmonicCurrentDataItem,
+            List<VoltageUnbalanceDataItem> voltageUnbalanceDataItems,
+            List<HarmonicVoltageDataItem> harmonicVoltageDataItems,
+            List<HarmonicCurrentDataItem> harmonicCurrentDataItems,
             List<FlickerDataItem> flickerDataItems)
         {
             // 直接赋值指针/引用
             _basicInfo = basicInfo ?? new ReportBasicInfo();
             _voltageDeviationDataItem = voltageDeviationDataItem ?? new VoltageDeviationDataItem();
             _frequencyDeviationDataItem = frequencyDeviationDataItem ?? new FrequencyDeviationDataItem();
-            _voltageUnbalanceDataItems = voltageUnbalanceDataItem ?? new List<VoltageUnbalanceDataItem>();
-            _harmonicVoltageDataItems = harmonicVoltageDataItem ?? new List<HarmonicVoltageDataItem>();
-            _harmonicCurrentDataItems = harmonicCurrentDataItem ?? new List<HarmonicCurrentDataItem>();
+            _voltageUnbalanceDataItems = voltageUnbalanceDataItems ?? new List<VoltageUnbalanceDataItem>();
+            _harmonicVoltageDataItems = harmonicVoltageDataItems ?? new List<HarmonicVoltageDataItem>();
+            _harmonicCurrentDataItems = harmonicCurrentDataItems ?? new List<HarmonicCurrentDataItem>();
             _flickerDataItems = flickerDataItems ?? new List<FlickerDataItem>();
 
             // The titles here are the only names GenerateReport accepts. Renaming one changes both
