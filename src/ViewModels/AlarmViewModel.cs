@@ -58,7 +58,7 @@ namespace Power_Quality_Analyser.ViewModels
         public AlarmViewModel(ISerialPortService serialPortService,MainViewModel mainVM)
         {
             _serialPortService = serialPortService;
-            _serialPortService.DataReceived += OnPhotoDataReceived;
+            _serialPortService.DataReceived += OnAlarmDataReceived;
             OptionType = new ObservableCollection<string>() { "All","L1","L2","L3","N","∑","AVG"};
             AlarmData = new ObservableCollection<ALarmItem>();
             // The page view always holds exactly 16 slots, which getRecord and getPages overwrite
@@ -76,13 +76,13 @@ namespace Power_Quality_Analyser.ViewModels
                 // capped at 1500 records, i.e. 48000 bytes.
                 if (maxPackageByte > 8192)
                 {
-                    var dotsPerPacket = maxPackageByte / 32; // 每条记录32字节
+                    var recordsPerPackage = maxPackageByte / 32; // 每条记录32字节
                     if (maxPackageByte == 49152)
                     {
-                        dotsPerPacket = 1500;
+                        recordsPerPackage = 1500;
                         maxPackageByte = 48000;
                     }
-                    allPackage = mainViewModel.AlarmCount % dotsPerPacket == 0 ? mainViewModel.AlarmCount / dotsPerPacket : (mainViewModel.AlarmCount / dotsPerPacket) + 1;
+                    allPackage = mainViewModel.AlarmCount % recordsPerPackage == 0 ? mainViewModel.AlarmCount / recordsPerPackage : (mainViewModel.AlarmCount / recordsPerPackage) + 1;
                 }
 
                 // For example 33 alarms give 3 pages of 16.
@@ -187,7 +187,7 @@ namespace Power_Quality_Analyser.ViewModels
                 default: return "3相5线";
             }
         }
-        private void OnPhotoDataReceived(object sender, byte[] data)
+        private void OnAlarmDataReceived(object sender, byte[] data)
         {
             if (data == null || data.Length < 6)
                 return;
@@ -211,9 +211,9 @@ namespace Power_Quality_Analyser.ViewModels
                 // data bytes plus 8.
                 if (maxPackageByte == 8192)
                 {
-                    long remainingDots = (mainViewModel.AlarmCount * 32) % 7680;
-                    if (data.Length != 7680 + 8 && (remainingDots == 0 ||
-                        !isLast || (isLast && data.Length != remainingDots + 8)))
+                    long remainingBytes = (mainViewModel.AlarmCount * 32) % 7680;
+                    if (data.Length != 7680 + 8 && (remainingBytes == 0 ||
+                        !isLast || (isLast && data.Length != remainingBytes + 8)))
                     {
                         StopAndShowError(data.Length - 8);
                         return;
@@ -221,13 +221,13 @@ namespace Power_Quality_Analyser.ViewModels
                 }
                 else
                 {
-                    long remainingDots = (mainViewModel.AlarmCount * 32) % maxPackageByte;
+                    long remainingBytes = (mainViewModel.AlarmCount * 32) % maxPackageByte;
                     // A short frame is accepted only when it is the last package and carries
                     // exactly the leftover record bytes plus 8.
                     if (data.Length != maxPackageByte + 8)
                     {
-                        if (remainingDots == 0 ||
-                            !isLast || (isLast && data.Length != remainingDots + 8))
+                        if (remainingBytes == 0 ||
+                            !isLast || (isLast && data.Length != remainingBytes + 8))
                         {
                             StopAndShowError(data.Length - 8);
                             return;
@@ -256,12 +256,12 @@ namespace Power_Quality_Analyser.ViewModels
                         continue;
                     var channel = channels[channelIndex];
                     var param = alarmParams[paramIndex];
-                    var day2 = "";
+                    var paramSuffix = "";
                     // Energy-type parameters carry an extra two-digit value appended to the
                     // parameter name.
-                    if ((new string[] { "|VAh|", "Ah", "Uh", "Vh" }).Contains(param)) day2=Convert.ToInt32(data[i*32+15]).ToString("00");
+                    if ((new string[] { "|VAh|", "Ah", "Uh", "Vh" }).Contains(param)) paramSuffix=Convert.ToInt32(data[i*32+15]).ToString("00");
                     
-                    var Extremum_Thresold = Utils.ConvertBytesToFloatsFast(data, i * 32 + 17, 2 * 4);
+                    var thresholdAndExtremum = Utils.ConvertBytesToFloatsFast(data, i * 32 + 17, 2 * 4);
                     // Threshold direction byte: 0 means the alarm fires above the threshold,
                     // anything else below.
                     var threshold = data[i * 32 + 16] == 0 ? ">" : "<";
@@ -270,76 +270,76 @@ namespace Power_Quality_Analyser.ViewModels
                     byte[] v_precision=new byte[] {data[i*32+33],data[i*32+34],data[i*32+35],data[i*32+36]};
                     byte ParaType = PrecisionCalculator.GetAlarmParaType(data[i * 32 + 14]);
                     string thresoldStr = "";
-                    if (ParaType == 1)
+                    if (ParaType == PrecisionCalculator.PARA_TYPE_CURRENT)
                     {
                         // Thresholds are formatted with zero precision bytes; only the extremum
                         // uses the record's precision.
-                        thresoldStr = PrecisionCalculator.CurrentDataToStr(0, Extremum_Thresold[0], 1, 1, new byte[] { 0, 0, 0, 0 } );
+                        thresoldStr = PrecisionCalculator.CurrentDataToStr(0, thresholdAndExtremum[0], 1, 1, new byte[] { 0, 0, 0, 0 } );
                         
-                    }else if (ParaType == 0)
+                    }else if (ParaType == PrecisionCalculator.PARA_TYPE_VOLTAGE)
                     {
-                        thresoldStr = PrecisionCalculator.VoltageDataToStr(0, Extremum_Thresold[0], 1, 1, new byte[] { 0, 0, 0, 0 });
+                        thresoldStr = PrecisionCalculator.VoltageDataToStr(0, thresholdAndExtremum[0], 1, 1, new byte[] { 0, 0, 0, 0 });
                         
                     }
-                    else if(ParaType == 7 || ParaType== 8 ||  ParaType == 9)
+                    else if(ParaType == PrecisionCalculator.PARA_TYPE_W || ParaType== PrecisionCalculator.PARA_TYPE_VAR ||  ParaType == PrecisionCalculator.PARA_TYPE_VA)
                     {
-                        thresoldStr = PrecisionCalculator.PowerDataToStr(ParaType, 0, Extremum_Thresold[0], 1);
+                        thresoldStr = PrecisionCalculator.PowerDataToStr(ParaType, 0, thresholdAndExtremum[0], 1);
                     }
                     else
                     {
-                        thresoldStr=PrecisionCalculator.TestDataToString(ParaType, Extremum_Thresold[0]);
+                        thresoldStr=PrecisionCalculator.TestDataToString(ParaType, thresholdAndExtremum[0]);
                     }
 
                     var extremum_precision = PrecisionCalculator.CalRecPowerDisPrecision(a_precision,v_precision);
 
                     var extremum = "";
-                    if (ParaType == 1)
+                    if (ParaType == PrecisionCalculator.PARA_TYPE_CURRENT)
                     {
-                        extremum = PrecisionCalculator.CurrentDataToStr(0, Extremum_Thresold[1], 1, 1, a_precision);
+                        extremum = PrecisionCalculator.CurrentDataToStr(0, thresholdAndExtremum[1], 1, 1, a_precision);
 
                     }
-                    else if (ParaType == 0)
+                    else if (ParaType == PrecisionCalculator.PARA_TYPE_VOLTAGE)
                     {
-                        extremum = PrecisionCalculator.VoltageDataToStr(0, Extremum_Thresold[1], 1, 1, v_precision);
+                        extremum = PrecisionCalculator.VoltageDataToStr(0, thresholdAndExtremum[1], 1, 1, v_precision);
                     }
-                    else if (ParaType == 7 || ParaType == 8 || ParaType == 9)
+                    else if (ParaType == PrecisionCalculator.PARA_TYPE_W || ParaType == PrecisionCalculator.PARA_TYPE_VAR || ParaType == PrecisionCalculator.PARA_TYPE_VA)
                     {
                         // Channels L1 to L3 use their own precision entry; all other channels
                         // share entry 3.
                         if (data[i*32+13]<3)
                         {
-                            extremum = PrecisionCalculator.PowerDataToStr(ParaType, extremum_precision[data[i*32+13]], Extremum_Thresold[1], 1);
+                            extremum = PrecisionCalculator.PowerDataToStr(ParaType, extremum_precision[data[i*32+13]], thresholdAndExtremum[1], 1);
                         }
                         else
                         {
-                            extremum = PrecisionCalculator.PowerDataToStr(ParaType, extremum_precision[3], Extremum_Thresold[1], 1);
+                            extremum = PrecisionCalculator.PowerDataToStr(ParaType, extremum_precision[3], thresholdAndExtremum[1], 1);
                         }
                     }
                     else
                     {
-                        extremum = PrecisionCalculator.TestDataToString(ParaType,Extremum_Thresold[1]);
+                        extremum = PrecisionCalculator.TestDataToString(ParaType,thresholdAndExtremum[1]);
                     }
 
                     // Little-endian count of hundredths of a second; for example 12345 gives
                     // 123.45 s, shown as "2min3.45s".
-                    var hold = (long)(data[i * 32 + 25] | data[i * 32 + 26] << 8 | data[i * 32 + 27] << 16 | data[i * 32 + 28] << 24) * 0.01;
-                    var lastTime = "";
+                    var hold = (data[i * 32 + 25] | data[i * 32 + 26] << 8 | data[i * 32 + 27] << 16 | data[i * 32 + 28] << 24) * 0.01;
+                    var duration = "";
                     if (hold < 60)
                     {
-                        lastTime = hold.ToString("0.00") + "s";
+                        duration = hold.ToString("0.00") + "s";
                     }else if (hold < 3600)
                     {
-                        lastTime = ((int)hold / 60).ToString()+"min"+(hold%60).ToString("0.00")+"s";
+                        duration = ((int)hold / 60).ToString()+"min"+(hold%60).ToString("0.00")+"s";
                     }else if (hold < 86400)
                     {
-                        lastTime = ((int)hold / 3600).ToString()+"h"+((int)hold%3600/60).ToString()+"min";
+                        duration = ((int)hold / 3600).ToString()+"h"+((int)hold%3600/60).ToString()+"min";
                     }else if (hold < 42336000)
                     {
-                        lastTime = ((int)hold / 86400).ToString()+"d"+((int)hold%86400/3600).ToString()+"h";
+                        duration = ((int)hold / 86400).ToString()+"d"+((int)hold%86400/3600).ToString()+"h";
                     }
                     else
                     {
-                        lastTime = "timeout";
+                        duration = "timeout";
                     }
 
                     recodeData.Add(new ALarmItem()
@@ -347,11 +347,11 @@ namespace Power_Quality_Analyser.ViewModels
                         No = no,
                         AlarmTime = alarmTime,
                         Channel = channel,
-                        Param = param + day2,
+                        Param = param + paramSuffix,
                         Threshold = threshold + thresoldStr,
                         Extremum = extremum,
-                        Duration = lastTime
-                    }); ;
+                        Duration = duration
+                    });
                 }
                 // Requests the next package using the same record id from data[2..3] and the
                 // 1-based number, which the device reads as the next 0-based package.
@@ -366,7 +366,7 @@ namespace Power_Quality_Analyser.ViewModels
                 {
                     // After the last package the full list is cached under the record id so later
                     // opens skip the serial transfer.
-                    DataService.SaveDataToPqaf(new LoadData() { type = "alarm", alarmData = recodeData, byteData = mainViewModel.setByte }, "alarm", $"{Convert.ToInt32(data[2] << 8 | data[3])}.pqaf");
+                    DataService.SaveDataToPqaf(new LoadData() { type = "alarm", alarmData = recodeData, byteData = mainViewModel.setByte }, "alarm", $"{data[2] << 8 | data[3]}.pqaf");
           
                     Application.Current.Dispatcher.Invoke(() =>
                     {
@@ -489,7 +489,7 @@ namespace Power_Quality_Analyser.ViewModels
             // 取消订阅串口事件，避免内存泄漏
             if (_serialPortService != null)
             {
-                _serialPortService.DataReceived -= OnPhotoDataReceived;
+                _serialPortService.DataReceived -= OnAlarmDataReceived;
             }
         }
         /// <summary>
@@ -500,7 +500,7 @@ namespace Power_Quality_Analyser.ViewModels
         {
             if (_serialPortService != null)
             {
-                _serialPortService.DataReceived -= OnPhotoDataReceived;
+                _serialPortService.DataReceived -= OnAlarmDataReceived;
                 _serialPortService = null;
             }
 
