@@ -76,9 +76,9 @@ namespace Power_Quality_Analyser.Views
                 string typeName =(string) listBox.SelectedValue;
                 // The cast assumes the combo box items are boxed ints; any other item type throws
                 // here.
-                int Page = (int)(e.AddedItems[0]);
+                int page = (int)(e.AddedItems[0]);
                 
-                ViewModel.getRecord(Page,typeName);
+                ViewModel.getRecord(page,typeName);
             }
         }
 
@@ -98,15 +98,15 @@ namespace Power_Quality_Analyser.Views
 
         private void PagesNum_TextInput(object sender, TextCompositionEventArgs e)
         {
-            int num;
+            int page;
             // TextInput delivers only the newly typed characters, so the whole page number is
             // read from the box's text.
-            if (int.TryParse(PagesNum.Text, out num))
+            if (int.TryParse(PagesNum.Text, out page))
             {
-                if (PagesNum.Items.Contains(num) && ViewModel.currentTypeList.Count > 0)
+                if (PagesNum.Items.Contains(page) && ViewModel.currentTypeList.Count > 0)
                 {
                     string typeName = (string)listBox.SelectedValue;
-                    ViewModel.getRecord(num, typeName);
+                    ViewModel.getRecord(page, typeName);
 
                 }
             }
