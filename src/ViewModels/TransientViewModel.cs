@@ -232,7 +232,7 @@ namespace Power_Quality_Analyser.ViewModels
                     };
                     // The cache is named by the record number taken from the reply. getRecordData
                     // and RecordIsLoaded look up the same name.
-                    DataService.SaveDataToPqaf(package, "tran", $"{Convert.ToInt32(data[2] << 8 | data[3])}.pqaf");
+                    DataService.SaveDataToPqaf(package, "tran", $"{data[2] << 8 | data[3]}.pqaf");
                     if (!isSaveAll)
                     {
                         Application.Current.Dispatcher.Invoke(new Action(() =>
@@ -340,14 +340,14 @@ namespace Power_Quality_Analyser.ViewModels
         /// <summary>
         /// 判断是不是已经加载了数据
         /// </summary>
-        private bool RecordIsLoaded(int num)
+        private bool RecordIsLoaded(int recordNo)
         {
-            if (num < mainViewModel.TranObjects.Count)
+            if (recordNo < mainViewModel.TranObjects.Count)
             {
                 // This is set even when the method returns false; SaveAll and the batch path
                 // depend on that.
-                currentRecord = mainViewModel.TranObjects[num];
-                var package = DataService.LoadDataFromPqaf<LoadData>("tran", $"{num}.pqaf");
+                currentRecord = mainViewModel.TranObjects[recordNo];
+                var package = DataService.LoadDataFromPqaf<LoadData>("tran", $"{recordNo}.pqaf");
                 if (package != null && package.recodeData.Count > 0 && package.type == "tran")
                 {
                     recodeData = package.recodeData;
