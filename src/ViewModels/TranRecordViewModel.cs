@@ -269,15 +269,15 @@ namespace Power_Quality_Analyser.ViewModels
                 string tri = "";
                 // Each bit marks a channel that triggered the capture, from bit 0 (V1) to bit 7
                 // (AN). The names are concatenated without a separator.
-                byte b = (byte)transientViewModel.currentRecord.filter;
-                if ((b & 0x01) != 0) tri += "V1";
-                if ((b & 0x02) != 0) tri += "V2";
-                if ((b & 0x04) != 0) tri += "V3";
-                if ((b & 0x08) != 0) tri += "VN";
-                if ((b & 0x10) != 0) tri += "A1";
-                if ((b & 0x20) != 0) tri += "A2";
-                if ((b & 0x40) != 0) tri += "A3";
-                if ((b & 0x80) != 0) tri += "AN";
+                byte triggerBits = (byte)transientViewModel.currentRecord.filter;
+                if ((triggerBits & 0x01) != 0) tri += "V1";
+                if ((triggerBits & 0x02) != 0) tri += "V2";
+                if ((triggerBits & 0x04) != 0) tri += "V3";
+                if ((triggerBits & 0x08) != 0) tri += "VN";
+                if ((triggerBits & 0x10) != 0) tri += "A1";
+                if ((triggerBits & 0x20) != 0) tri += "A2";
+                if ((triggerBits & 0x40) != 0) tri += "A3";
+                if ((triggerBits & 0x80) != 0) tri += "AN";
                 writer.WriteLine("触发通道," + tri);
                 string freq = transientViewModel.currentRecord.freq.ToString("0.00");
                 writer.WriteLine("频率," + freq);
@@ -658,7 +658,7 @@ namespace Power_Quality_Analyser.ViewModels
                  // The narrowest allowed range is a quarter of the first-seen range, which matches
                  // MaxZoomFactor of 4. For example, 79.9 ms can shrink to 19.975 ms but no
                  // further.
-                 double minRange = _originalXRange/4;
+                 double minRange = _originalXRange/MaxZoomFactor;
                  double newStep = moveStep*factor;
                  
                  if (newRange < minRange) //大于上限
@@ -682,16 +682,16 @@ namespace Power_Quality_Analyser.ViewModels
                  // keeps the computed width, unless the width is larger than the full axis.
                  if (newMin < xAxis.Minimum)
                  {
-                     double temp = xAxis.Minimum - newMin;
+                     double overshoot = xAxis.Minimum - newMin;
                      newMin = xAxis.Minimum; // 限制最小值不低于原始最小值
-                     newMax += temp;
+                     newMax += overshoot;
                  }
                  if (newMax > xAxis.Maximum)
                  {
 
-                     double temp = newMax- xAxis.Maximum; ; // 限制最大值不超过原始最大值
+                     double overshoot = newMax- xAxis.Maximum; // 限制最大值不超过原始最大值
                      newMax = xAxis.Maximum;
-                     newMin -= temp;
+                     newMin -= overshoot;
                  }
 
                  xAxis.Zoom(newMin, newMax);
@@ -739,49 +739,49 @@ namespace Power_Quality_Analyser.ViewModels
             int index=(int)(v/0.078125);
             for (int i = 0; i < PlotModel.Series.Count; i++)
             {
-                string keys = PlotModel.Series[i].Title;
-                float[] dataY= transientViewModel.recodeData[keys];
-                if (keys.IndexOf("A") >= 0)
+                string key = PlotModel.Series[i].Title;
+                float[] dataY= transientViewModel.recodeData[key];
+                if (key.IndexOf("A") >= 0)
                 {
-                    CurrentChartData.Add(keys + "=" + PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[keys], dataY[index], 1, 1, transientViewModel.currentRecord.a_precision));
+                    CurrentChartData.Add(key + "=" + PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[key], dataY[index], 1, 1, transientViewModel.currentRecord.a_precision));
                 }
                 else
                 {
-                    CurrentChartData.Add(keys + "=" +
-                        PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[keys], dataY[index], 1, 1,transientViewModel.currentRecord.v_precision));
+                    CurrentChartData.Add(key + "=" +
+                        PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[key], dataY[index], 1, 1,transientViewModel.currentRecord.v_precision));
                 }
             }
             double leftValue = xAxis.ActualMinimum;    // 获取当前最小值
             double rightValue = xAxis.ActualMaximum;  // 获取当前最大值
-            double xam = (rightValue - leftValue)/2;
+            double halfWidth = (rightValue - leftValue)/2;
             // When the cursor comes within 0.1 ms of the visible left edge, the window slides left
             // by half its width. The slide is clamped so the view never starts before the axis
             // minimum, and the width stays the same.
             if (Math.Abs(xCurrent.X - leftValue) <= 0.1 && xCurrent.X>xAxis.Minimum)
             {
-                if (leftValue - xam < xAxis.Minimum)
+                if (leftValue - halfWidth < xAxis.Minimum)
                 {
                     MaxValue = rightValue - (leftValue - xAxis.Minimum);
                     MinValue = leftValue - (leftValue - xAxis.Minimum);
                 }
                 else
                 {
-                    MinValue = leftValue - xam;
-                    MaxValue = rightValue - xam;
+                    MinValue = leftValue - halfWidth;
+                    MaxValue = rightValue - halfWidth;
                 }
                 xAxis.Zoom(MinValue, MaxValue);
             }
             else if (Math.Abs(rightValue - xCurrent.X) <= 0.1 && xCurrent.X<xAxis.Maximum)
             {
-                if (rightValue + xam > xAxis.Maximum)
+                if (rightValue + halfWidth > xAxis.Maximum)
                 {
                     MaxValue = rightValue + (xAxis.Maximum - rightValue);
                     MinValue = leftValue + (xAxis.Maximum - rightValue);
                 }
                 else
                 {
-                    MinValue = leftValue + xam;
-                    MaxValue = rightValue + xam;
+                    MinValue = leftValue + halfWidth;
+                    MaxValue = rightValue + halfWidth;
                 }
                 xAxis.Zoom(MinValue, MaxValue);
             }
