@@ -256,7 +256,7 @@ namespace Power_Quality_Analyser.ViewModels
                     }
                     if (treeItem.Content is TranRecordView tranRecordView)
                     {
-                        tranRecordView.mainViewModel?.Cleanup();
+                        tranRecordView.transientViewModel?.Cleanup();
                     }
                 }
             }

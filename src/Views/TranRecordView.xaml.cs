@@ -12,7 +12,7 @@ namespace Power_Quality_Analyser.Views
         /// Parent view model handed in by the creator; the inner view model is built from it on
         /// load.
         /// </summary>
-        public TransientViewModel mainViewModel;
+        public TransientViewModel transientViewModel;
         public TranRecordViewModel ViewModel { get; set; }
         private System.Threading.Timer? t;
         bool IsLeftDown = false;
@@ -22,12 +22,12 @@ namespace Power_Quality_Analyser.Views
         /// The view model is built on load rather than here, so a control that is unloaded and
         /// loaded again gets a fresh one.
         /// </summary>
-        public TranRecordView(TransientViewModel mainVM)
+        public TranRecordView(TransientViewModel transientVM)
         {
             InitializeComponent();
             ViewModel = null;
             this.DataContext = ViewModel;
-            mainViewModel = mainVM;
+            transientViewModel = transientVM;
         }
 
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
@@ -35,7 +35,7 @@ namespace Power_Quality_Analyser.Views
             if (ViewModel == null)
             {
                 // 创建ViewModel
-                ViewModel = new TranRecordViewModel(mainViewModel);
+                ViewModel = new TranRecordViewModel(transientViewModel);
                 this.DataContext = ViewModel;
                 // Selecting the first option raises SelectionChanged, which generates data for it
                 // right away.
@@ -60,7 +60,7 @@ namespace Power_Quality_Analyser.Views
             this.DataContext = null;
             // A TransientViewModel built by an import has no TransientView to unhook it from the
             // serial port; after a TransientView it is already unhooked and this does nothing.
-            mainViewModel?.Dispose();
+            transientViewModel?.Dispose();
         }
 
         private void listBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -157,11 +157,7 @@ namespace Power_Quality_Analyser.Views
                     return;
                 }
                 var bitmap = DataService.CaptureWindow(parentWindow);
-                string filename;
-                {
-                    string now = "tran" + DateTime.Now.ToString("yyyyMMdd_HHmmss");
-                    filename = now;
-                }
+                string filename = "tran" + DateTime.Now.ToString("yyyyMMdd_HHmmss");
                 DataService.SaveBitmapSource(bitmap, "tran", filename, true, false);
             }
             catch (Exception ex)
