@@ -12,7 +12,7 @@ namespace Power_Quality_Analyser.ViewModels
     {
         private ISerialPortService _serialPortService;
         private LoadingDialog loadingDialog;
-        private int packageNum = 0;
+        private int allPackageNum = 0;
         private bool isDataLoading = true;
         private int maxPackageByte = 0;
         private List<byte> receivebytes = new List<byte>();
@@ -26,10 +26,10 @@ namespace Power_Quality_Analyser.ViewModels
         public InrushViewModel(ISerialPortService serialPortService, MainViewModel mainVM)
         {
             _serialPortService = serialPortService;
-            _serialPortService.DataReceived += OnTranDataReceived;
+            _serialPortService.DataReceived += OnInrushDataReceived;
             mainViewModel = mainVM;
             // Packet counts and the settings table are built only when a recorded inrush event
-            // exists. Otherwise the empty-record view is shown and packageNum stays 0.
+            // exists. Otherwise the empty-record view is shown and allPackageNum stays 0.
             if (mainViewModel.InrushObjects != null)
             {
                 IsShowRecord = Visibility.Visible;
@@ -46,14 +46,14 @@ namespace Power_Quality_Analyser.ViewModels
                 recodeData = new Dictionary<string, List<float>>();
                 maxPackageByte = _serialPortService.GetBufferLength();
                 // The packet count must match what the device sends, because the load stops when
-                // package reaches packageNum. The first term covers the threshold block of
+                // package reaches allPackageNum. The first term covers the threshold block of
                 // ceil(AllT/10) floats at 8192 bytes per packet. The second covers 12 blocks of
                 // AllT*2 floats each. The third covers the waveforms, at ceil(maxPackageByte/256)
                 // samples of AllT per packet.
                 int package1 = (int)Math.Ceiling(((Math.Ceiling(mainViewModel.InrushObjects.AllT/10d)*4d+0d)/8192d));
                 int package2 = (int)Math.Ceiling(mainViewModel.InrushObjects.AllT*8/8192d)*12;
                 int package3 = (int)Math.Ceiling(mainViewModel.InrushObjects.AllT/Math.Ceiling(maxPackageByte/8d/4d/64d));
-                packageNum = package1 + package2 + package3;
+                allPackageNum = package1 + package2 + package3;
             }
             else
             {
@@ -64,7 +64,7 @@ namespace Power_Quality_Analyser.ViewModels
         }
 
        
-        private void OnTranDataReceived(object sender, byte[] data)
+        private void OnInrushDataReceived(object sender, byte[] data)
         {
             // Frames can arrive from the serial thread while a previous frame is still being
             // handled. The lock keeps recodeData and receivebytes consistent between frames.
@@ -91,7 +91,7 @@ namespace Power_Quality_Analyser.ViewModels
                         int count = mainViewModel.InrushObjects.AllT;
                         // The device echoes the zero-based packet index in bytes 4 and 5
                         // (big-endian). Adding one makes package a count of packets received,
-                        // which can be compared directly with packageNum.
+                        // which can be compared directly with allPackageNum.
                         int package = ((data[4]<<8)|(data[5]))+1;
                         if (recodeData.Count == 0)
                         {
@@ -145,7 +145,7 @@ namespace Power_Quality_Analyser.ViewModels
                         else if (recodeData.Count >= 13)
                         {
                             int length = data.Length - 8;
-                            if (package == packageNum)
+                            if (package == allPackageNum)
                             {
                                 if (recodeData.TryGetValue(Utils.inrushRecordName[13],out List<float> values))
                                 {
@@ -166,7 +166,7 @@ namespace Power_Quality_Analyser.ViewModels
                             // packet and only when it matches the computed remainder length.
                             if (data.Length != maxPackageByte+8)
                             {
-                                if (package != packageNum || (package == packageNum && data.Length != length + 8))
+                                if (package != allPackageNum || (package == allPackageNum && data.Length != length + 8))
                                 {
                                     StopAndShowError(data.Length - 8);
                                     return;
@@ -213,7 +213,7 @@ namespace Power_Quality_Analyser.ViewModels
                         // The next request carries package, which is the zero-based index of the
                         // next packet, high byte first. It also echoes the record identifier from
                         // bytes 2 and 3.
-                        if (package < packageNum)
+                        if (package < allPackageNum)
                         {
                             byte packetLow = (byte)((package) & 0xFF); // 低字节
                             byte packetHigh = (byte)(((package) >> 8) & 0xFF); // 高字节
@@ -232,7 +232,7 @@ namespace Power_Quality_Analyser.ViewModels
                             };
                             // The file is named after the record identifier in bytes 2 and 3 of
                             // the final frame.
-                            DataService.SaveDataToPqaf(loadData, "inrush", $"{Convert.ToInt32((data[2] << 8) | (data[3]))}.pqaf");
+                            DataService.SaveDataToPqaf(loadData, "inrush", $"{(data[2] << 8) | (data[3])}.pqaf");
                             Application.Current.Dispatcher.Invoke(() =>
                             {
                                 loadingDialog.Close();
@@ -261,33 +261,33 @@ namespace Power_Quality_Analyser.ViewModels
             if (loadData != null && loadData.recodeDataInrush.Count > 0 && loadData.type == "inrush")
             {
                 recodeData = loadData.recodeDataInrush;
-                TreeItem navigationItem1 = new TreeItem
+                TreeItem navigationItem = new TreeItem
                 {
                     Name = "",
                     Visible = Visibility.Collapsed,
                     Content = new InrushRecordView(this)
                 };
-                mainViewModel.navigationViewModel.NavigateTo(navigationItem1);
+                mainViewModel.navigationViewModel.NavigateTo(navigationItem);
             }
             else
             {
-                byte[] trends = new byte[] { 0xA5, 7, 0x23, 6, 0, 0, 0, 0, 0, 0 };
+                byte[] requestBytes = new byte[] { 0xA5, 7, 0x23, 6, 0, 0, 0, 0, 0, 0 };
 
                 Application.Current.Dispatcher.Invoke(() =>
                 {
-                    loadingDialog = new LoadingDialog("正在传输数据", packageNum, "请等待数据传送，传送已完成");
+                    loadingDialog = new LoadingDialog("正在传输数据", allPackageNum, "请等待数据传送，传送已完成");
                     recodeData = new Dictionary<string, List<float>>();
                     // Bytes left by an aborted transfer would push the first block past its size.
                     receivebytes.Clear();
                     // Requested only now, so the first reply finds the new dialog and record.
-                    mainViewModel.otherViewChangeSend(trends, 600, 10);
+                    mainViewModel.otherViewChangeSend(requestBytes, 600, 10);
                     // ShowDialog blocks until the dialog closes. A false result means the user
                     // cancelled, so a stop frame is sent to the device.
                     isDataLoading = loadingDialog.ShowDialog().Value;
                     if(!isDataLoading)
                     {
-                        byte[] stopNum = new byte[] { 0xA5, 0x04, 0x24, 0xEC, 0x55, 0, 0 };
-                        mainViewModel.otherViewChangeSend(stopNum, 1000, 10);
+                        byte[] stopBytes = new byte[] { 0xA5, 0x04, 0x24, 0xEC, 0x55, 0, 0 };
+                        mainViewModel.otherViewChangeSend(stopBytes, 1000, 10);
                     }
                 });
             }
@@ -299,7 +299,7 @@ namespace Power_Quality_Analyser.ViewModels
         {
             if (_serialPortService != null)
             {
-                _serialPortService.DataReceived -= OnTranDataReceived;
+                _serialPortService.DataReceived -= OnInrushDataReceived;
             }
         }
 
@@ -315,8 +315,8 @@ namespace Power_Quality_Analyser.ViewModels
                 loadingDialog.Close();
                 MessageBox.Show($"帧长度错误，当前帧长度：{len}");
             });
-            byte[] stopNum = new byte[] { 0xA5, 0x04, 0x24, 0xEC, 0x55, 0, 0 };
-            mainViewModel.otherViewChangeSend(stopNum, 1000, 10);
+            byte[] stopBytes = new byte[] { 0xA5, 0x04, 0x24, 0xEC, 0x55, 0, 0 };
+            mainViewModel.otherViewChangeSend(stopBytes, 1000, 10);
         }
 
     /// <summary>
@@ -330,7 +330,7 @@ namespace Power_Quality_Analyser.ViewModels
             // 清理所有事件订阅和引用
             if (_serialPortService != null)
             {
-                _serialPortService.DataReceived -= OnTranDataReceived;
+                _serialPortService.DataReceived -= OnInrushDataReceived;
                 _serialPortService = null;
             }
             
