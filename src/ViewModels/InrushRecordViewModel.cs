@@ -378,10 +378,9 @@ namespace Power_Quality_Analyser.ViewModels
             if (series1 != null)
             {
                 // This reads the last bar's left edge, so there must be at least one bar here.
-                var count = series1.Items[series1.Items.Count - 1].X0;
+                double maxAbsolut = series1.Items[series1.Items.Count - 1].X0;
                 if (xCurrent.X >= xAxis.Minimum)
                 {
-                    double maxAbsolut = count;
                     if (xCurrent.X < BarMaxValue - moveStep && xCurrent.X < maxAbsolut)
                     {
                         xCurrent.X = xCurrent.X + moveStep * multiply > maxAbsolut ? maxAbsolut : xCurrent.X + moveStep * multiply;
@@ -721,7 +720,7 @@ namespace Power_Quality_Analyser.ViewModels
                 }
                 else
                 {
-                    MaxText = "MIN  " + PrecisionCalculator.TestDataToString(6, minMax["MIN"]) + "Hz     AVG  " + PrecisionCalculator.TestDataToString(6, minMax["AVG"]) + "HZ     MAX  " + PrecisionCalculator.TestDataToString(6, minMax["MAX"]) + "Hz";
+                    MaxText = "MIN  " + PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_FREQ, minMax["MIN"]) + "Hz     AVG  " + PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_FREQ, minMax["AVG"]) + "HZ     MAX  " + PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_FREQ, minMax["MAX"]) + "Hz";
                 }
                 dynamic series;
                 if (checkType == "PEAK" && !showWave)
@@ -855,25 +854,25 @@ namespace Power_Quality_Analyser.ViewModels
             if (checkType == "PEAK")
             {
                 float maxRes = 0;
-                float minRes = 0;
+                float paddedPeak = 0;
                 // PEAK y axes are symmetric about zero, with 10% headroom over the larger
                 // magnitude. For example, max 200 and min -300 give 330 before rounding by
                 // precision.
                 if (Math.Abs(max) > Math.Abs(min))
                 {
-                    minRes = (float)(Math.Abs(max) * 1.1);
+                    paddedPeak = (float)(Math.Abs(max) * 1.1);
                 }
                 else
                 {
-                    minRes = (float)(Math.Abs(min) * 1.1);
+                    paddedPeak = (float)(Math.Abs(min) * 1.1);
                 }
                 if (type.IndexOf("A") >= 0)
                 {
-                    maxRes = PrecisionCalculator.GetAWavePeakY(sign, line, minRes, inrushViewModel.mainViewModel.InrushObjects.a_precision);
+                    maxRes = PrecisionCalculator.GetAWavePeakY(sign, line, paddedPeak, inrushViewModel.mainViewModel.InrushObjects.a_precision);
                 }
                 else
                 {
-                    maxRes = PrecisionCalculator.GetVWavePeakY(sign, line, minRes, inrushViewModel.mainViewModel.InrushObjects.v_precision);
+                    maxRes = PrecisionCalculator.GetVWavePeakY(sign, line, paddedPeak, inrushViewModel.mainViewModel.InrushObjects.v_precision);
                 }
                 yAxis.Maximum = maxRes;
                 yAxis.Minimum = -maxRes;
@@ -903,27 +902,27 @@ namespace Power_Quality_Analyser.ViewModels
                 if (checkType == "PEAK")
                 {
                     float maxRes1 = 0;
-                    float minRes1 = 0;
+                    float paddedPeak1 = 0;
                     if (Math.Abs(max1) > Math.Abs(min1))
                     {
-                        minRes1 = (float)(Math.Abs(max1) * 1.1);
+                        paddedPeak1 = (float)(Math.Abs(max1) * 1.1);
                     }
                     else
                     {
-                        minRes1 = (float)(Math.Abs(min1) * 1.1);
+                        paddedPeak1 = (float)(Math.Abs(min1) * 1.1);
                     }
 
-                    maxRes1 = PrecisionCalculator.GetAWavePeakY(sign, line, minRes1, inrushViewModel.mainViewModel.InrushObjects.a_precision);
+                    maxRes1 = PrecisionCalculator.GetAWavePeakY(sign, line, paddedPeak1, inrushViewModel.mainViewModel.InrushObjects.a_precision);
                     yAxis2.Maximum = maxRes1;
                     yAxis2.Minimum = -maxRes1;
                 }
                 else
                 {
-                    var va_flag = 1;
-                    var a_flag = 1;
+                    byte va_flag = 1;
+                    byte a_flag = 1;
                     float maxRes1 = 0;
                     float minRes1 = 0;
-                    GetInrushRmsYPeak((byte)va_flag, line, (byte)a_flag, (float)max1, (float)min1, 
+                    GetInrushRmsYPeak(va_flag, line, a_flag, (float)max1, (float)min1, 
                         inrushViewModel.mainViewModel.InrushObjects.a_precision, 
                         inrushViewModel.mainViewModel.InrushObjects.v_precision, sign, ref maxRes1, ref minRes1);
                     yAxis2.Minimum = minRes1;
@@ -951,8 +950,8 @@ namespace Power_Quality_Analyser.ViewModels
             }
             else if (type == "Hz")
             {
-                maxy = PrecisionCalculator.TestDataToString(6, (float)yAxis.Maximum);
-                miny = PrecisionCalculator.TestDataToString(6, (float)yAxis.Minimum);
+                maxy = PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_FREQ, (float)yAxis.Maximum);
+                miny = PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_FREQ, (float)yAxis.Minimum);
             }
 
             string maxy1 = "";
@@ -1028,7 +1027,7 @@ namespace Power_Quality_Analyser.ViewModels
             if (currentType == "Hz") { CurrentTemp[0] = "t=" + (v / 100 * 20).ToStringTruncate(3) + "s"; }
             // Maps the cursor x to a sample index the same way GenerateData samples PEAK waves: (x
             // / moveStep) * (moveStep*32). Outside wave mode the index is the cursor x itself.
-            int c = showWave ? (int)(v / moveStep * (int)(moveStep * 32)) : (int)v;
+            int sampleIndex = showWave ? (int)(v / moveStep * (int)(moveStep * 32)) : (int)v;
             for (int i = 0; i < PlotModel.Series.Count; i++)
             {
                 var key = PlotModel.Series[i].Title;
@@ -1039,22 +1038,22 @@ namespace Power_Quality_Analyser.ViewModels
                 }
                 if (key.IndexOf("A") >= 0)
                 {
-                    if (c < values.Length)
+                    if (sampleIndex < values.Length)
                     {
-                        CurrentTemp.Add(key + "=" + PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[key], values[c], 1, 1, inrushViewModel.mainViewModel.InrushObjects.a_precision));
+                        CurrentTemp.Add(key + "=" + PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[key], values[sampleIndex], 1, 1, inrushViewModel.mainViewModel.InrushObjects.a_precision));
                     }
                 }
                 else
                 {
-                    if (c < values.Length)
+                    if (sampleIndex < values.Length)
                     {
                         if (key == "Hz")
                         {
-                            CurrentTemp.Add(key + "=" + PrecisionCalculator.TestDataToString(6, values[c]) + "Hz");
+                            CurrentTemp.Add(key + "=" + PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_FREQ, values[sampleIndex]) + "Hz");
                         }
                         else
                         {
-                            CurrentTemp.Add(key + "=" + PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[key], values[c], 1, 1, inrushViewModel.mainViewModel.InrushObjects.v_precision));
+                            CurrentTemp.Add(key + "=" + PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[key], values[sampleIndex], 1, 1, inrushViewModel.mainViewModel.InrushObjects.v_precision));
                         }
                     }
                 }
@@ -1188,7 +1187,7 @@ namespace Power_Quality_Analyser.ViewModels
                 writer.WriteLine(",启动电流RMS和peak值(半周期值),,,,,,,,,,,,,,,,,启动电流波形数据,每周期64点,");
                 writer.WriteLine(",,V1RMS,V2RMS,V3RMS,A1RMS,A2RMS,A3RMS,Hz,V1PEAK,V2PEAK,V3PEAK,A1PEAK,A2PEAK,A3PEAK,,,,V1,V2,V3,VN,A1,A2,A3,AN");
                 token.ThrowIfCancellationRequested();
-                var now = DateTime.Now;
+                var lastReportTime = DateTime.Now;
                 // One CSV row is written per waveform sample: AllT*64 rows, matching the header's
                 // 64 points per cycle. The RMS and PEAK columns are filled only for the first
                 // AllT*2 rows and left blank after that.
@@ -1197,10 +1196,10 @@ namespace Power_Quality_Analyser.ViewModels
                     token.ThrowIfCancellationRequested();
                     // Progress is reported at most every 100 ms. The row number is offset by 16
                     // for the header lines written above.
-                    if ((DateTime.Now - now).TotalMilliseconds >= 100)
+                    if ((DateTime.Now - lastReportTime).TotalMilliseconds >= 100)
                     {
                         progressEx?.Report(($"正在处理第{j + 16}行", true));
-                        now = DateTime.Now; // 更新上次刷新时间
+                        lastReportTime = DateTime.Now; // 更新上次刷新时间
                     }
                     List<string> valueList = new List<string>();
                     valueList.Add("");
@@ -1217,7 +1216,7 @@ namespace Power_Quality_Analyser.ViewModels
                         // written once it runs out.
                         if (j < inrushViewModel.recodeData["Hz"].Count)
                         {
-                            valueList.Add(PrecisionCalculator.TestDataToString(6, inrushViewModel.recodeData["Hz"][j]));
+                            valueList.Add(PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_FREQ, inrushViewModel.recodeData["Hz"][j]));
                         }
                         else
                         {
@@ -1238,7 +1237,7 @@ namespace Power_Quality_Analyser.ViewModels
                     }
                     valueList.Add("");
                     valueList.Add("");
-                    valueList.Add("<" + ((long)j).ToString().Trim() + ">");
+                    valueList.Add("<" + j.ToString() + ">");
                     valueList.Add(PrecisionCalculator.VoltageDataToStr(0, inrushViewModel.recodeData["V1"][j], 1, 1, vPrecision));
                     valueList.Add(PrecisionCalculator.VoltageDataToStr(1, inrushViewModel.recodeData["V2"][j], 1, 1, vPrecision));
                     valueList.Add(PrecisionCalculator.VoltageDataToStr(2, inrushViewModel.recodeData["V3"][j], 1, 1, vPrecision));
