@@ -53,8 +53,7 @@ namespace Power_Quality_Analyser.Views
                 if (radioButton.IsChecked == true && ViewModel != null)
                 {
                     // The Content text ("RMS" or "PEAK") is the type key passed on.
-                    string s = radioButton.Content.ToString();
-                    ViewModel.checkTypeChange(s);
+                    ViewModel.checkTypeChange(radioButton.Content.ToString());
                     // Resetting to the first item redraws the data for the new type's first
                     // option.
                     listBox.SelectedIndex = 0;
