@@ -63,7 +63,7 @@ namespace Power_Quality_Analyser.ViewModels
             // Packet count for one 640*480*2 image. With a 1024-byte buffer this gives 614400 /
             // 1024 = 600 packets and no short last packet; with 1000 bytes it gives 615 packets,
             // the last carrying 400 bytes.
-            allPackageNum = (int)Math.Ceiling((double)(byteData.Length) / (double)maxPackageByte);
+            allPackageNum = (int)Math.Ceiling((double)(byteData.Length) / maxPackageByte);
 
             SaveAllCommand = new RelayCommand(async () => await SaveAll());
 
@@ -96,7 +96,7 @@ namespace Power_Quality_Analyser.ViewModels
                     // Record index is sent big-endian in two bytes, high byte first.
                     byte num_low = (byte)(recordNo & 0xFF);
                     byte num_high = (byte)((recordNo >> 8) & 0xFF);
-                    byte[] allphotosByte = [0xA5, 0x07, 0x23, 0x08, num_high, num_low, 0x00, 0x00, 0x00, 0x00];
+                    byte[] fetchData = [0xA5, 0x07, 0x23, 0x08, num_high, num_low, 0x00, 0x00, 0x00, 0x00];
                     Application.Current.Dispatcher.Invoke(() =>
                     {                        
                         // allPackageNum sets the progress range; ProgressAdd advances it once per
@@ -104,7 +104,7 @@ namespace Power_Quality_Analyser.ViewModels
                         loadingDialog = new LoadingDialog("正在传输数据", allPackageNum, $"正在读取第{recordNo+1}张截图，已完成 ");
                         byteData = new byte[640 * 480 * 2];
                         // Requested only now, so the first reply finds the new dialog and buffer.
-                        mainViewModel.otherViewChangeSend(allphotosByte, 600, 10);
+                        mainViewModel.otherViewChangeSend(fetchData, 600, 10);
                         // ShowDialog blocks until the dialog closes. A false or null result clears
                         // isDataLoading, so any late frames are ignored, and the stop command is
                         // sent.
@@ -165,10 +165,10 @@ namespace Power_Quality_Analyser.ViewModels
             if (data[0] == 0x23 && data[1] == 0x08 && isDataLoading)
             {
                 //获取打发送的数据，用于检验接收的数据是否为截图数据
-                byte[] temp = mainViewModel.GetSendBytes();
+                byte[] sentBytes = mainViewModel.GetSendBytes();
                 // The device echoes the requested packet number in bytes 4-5. A reply whose number
                 // differs from bytes 6-7 of the last request is stale or foreign and is dropped.
-                if (temp[6] != data[4] || temp[7] != data[5])
+                if (sentBytes[6] != data[4] || sentBytes[7] != data[5])
                 {
                     return;
                 }
@@ -236,16 +236,16 @@ namespace Power_Quality_Analyser.ViewModels
                 {
                     mainViewModel.otherViewChangeSend(null, -1, 10);
                     //保存数据
-                    DataService.SaveDataToPqaf(new LoadData { type = "photo", byteData = byteData }, "photo", $"{Convert.ToInt32((data[2] << 8) | data[3])}.pqaf");
+                    DataService.SaveDataToPqaf(new LoadData { type = "photo", byteData = byteData }, "photo", $"{recordNo}.pqaf");
                     if (!isSaveAll) //如果不处于保存所有的状态则显示截图，否则继续迭代
                     {
                         Application.Current.Dispatcher.Invoke(() =>
                         {
                             //销毁弹出框
                             loadingDialog.Close();
-                            TreeItem tempitem = new TreeItem { Name = "", Visible = Visibility.Collapsed, Content = new PhotosDetailView(this) };
-                            mainViewModel.navigationViewModel.NavigateTo(tempitem);
-                            mainViewModel.SelectedItem = tempitem;
+                            TreeItem treeItem = new TreeItem { Name = "", Visible = Visibility.Collapsed, Content = new PhotosDetailView(this) };
+                            mainViewModel.navigationViewModel.NavigateTo(treeItem);
+                            mainViewModel.SelectedItem = treeItem;
                         });
                     }
                     else
@@ -253,9 +253,9 @@ namespace Power_Quality_Analyser.ViewModels
                         //处理完数据之后的处理
                         currentPackageNum = 0;
                         //保存图片时去除时间中的分隔符和空白
-                        string str = currentRecord.No + 1 + "_" + currentRecord.PhotoType
+                        string fileName = currentRecord.No + 1 + "_" + currentRecord.PhotoType
                             + System.Text.RegularExpressions.Regex.Replace(currentRecord.Time, "[/:\\s]", "");
-                        DataService.SaveBitmapSource(Utils.CreateImageFrom16BitBytes(byteData, 640, 480), "photo", $"{str}", false, false);
+                        DataService.SaveBitmapSource(Utils.CreateImageFrom16BitBytes(byteData, 640, 480), "photo", fileName, false, false);
                         recordNo++;
                         // Records already cached are exported straight from disk and skipped, so
                         // only missing ones go over the serial link.
@@ -268,8 +268,8 @@ namespace Power_Quality_Analyser.ViewModels
                             //获取下一个数据
                             byte num_low = (byte)(recordNo & 0xFF);
                             byte num_high = (byte)((recordNo >> 8) & 0xFF);
-                            byte[] allphotosByte = [0xA5, 0x07, 0x23, 0x08, num_high, num_low, 0x00, 0x00, 0x00, 0x00];
-                            mainViewModel.otherViewChangeSend(allphotosByte, 600, 10);
+                            byte[] fetchData = [0xA5, 0x07, 0x23, 0x08, num_high, num_low, 0x00, 0x00, 0x00, 0x00];
+                            mainViewModel.otherViewChangeSend(fetchData, 600, 10);
                             // Each record gets a fresh buffer, so the image just saved never
                             // shares its array with the next transfer.
                             byteData = new byte[640 * 480 * 2];
@@ -307,8 +307,8 @@ namespace Power_Quality_Analyser.ViewModels
             if (data != null && data.type == "photo")
             {
                 byteData = data.byteData;
-                TreeItem tempitem = new TreeItem { Name = "", Visible = Visibility.Collapsed, Content = new PhotosDetailView(this) };
-                mainViewModel.navigationViewModel.NavigateTo(tempitem);
+                TreeItem treeItem = new TreeItem { Name = "", Visible = Visibility.Collapsed, Content = new PhotosDetailView(this) };
+                mainViewModel.navigationViewModel.NavigateTo(treeItem);
             }
             else
             {
@@ -335,23 +335,23 @@ namespace Power_Quality_Analyser.ViewModels
         /// <summary>
         /// 检测记录是被已经保存
         /// </summary>
-        /// <param name="num"></param>
-        private bool RecordIsLoaded(int num)
+        /// <param name="recordNo"></param>
+        private bool RecordIsLoaded(int recordNo)
         {
             // Out-of-range indexes return false without touching currentRecord, which ends the
             // skip loops.
-            if (num >= mainViewModel.PhotoObjects.Count) { return false; }
+            if (recordNo >= mainViewModel.PhotoObjects.Count) { return false; }
             // Side effect: currentRecord and, on a cache hit, byteData are overwritten even when
             // the method is only probing.
-            currentRecord = mainViewModel.PhotoObjects[num];
-            var data = DataService.LoadDataFromPqaf<LoadData>("photo", $"{num}.pqaf");
+            currentRecord = mainViewModel.PhotoObjects[recordNo];
+            var data = DataService.LoadDataFromPqaf<LoadData>("photo", $"{recordNo}.pqaf");
             if (data != null && data.type == "photo")
             {
                 byteData = data.byteData;
                 //保存图片时去除时间中的分隔符和空白
-                string str = currentRecord.No + 1 + "_" + currentRecord.PhotoType
+                string fileName = currentRecord.No + 1 + "_" + currentRecord.PhotoType
                     + System.Text.RegularExpressions.Regex.Replace(currentRecord.Time, "[/:\\s]", "");
-                DataService.SaveBitmapSource(Utils.CreateImageFrom16BitBytes(byteData, 640, 480), "photo", $"{str}", false, false);
+                DataService.SaveBitmapSource(Utils.CreateImageFrom16BitBytes(byteData, 640, 480), "photo", fileName, false, false);
                 return true;
             }
             else { return false; }
