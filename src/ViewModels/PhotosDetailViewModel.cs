@@ -29,8 +29,8 @@ namespace Power_Quality_Analyser.ViewModels
         {
             // The record number is shown one-based, and slashes, colons and whitespace are
             // stripped from the time so it can be used in a file name, e.g. record 0 becomes "1_".
-            string title = PhotosVM.currentRecord.No + 1 + "_" + PhotosVM.currentRecord.PhotoType + System.Text.RegularExpressions.Regex.Replace(PhotosVM.currentRecord.Time, @"[/:\s]", "");
-            Power_Quality_Analyser.ViewModels.DataService.SaveBitmapSource(bitmapSource, "photo", title, true, false);
+            string fileName = PhotosVM.currentRecord.No + 1 + "_" + PhotosVM.currentRecord.PhotoType + System.Text.RegularExpressions.Regex.Replace(PhotosVM.currentRecord.Time, @"[/:\s]", "");
+            DataService.SaveBitmapSource(bitmapSource, "photo", fileName, true, false);
         }
 
         private void NavBack()
