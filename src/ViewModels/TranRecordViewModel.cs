@@ -488,23 +488,23 @@ namespace Power_Quality_Analyser.ViewModels
             }
             float resultYmaxV = float.NaN, resultYmaxA=float.NaN;
             //暂态没有通道一说，直接看波形的最大最小值确定量程
-            byte indexTitle = type.IndexOf("L")!=-1||type=="N"? PrecisionCalculator.keyValuePairs[type]: (byte)0b00000000;
-            byte index = type.IndexOf("L") != -1 || type == "N" ? (byte)0b00000001 :(byte)circleText.Length;
+            byte channelNo = type.IndexOf("L")!=-1||type=="N"? PrecisionCalculator.keyValuePairs[type]: (byte)0;
+            byte lineCount = type.IndexOf("L") != -1 || type == "N" ? (byte)1 :(byte)circleText.Length;
             // The peak with the larger magnitude sets a symmetric range. It is padded by 10%
             // before being rounded by the calculator, so the waveform never touches the frame.
             if(Math.Abs(VMax)>Math.Abs(VMin))
             {
-                resultYmaxV = PrecisionCalculator.GetVWavePeakY(indexTitle, index, (float)(Math.Abs(VMax) * 1.1), transientViewModel.currentRecord.v_precision);
+                resultYmaxV = PrecisionCalculator.GetVWavePeakY(channelNo, lineCount, (float)(Math.Abs(VMax) * 1.1), transientViewModel.currentRecord.v_precision);
                 // Current-only groups (2A, 3A, 4A) plot on the left axis but need current scaling.
                 // Here the voltage result is replaced with the current one.
-                if (type.IndexOf("A") >= 0) resultYmaxV = PrecisionCalculator.GetAWavePeakY(indexTitle, index, (float)(Math.Abs(VMax) * 1.1), transientViewModel.currentRecord.a_precision);
+                if (type.IndexOf("A") >= 0) resultYmaxV = PrecisionCalculator.GetAWavePeakY(channelNo, lineCount, (float)(Math.Abs(VMax) * 1.1), transientViewModel.currentRecord.a_precision);
                 yAxis.Maximum = resultYmaxV;
                 yAxis.Minimum= -yAxis.Maximum;
             }
             else
             {
-                resultYmaxV = PrecisionCalculator.GetVWavePeakY(indexTitle, index, (float)(Math.Abs(VMin) * 1.1), transientViewModel.currentRecord.v_precision);
-                if (type.IndexOf("A") >= 0) resultYmaxV = PrecisionCalculator.GetAWavePeakY(indexTitle, index, (float)(Math.Abs(VMin) * 1.1), transientViewModel.currentRecord.a_precision);
+                resultYmaxV = PrecisionCalculator.GetVWavePeakY(channelNo, lineCount, (float)(Math.Abs(VMin) * 1.1), transientViewModel.currentRecord.v_precision);
+                if (type.IndexOf("A") >= 0) resultYmaxV = PrecisionCalculator.GetAWavePeakY(channelNo, lineCount, (float)(Math.Abs(VMin) * 1.1), transientViewModel.currentRecord.a_precision);
                 yAxis.Maximum = resultYmaxV;
                 yAxis.Minimum = -yAxis.Maximum;
             }
@@ -516,7 +516,7 @@ namespace Power_Quality_Analyser.ViewModels
             {
                 if (Math.Abs(AMax) > Math.Abs(AMin))
                 {
-                    resultYmaxA = PrecisionCalculator.GetAWavePeakY(indexTitle,index, (float)(Math.Abs(AMax) * 1.1), transientViewModel.currentRecord.a_precision);
+                    resultYmaxA = PrecisionCalculator.GetAWavePeakY(channelNo,lineCount, (float)(Math.Abs(AMax) * 1.1), transientViewModel.currentRecord.a_precision);
                     // The right axis gets another 10% on top of the calculator's peak. The dashed
                     // lines at max / 1.15 then sit just inside the frame.
                     yAxis2.Maximum = resultYmaxA * 1.1;
@@ -524,7 +524,7 @@ namespace Power_Quality_Analyser.ViewModels
                 }
                 else
                 {
-                    resultYmaxA = PrecisionCalculator.GetAWavePeakY(indexTitle, index, (float)(Math.Abs(AMin) * 1.1), transientViewModel.currentRecord.a_precision);
+                    resultYmaxA = PrecisionCalculator.GetAWavePeakY(channelNo, lineCount, (float)(Math.Abs(AMin) * 1.1), transientViewModel.currentRecord.a_precision);
                     yAxis2.Maximum = resultYmaxA * 1.1;
                     yAxis2.Minimum = -yAxis2.Maximum;
                 }
@@ -535,10 +535,10 @@ namespace Power_Quality_Analyser.ViewModels
                 AddLineAnnotation(-yAxis2.Maximum / 1.15, OxyColors.LightGray, LineStyle.Dash,"right");
 
             }
-            string maxStr =PrecisionCalculator.VoltageDataToStr(indexTitle,resultYmaxV, 0,index,transientViewModel.currentRecord.v_precision);
-            if (type.IndexOf("A") >= 0) maxStr = PrecisionCalculator.CurrentDataToStr(indexTitle, resultYmaxV, 0, index, transientViewModel.currentRecord.a_precision);
+            string maxStr =PrecisionCalculator.VoltageDataToStr(channelNo,resultYmaxV, 0,lineCount,transientViewModel.currentRecord.v_precision);
+            if (type.IndexOf("A") >= 0) maxStr = PrecisionCalculator.CurrentDataToStr(channelNo, resultYmaxV, 0, lineCount, transientViewModel.currentRecord.a_precision);
             string maxStrR = "";
-            if (!float.IsNaN(resultYmaxA)) maxStrR = PrecisionCalculator.CurrentDataToStr(indexTitle, resultYmaxA, 0, 1,transientViewModel.currentRecord.a_precision);
+            if (!float.IsNaN(resultYmaxA)) maxStrR = PrecisionCalculator.CurrentDataToStr(channelNo, resultYmaxA, 0, 1,transientViewModel.currentRecord.a_precision);
 
             // The first label value OxyPlot asks for is taken as the bottom tick. Later values are
             // turned into step indexes from it. The capture is per GenerateData call, because each
