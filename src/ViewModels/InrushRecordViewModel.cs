@@ -847,10 +847,10 @@ namespace Power_Quality_Analyser.ViewModels
                 PlotModel.Series.Add(series);
             }
 
-            // For line views, sign is the channel code and line is 1. For group views, sign is 0
-            // and line is the channel count.
-            byte sign = type.IndexOf("L") != -1 || type == "N" ? PrecisionCalculator.keyValuePairs[type] : (byte)0;
-            byte line = type.IndexOf("L") != -1 || type == "N" ? (byte)1 : (byte)Datakey.Length;
+            // For line views, channelNo is the channel code and lineCount is 1. For group views,
+            // channelNo is 0 and lineCount is the channel count.
+            byte channelNo = type.IndexOf("L") != -1 || type == "N" ? PrecisionCalculator.keyValuePairs[type] : (byte)0;
+            byte lineCount = type.IndexOf("L") != -1 || type == "N" ? (byte)1 : (byte)Datakey.Length;
             if (checkType == "PEAK")
             {
                 float maxRes = 0;
@@ -868,11 +868,11 @@ namespace Power_Quality_Analyser.ViewModels
                 }
                 if (type.IndexOf("A") >= 0)
                 {
-                    maxRes = PrecisionCalculator.GetAWavePeakY(sign, line, paddedPeak, inrushViewModel.mainViewModel.InrushObjects.a_precision);
+                    maxRes = PrecisionCalculator.GetAWavePeakY(channelNo, lineCount, paddedPeak, inrushViewModel.mainViewModel.InrushObjects.a_precision);
                 }
                 else
                 {
-                    maxRes = PrecisionCalculator.GetVWavePeakY(sign, line, paddedPeak, inrushViewModel.mainViewModel.InrushObjects.v_precision);
+                    maxRes = PrecisionCalculator.GetVWavePeakY(channelNo, lineCount, paddedPeak, inrushViewModel.mainViewModel.InrushObjects.v_precision);
                 }
                 yAxis.Maximum = maxRes;
                 yAxis.Minimum = -maxRes;
@@ -890,7 +890,7 @@ namespace Power_Quality_Analyser.ViewModels
                 }
                 float rmaxes = 0f;
                 float rmines = 0f;
-                GetInrushRmsYPeak(va_flag, line, a_flag, (float)max, (float)min, inrushViewModel.mainViewModel.InrushObjects.a_precision, inrushViewModel.mainViewModel.InrushObjects.v_precision, sign, ref rmaxes, ref rmines);
+                GetInrushRmsYPeak(va_flag, lineCount, a_flag, (float)max, (float)min, inrushViewModel.mainViewModel.InrushObjects.a_precision, inrushViewModel.mainViewModel.InrushObjects.v_precision, channelNo, ref rmaxes, ref rmines);
                 yAxis.Minimum = rmines;
                 yAxis.Maximum = rmaxes;
             }
@@ -912,7 +912,7 @@ namespace Power_Quality_Analyser.ViewModels
                         paddedPeak1 = (float)(Math.Abs(min1) * 1.1);
                     }
 
-                    maxRes1 = PrecisionCalculator.GetAWavePeakY(sign, line, paddedPeak1, inrushViewModel.mainViewModel.InrushObjects.a_precision);
+                    maxRes1 = PrecisionCalculator.GetAWavePeakY(channelNo, lineCount, paddedPeak1, inrushViewModel.mainViewModel.InrushObjects.a_precision);
                     yAxis2.Maximum = maxRes1;
                     yAxis2.Minimum = -maxRes1;
                 }
@@ -922,9 +922,9 @@ namespace Power_Quality_Analyser.ViewModels
                     byte a_flag = 1;
                     float maxRes1 = 0;
                     float minRes1 = 0;
-                    GetInrushRmsYPeak(va_flag, line, a_flag, (float)max1, (float)min1, 
+                    GetInrushRmsYPeak(va_flag, lineCount, a_flag, (float)max1, (float)min1, 
                         inrushViewModel.mainViewModel.InrushObjects.a_precision, 
-                        inrushViewModel.mainViewModel.InrushObjects.v_precision, sign, ref maxRes1, ref minRes1);
+                        inrushViewModel.mainViewModel.InrushObjects.v_precision, channelNo, ref maxRes1, ref minRes1);
                     yAxis2.Minimum = minRes1;
                     yAxis2.Maximum = maxRes1;
                 }
@@ -941,12 +941,12 @@ namespace Power_Quality_Analyser.ViewModels
                 yAxis2.Maximum = double.NaN;
             }
 
-            string maxy = PrecisionCalculator.VoltageDataToStr(sign, (float)yAxis.Maximum, 0, line, inrushViewModel.mainViewModel.InrushObjects.v_precision);
-            string miny = PrecisionCalculator.VoltageDataToStr(sign, (float)yAxis.Minimum, 0, line, inrushViewModel.mainViewModel.InrushObjects.v_precision);
+            string maxy = PrecisionCalculator.VoltageDataToStr(channelNo, (float)yAxis.Maximum, 0, lineCount, inrushViewModel.mainViewModel.InrushObjects.v_precision);
+            string miny = PrecisionCalculator.VoltageDataToStr(channelNo, (float)yAxis.Minimum, 0, lineCount, inrushViewModel.mainViewModel.InrushObjects.v_precision);
             if (type.IndexOf("A") >= 0)
             {
-                maxy = PrecisionCalculator.CurrentDataToStr(sign, (float)yAxis.Maximum, 0, line, inrushViewModel.mainViewModel.InrushObjects.a_precision);
-                miny = PrecisionCalculator.CurrentDataToStr(sign, (float)yAxis.Minimum, 0, line, inrushViewModel.mainViewModel.InrushObjects.a_precision);
+                maxy = PrecisionCalculator.CurrentDataToStr(channelNo, (float)yAxis.Maximum, 0, lineCount, inrushViewModel.mainViewModel.InrushObjects.a_precision);
+                miny = PrecisionCalculator.CurrentDataToStr(channelNo, (float)yAxis.Minimum, 0, lineCount, inrushViewModel.mainViewModel.InrushObjects.a_precision);
             }
             else if (type == "Hz")
             {
@@ -960,8 +960,8 @@ namespace Power_Quality_Analyser.ViewModels
             // they stay empty.
             if (!double.IsNaN(max1))
             {
-                maxy1 = PrecisionCalculator.CurrentDataToStr(sign, (float)yAxis2.Maximum, 0, line, inrushViewModel.mainViewModel.InrushObjects.a_precision);
-                miny1 = PrecisionCalculator.CurrentDataToStr(sign, (float)yAxis2.Minimum, 0, line, inrushViewModel.mainViewModel.InrushObjects.a_precision);
+                maxy1 = PrecisionCalculator.CurrentDataToStr(channelNo, (float)yAxis2.Maximum, 0, lineCount, inrushViewModel.mainViewModel.InrushObjects.a_precision);
+                miny1 = PrecisionCalculator.CurrentDataToStr(channelNo, (float)yAxis2.Minimum, 0, lineCount, inrushViewModel.mainViewModel.InrushObjects.a_precision);
             }
             double minLable = double.NaN;  // 记录首次出现的最小Y值
             // The first value the formatter receives is taken as the bottom of the axis. A tick is
