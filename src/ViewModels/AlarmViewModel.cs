@@ -106,7 +106,7 @@ namespace Power_Quality_Analyser.ViewModels
 
             var excelExportService = new ExcelExportService();
 
-            Power_Quality_Analyser.Views.LoadingDialog loadingDialog = null;
+            LoadingDialog loadingDialog = null;
             var progress = new Progress<(string content, bool success)>(data =>
             {
                 if (!data.success)
@@ -167,7 +167,7 @@ namespace Power_Quality_Analyser.ViewModels
                         }
 
                         // 写入数据行
-                        var rowContent = $"{$"< {i + 1} >"},{recodeData[i].AlarmTime},{recodeData[i].Channel},{recodeData[i].Param},{recodeData[i].Threshold},{recodeData[i].Extremum},{recodeData[i].Duration}";
+                        var rowContent = $"< {i + 1} >,{recodeData[i].AlarmTime},{recodeData[i].Channel},{recodeData[i].Param},{recodeData[i].Threshold},{recodeData[i].Extremum},{recodeData[i].Duration}";
                         writer.WriteLine(rowContent);
                     }
                 }),
@@ -269,25 +269,25 @@ namespace Power_Quality_Analyser.ViewModels
                     byte[] a_precision=new byte[] {data[i*32+29],data[i*32+30],data[i*32+31],data[i*32+32]};
                     byte[] v_precision=new byte[] {data[i*32+33],data[i*32+34],data[i*32+35],data[i*32+36]};
                     byte ParaType = PrecisionCalculator.GetAlarmParaType(data[i * 32 + 14]);
-                    string thresoldStr = "";
+                    string thresholdStr = "";
                     if (ParaType == PrecisionCalculator.PARA_TYPE_CURRENT)
                     {
                         // Thresholds are formatted with zero precision bytes; only the extremum
                         // uses the record's precision.
-                        thresoldStr = PrecisionCalculator.CurrentDataToStr(0, thresholdAndExtremum[0], 1, 1, new byte[] { 0, 0, 0, 0 } );
+                        thresholdStr = PrecisionCalculator.CurrentDataToStr(0, thresholdAndExtremum[0], 1, 1, new byte[] { 0, 0, 0, 0 } );
                         
                     }else if (ParaType == PrecisionCalculator.PARA_TYPE_VOLTAGE)
                     {
-                        thresoldStr = PrecisionCalculator.VoltageDataToStr(0, thresholdAndExtremum[0], 1, 1, new byte[] { 0, 0, 0, 0 });
+                        thresholdStr = PrecisionCalculator.VoltageDataToStr(0, thresholdAndExtremum[0], 1, 1, new byte[] { 0, 0, 0, 0 });
                         
                     }
                     else if(ParaType == PrecisionCalculator.PARA_TYPE_W || ParaType== PrecisionCalculator.PARA_TYPE_VAR ||  ParaType == PrecisionCalculator.PARA_TYPE_VA)
                     {
-                        thresoldStr = PrecisionCalculator.PowerDataToStr(ParaType, 0, thresholdAndExtremum[0], 1);
+                        thresholdStr = PrecisionCalculator.PowerDataToStr(ParaType, 0, thresholdAndExtremum[0], 1);
                     }
                     else
                     {
-                        thresoldStr=PrecisionCalculator.TestDataToString(ParaType, thresholdAndExtremum[0]);
+                        thresholdStr=PrecisionCalculator.TestDataToString(ParaType, thresholdAndExtremum[0]);
                     }
 
                     var extremum_precision = PrecisionCalculator.CalRecPowerDisPrecision(a_precision,v_precision);
@@ -348,7 +348,7 @@ namespace Power_Quality_Analyser.ViewModels
                         AlarmTime = alarmTime,
                         Channel = channel,
                         Param = param + paramSuffix,
-                        Threshold = threshold + thresoldStr,
+                        Threshold = threshold + thresholdStr,
                         Extremum = extremum,
                         Duration = duration
                     });
@@ -475,7 +475,7 @@ namespace Power_Quality_Analyser.ViewModels
 
         }
         private bool _isCount;
-        private Power_Quality_Analyser.Views.LoadingDialog loadingDialog;
+        private LoadingDialog loadingDialog;
         private int allPackage;
         private int maxPackageByte;
 
