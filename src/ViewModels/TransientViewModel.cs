@@ -165,7 +165,7 @@ namespace Power_Quality_Analyser.ViewModels
                 {
                     return;
                 }
-                int no = (data[2] << 8 | data[3]);
+                int recordNo = (data[2] << 8 | data[3]);
                 // The frame carries a zero-based packet index, while packageNum is one-based so it
                 // can be compared with allPackageNum.
                 int packageNum = (data[4] << 8 | data[5]) + 1;
@@ -256,15 +256,15 @@ namespace Power_Quality_Analyser.ViewModels
                         packageNum = 0;
                         // Download continues from the next record, and records already cached are
                         // skipped. The skip also exports them and moves currentRecord on.
-                        no += 1;
-                        while (RecordIsLoaded(no))
+                        recordNo += 1;
+                        while (RecordIsLoaded(recordNo))
                         {
-                            no++;
+                            recordNo++;
                         }
-                        if (no < mainViewModel.TranObjects.Count)
+                        if (recordNo < mainViewModel.TranObjects.Count)
                         {
-                            byte lowByte = (byte)(no & 0xFF);        // 取低8位
-                            byte highByte = (byte)((no >> 8) & 0xFF);
+                            byte lowByte = (byte)(recordNo & 0xFF);        // 取低8位
+                            byte highByte = (byte)((recordNo >> 8) & 0xFF);
                             bytes = new byte[] { 0xA5, 0x07, 0x23, 0x05, highByte, lowByte, 0, 0, 0, 0 };
                             mainViewModel.otherViewChangeSend(bytes, 500, 10);
                             recodeData = new Dictionary<string, float[]>();
@@ -272,7 +272,7 @@ namespace Power_Quality_Analyser.ViewModels
                             byteData = new byte[32768];
                             Application.Current.Dispatcher.Invoke(() =>
                             {
-                                loadingDialog.changeText($"正在读取第{no + 1}条记录，已完成 ", allPackageNum);
+                                loadingDialog.changeText($"正在读取第{recordNo + 1}条记录，已完成 ", allPackageNum);
                             });
                         }
                         else
