@@ -888,11 +888,11 @@ namespace Power_Quality_Analyser.ViewModels
                 {
                     a_flag = 1;
                 }
-                float rmaxes = 0f;
-                float rmines = 0f;
-                GetInrushRmsYPeak(va_flag, lineCount, a_flag, (float)max, (float)min, inrushViewModel.mainViewModel.InrushObjects.a_precision, inrushViewModel.mainViewModel.InrushObjects.v_precision, channelNo, ref rmaxes, ref rmines);
-                yAxis.Minimum = rmines;
-                yAxis.Maximum = rmaxes;
+                float rmsMax = 0f;
+                float rmsMin = 0f;
+                GetInrushRmsYPeak(va_flag, lineCount, a_flag, (float)max, (float)min, inrushViewModel.mainViewModel.InrushObjects.a_precision, inrushViewModel.mainViewModel.InrushObjects.v_precision, channelNo, ref rmsMax, ref rmsMin);
+                yAxis.Minimum = rmsMin;
+                yAxis.Maximum = rmsMax;
             }
             // Splitting the range into 100 steps is what lets the formatter above find the bottom
             // and top ticks by their step count.
@@ -1021,10 +1021,10 @@ namespace Power_Quality_Analyser.ViewModels
 
         private void getCurrentXYValue(double v)
         {
-            List<string> CurrentTemp = new List<string>() { "t=" + (v / 100).ToStringTruncate(3) + "s" };
+            List<string> readout = new List<string>() { "t=" + (v / 100).ToStringTruncate(3) + "s" };
             // The time readout is x/100 seconds. For Hz the x is first scaled back by 20, so x=50
             // reads t=10 s.
-            if (currentType == "Hz") { CurrentTemp[0] = "t=" + (v / 100 * 20).ToStringTruncate(3) + "s"; }
+            if (currentType == "Hz") { readout[0] = "t=" + (v / 100 * 20).ToStringTruncate(3) + "s"; }
             // Maps the cursor x to a sample index the same way GenerateData samples PEAK waves: (x
             // / moveStep) * (moveStep*32). Outside wave mode the index is the cursor x itself.
             int sampleIndex = showWave ? (int)(v / moveStep * (int)(moveStep * 32)) : (int)v;
@@ -1040,7 +1040,7 @@ namespace Power_Quality_Analyser.ViewModels
                 {
                     if (sampleIndex < values.Length)
                     {
-                        CurrentTemp.Add(key + "=" + PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[key], values[sampleIndex], 1, 1, inrushViewModel.mainViewModel.InrushObjects.a_precision));
+                        readout.Add(key + "=" + PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[key], values[sampleIndex], 1, 1, inrushViewModel.mainViewModel.InrushObjects.a_precision));
                     }
                 }
                 else
@@ -1049,11 +1049,11 @@ namespace Power_Quality_Analyser.ViewModels
                     {
                         if (key == "Hz")
                         {
-                            CurrentTemp.Add(key + "=" + PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_FREQ, values[sampleIndex]) + "Hz");
+                            readout.Add(key + "=" + PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_FREQ, values[sampleIndex]) + "Hz");
                         }
                         else
                         {
-                            CurrentTemp.Add(key + "=" + PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[key], values[sampleIndex], 1, 1, inrushViewModel.mainViewModel.InrushObjects.v_precision));
+                            readout.Add(key + "=" + PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[key], values[sampleIndex], 1, 1, inrushViewModel.mainViewModel.InrushObjects.v_precision));
                         }
                     }
                 }
@@ -1063,7 +1063,7 @@ namespace Power_Quality_Analyser.ViewModels
             // thread.
             Application.Current.Dispatcher.BeginInvoke(new Action(() =>
             {
-                CurrentChartData = new ObservableCollection<string>(CurrentTemp);
+                CurrentChartData = new ObservableCollection<string>(readout);
             }));
             double min = xAxis.ActualMinimum;
             double max = xAxis.ActualMaximum;
