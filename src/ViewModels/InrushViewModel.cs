@@ -100,10 +100,10 @@ namespace Power_Quality_Analyser.ViewModels
                             int length = count % 10 == 0 ? count / 10 : count / 10 + 1;
                             // The payload starts after a 6-byte header and excludes 2 trailing
                             // bytes, so 8 bytes of every frame are not data.
-                            byte[] tempData = new byte[data.Length - 8];
-                            Array.Copy(data, 6, tempData, 0, data.Length - 8);
+                            byte[] payload = new byte[data.Length - 8];
+                            Array.Copy(data, 6, payload, 0, data.Length - 8);
                             
-                            receivebytes.AddRange(tempData);
+                            receivebytes.AddRange(payload);
                             // A block may span several packets, so bytes build up in receivebytes
                             // until the expected size is reached. Overshooting the expected size
                             // means the frames no longer line up, and the load is aborted.
@@ -125,10 +125,10 @@ namespace Power_Quality_Analyser.ViewModels
                         else if (recodeData.Count>=1 && recodeData.Count < 13)         //12个信息
                         {
                             int length = count*2;
-                            byte[] tempData = new byte[data.Length - 8];
-                            Array.Copy(data, 6, tempData, 0, data.Length - 8);
+                            byte[] payload = new byte[data.Length - 8];
+                            Array.Copy(data, 6, payload, 0, data.Length - 8);
 
-                            receivebytes.AddRange(tempData);
+                            receivebytes.AddRange(payload);
                             if (receivebytes.Count == length*4)
                             {
                                 recordData = Utils.ConvertBytesToFloatsFast(receivebytes.ToArray(), 0, length * 4);
