@@ -11,7 +11,7 @@ namespace Power_Quality_Analyser.Views
     public partial class InrushRecordView : UserControl
     {
         public InrushRecordViewModel ViewModel { get; set; }
-        InrushViewModel model;
+        InrushViewModel inrushViewModel;
         /// <summary>
         /// One timer is shared by both move buttons; a new press replaces the reference held here.
         /// </summary>
@@ -23,14 +23,14 @@ namespace Power_Quality_Analyser.Views
             InitializeComponent();
             ViewModel = null;
             this.DataContext = ViewModel;
-            model = VM;
+            inrushViewModel = VM;
         }
 
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
             if (ViewModel == null)
             {
-                ViewModel = new InrushRecordViewModel(model);
+                ViewModel = new InrushRecordViewModel(inrushViewModel);
                 this.DataContext = ViewModel;
                 if (ViewModel.OptionType.Count > 0)
                 {
