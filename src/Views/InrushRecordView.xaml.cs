@@ -11,7 +11,7 @@ namespace Power_Quality_Analyser.Views
     public partial class InrushRecordView : UserControl
     {
         public InrushRecordViewModel ViewModel { get; set; }
-        InrushViewModel model;
+        InrushViewModel inrushViewModel;
         /// <summary>
         /// One timer is shared by both move buttons; a new press replaces the reference held here.
         /// </summary>
@@ -23,14 +23,14 @@ namespace Power_Quality_Analyser.Views
             InitializeComponent();
             ViewModel = null;
             this.DataContext = ViewModel;
-            model = VM;
+            inrushViewModel = VM;
         }
 
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
             if (ViewModel == null)
             {
-                ViewModel = new InrushRecordViewModel(model);
+                ViewModel = new InrushRecordViewModel(inrushViewModel);
                 this.DataContext = ViewModel;
                 if (ViewModel.OptionType.Count > 0)
                 {
@@ -53,8 +53,7 @@ namespace Power_Quality_Analyser.Views
                 if (radioButton.IsChecked == true && ViewModel != null)
                 {
                     // The Content text ("RMS" or "PEAK") is the type key passed on.
-                    string s = radioButton.Content.ToString();
-                    ViewModel.checkTypeChange(s);
+                    ViewModel.checkTypeChange(radioButton.Content.ToString());
                     // Resetting to the first item redraws the data for the new type's first
                     // option.
                     listBox.SelectedIndex = 0;
