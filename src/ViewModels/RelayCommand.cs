@@ -1,38 +1,60 @@
 using System;
+using System.Windows.Input;
 
 namespace Power_Quality_Analyser.ViewModels
 {
     /// <summary>
-    /// 中继命令（泛型）,实现ICommand接口。
+    /// Each instance uses exactly one constructor, so only one execute delegate is set and the
+    /// other stays null.
     /// </summary>
-    /// <typeparam name="T"></typeparam>
-    public class RelayCommand<T> : System.Windows.Input.ICommand
+    public class RelayCommand : ICommand
     {
-        private readonly Action<T> _execute;
-        private readonly Func<T,bool> _canExecute;
+        private readonly Action _execute;       // 无参数版本
+        private readonly Action<object> _executeWithParam; // 带参数版本
+        private readonly Func<bool> _canExecute;          // 无参数验证
+        private readonly Func<object, bool> _canExecuteWithParam; // 带参数验证
 
-        public event EventHandler CanExecuteChanged
-        {
-            add => System.Windows.Input.CommandManager.RequerySuggested += value;
-            remove => System.Windows.Input.CommandManager.RequerySuggested -= value;
-        }
-
-        public RelayCommand(Action<T> execute, Func<T,bool> canExecute = null)
+        // 构造函数（无参数执行）
+        public RelayCommand(Action execute, Func<bool> canExecute = null)
         {
             _execute = execute ?? throw new ArgumentNullException(nameof(execute));
             _canExecute = canExecute;
         }
 
+        // 构造函数（带参数执行）
+        public RelayCommand(Action<object> execute, Func<object, bool> canExecute = null)
+        {
+            _executeWithParam = execute ?? throw new ArgumentNullException(nameof(execute));
+            _canExecuteWithParam = canExecute;
+        }
+
         public bool CanExecute(object parameter)
         {
-            // The parameter is cast to T. A wrong type throws InvalidCastException, and null
-            // throws when T is a value type. With no predicate the command is always executable.
-            return _canExecute == null || _canExecute((T)parameter);
+            // 优先调用无参数验证，若无则检查带参数版本
+            return _canExecute?.Invoke() ?? _canExecuteWithParam?.Invoke(parameter) ?? true;
         }
 
         public void Execute(object parameter)
         {
-            _execute((T)parameter);
+            // The parameterless action ignores the parameter.
+            if (_execute != null)
+                _execute(); // 执行无参数版本
+            else
+                _executeWithParam?.Invoke(parameter); // 执行带参数版本
+        }
+
+        public event EventHandler CanExecuteChanged
+        {
+            add => CommandManager.RequerySuggested += value;
+            remove => CommandManager.RequerySuggested -= value;
+        }
+
+        /// <summary>
+        /// The requery applies to every command listening on CommandManager, not just this one.
+        /// </summary>
+        public void RaiseCanExecuteChanged()
+        {
+            CommandManager.InvalidateRequerySuggested();
         }
     }
 }
