@@ -1021,7 +1021,7 @@ namespace Power_Quality_Analyser
         /// <param name="dis_str">显示字符串</param>
         private static void GetAunitdot(byte aprecision_no, float data, out string dis_str)
         {
-            int uinttype = 0;  // 单位类型,0 mA / 1 A / 2 kA
+            int intunit = UNIT_mA;  // 单位类型,0 mA / 1 A / 2 kA
             byte sign = 0;// 符号,0正 / 1负
 
             string unitstr;
@@ -1039,16 +1039,16 @@ namespace Power_Quality_Analyser
             {
                 if (aprecision_no < 1)
                 {
-                    uinttype = 0;
+                    intunit = UNIT_mA;
                 }
                 else if (aprecision_no < 4)
                 {
-                    uinttype = 1;
+                    intunit = UNIT_A;
                     newdata = newdata / 1000f;
                 }
                 else
                 {
-                    uinttype = 2;
+                    intunit = UNIT_KA;
                     newdata = newdata / 1000000f;
                 }
             }
@@ -1056,18 +1056,18 @@ namespace Power_Quality_Analyser
             {
                 if (aprecision_no < 4)
                 {
-                    uinttype = 1;
+                    intunit = UNIT_A;
                     newdata = newdata / 1000f;
                 }
                 else
                 {
-                    uinttype = 2;
+                    intunit = UNIT_KA;
                     newdata = newdata / 1000000f;
                 }
             }
             else if (newdata < 1000000000)
             {
-                uinttype = 2;
+                intunit = UNIT_KA;
                 newdata = newdata / 1000000f;
             }
             else
@@ -1075,12 +1075,12 @@ namespace Power_Quality_Analyser
                 // At 1e9 mA or more the out-of-range text is returned. The unit and value set
                 // after it have no effect.
                 dis_str = "OL K";
-                uinttype = 2;
+                intunit = UNIT_KA;
                 newdata = newdata / 1000000f;
                 return;
             }
             // 根据精度和单位来格式化数据
-            if (uinttype != 0)
+            if (intunit != UNIT_mA)
             {
                 // Digits shown per level once the value is in A or kA. Level 3 in A always shows a
                 // whole number, levels 5 and above drop to one decimal or none, and level 6 is
@@ -1124,7 +1124,7 @@ namespace Power_Quality_Analyser
                         }
                         break;
                     case 2:
-                        if (uinttype == 1)
+                        if (intunit == UNIT_A)
                         {
                             if (newdata < 100f)
                             {
@@ -1161,7 +1161,7 @@ namespace Power_Quality_Analyser
                         }
                         break;
                     case 3:
-                        if (uinttype == 1)
+                        if (intunit == UNIT_A)
                         {
                             dis_str = ToStringTruncate(newdata, 0);
                         }
@@ -1231,10 +1231,10 @@ namespace Power_Quality_Analyser
                 // 单位毫安
                 dis_str = ToStringTruncate(newdata, 0);
             }
-            switch (uinttype)
+            switch (intunit)
             {
-                case 0: unitstr = "m"; break;
-                case 1: unitstr = ""; break;
+                case UNIT_mA: unitstr = "m"; break;
+                case UNIT_A: unitstr = ""; break;
                 default: unitstr = "k"; break;
             }
             dis_str = dis_str + unitstr;
@@ -1286,7 +1286,7 @@ namespace Power_Quality_Analyser
             byte sign = 0;
             byte overflow_flag = 0, convert_times = 0;
             string str_unit;
-            intunit = 1;
+            intunit = UNIT_W;
             dis_str = "";
             if (data < 0f)
             {
@@ -1431,16 +1431,16 @@ namespace Power_Quality_Analyser
                 // method.
                 switch (intunit)
                 {
-                    case 0:
+                    case UNIT_mW:
                         str_unit = "m";
                         break;
-                    case 2:
+                    case UNIT_KW:
                         str_unit = "k";
                         break;
-                    case 3:
+                    case UNIT_LMW:
                         str_unit = "M";
                         break;
-                    case 4:
+                    case UNIT_GW:
                         str_unit = "G";
                         break;
                     default:
@@ -1507,7 +1507,7 @@ namespace Power_Quality_Analyser
         /// </summary>
         public static string TranVstring(float data)
         {
-            byte intunit = 0;
+            byte intunit = UNIT_V;
             byte signal = 0;
             string strunit = "", disp_str;
             float newdata = data;
@@ -1518,24 +1518,24 @@ namespace Power_Quality_Analyser
             }
             if (newdata < 1000f)
             {
-                intunit = 0;
+                intunit = UNIT_V;
             }
             else if (newdata < 1000000f)
             {
-                intunit = 1;
+                intunit = UNIT_KV;
                 strunit = "k";
                 newdata = newdata / 1000f;
             }
 
             else if (newdata < 1000000000f)
             {
-                intunit = 2;
+                intunit = UNIT_MV;
                 strunit = "M";
                 newdata = newdata / 1000000.0f;
             }
             else if (newdata < 1000000000000f)
             {
-                intunit = 3;
+                intunit = UNIT_GV;
                 strunit = "G";
                 newdata = newdata / 1000000000.0f;
             }
@@ -1545,7 +1545,7 @@ namespace Power_Quality_Analyser
             }
             if (newdata < 10)
             {
-                if (intunit == 0)
+                if (intunit == UNIT_V)
                 {
                     disp_str = ToStringTruncate(newdata, 2);
                 }
