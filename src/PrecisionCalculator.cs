@@ -123,7 +123,7 @@ namespace Power_Quality_Analyser
         //dis_precision数据
         public static float[] vratio_dif_precision_data = { 0.1f, 1.0f, 10.0f, 100.0f, 1000.0f, 10000.0f, 100000.0f, 1000000.0f, 10000000.0f };//电压，kv
         /// <summary>
-        /// Index is the current precision level 0 to 6, matching JudegAJPrecision's output range.
+        /// Index is the current precision level 0 to 6, matching JudgeAJPrecision's output range.
         /// </summary>
         public static float[] clamp_dif_precision_data = { 1.0f, 10.0f, 100.0f, 1000.0f, 10000.0f, 100000.0f, 1000000.0f };//电流
         /// <summary>
@@ -267,7 +267,7 @@ namespace Power_Quality_Analyser
                 {
                     // The ratio is multiplied by 1000 before dividing so that integer division
                     // keeps three decimals. For example, 10000 / 100 gives 100000, and
-                    // JudegVJPrecision maps that to 5.
+                    // JudgeVJPrecision maps that to 5.
                     ratio = one_vratio.ratio_p * 1000;
                     if (one_vratio.ratcal3_n == 0)
                     {
@@ -299,7 +299,7 @@ namespace Power_Quality_Analyser
                     }
                 }
                 // 判断精度
-                JudegVJPrecision(ratio, out result);
+                JudgeVJPrecision(ratio, out result);
                 // A single shared ratio gives the same precision on all four channels.
                 for (i = 0; i <= 3; i++)
                 {
@@ -356,7 +356,7 @@ namespace Power_Quality_Analyser
                     }
                 }
                 // The first star record sets the three phase channels.
-                JudegVJPrecision(ratio, out result);
+                JudgeVJPrecision(ratio, out result);
                 for (i = 0; i <= 2; i++)
                 {
                     v_precision[i] = result;
@@ -388,7 +388,7 @@ namespace Power_Quality_Analyser
                     }
                 }
                 // The second star record sets only channel 3.
-                JudegVJPrecision(ratio, out result);
+                JudgeVJPrecision(ratio, out result);
                 v_precision[3] = result;
             }
             else
@@ -441,7 +441,7 @@ namespace Power_Quality_Analyser
                         }
                     }
                     // 判断精度
-                    JudegVJPrecision(ratio, out result);
+                    JudgeVJPrecision(ratio, out result);
                     v_precision[i] = result;
                 }
             }
@@ -470,7 +470,7 @@ namespace Power_Quality_Analyser
         /// gives 3, while 1001 gives 4. Zero and negative values give 0, and anything above
         /// 10,000,000 gives 8.
         /// </summary>
-        private static void JudegVJPrecision(Int64 ratio, out byte precision)
+        private static void JudgeVJPrecision(Int64 ratio, out byte precision)
         {
             precision = 0;
             if (ratio <= 1)
@@ -519,9 +519,8 @@ namespace Power_Quality_Analyser
         {
             for (int i = 0; i <= 3; i++)
             {
-                byte precision = JudegAJPrecision(clamp_aratio[i].aratio_p / clamp_aratio[i].aratio_n,
-                                                   clamp_aratio[i].clamp_no);
-                g_a_precision[i] = precision;
+                g_a_precision[i] = JudgeAJPrecision(clamp_aratio[i].aratio_p / clamp_aratio[i].aratio_n,
+                                                     clamp_aratio[i].clamp_no);
             }
         }
 
@@ -531,7 +530,7 @@ namespace Power_Quality_Analyser
         /// <param name="ratio">电流比例</param>
         /// <param name="clamp_no">钳形电流表型号</param>
         /// <returns>电流精度等级</returns>
-        public static byte JudegAJPrecision(int ratio, byte clamp_no)
+        public static byte JudgeAJPrecision(int ratio, byte clamp_no)
         {
             byte precision = 0;  // 电流精度等级
             // 根据钳形电流表型号和电流比例判断电流精度
@@ -1254,9 +1253,8 @@ namespace Power_Quality_Analyser
         public static string PowerDataToStr(byte test_type, byte precision_no, float data, byte with_unit_flag = 0)
         {
             string disp_str;
-            float tmpdata = data;
             disp_str = "";
-            GetWunitdot(precision_no, tmpdata, out disp_str);
+            GetWunitdot(precision_no, data, out disp_str);
             if (with_unit_flag != 0)
             {
                 if (test_type == PARA_TYPE_W)
@@ -1494,7 +1492,7 @@ namespace Power_Quality_Analyser
                     return TranWHstring(data);
                 case PARA_TYPE_CUR_TIME:
                     // The raw value counts in units of 20/256. For example, 128 gives 10.0.
-                    return ((float)(data * 20) / 256).ToString("0.0");
+                    return (data * 20 / 256).ToString("0.0");
                 default:
                     return string.Empty;
             }
