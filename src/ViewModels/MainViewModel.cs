@@ -20,7 +20,7 @@ namespace Power_Quality_Analyser.ViewModels
     public class MainViewModel : ViewModelBase, ICleanable
     {
         //用于更新时间的计时器
-        private DispatcherTimer _timer1;
+        private DispatcherTimer _clockTimer;
         private string _windowTitle = "电能质量分析仪 V1.4";
         private string _currentTime = "";
         private string _statusMessage = "";
@@ -143,7 +143,7 @@ namespace Power_Quality_Analyser.ViewModels
             navigationViewModel = new NavigationViewModel(_serialPortService, this);
             TreeItems = navigationViewModel.NavigationItems;
             SelectedItem = navigationViewModel.SelectedItem;
-            navigationViewModel.PropertyChanged += FirstViewModel_PropertyChanged;
+            navigationViewModel.PropertyChanged += NavigationViewModel_PropertyChanged;
         }
         public bool w_oprate_flag = false;
         public bool reset_time_flag = false;  //校准时间
@@ -151,22 +151,22 @@ namespace Power_Quality_Analyser.ViewModels
         private void InitializeTimer()
         {
             // The port dialog can run again from the menu; the clock of the last run is stopped.
-            _timer1?.Stop();
-            _timer1 = new DispatcherTimer(DispatcherPriority.Render)
+            _clockTimer?.Stop();
+            _clockTimer = new DispatcherTimer(DispatcherPriority.Render)
             {
                 Interval = TimeSpan.FromSeconds(1)
             };
 
-            _timer1.Tick += OnTimer1Tick;
-            _timer1.Start();
+            _clockTimer.Tick += OnClockTimerTick;
+            _clockTimer.Start();
         }
 
-        private void OnTimer1Tick(object sender, EventArgs e)
+        private void OnClockTimerTick(object sender, EventArgs e)
         {
             UpdateTime();
         }
 
-        private void FirstViewModel_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        private void NavigationViewModel_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             // Mirrors the navigation model's selection. The inequality check stops the two
             // PropertyChanged handlers from feeding each other.
@@ -374,13 +374,13 @@ namespace Power_Quality_Analyser.ViewModels
         }
         public void OnWindowLoaded()
         {
-            ShowSimpleDialog();
+            ShowPortDialog();
         }
         /// <summary>
         /// Port dialog. It also runs again from the menu, so when already connected it tears down
         /// the old session first.
         /// </summary>
-        private void ShowSimpleDialog()
+        private void ShowPortDialog()
         {
             string[] ports = _serialPortService.GetPorts();
             // With no ports, only the clock runs. UpdateTime(0) makes the import prompt appear on
@@ -462,7 +462,7 @@ namespace Power_Quality_Analyser.ViewModels
                 if (_serialPortService.Connect(name, rate))
                 {
                     IsConnected = true;
-                    SendTestData();
+                    StartHandshake();
                 }
                 else { StatusMessage = "连接状态：连接失败"; }
             }
@@ -472,7 +472,7 @@ namespace Power_Quality_Analyser.ViewModels
             }
         }
         //建立握手
-        private void SendTestData()
+        private void StartHandshake()
         {
             if (!IsConnected)
             {
@@ -515,11 +515,11 @@ namespace Power_Quality_Analyser.ViewModels
                         string battery = string.Format("电池电量 {0} %", (Convert.ToInt32(data[18])));
                         lintype = Convert.ToInt32(data[20]);
                         // Wiring codes 0 to 3 have names; any other code shows "----".
-                        string line_wush = (Convert.ToInt32(data[20]) == 0) ? "三相5线" : ((Convert.ToInt32(data[20]) == 1) ? "三相4线" : ((Convert.ToInt32(data[20]) == 2) ? "三相3线" : (Convert.ToInt32(data[20]) == 3) ? "单相" : "----"));
+                        string wiringName = (Convert.ToInt32(data[20]) == 0) ? "三相5线" : ((Convert.ToInt32(data[20]) == 1) ? "三相4线" : ((Convert.ToInt32(data[20]) == 2) ? "三相3线" : (Convert.ToInt32(data[20]) == 3) ? "单相" : "----"));
                         TreeItems[2].Children[0].Name = "已连接到仪器";
                         // Status rows 0, 1, 2, 4 and 5 are filled here. Row 3 is left as it is.
                         TreeItems[2].Children[1].Name = $@"USB {_serialPortService.GetPortRate()}bps";
-                        TreeItems[2].Children[2].Name = line_wush;
+                        TreeItems[2].Children[2].Name = wiringName;
                         TreeItems[2].Children[4].Name = LocalTime;
                         TreeItems[2].Children[5].Name = battery;
                         foreach (var childItem in TreeItems[2].Children)
@@ -663,7 +663,7 @@ namespace Power_Quality_Analyser.ViewModels
                                 // Expected points per parameter = recorded seconds / interval. For
                                 // example, a 1-hour record at a 60 s interval gives 3600 / 60 =
                                 // 60.
-                                var tsTime = (int)(end - start).TotalSeconds / recordInterval;
+                                var pointsPerParam = (int)(end - start).TotalSeconds / recordInterval;
                                 TrendObjects.Add(new TrendRecord
                                 {
                                     No = i,
@@ -674,7 +674,7 @@ namespace Power_Quality_Analyser.ViewModels
                                     AllDots = totalPoints,
                                     ParamList = names,
                                     AllGroup = groupCount,
-                                    ParamsDots = tsTime,
+                                    ParamsDots = pointsPerParam,
                                     Xiebo0 = new XieBoInfo { Name = xieboName0, startCount = xieboStart0, endCount = xieboEnd0, IsSingle = xieboSingle0, GroupNum = xieboCount0 },
                                     Xiebo1 = new XieBoInfo { Name = xieboName1, startCount = xieboStart1, endCount = xieboEnd1, IsSingle = xieboSingle1, GroupNum = xieboCount1 },
                                     LineType = lintyp,
@@ -884,7 +884,7 @@ namespace Power_Quality_Analyser.ViewModels
                     MessageBox.Show("电能质量分析仪数据上传软件(CN) V1.4\r\n更新时间：2026/11/03\r\n如需帮助请联系我们!", "感谢使用本产品", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                     break;
                 case "port":
-                    ShowSimpleDialog();
+                    ShowPortDialog();
                     break;
                 default:
                     break;
@@ -1042,12 +1042,12 @@ namespace Power_Quality_Analyser.ViewModels
         public void Dispose()
         {
             DataService.ClearFolderKeepStructure();
-            if (_timer1 != null)
+            if (_clockTimer != null)
             {
-                _timer1.Stop(); _timer1.Tick -= OnTimer1Tick; _timer1 = null;
+                _clockTimer.Stop(); _clockTimer.Tick -= OnClockTimerTick; _clockTimer = null;
             }
             _timer?.Change(-1, -1); _timer?.Dispose(); _timer = null;
-            navigationViewModel.PropertyChanged -= FirstViewModel_PropertyChanged;
+            navigationViewModel.PropertyChanged -= NavigationViewModel_PropertyChanged;
             _serialPortService.DataReceived -= OnDataReceived; _serialPortService.Disconnect();
             Cleanup();
         }
@@ -1062,8 +1062,8 @@ namespace Power_Quality_Analyser.ViewModels
                                              Convert.ToInt32(data[4]), Convert.ToInt32(data[5]));
             string battery = string.Format("电池电量 {0} %", (Convert.ToInt32(data[17])));
             lintype = Convert.ToInt32(data[19]);
-            string line_wush = (Convert.ToInt32(data[19]) == 0) ? "三相5线" : ((Convert.ToInt32(data[19]) == 1) ? "三相4线" : ((Convert.ToInt32(data[19]) == 2) ? "三相3线" : (Convert.ToInt32(data[19]) == 3) ? "单相" : "----"));
-            TreeItems[2].Children[2].Name = line_wush;
+            string wiringName = (Convert.ToInt32(data[19]) == 0) ? "三相5线" : ((Convert.ToInt32(data[19]) == 1) ? "三相4线" : ((Convert.ToInt32(data[19]) == 2) ? "三相3线" : (Convert.ToInt32(data[19]) == 3) ? "单相" : "----"));
+            TreeItems[2].Children[2].Name = wiringName;
             TreeItems[2].Children[4].Name = LocalTime; TreeItems[2].Children[5].Name = battery;
         }
         public void Close()
