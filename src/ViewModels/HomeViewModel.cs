@@ -12,7 +12,7 @@ namespace Power_Quality_Analyser.ViewModels
 
         private string _second = "5.0";
         public MainViewModel? mainViewModel;
-        private Timer? t;
+        private Timer? _countdownTimer;
         public HomeViewModel(ISerialPortService serialPortService, MainViewModel mainViewModel)
         {
             _serialPortService = serialPortService;
@@ -43,12 +43,12 @@ namespace Power_Quality_Analyser.ViewModels
             {
                 LoadingVisible = Visibility.Visible;
                 // A new start packet stops the running countdown and starts again from "5.0".
-                t?.Change(Timeout.Infinite, Timeout.Infinite);
-                t?.Dispose();
+                _countdownTimer?.Change(Timeout.Infinite, Timeout.Infinite);
+                _countdownTimer?.Dispose();
                 Second = "5.0";
                 // Timer callbacks run on a thread-pool thread; the first tick comes after 1000 ms,
                 // then one every 500 ms.
-                t = new Timer(s =>
+                _countdownTimer = new Timer(s =>
                 {
                     if (float.Parse(Second) != 0)
                     {
@@ -63,18 +63,18 @@ namespace Power_Quality_Analyser.ViewModels
                             LoadingVisible = Visibility.Collapsed;
                             // Stopping the schedule before Dispose keeps further ticks from being
                             // queued.
-                            t.Change(Timeout.Infinite, Timeout.Infinite);
-                            t.Dispose();
-                            t = null;
+                            _countdownTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                            _countdownTimer.Dispose();
+                            _countdownTimer = null;
                             return;
                         } 
                     }
                     else
                     {
                         LoadingVisible = Visibility.Collapsed;
-                        t.Change(Timeout.Infinite, Timeout.Infinite);
-                        t.Dispose();
-                        t = null;
+                        _countdownTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                        _countdownTimer.Dispose();
+                        _countdownTimer = null;
                     }
                 }, null, 1000,500);
 
@@ -89,8 +89,8 @@ namespace Power_Quality_Analyser.ViewModels
             }
 
             // 停止并释放计时器
-            t?.Change(Timeout.Infinite, Timeout.Infinite);
-            t?.Dispose();
+            _countdownTimer?.Change(Timeout.Infinite, Timeout.Infinite);
+            _countdownTimer?.Dispose();
         }
 
         /// <summary>
@@ -110,9 +110,9 @@ namespace Power_Quality_Analyser.ViewModels
 
             // Unlike Dispose, Cleanup also drops the service, main view model and timer
             // references.
-            t?.Change(Timeout.Infinite, Timeout.Infinite);
-            t?.Dispose();
-            t = null;
+            _countdownTimer?.Change(Timeout.Infinite, Timeout.Infinite);
+            _countdownTimer?.Dispose();
+            _countdownTimer = null;
         }
     }
 }

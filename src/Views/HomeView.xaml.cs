@@ -7,14 +7,14 @@ namespace Power_Quality_Analyser.Views
     public partial class HomeView : UserControl
     {
         public HomeViewModel ViewModel { get; set; }
-        private ISerialPortService _serialPortService1;
+        private ISerialPortService _serialPortService;
         private MainViewModel _mainViewModel;
         public HomeView(ISerialPortService serialPortService, MainViewModel viewModel)
         {
             // The view model stays null until load, so bindings see no data context before the
             // control is shown.
             InitializeComponent();
-            _serialPortService1 = serialPortService;
+            _serialPortService = serialPortService;
             _mainViewModel = viewModel;
             ViewModel = null;
             this.DataContext = ViewModel;
@@ -25,7 +25,7 @@ namespace Power_Quality_Analyser.Views
             if (ViewModel == null)
             {
                 // 创建ViewModel
-                ViewModel = new HomeViewModel(_serialPortService1!, _mainViewModel);
+                ViewModel = new HomeViewModel(_serialPortService!, _mainViewModel);
 
                 this.DataContext = ViewModel;
             }
