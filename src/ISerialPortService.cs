@@ -55,7 +55,7 @@ namespace Power_Quality_Analyser
         /// <summary>
         /// 重设接受缓冲区大小
         /// </summary>
-        void ResetBufferLength(int num);
+        void ResetBufferLength(int kilobytes);
 
         /// <summary>
         /// 获得缓冲区大小

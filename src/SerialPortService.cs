@@ -235,7 +235,7 @@ namespace Power_Quality_Analyser
                     {
                         // 提取数据部分（从长度字段之后开始）
                         byte[] dataPayload = new byte[contentLength];
-                        Array.Copy(frameData, 6, dataPayload, 0, contentLength);
+                        Array.Copy(frameData, HeaderSize + LengthFieldSize, dataPayload, 0, contentLength);
                         DataReceived?.Invoke(this, dataPayload);
                         foundFrame = true;
                     }
@@ -303,10 +303,9 @@ namespace Power_Quality_Analyser
         /// <summary>
         /// The value is in KB: 48 gives 49152. The receive array keeps its allocated size.
         /// </summary>
-        public void ResetBufferLength(int num)
+        public void ResetBufferLength(int kilobytes)
         {
-            int newLength = num * 1024;
-            _bufferLength = newLength;
+            _bufferLength = kilobytes * 1024;
         }
         public int GetBufferLength()
         {
