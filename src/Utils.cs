@@ -229,9 +229,8 @@ namespace Power_Quality_Analyser
             return result;
         }
         /// <summary>
-        /// The variable names are swapped. `blue` holds the top 5 bits (red in RGB565) and lands at
-        /// offset 2, the Bgra32 red slot. `red` holds the low 5 bits and lands at offset 0. For
-        /// example, 0xF800 gives pure red 0xF8.
+        /// The top 5 bits (red in RGB565) land at offset 2, the Bgra32 red slot, and the low 5 bits
+        /// (blue) at offset 0. For example, 0xF800 gives pure red 0xF8.
         /// </summary>
         public static BitmapSource CreateColorImageFromRGB565(ushort[] pixelData, int width, int height)
         {
@@ -243,19 +242,19 @@ namespace Power_Quality_Analyser
                 ushort rgb565 = pixelData[i];
 
                 // 从 RGB565 提取各个分量
-                byte blue = (byte)((rgb565 & 0xF800) >> 8);  // 这是红色
+                byte red = (byte)((rgb565 & 0xF800) >> 8);  // 这是红色
                 // Values are only shifted, not scaled. Full green 0x07E0 gives 0xFC and full red
                 // gives 0xF8, never 0xFF.
                 byte green = (byte)((rgb565 & 0x07E0) >> 3); // 绿色
-                byte red = (byte)((rgb565 & 0x001F) << 3);   // 这是蓝色
+                byte blue = (byte)((rgb565 & 0x001F) << 3);   // 这是蓝色
 
                 // 计算字节数组中的位置（每个像素4字节：BGRA）
                 int byteIndex = i * 4;
 
                 // Bgra32 格式的顺序是 Blue, Green, Red, Alpha
-                pixelBytes[byteIndex] = red;     // Blue
+                pixelBytes[byteIndex] = blue;     // Blue
                 pixelBytes[byteIndex + 1] = green;  // Green
-                pixelBytes[byteIndex + 2] = blue;    // Red
+                pixelBytes[byteIndex + 2] = red;    // Red
                 pixelBytes[byteIndex + 3] = 255;    // Alpha (完全不透明)
             }
 
@@ -285,11 +284,11 @@ namespace Power_Quality_Analyser
             // 使用彩色版本方法
             return CreateColorImageFromRGB565(pixelData, width, height);
         }
-        public static List<string> JsonToListString(JsonElement jString)
+        public static List<string> JsonToListString(JsonElement json)
         {
             List<string> list = new List<string>();
             // 遍历数组
-            foreach (JsonElement element in jString.EnumerateArray())
+            foreach (JsonElement element in json.EnumerateArray())
             {
                 // GetString throws on a non-string element and returns null for a JSON null.
                 string value = element.GetString();
@@ -297,20 +296,20 @@ namespace Power_Quality_Analyser
             }
             return list;
         }
-        public static float[] JsonToFloatArray(JsonElement jString)
+        public static float[] JsonToFloatArray(JsonElement json)
         {
-            int len = jString.GetArrayLength();
+            int len = json.GetArrayLength();
             float[] array = new float[len];
             for (int i = 0; i < len; i++)
             {
-                array[i] = (float)jString[i].GetSingle();
+                array[i] = json[i].GetSingle();
             }
             return array;
         }
-        public static Dictionary<string, float> JsonToDictionaryF(JsonElement jString)
+        public static Dictionary<string, float> JsonToDictionaryF(JsonElement json)
         {
             Dictionary<string, float> dict = new Dictionary<string, float>();
-            foreach (JsonProperty element in jString.EnumerateObject())
+            foreach (JsonProperty element in json.EnumerateObject())
             {
                 string name = element.Name;
                 JsonElement value = element.Value;
@@ -328,18 +327,18 @@ namespace Power_Quality_Analyser
         public static string ToStringTruncate(float value, int decimalPlaces)
         {
             float multiplier = (float)Math.Pow(10, decimalPlaces);
-            bool sign = value >= 0;
-            if (!sign)
+            bool nonNegative = value >= 0;
+            if (!nonNegative)
             {
                 value = -value;
             }
-            float dd = (float)Math.Truncate(value * multiplier) / multiplier;
-            if (!sign)
+            float truncated = (float)Math.Truncate(value * multiplier) / multiplier;
+            if (!nonNegative)
             {
-                dd = -dd; 
+                truncated = -truncated; 
             }
             string format = "F" + decimalPlaces;
-            return dd.ToString(format);
+            return truncated.ToString(format);
         }
         /// <summary>
         /// NaN and ±Infinity are skipped. For example, { NaN, 3, -1 } gives (-1, 3). Throws when
