@@ -16,22 +16,22 @@ namespace Power_Quality_Analyser
         {
             // Start value 0xFFFF with the reflected polynomial 0xA001 (the Modbus CRC-16). It
             // covers data[begin .. Length−3] so the result fits in the last two bytes.
-            ushort Crc = 0xffff;
+            ushort crc = 0xffff;
             for (int i = begin; i < data.Length - 2; i++)
             {
-                Crc = (ushort)(Crc ^ data[i]);
+                crc = (ushort)(crc ^ data[i]);
                 for (int j = 0; j < 8; j++)
                 {
-                    if ((Crc & 1) != 0)
-                        Crc = (ushort)((Crc >> 1) ^ 0xA001);
+                    if ((crc & 1) != 0)
+                        crc = (ushort)((crc >> 1) ^ 0xA001);
                     else
-                        Crc = (ushort)(Crc >> 1);
+                        crc = (ushort)(crc >> 1);
                 }
             }
-            byte ActuallyCheck_LowByte = (byte)(Crc & 0xFF);
-            byte ActuallyCheck_HighByte = (byte)((Crc >> 8) & 0xff);
+            byte lowByte = (byte)(crc & 0xFF);
+            byte highByte = (byte)((crc >> 8) & 0xff);
             // Low byte first, matching the order SendData and CheckedCRC use.
-            return new byte[] { ActuallyCheck_LowByte, ActuallyCheck_HighByte };
+            return new byte[] { lowByte, highByte };
 
         }
 
