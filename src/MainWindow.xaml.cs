@@ -55,7 +55,6 @@ namespace Power_Quality_Analyser
         /// <param name="e">事件参数</param>
         private void NavigationTree_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
         {
-            var treeView = sender as TreeView;
             if (e.NewValue != null)
             {
                 var item = e.NewValue as TreeItem;

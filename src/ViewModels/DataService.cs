@@ -134,8 +134,7 @@ namespace Power_Quality_Analyser.ViewModels
                 using (FileStream fileStream = File.OpenRead(openFileDialog.FileName))
                 {
                     // 反序列化原格式数据
-                    LoadData loadData = MessagePackSerializer.Deserialize<LoadData>(fileStream, _options);
-                    return loadData;
+                    return MessagePackSerializer.Deserialize<LoadData>(fileStream, _options);
                 }
 
             }
@@ -243,8 +242,7 @@ namespace Power_Quality_Analyser.ViewModels
                     using (FileStream fileStream = File.OpenRead(fullPath))
                     {
                         // 反序列化原格式数据
-                        LoadData loadData = MessagePackSerializer.Deserialize<LoadData>(fileStream, _options);
-                        return loadData;
+                        return MessagePackSerializer.Deserialize<LoadData>(fileStream, _options);
                     }
                 }
                 // A missing file and a read failure both give null, with no message.
