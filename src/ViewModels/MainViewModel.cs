@@ -10,6 +10,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
@@ -223,7 +224,7 @@ namespace Power_Quality_Analyser.ViewModels
             }
             else if (maxResponseTime < 0)
             {
-                _timer.Change(-1, -1); t_interval = -1;
+                _timer.Change(Timeout.Infinite, Timeout.Infinite); t_interval = Timeout.Infinite;
             }
         }
         /// <summary>
@@ -269,7 +270,7 @@ namespace Power_Quality_Analyser.ViewModels
                             StatusMessage = "打开已存测试数据";
                             // Choosing import stops polling and keeps NoHandshake set, so live
                             // views do not start requesting data.
-                            _timer.Change(-1, -1); t_interval = -1;
+                            _timer.Change(Timeout.Infinite, Timeout.Infinite); t_interval = Timeout.Infinite;
                             NoHandshake = true; IsSelectImport = true;
                         }
                         else { IsSelectImport = false; }
@@ -292,7 +293,7 @@ namespace Power_Quality_Analyser.ViewModels
                 if (LoadingOver && isGetInfo)
                 {
                     isGetInfo = false; _dataToSend = null;
-                    _timer.Change(-1, -1); t_interval = -1;
+                    _timer.Change(Timeout.Infinite, Timeout.Infinite); t_interval = Timeout.Infinite;
                     System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                     {
                         navigationViewModel.NavigateTo(TreeItems[0].Children[1]);
@@ -1046,7 +1047,7 @@ namespace Power_Quality_Analyser.ViewModels
             {
                 _clockTimer.Stop(); _clockTimer.Tick -= OnClockTimerTick; _clockTimer = null;
             }
-            _timer?.Change(-1, -1); _timer?.Dispose(); _timer = null;
+            _timer?.Change(Timeout.Infinite, Timeout.Infinite); _timer?.Dispose(); _timer = null;
             navigationViewModel.PropertyChanged -= NavigationViewModel_PropertyChanged;
             _serialPortService.DataReceived -= OnDataReceived; _serialPortService.Disconnect();
             Cleanup();
