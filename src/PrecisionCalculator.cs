@@ -746,7 +746,7 @@ namespace Power_Quality_Analyser
             int sign = 0;       // 符号
             int overflow_flag = 0;  // 溢出标志
             string unitstr = "";    // 单位字符串
-            int convert_times = 0;  // 转换次数
+            int in_start_unit = 0;  // 未换单位标志
             float newdata = data;   // 数据
 
             // 处理负数,转为正数
@@ -790,12 +790,12 @@ namespace Power_Quality_Analyser
                     newdata = newdata / 1000000000;
                     break;
             }
-            // convert_times is set only when the value already fits below 1000 in the starting
+            // in_start_unit is set only when the value already fits below 1000 in the starting
             // unit. Only then do the level-specific decimal rules apply. Values that were moved up
             // use the plain magnitude rules further down.
             if (newdata < 1000)
             {
-                convert_times = 1;
+                in_start_unit = 1;
             }
             else if (newdata < 1000000)
             {
@@ -850,7 +850,7 @@ namespace Power_Quality_Analyser
             }
             else
             {
-                if (convert_times != 0)
+                if (in_start_unit != 0)
                 {
                     // Levels 1, 4 and 7 always show whole numbers. Levels 0, 3 and 6 show one
                     // decimal below 10 in a scaled unit, while plain volts below 10 always get two
@@ -1282,7 +1282,7 @@ namespace Power_Quality_Analyser
         {
             int intunit;
             byte sign = 0;
-            byte overflow_flag = 0, convert_times = 0;
+            byte overflow_flag = 0, in_start_unit = 0;
             string str_unit;
             intunit = UNIT_W;
             dis_str = "";
@@ -1317,7 +1317,7 @@ namespace Power_Quality_Analyser
             }
             if (data < 1000f)
             {
-                convert_times = 1;
+                in_start_unit = 1;
             }
             else if (data < 1000000f)
             {
@@ -1371,7 +1371,7 @@ namespace Power_Quality_Analyser
             {
                 // Values moved up a unit, and level 0, use the magnitude rules: three decimals
                 // below 10, then two, then one.
-                if (convert_times == 0 || powprecision_no == 0)
+                if (in_start_unit == 0 || powprecision_no == 0)
                 {
                     if (data < 10)
                     {
