@@ -149,7 +149,7 @@ namespace Power_Quality_Analyser.ViewModels
         public bool w_oprate_flag = false;
         public bool reset_time_flag = false;  //校准时间
 
-        private void InitializeTimer()
+        private void StartClockTimer()
         {
             // The port dialog can run again from the menu; the clock of the last run is stopped.
             _clockTimer?.Stop();
@@ -210,9 +210,9 @@ namespace Power_Quality_Analyser.ViewModels
         }
         /// <summary>
         /// dataToSend set to null keeps the current packet. maxResponseTime &gt; 0 reschedules the
-        /// timer with a dutTime delay, &lt; 0 (the default) stops it, and 0 leaves the timer as it is.
+        /// timer with a dueTime delay, &lt; 0 (the default) stops it, and 0 leaves the timer as it is.
         /// </summary>
-        public void otherViewChangeSend(byte[] dataToSend = null, int maxResponseTime = -1, int dutTime = 10)
+        public void otherViewChangeSend(byte[] dataToSend = null, int maxResponseTime = -1, int dueTime = 10)
         {
             if (dataToSend != null)
             {
@@ -220,7 +220,7 @@ namespace Power_Quality_Analyser.ViewModels
             }
             if (maxResponseTime > 0)
             {
-                _timer.Change(dutTime, maxResponseTime); t_interval = maxResponseTime;
+                _timer.Change(dueTime, maxResponseTime); t_interval = maxResponseTime;
             }
             else if (maxResponseTime < 0)
             {
@@ -228,18 +228,18 @@ namespace Power_Quality_Analyser.ViewModels
             }
         }
         /// <summary>
-        /// An empty CurrentTime marks the start of a wait. If no handshake has happened after t
-        /// seconds, the import prompt is shown once. Setting beginTime to MinValue stops it from
-        /// being shown again until the next connection attempt.
+        /// An empty CurrentTime marks the start of a wait. If no handshake has happened after
+        /// promptDelaySeconds, the import prompt is shown once. Setting beginTime to MinValue stops
+        /// it from being shown again until the next connection attempt.
         /// </summary>
-        private void UpdateTime(int t = 4)
+        private void UpdateTime(int promptDelaySeconds = 4)
         {
             if (string.IsNullOrEmpty(CurrentTime))
             {
                 beginTime = DateTime.Now;
             }
             CurrentTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-            if (Math.Floor((DateTime.Now - beginTime).TotalSeconds) >= t && beginTime != DateTime.MinValue && ShowSelect == true)
+            if (Math.Floor((DateTime.Now - beginTime).TotalSeconds) >= promptDelaySeconds && beginTime != DateTime.MinValue && ShowSelect == true)
             {
                 beginTime = DateTime.MinValue; ShowSelect = false; SelectWindowAsync();
             }
@@ -390,7 +390,7 @@ namespace Power_Quality_Analyser.ViewModels
             {
                 System.Windows.MessageBox.Show("未找到串口！");
                 ShowSelect = true; CurrentTime = string.Empty;
-                InitializeTimer();
+                StartClockTimer();
                 UpdateTime(0);
                 return;
             }
@@ -439,7 +439,7 @@ namespace Power_Quality_Analyser.ViewModels
                 {
                     _serialPortService.ResetBufferLength(newbufferlen);
                 }
-                InitializeTimer();
+                StartClockTimer();
                 UpdateTime();
                 // Polling starts 500 ms after confirmation. The handshake packet is set only once
                 // Connect succeeds.
@@ -450,7 +450,7 @@ namespace Power_Quality_Analyser.ViewModels
             {
                 // When cancelled without a connection, the clock still starts and the import
                 // prompt comes up on the first tick.
-                if (!_serialPortService.IsConnected) { ShowSelect = true; CurrentTime = string.Empty; InitializeTimer(); UpdateTime(0); }
+                if (!_serialPortService.IsConnected) { ShowSelect = true; CurrentTime = string.Empty; StartClockTimer(); UpdateTime(0); }
             }
         }
         //连接仪器
