@@ -697,8 +697,8 @@ namespace Power_Quality_Analyser.ViewModels
                                     , Convert.ToInt32(data[i * 28 + 13]), Convert.ToInt32(data[i * 28 + 14])
                                     , Convert.ToInt32(data[i * 28 + 15]));
                                 int lintyp = Convert.ToInt32(data[i * 28 + 16]);   // 0  1  2
-                                byte[] apre1 = new byte[4] { data[i * 28 + 17], data[i * 28 + 18], data[i * 28 + 19], data[i * 28 + 20] };
-                                byte[] vpre1 = new byte[4] { data[i * 28 + 21], data[i * 28 + 22], data[i * 28 + 23], data[i * 28 + 24] };
+                                byte[] apre = new byte[4] { data[i * 28 + 17], data[i * 28 + 18], data[i * 28 + 19], data[i * 28 + 20] };
+                                byte[] vpre = new byte[4] { data[i * 28 + 21], data[i * 28 + 22], data[i * 28 + 23], data[i * 28 + 24] };
                                 int filterData = Convert.ToInt32(data[i * 28 + 25]);
                                 // The frequency float is read with BitConverter, which uses the
                                 // machine's byte order, while the counts above are assembled
@@ -710,8 +710,8 @@ namespace Power_Quality_Analyser.ViewModels
                                     FileName = fileName,
                                     Time = tranTime,
                                     LineType = lintyp,
-                                    a_precision = apre1,
-                                    v_precision = vpre1,
+                                    a_precision = apre,
+                                    v_precision = vpre,
                                     filter = filterData,
                                     freq = freq
                                 });
