@@ -123,7 +123,7 @@ namespace Power_Quality_Analyser
         //dis_precision数据
         public static float[] vratio_dif_precision_data = { 0.1f, 1.0f, 10.0f, 100.0f, 1000.0f, 10000.0f, 100000.0f, 1000000.0f, 10000000.0f };//电压，kv
         /// <summary>
-        /// Index is the current precision level 0 to 6, matching JudegAJPrecision's output range.
+        /// Index is the current precision level 0 to 6, matching JudgeAJPrecision's output range.
         /// </summary>
         public static float[] clamp_dif_precision_data = { 1.0f, 10.0f, 100.0f, 1000.0f, 10000.0f, 100000.0f, 1000000.0f };//电流
         /// <summary>
@@ -267,7 +267,7 @@ namespace Power_Quality_Analyser
                 {
                     // The ratio is multiplied by 1000 before dividing so that integer division
                     // keeps three decimals. For example, 10000 / 100 gives 100000, and
-                    // JudegVJPrecision maps that to 5.
+                    // JudgeVJPrecision maps that to 5.
                     ratio = one_vratio.ratio_p * 1000;
                     if (one_vratio.ratcal3_n == 0)
                     {
@@ -299,7 +299,7 @@ namespace Power_Quality_Analyser
                     }
                 }
                 // 判断精度
-                JudegVJPrecision(ratio, out result);
+                JudgeVJPrecision(ratio, out result);
                 // A single shared ratio gives the same precision on all four channels.
                 for (i = 0; i <= 3; i++)
                 {
@@ -356,7 +356,7 @@ namespace Power_Quality_Analyser
                     }
                 }
                 // The first star record sets the three phase channels.
-                JudegVJPrecision(ratio, out result);
+                JudgeVJPrecision(ratio, out result);
                 for (i = 0; i <= 2; i++)
                 {
                     v_precision[i] = result;
@@ -388,7 +388,7 @@ namespace Power_Quality_Analyser
                     }
                 }
                 // The second star record sets only channel 3.
-                JudegVJPrecision(ratio, out result);
+                JudgeVJPrecision(ratio, out result);
                 v_precision[3] = result;
             }
             else
@@ -441,7 +441,7 @@ namespace Power_Quality_Analyser
                         }
                     }
                     // 判断精度
-                    JudegVJPrecision(ratio, out result);
+                    JudgeVJPrecision(ratio, out result);
                     v_precision[i] = result;
                 }
             }
@@ -470,7 +470,7 @@ namespace Power_Quality_Analyser
         /// gives 3, while 1001 gives 4. Zero and negative values give 0, and anything above
         /// 10,000,000 gives 8.
         /// </summary>
-        private static void JudegVJPrecision(Int64 ratio, out byte precision)
+        private static void JudgeVJPrecision(Int64 ratio, out byte precision)
         {
             precision = 0;
             if (ratio <= 1)
@@ -519,9 +519,8 @@ namespace Power_Quality_Analyser
         {
             for (int i = 0; i <= 3; i++)
             {
-                byte precision = JudegAJPrecision(clamp_aratio[i].aratio_p / clamp_aratio[i].aratio_n,
-                                                   clamp_aratio[i].clamp_no);
-                g_a_precision[i] = precision;
+                g_a_precision[i] = JudgeAJPrecision(clamp_aratio[i].aratio_p / clamp_aratio[i].aratio_n,
+                                                     clamp_aratio[i].clamp_no);
             }
         }
 
@@ -531,7 +530,7 @@ namespace Power_Quality_Analyser
         /// <param name="ratio">电流比例</param>
         /// <param name="clamp_no">钳形电流表型号</param>
         /// <returns>电流精度等级</returns>
-        public static byte JudegAJPrecision(int ratio, byte clamp_no)
+        public static byte JudgeAJPrecision(int ratio, byte clamp_no)
         {
             byte precision = 0;  // 电流精度等级
             // 根据钳形电流表型号和电流比例判断电流精度
@@ -747,7 +746,7 @@ namespace Power_Quality_Analyser
             int sign = 0;       // 符号
             int overflow_flag = 0;  // 溢出标志
             string unitstr = "";    // 单位字符串
-            int convert_times = 0;  // 转换次数
+            int in_start_unit = 0;  // 未换单位标志
             float newdata = data;   // 数据
 
             // 处理负数,转为正数
@@ -791,12 +790,12 @@ namespace Power_Quality_Analyser
                     newdata = newdata / 1000000000;
                     break;
             }
-            // convert_times is set only when the value already fits below 1000 in the starting
+            // in_start_unit is set only when the value already fits below 1000 in the starting
             // unit. Only then do the level-specific decimal rules apply. Values that were moved up
             // use the plain magnitude rules further down.
             if (newdata < 1000)
             {
-                convert_times = 1;
+                in_start_unit = 1;
             }
             else if (newdata < 1000000)
             {
@@ -851,7 +850,7 @@ namespace Power_Quality_Analyser
             }
             else
             {
-                if (convert_times != 0)
+                if (in_start_unit != 0)
                 {
                     // Levels 1, 4 and 7 always show whole numbers. Levels 0, 3 and 6 show one
                     // decimal below 10 in a scaled unit, while plain volts below 10 always get two
@@ -1021,7 +1020,7 @@ namespace Power_Quality_Analyser
         /// <param name="dis_str">显示字符串</param>
         private static void GetAunitdot(byte aprecision_no, float data, out string dis_str)
         {
-            int uinttype = 0;  // 单位类型,0 mA / 1 A / 2 kA
+            int intunit = UNIT_mA;  // 单位类型,0 mA / 1 A / 2 kA
             byte sign = 0;// 符号,0正 / 1负
 
             string unitstr;
@@ -1039,16 +1038,16 @@ namespace Power_Quality_Analyser
             {
                 if (aprecision_no < 1)
                 {
-                    uinttype = 0;
+                    intunit = UNIT_mA;
                 }
                 else if (aprecision_no < 4)
                 {
-                    uinttype = 1;
+                    intunit = UNIT_A;
                     newdata = newdata / 1000f;
                 }
                 else
                 {
-                    uinttype = 2;
+                    intunit = UNIT_KA;
                     newdata = newdata / 1000000f;
                 }
             }
@@ -1056,18 +1055,18 @@ namespace Power_Quality_Analyser
             {
                 if (aprecision_no < 4)
                 {
-                    uinttype = 1;
+                    intunit = UNIT_A;
                     newdata = newdata / 1000f;
                 }
                 else
                 {
-                    uinttype = 2;
+                    intunit = UNIT_KA;
                     newdata = newdata / 1000000f;
                 }
             }
             else if (newdata < 1000000000)
             {
-                uinttype = 2;
+                intunit = UNIT_KA;
                 newdata = newdata / 1000000f;
             }
             else
@@ -1075,12 +1074,12 @@ namespace Power_Quality_Analyser
                 // At 1e9 mA or more the out-of-range text is returned. The unit and value set
                 // after it have no effect.
                 dis_str = "OL K";
-                uinttype = 2;
+                intunit = UNIT_KA;
                 newdata = newdata / 1000000f;
                 return;
             }
             // 根据精度和单位来格式化数据
-            if (uinttype != 0)
+            if (intunit != UNIT_mA)
             {
                 // Digits shown per level once the value is in A or kA. Level 3 in A always shows a
                 // whole number, levels 5 and above drop to one decimal or none, and level 6 is
@@ -1124,7 +1123,7 @@ namespace Power_Quality_Analyser
                         }
                         break;
                     case 2:
-                        if (uinttype == 1)
+                        if (intunit == UNIT_A)
                         {
                             if (newdata < 100f)
                             {
@@ -1161,7 +1160,7 @@ namespace Power_Quality_Analyser
                         }
                         break;
                     case 3:
-                        if (uinttype == 1)
+                        if (intunit == UNIT_A)
                         {
                             dis_str = ToStringTruncate(newdata, 0);
                         }
@@ -1231,10 +1230,10 @@ namespace Power_Quality_Analyser
                 // 单位毫安
                 dis_str = ToStringTruncate(newdata, 0);
             }
-            switch (uinttype)
+            switch (intunit)
             {
-                case 0: unitstr = "m"; break;
-                case 1: unitstr = ""; break;
+                case UNIT_mA: unitstr = "m"; break;
+                case UNIT_A: unitstr = ""; break;
                 default: unitstr = "k"; break;
             }
             dis_str = dis_str + unitstr;
@@ -1254,9 +1253,8 @@ namespace Power_Quality_Analyser
         public static string PowerDataToStr(byte test_type, byte precision_no, float data, byte with_unit_flag = 0)
         {
             string disp_str;
-            float tmpdata = data;
             disp_str = "";
-            GetWunitdot(precision_no, tmpdata, out disp_str);
+            GetWunitdot(precision_no, data, out disp_str);
             if (with_unit_flag != 0)
             {
                 if (test_type == PARA_TYPE_W)
@@ -1284,9 +1282,9 @@ namespace Power_Quality_Analyser
         {
             int intunit;
             byte sign = 0;
-            byte overflow_flag = 0, convert_times = 0;
+            byte overflow_flag = 0, in_start_unit = 0;
             string str_unit;
-            intunit = 1;
+            intunit = UNIT_W;
             dis_str = "";
             if (data < 0f)
             {
@@ -1319,7 +1317,7 @@ namespace Power_Quality_Analyser
             }
             if (data < 1000f)
             {
-                convert_times = 1;
+                in_start_unit = 1;
             }
             else if (data < 1000000f)
             {
@@ -1373,7 +1371,7 @@ namespace Power_Quality_Analyser
             {
                 // Values moved up a unit, and level 0, use the magnitude rules: three decimals
                 // below 10, then two, then one.
-                if (convert_times == 0 || powprecision_no == 0)
+                if (in_start_unit == 0 || powprecision_no == 0)
                 {
                     if (data < 10)
                     {
@@ -1431,16 +1429,16 @@ namespace Power_Quality_Analyser
                 // method.
                 switch (intunit)
                 {
-                    case 0:
+                    case UNIT_mW:
                         str_unit = "m";
                         break;
-                    case 2:
+                    case UNIT_KW:
                         str_unit = "k";
                         break;
-                    case 3:
+                    case UNIT_LMW:
                         str_unit = "M";
                         break;
-                    case 4:
+                    case UNIT_GW:
                         str_unit = "G";
                         break;
                     default:
@@ -1494,7 +1492,7 @@ namespace Power_Quality_Analyser
                     return TranWHstring(data);
                 case PARA_TYPE_CUR_TIME:
                     // The raw value counts in units of 20/256. For example, 128 gives 10.0.
-                    return ((float)(data * 20) / 256).ToString("0.0");
+                    return (data * 20 / 256).ToString("0.0");
                 default:
                     return string.Empty;
             }
@@ -1507,7 +1505,7 @@ namespace Power_Quality_Analyser
         /// </summary>
         public static string TranVstring(float data)
         {
-            byte intunit = 0;
+            byte intunit = UNIT_V;
             byte signal = 0;
             string strunit = "", disp_str;
             float newdata = data;
@@ -1518,24 +1516,24 @@ namespace Power_Quality_Analyser
             }
             if (newdata < 1000f)
             {
-                intunit = 0;
+                intunit = UNIT_V;
             }
             else if (newdata < 1000000f)
             {
-                intunit = 1;
+                intunit = UNIT_KV;
                 strunit = "k";
                 newdata = newdata / 1000f;
             }
 
             else if (newdata < 1000000000f)
             {
-                intunit = 2;
+                intunit = UNIT_MV;
                 strunit = "M";
                 newdata = newdata / 1000000.0f;
             }
             else if (newdata < 1000000000000f)
             {
-                intunit = 3;
+                intunit = UNIT_GV;
                 strunit = "G";
                 newdata = newdata / 1000000000.0f;
             }
@@ -1545,7 +1543,7 @@ namespace Power_Quality_Analyser
             }
             if (newdata < 10)
             {
-                if (intunit == 0)
+                if (intunit == UNIT_V)
                 {
                     disp_str = ToStringTruncate(newdata, 2);
                 }

@@ -10,6 +10,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
@@ -20,7 +21,7 @@ namespace Power_Quality_Analyser.ViewModels
     public class MainViewModel : ViewModelBase, ICleanable
     {
         //用于更新时间的计时器
-        private DispatcherTimer _timer1;
+        private DispatcherTimer _clockTimer;
         private string _windowTitle = "电能质量分析仪 V1.4";
         private string _currentTime = "";
         private string _statusMessage = "";
@@ -143,30 +144,30 @@ namespace Power_Quality_Analyser.ViewModels
             navigationViewModel = new NavigationViewModel(_serialPortService, this);
             TreeItems = navigationViewModel.NavigationItems;
             SelectedItem = navigationViewModel.SelectedItem;
-            navigationViewModel.PropertyChanged += FirstViewModel_PropertyChanged;
+            navigationViewModel.PropertyChanged += NavigationViewModel_PropertyChanged;
         }
         public bool w_oprate_flag = false;
         public bool reset_time_flag = false;  //校准时间
 
-        private void InitializeTimer()
+        private void StartClockTimer()
         {
             // The port dialog can run again from the menu; the clock of the last run is stopped.
-            _timer1?.Stop();
-            _timer1 = new DispatcherTimer(DispatcherPriority.Render)
+            _clockTimer?.Stop();
+            _clockTimer = new DispatcherTimer(DispatcherPriority.Render)
             {
                 Interval = TimeSpan.FromSeconds(1)
             };
 
-            _timer1.Tick += OnTimer1Tick;
-            _timer1.Start();
+            _clockTimer.Tick += OnClockTimerTick;
+            _clockTimer.Start();
         }
 
-        private void OnTimer1Tick(object sender, EventArgs e)
+        private void OnClockTimerTick(object sender, EventArgs e)
         {
             UpdateTime();
         }
 
-        private void FirstViewModel_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        private void NavigationViewModel_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             // Mirrors the navigation model's selection. The inequality check stops the two
             // PropertyChanged handlers from feeding each other.
@@ -209,9 +210,9 @@ namespace Power_Quality_Analyser.ViewModels
         }
         /// <summary>
         /// dataToSend set to null keeps the current packet. maxResponseTime &gt; 0 reschedules the
-        /// timer with a dutTime delay, &lt; 0 (the default) stops it, and 0 leaves the timer as it is.
+        /// timer with a dueTime delay, &lt; 0 (the default) stops it, and 0 leaves the timer as it is.
         /// </summary>
-        public void otherViewChangeSend(byte[] dataToSend = null, int maxResponseTime = -1, int dutTime = 10)
+        public void otherViewChangeSend(byte[] dataToSend = null, int maxResponseTime = -1, int dueTime = 10)
         {
             if (dataToSend != null)
             {
@@ -219,26 +220,26 @@ namespace Power_Quality_Analyser.ViewModels
             }
             if (maxResponseTime > 0)
             {
-                _timer.Change(dutTime, maxResponseTime); t_interval = maxResponseTime;
+                _timer.Change(dueTime, maxResponseTime); t_interval = maxResponseTime;
             }
             else if (maxResponseTime < 0)
             {
-                _timer.Change(-1, -1); t_interval = -1;
+                _timer.Change(Timeout.Infinite, Timeout.Infinite); t_interval = Timeout.Infinite;
             }
         }
         /// <summary>
-        /// An empty CurrentTime marks the start of a wait. If no handshake has happened after t
-        /// seconds, the import prompt is shown once. Setting beginTime to MinValue stops it from
-        /// being shown again until the next connection attempt.
+        /// An empty CurrentTime marks the start of a wait. If no handshake has happened after
+        /// promptDelaySeconds, the import prompt is shown once. Setting beginTime to MinValue stops
+        /// it from being shown again until the next connection attempt.
         /// </summary>
-        private void UpdateTime(int t = 4)
+        private void UpdateTime(int promptDelaySeconds = 4)
         {
             if (string.IsNullOrEmpty(CurrentTime))
             {
                 beginTime = DateTime.Now;
             }
             CurrentTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-            if (Math.Floor((DateTime.Now - beginTime).TotalSeconds) >= t && beginTime != DateTime.MinValue && ShowSelect == true)
+            if (Math.Floor((DateTime.Now - beginTime).TotalSeconds) >= promptDelaySeconds && beginTime != DateTime.MinValue && ShowSelect == true)
             {
                 beginTime = DateTime.MinValue; ShowSelect = false; SelectWindowAsync();
             }
@@ -269,7 +270,7 @@ namespace Power_Quality_Analyser.ViewModels
                             StatusMessage = "打开已存测试数据";
                             // Choosing import stops polling and keeps NoHandshake set, so live
                             // views do not start requesting data.
-                            _timer.Change(-1, -1); t_interval = -1;
+                            _timer.Change(Timeout.Infinite, Timeout.Infinite); t_interval = Timeout.Infinite;
                             NoHandshake = true; IsSelectImport = true;
                         }
                         else { IsSelectImport = false; }
@@ -292,7 +293,7 @@ namespace Power_Quality_Analyser.ViewModels
                 if (LoadingOver && isGetInfo)
                 {
                     isGetInfo = false; _dataToSend = null;
-                    _timer.Change(-1, -1); t_interval = -1;
+                    _timer.Change(Timeout.Infinite, Timeout.Infinite); t_interval = Timeout.Infinite;
                     System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                     {
                         navigationViewModel.NavigateTo(TreeItems[0].Children[1]);
@@ -374,13 +375,13 @@ namespace Power_Quality_Analyser.ViewModels
         }
         public void OnWindowLoaded()
         {
-            ShowSimpleDialog();
+            ShowPortDialog();
         }
         /// <summary>
         /// Port dialog. It also runs again from the menu, so when already connected it tears down
         /// the old session first.
         /// </summary>
-        private void ShowSimpleDialog()
+        private void ShowPortDialog()
         {
             string[] ports = _serialPortService.GetPorts();
             // With no ports, only the clock runs. UpdateTime(0) makes the import prompt appear on
@@ -389,7 +390,7 @@ namespace Power_Quality_Analyser.ViewModels
             {
                 System.Windows.MessageBox.Show("未找到串口！");
                 ShowSelect = true; CurrentTime = string.Empty;
-                InitializeTimer();
+                StartClockTimer();
                 UpdateTime(0);
                 return;
             }
@@ -438,7 +439,7 @@ namespace Power_Quality_Analyser.ViewModels
                 {
                     _serialPortService.ResetBufferLength(newbufferlen);
                 }
-                InitializeTimer();
+                StartClockTimer();
                 UpdateTime();
                 // Polling starts 500 ms after confirmation. The handshake packet is set only once
                 // Connect succeeds.
@@ -449,7 +450,7 @@ namespace Power_Quality_Analyser.ViewModels
             {
                 // When cancelled without a connection, the clock still starts and the import
                 // prompt comes up on the first tick.
-                if (!_serialPortService.IsConnected) { ShowSelect = true; CurrentTime = string.Empty; InitializeTimer(); UpdateTime(0); }
+                if (!_serialPortService.IsConnected) { ShowSelect = true; CurrentTime = string.Empty; StartClockTimer(); UpdateTime(0); }
             }
         }
         //连接仪器
@@ -462,7 +463,7 @@ namespace Power_Quality_Analyser.ViewModels
                 if (_serialPortService.Connect(name, rate))
                 {
                     IsConnected = true;
-                    SendTestData();
+                    StartHandshake();
                 }
                 else { StatusMessage = "连接状态：连接失败"; }
             }
@@ -472,7 +473,7 @@ namespace Power_Quality_Analyser.ViewModels
             }
         }
         //建立握手
-        private void SendTestData()
+        private void StartHandshake()
         {
             if (!IsConnected)
             {
@@ -515,11 +516,11 @@ namespace Power_Quality_Analyser.ViewModels
                         string battery = string.Format("电池电量 {0} %", (Convert.ToInt32(data[18])));
                         lintype = Convert.ToInt32(data[20]);
                         // Wiring codes 0 to 3 have names; any other code shows "----".
-                        string line_wush = (Convert.ToInt32(data[20]) == 0) ? "三相5线" : ((Convert.ToInt32(data[20]) == 1) ? "三相4线" : ((Convert.ToInt32(data[20]) == 2) ? "三相3线" : (Convert.ToInt32(data[20]) == 3) ? "单相" : "----"));
+                        string wiringName = (Convert.ToInt32(data[20]) == 0) ? "三相5线" : ((Convert.ToInt32(data[20]) == 1) ? "三相4线" : ((Convert.ToInt32(data[20]) == 2) ? "三相3线" : (Convert.ToInt32(data[20]) == 3) ? "单相" : "----"));
                         TreeItems[2].Children[0].Name = "已连接到仪器";
                         // Status rows 0, 1, 2, 4 and 5 are filled here. Row 3 is left as it is.
                         TreeItems[2].Children[1].Name = $@"USB {_serialPortService.GetPortRate()}bps";
-                        TreeItems[2].Children[2].Name = line_wush;
+                        TreeItems[2].Children[2].Name = wiringName;
                         TreeItems[2].Children[4].Name = LocalTime;
                         TreeItems[2].Children[5].Name = battery;
                         foreach (var childItem in TreeItems[2].Children)
@@ -663,7 +664,7 @@ namespace Power_Quality_Analyser.ViewModels
                                 // Expected points per parameter = recorded seconds / interval. For
                                 // example, a 1-hour record at a 60 s interval gives 3600 / 60 =
                                 // 60.
-                                var tsTime = (int)(end - start).TotalSeconds / recordInterval;
+                                var pointsPerParam = (int)(end - start).TotalSeconds / recordInterval;
                                 TrendObjects.Add(new TrendRecord
                                 {
                                     No = i,
@@ -674,7 +675,7 @@ namespace Power_Quality_Analyser.ViewModels
                                     AllDots = totalPoints,
                                     ParamList = names,
                                     AllGroup = groupCount,
-                                    ParamsDots = tsTime,
+                                    ParamsDots = pointsPerParam,
                                     Xiebo0 = new XieBoInfo { Name = xieboName0, startCount = xieboStart0, endCount = xieboEnd0, IsSingle = xieboSingle0, GroupNum = xieboCount0 },
                                     Xiebo1 = new XieBoInfo { Name = xieboName1, startCount = xieboStart1, endCount = xieboEnd1, IsSingle = xieboSingle1, GroupNum = xieboCount1 },
                                     LineType = lintyp,
@@ -696,8 +697,8 @@ namespace Power_Quality_Analyser.ViewModels
                                     , Convert.ToInt32(data[i * 28 + 13]), Convert.ToInt32(data[i * 28 + 14])
                                     , Convert.ToInt32(data[i * 28 + 15]));
                                 int lintyp = Convert.ToInt32(data[i * 28 + 16]);   // 0  1  2
-                                byte[] apre1 = new byte[4] { data[i * 28 + 17], data[i * 28 + 18], data[i * 28 + 19], data[i * 28 + 20] };
-                                byte[] vpre1 = new byte[4] { data[i * 28 + 21], data[i * 28 + 22], data[i * 28 + 23], data[i * 28 + 24] };
+                                byte[] apre = new byte[4] { data[i * 28 + 17], data[i * 28 + 18], data[i * 28 + 19], data[i * 28 + 20] };
+                                byte[] vpre = new byte[4] { data[i * 28 + 21], data[i * 28 + 22], data[i * 28 + 23], data[i * 28 + 24] };
                                 int filterData = Convert.ToInt32(data[i * 28 + 25]);
                                 // The frequency float is read with BitConverter, which uses the
                                 // machine's byte order, while the counts above are assembled
@@ -709,8 +710,8 @@ namespace Power_Quality_Analyser.ViewModels
                                     FileName = fileName,
                                     Time = tranTime,
                                     LineType = lintyp,
-                                    a_precision = apre1,
-                                    v_precision = vpre1,
+                                    a_precision = apre,
+                                    v_precision = vpre,
                                     filter = filterData,
                                     freq = freq
                                 });
@@ -884,7 +885,7 @@ namespace Power_Quality_Analyser.ViewModels
                     MessageBox.Show("电能质量分析仪数据上传软件(CN) V1.4\r\n更新时间：2026/11/03\r\n如需帮助请联系我们!", "感谢使用本产品", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                     break;
                 case "port":
-                    ShowSimpleDialog();
+                    ShowPortDialog();
                     break;
                 default:
                     break;
@@ -1042,12 +1043,12 @@ namespace Power_Quality_Analyser.ViewModels
         public void Dispose()
         {
             DataService.ClearFolderKeepStructure();
-            if (_timer1 != null)
+            if (_clockTimer != null)
             {
-                _timer1.Stop(); _timer1.Tick -= OnTimer1Tick; _timer1 = null;
+                _clockTimer.Stop(); _clockTimer.Tick -= OnClockTimerTick; _clockTimer = null;
             }
-            _timer?.Change(-1, -1); _timer?.Dispose(); _timer = null;
-            navigationViewModel.PropertyChanged -= FirstViewModel_PropertyChanged;
+            _timer?.Change(Timeout.Infinite, Timeout.Infinite); _timer?.Dispose(); _timer = null;
+            navigationViewModel.PropertyChanged -= NavigationViewModel_PropertyChanged;
             _serialPortService.DataReceived -= OnDataReceived; _serialPortService.Disconnect();
             Cleanup();
         }
@@ -1062,8 +1063,8 @@ namespace Power_Quality_Analyser.ViewModels
                                              Convert.ToInt32(data[4]), Convert.ToInt32(data[5]));
             string battery = string.Format("电池电量 {0} %", (Convert.ToInt32(data[17])));
             lintype = Convert.ToInt32(data[19]);
-            string line_wush = (Convert.ToInt32(data[19]) == 0) ? "三相5线" : ((Convert.ToInt32(data[19]) == 1) ? "三相4线" : ((Convert.ToInt32(data[19]) == 2) ? "三相3线" : (Convert.ToInt32(data[19]) == 3) ? "单相" : "----"));
-            TreeItems[2].Children[2].Name = line_wush;
+            string wiringName = (Convert.ToInt32(data[19]) == 0) ? "三相5线" : ((Convert.ToInt32(data[19]) == 1) ? "三相4线" : ((Convert.ToInt32(data[19]) == 2) ? "三相3线" : (Convert.ToInt32(data[19]) == 3) ? "单相" : "----"));
+            TreeItems[2].Children[2].Name = wiringName;
             TreeItems[2].Children[4].Name = LocalTime; TreeItems[2].Children[5].Name = battery;
         }
         public void Close()
