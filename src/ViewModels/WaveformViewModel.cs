@@ -649,15 +649,15 @@ namespace Power_Quality_Analyser.ViewModels
                 currentParmData = Utils.ConvertBytesToFloatsFast(data, 3, 564);
                 // A code of 0 gives -1 and is skipped without redrawing. The measurement floats
                 // above were still replaced.
-                int numWave = Convert.ToInt32(data[2] - 1);
-                if (numWave >= 0)
+                int groupIndex = data[2] - 1;
+                if (groupIndex >= 0)
                 {
                     // Only a reply to the last request is drawn, and it switches the drawn type.
                     // A late reply to an earlier request may carry another group's channels,
                     // which the drawn type would look up in vain, so it is dropped.
                     if (currentCode == data[2])
                     {
-                        oldType = string.Copy(currentType);
+                        oldType = currentType;
                     }
                     else
                     {
@@ -669,15 +669,14 @@ namespace Power_Quality_Analyser.ViewModels
                     var waveData = new Dictionary<string, float[]>();
                     // The code in data[2] must be 1 to 7, matching optionParams. Any other value
                     // indexes past the list.
-                    var currentParams = optionParams[Convert.ToInt32(data[2]) - 1];
+                    var currentParams = optionParams[groupIndex];
                     for (int i = 0; i < currentParams.Length; i++)
                     {
                         // Sample blocks start at 569: 3 header bytes plus 564 bytes of floats
                         // gives 567, and 2 more bytes precede the first block. Each block is 1024
                         // bytes, so block i starts at 569 + 1024 * i. With three channels that
                         // gives 569, 1593 and 2617.
-                        float[] temp = Utils.ConvertBytesToFloatsFast(data, 569 + 1024 * i, 1024);
-                        waveData.Add(currentParams[i], temp);
+                        waveData.Add(currentParams[i], Utils.ConvertBytesToFloatsFast(data, 569 + 1024 * i, 1024));
                         // The setting bytes follow straight after the last sample block. This step
                         // runs only on the last channel, so its offset is 569 + 1024 * channel
                         // count.
@@ -1233,42 +1232,42 @@ namespace Power_Quality_Analyser.ViewModels
                         TabelData[1] = new WaveData
                         {
                             Label = "RMS",
-                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[37 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])], 1, 1, PrecisionCalculator.v_precision),
+                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[37 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.v_precision),
                             P3 = "",
-                            P2 = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[89 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])], 1, 1, PrecisionCalculator.g_a_precision),
+                            P2 = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[89 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.g_a_precision),
                             P4 = ""
                         };
 
                         TabelData[2] = new WaveData
                         {
                             Label = "MAX",
-                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[69 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])], 1, 1, PrecisionCalculator.v_precision),
+                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[69 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.v_precision),
                             P3 = "",
-                            P2 = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[117 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])], 1, 1, PrecisionCalculator.g_a_precision),
+                            P2 = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[117 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.g_a_precision),
                             P4 = ""
                         };
                         TabelData[3] = new WaveData
                         {
                             Label = "MIN",
-                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[73 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])], 1, 1, PrecisionCalculator.v_precision),
+                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[73 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.v_precision),
                             P3 = "",
-                            P2 = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[121 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])], 1, 1, PrecisionCalculator.g_a_precision),
+                            P2 = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[121 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.g_a_precision),
                             P4 = ""
                         };
                         TabelData[4] = new WaveData
                         {
                             Label = "PK+",
-                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[77 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])], 1, 1, PrecisionCalculator.v_precision),
+                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[77 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.v_precision),
                             P3 = "",
-                            P2 = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[125 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])], 1, 1, PrecisionCalculator.g_a_precision),
+                            P2 = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[125 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.g_a_precision),
                             P4 = ""
                         };
                         TabelData[5] = new WaveData
                         {
                             Label = "PK-",
-                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[81 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])], 1, 1, PrecisionCalculator.v_precision),
+                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[81 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.v_precision),
                             P3 = "",
-                            P2 = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[129 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])], 1, 1, PrecisionCalculator.g_a_precision),
+                            P2 = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[129 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.g_a_precision),
                             P4 = ""
                         };
                     }
@@ -1277,15 +1276,15 @@ namespace Power_Quality_Analyser.ViewModels
                         TabelData[1] = new WaveData
                         {
                             Label = "RMS",
-                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[37 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])], 1, 1, PrecisionCalculator.v_precision),
+                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[37 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.v_precision),
                             P3 = "",
-                            P2 = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[89 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])], 1, 1, PrecisionCalculator.g_a_precision),
+                            P2 = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[89 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.g_a_precision),
                             P4 = ""
                         };
                         TabelData[2] = new WaveData
                         {
                             Label = "DC",
-                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[41 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])], 1, 1, PrecisionCalculator.v_precision),
+                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[41 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.v_precision),
                             P3 = "",
                             P2 = "",
                             P4 = ""
@@ -1297,31 +1296,31 @@ namespace Power_Quality_Analyser.ViewModels
                             TabelData[3] = new WaveData
                             {
                                 Label = "THD",
-                                P1 = PrecisionCalculator.TestDataToString(2, currentParmData[45 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])]) + "%",
+                                P1 = PrecisionCalculator.TestDataToString(2, currentParmData[45 + PrecisionCalculator.keyValuePairs[type]]) + "%",
                                 P3 = "",
-                                P2 = PrecisionCalculator.TestDataToString(2, currentParmData[93 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])]) + "%",
+                                P2 = PrecisionCalculator.TestDataToString(2, currentParmData[93 + PrecisionCalculator.keyValuePairs[type]]) + "%",
                                 P4 = ""
                             };
                             TabelData[4] = new WaveData
                             {
                                 Label = "DF",
-                                P1 = PrecisionCalculator.TestDataToString(2, currentParmData[49 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])]) + "%",
+                                P1 = PrecisionCalculator.TestDataToString(2, currentParmData[49 + PrecisionCalculator.keyValuePairs[type]]) + "%",
                                 P3 = "",
-                                P2 = PrecisionCalculator.TestDataToString(2, currentParmData[97 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])]) + "%",
+                                P2 = PrecisionCalculator.TestDataToString(2, currentParmData[97 + PrecisionCalculator.keyValuePairs[type]]) + "%",
                                 P4 = ""
                             };
                             TabelData[5] = new WaveData
                             {
                                 Label = "CF",
-                                P1 = PrecisionCalculator.TestDataToString(3, currentParmData[53 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])]),
+                                P1 = PrecisionCalculator.TestDataToString(3, currentParmData[53 + PrecisionCalculator.keyValuePairs[type]]),
                                 P3 = "",
-                                P2 = PrecisionCalculator.TestDataToString(3, currentParmData[101 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])]),
+                                P2 = PrecisionCalculator.TestDataToString(3, currentParmData[101 + PrecisionCalculator.keyValuePairs[type]]),
                                 P4 = ""
                             };
                             TabelData[6] = new WaveData
                             {
                                 Label = "PST",
-                                P1 = PrecisionCalculator.TestDataToString(3, currentParmData[57 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])]),
+                                P1 = PrecisionCalculator.TestDataToString(3, currentParmData[57 + PrecisionCalculator.keyValuePairs[type]]),
                                 P3 = "",
                                 P2 = "",
                                 P4 = ""
@@ -1331,7 +1330,7 @@ namespace Power_Quality_Analyser.ViewModels
                                 Label = "KF",
                                 P1 = "",
                                 P3 = "",
-                                P2 = PrecisionCalculator.TestDataToString(3, currentParmData[105 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])]),
+                                P2 = PrecisionCalculator.TestDataToString(3, currentParmData[105 + PrecisionCalculator.keyValuePairs[type]]),
                                 P4 = ""
                             };
                         }
@@ -1860,10 +1859,9 @@ namespace Power_Quality_Analyser.ViewModels
                 // 添加数据点
                 for (int i = 0; i < currentData.Length; i++)
                 {
-                    double target = currentData[i];
                     // Sample i sits at i × 0.078125, so 256 samples cover 0 to 19.92. This is the
                     // same factor used by the cursor.
-                    lineSeries.Points.Add(new DataPoint(i * 0.078125, target));
+                    lineSeries.Points.Add(new DataPoint(i * moveStep, currentData[i]));
                 }
                 PlotModel.Series.Add(lineSeries);
                 #endregion
@@ -1921,7 +1919,6 @@ namespace Power_Quality_Analyser.ViewModels
             if (type.IndexOf("L") >= 0 || type == "N")//单项图表时
             {
                 num_pro = 1;
-                var numMatch = Regex.Match(type, @"\d+");
                 // This is the phase index passed to the peak and formatting helpers: L1 gives 0,
                 // L2 gives 1, L3 gives 2 and N gives 3.
                 pro_squ = (byte)(type == "L1" ? 0 : type == "L2" ? 1 : type == "L3" ? 2 : type == "N" ? 3 : 0);
@@ -2057,16 +2054,11 @@ namespace Power_Quality_Analyser.ViewModels
                 max2 = PrecisionCalculator.CurrentDataToStr(pro_squ, aPeak, 0, num_pro, PrecisionCalculator.g_a_precision);
             }
 
-            double minLable = double.NaN;
             // Only the steps at index 0, 50 and 99 get labels: minus max, zero, and max. On
             // single-phase charts, steps 6 and 92 carry the current values so they sit near the
             // dashed guide lines.
             yAxis.LabelFormatter = value =>
             {
-                if (double.IsNaN(minLable))
-                {
-                    minLable = value;
-                }
                 int index = (int)Math.Round((value - yAxis.Minimum) / yAxis.MajorStep);
                 if (index == 0)
                 {
@@ -2304,7 +2296,7 @@ namespace Power_Quality_Analyser.ViewModels
             List<string> CurrentTemp = new List<string> { $"t={v.ToStringTruncate(1)}ms" };
             // Truncates the cursor position to a sample index. Example: 10 / 0.078125 = 128. The
             // cursor is clamped to 0–19.9, so the index stays within 0–254.
-            int currentIndex = (int)(v / 0.078125);
+            int currentIndex = (int)(v / moveStep);
 
             for (int m = 0; m < PlotModel.Series.Count; m++)
             {
