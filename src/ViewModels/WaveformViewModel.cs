@@ -164,11 +164,11 @@ namespace Power_Quality_Analyser.ViewModels
             new string[]{"VN","AN"},
         };
         /// <summary>
-        /// This is the type last requested from the instrument. oldType is the type whose data is
+        /// This is the type last requested from the instrument. drawnType is the type whose data is
         /// actually drawn, and it only catches up when a reply carries the matching code.
         /// </summary>
         string currentType;
-        public string oldType="L1";
+        public string drawnType="L1";
         int currentCode;
         /// <summary>
         /// Guards Start and Stop so each sends its polling change only once, even if the button is
@@ -409,7 +409,7 @@ namespace Power_Quality_Analyser.ViewModels
                 setBytes = mainViewModel.actualLoadData.byteData;
                 // The saved index points into the list the constructor chose for the file's
                 // connection type. A single-phase file has no list and saves -1; its view draws "L1".
-                oldType = actualViewData.currentTypeIndex >= 0 ? OptionType[actualViewData.currentTypeIndex] : "L1";
+                drawnType = actualViewData.currentTypeIndex >= 0 ? OptionType[actualViewData.currentTypeIndex] : "L1";
                 PrecisionCalculator.UpdataPrecision(setBytes);
             }
         }
@@ -657,7 +657,7 @@ namespace Power_Quality_Analyser.ViewModels
                     // which the drawn type would look up in vain, so it is dropped.
                     if (currentCode == data[2])
                     {
-                        oldType = currentType;
+                        drawnType = currentType;
                     }
                     else
                     {
@@ -696,7 +696,7 @@ namespace Power_Quality_Analyser.ViewModels
                     // model and bound collections.
                     System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                     {
-                        initChart(oldType);
+                        initChart(drawnType);
                     }));
                 }
             }
@@ -1406,19 +1406,19 @@ namespace Power_Quality_Analyser.ViewModels
             }
             for (int j = 0; j < currentParams.Length; j++)
             {
-                Color v = Colors.AliceBlue;
+                Color channelColor = Colors.AliceBlue;
                 if (type == "3U")
                 {
                     // Color keys exist only for V names, so U channels borrow the color of the
                     // matching V.
-                    v = mainViewModel.LineColors[currentParams[j].Replace('U', 'V')];
+                    channelColor = mainViewModel.LineColors[currentParams[j].Replace('U', 'V')];
                 }
                 else
                 {
-                    v = mainViewModel.LineColors[currentParams[j]];
+                    channelColor = mainViewModel.LineColors[currentParams[j]];
                 }
-                var _solidColorBrush = new System.Windows.Media.SolidColorBrush(v);
-                OxyColor nowColor = OxyColor.FromArgb(_solidColorBrush.Color.A, _solidColorBrush.Color.R, _solidColorBrush.Color.G, _solidColorBrush.Color.B);
+                var brush = new System.Windows.Media.SolidColorBrush(channelColor);
+                OxyColor nowColor = OxyColor.FromArgb(brush.Color.A, brush.Color.R, brush.Color.G, brush.Color.B);
 
                 var lineSeries = new LineSeries
                 {
@@ -1617,7 +1617,7 @@ namespace Power_Quality_Analyser.ViewModels
                     PolarData[2].P1 = PrecisionCalculator.CurrentDataToStr(2, currentParmData[91], 1, 1, PrecisionCalculator.g_a_precision);
                     PolarData[8].Label = "Aunb";
 
-                    byte showAunb = 0;
+                    byte hideAunb = 0;
                     // Current unbalance is shown only when all three currents reach a floor set by
                     // the clamp selection on phase 1: 10, 100, 1000, or 10000 for any other
                     // selection.
@@ -1627,36 +1627,36 @@ namespace Power_Quality_Analyser.ViewModels
                         {
                             if (currentParmData[89] < 10 || currentParmData[90] < 10 || currentParmData[91] < 10)
                             {
-                                showAunb = 1;
+                                hideAunb = 1;
                             }
                         }
                         else if (PrecisionCalculator.g_clamp_sel[0] == 1)
                         {
                             if (currentParmData[89] < 100 || currentParmData[90] < 100 || currentParmData[91] < 100)
                             {
-                                showAunb = 1;
+                                hideAunb = 1;
                             }
                         }
                         else if (PrecisionCalculator.g_clamp_sel[0] == 2)
                         {
                             if (currentParmData[89] < 1000 || currentParmData[90] < 1000 || currentParmData[91] < 1000)
                             {
-                                showAunb = 1;
+                                hideAunb = 1;
                             }
                         }
                         else
                         {
                             if (currentParmData[89] < 10000 || currentParmData[90] < 10000 || currentParmData[91] < 10000)
                             {
-                                showAunb = 1;
+                                hideAunb = 1;
                             }
                         }
                     }
                     else
                     {
-                        showAunb = 1;
+                        hideAunb = 1;
                     }
-                    if (showAunb == 0)
+                    if (hideAunb == 0)
                     {
                         PolarData[8].P1 = PrecisionCalculator.TestDataToString(2, currentParmData[136]) + "%";
                     }
@@ -1817,21 +1817,20 @@ namespace Power_Quality_Analyser.ViewModels
             for (int j = 0; j < currentParams.Length; j++)
             {
                 #region 折线图
-                Color v = Colors.AliceBlue;
+                Color channelColor = Colors.AliceBlue;
                 if (type == "3U")
                 {
-                    v = mainViewModel.LineColors[currentParams[j].Replace('U', 'V')];
+                    channelColor = mainViewModel.LineColors[currentParams[j].Replace('U', 'V')];
                 }
                 else
                 {
-                    v = mainViewModel.LineColors[currentParams[j]];
+                    channelColor = mainViewModel.LineColors[currentParams[j]];
                 }
-                var _solidColorBrush = new System.Windows.Media.SolidColorBrush(v); ;
-                OxyColor lineColor = OxyColor.FromArgb(_solidColorBrush.Color.A, _solidColorBrush.Color.R, _solidColorBrush.Color.G, _solidColorBrush.Color.B);
-                ItemModel tempItems = new ItemModel { CircleText = chartLabel[j], Color = _solidColorBrush };
-                string cValue = GetCircleValue(currentParams[j]);
-                tempItems.MainText = cValue;
-                System.Windows.Application.Current.Dispatcher.Invoke(new Action(() => { Items.Add(tempItems); }));
+                var brush = new System.Windows.Media.SolidColorBrush(channelColor);
+                OxyColor lineColor = OxyColor.FromArgb(brush.Color.A, brush.Color.R, brush.Color.G, brush.Color.B);
+                ItemModel legendItem = new ItemModel { CircleText = chartLabel[j], Color = brush };
+                legendItem.MainText = GetCircleValue(currentParams[j]);
+                System.Windows.Application.Current.Dispatcher.Invoke(new Action(() => { Items.Add(legendItem); }));
                 // Throws if the dictionary lacks this channel. The type being drawn must match the
                 // code of the last reply.
                 float[] currentData = waveData[currentParams[j]];
@@ -1867,13 +1866,13 @@ namespace Power_Quality_Analyser.ViewModels
                 #endregion
             }
             #region 设置坐标轴
-            List<float> sondPeaks = new List<float>();
-            List<float> fundPeaks = new List<float>();
+            List<float> positivePeaks = new List<float>();
+            List<float> negativePeaks = new List<float>();
             byte num_pro = 4;
             byte pro_squ = 0;
             // This counts the phases whose clamp setting is checked for current scaling. elecon 0
             // gives 4, elecon 1 gives 3, elecon 2 or 3 gives 2, and any other value gives 4.
-            byte numPro = (byte)(
+            byte clampPhaseCount = (byte)(
             PrecisionCalculator.macset_para.elecon == 0 ? 4 :
             PrecisionCalculator.macset_para.elecon == 1 ? 3 :
             PrecisionCalculator.macset_para.elecon == 2 ? 2 :
@@ -1887,34 +1886,34 @@ namespace Power_Quality_Analyser.ViewModels
                 num_pro = 3;
                 // Positive and negative peaks for the three U phases, at indexes 15 to 17 and 18
                 // to 20.
-                sondPeaks.Add(currentParmData[15]);
-                sondPeaks.Add(currentParmData[16]);
-                sondPeaks.Add(currentParmData[17]);
-                fundPeaks.Add(currentParmData[18]);
-                fundPeaks.Add(currentParmData[19]);
-                fundPeaks.Add(currentParmData[20]);
+                positivePeaks.Add(currentParmData[15]);
+                positivePeaks.Add(currentParmData[16]);
+                positivePeaks.Add(currentParmData[17]);
+                negativePeaks.Add(currentParmData[18]);
+                negativePeaks.Add(currentParmData[19]);
+                negativePeaks.Add(currentParmData[20]);
             }
             else if (type.IndexOf("A") >= 0)
             {
-                sondPeaks.Add(currentParmData[109]);
-                sondPeaks.Add(currentParmData[110]);
-                sondPeaks.Add(currentParmData[111]);
-                sondPeaks.Add(currentParmData[112]);
-                fundPeaks.Add(currentParmData[113]);
-                fundPeaks.Add(currentParmData[114]);
-                fundPeaks.Add(currentParmData[115]);
-                fundPeaks.Add(currentParmData[116]);
+                positivePeaks.Add(currentParmData[109]);
+                positivePeaks.Add(currentParmData[110]);
+                positivePeaks.Add(currentParmData[111]);
+                positivePeaks.Add(currentParmData[112]);
+                negativePeaks.Add(currentParmData[113]);
+                negativePeaks.Add(currentParmData[114]);
+                negativePeaks.Add(currentParmData[115]);
+                negativePeaks.Add(currentParmData[116]);
             }
             else
             {
-                sondPeaks.Add(currentParmData[61]);
-                sondPeaks.Add(currentParmData[62]);
-                sondPeaks.Add(currentParmData[63]);
-                sondPeaks.Add(currentParmData[64]);
-                fundPeaks.Add(currentParmData[65]);
-                fundPeaks.Add(currentParmData[66]);
-                fundPeaks.Add(currentParmData[67]);
-                fundPeaks.Add(currentParmData[68]);
+                positivePeaks.Add(currentParmData[61]);
+                positivePeaks.Add(currentParmData[62]);
+                positivePeaks.Add(currentParmData[63]);
+                positivePeaks.Add(currentParmData[64]);
+                negativePeaks.Add(currentParmData[65]);
+                negativePeaks.Add(currentParmData[66]);
+                negativePeaks.Add(currentParmData[67]);
+                negativePeaks.Add(currentParmData[68]);
             }
             if (type.IndexOf("L") >= 0 || type == "N")//单项图表时
             {
@@ -1926,7 +1925,7 @@ namespace Power_Quality_Analyser.ViewModels
             float vPeak = 0;
             if (type_ == 1)
             {
-                vPeak = GetWaveVPeakY(sondPeaks.ToArray(), fundPeaks.ToArray(), num_pro, pro_squ, PrecisionCalculator.v_precision, type_);
+                vPeak = GetWaveVPeakY(positivePeaks.ToArray(), negativePeaks.ToArray(), num_pro, pro_squ, PrecisionCalculator.v_precision, type_);
 
                 // The voltage axis never shrinks below ±8.
                 if (vPeak < 8)
@@ -1942,11 +1941,11 @@ namespace Power_Quality_Analyser.ViewModels
             }
             else if (type_ == 2)
             {
-                vPeak = GetWaveVPeakY(sondPeaks.ToArray(), fundPeaks.ToArray(), num_pro, pro_squ, PrecisionCalculator.g_a_precision, type_);
+                vPeak = GetWaveVPeakY(positivePeaks.ToArray(), negativePeaks.ToArray(), num_pro, pro_squ, PrecisionCalculator.g_a_precision, type_);
                 byte clampSelect = 0;
                 // Uses the largest clamp selection among the counted phases, so the axis fits the
                 // widest clamp range in use.
-                for (byte i = 0; i <= numPro - 1; i++)
+                for (byte i = 0; i <= clampPhaseCount - 1; i++)
                 {
                     if (PrecisionCalculator.g_clamp_sel[i] > clampSelect)
                     {
@@ -1996,17 +1995,17 @@ namespace Power_Quality_Analyser.ViewModels
                 // current scale is worked out for the right axis.
                 if (type.IndexOf("A") == -1)//修改电流坐标轴
                 {
-                    List<float> sondPeaks2 = new List<float>();
-                    List<float> fundPeaks2 = new List<float>();
-                    sondPeaks2.Add(currentParmData[109]);
-                    sondPeaks2.Add(currentParmData[110]);
-                    sondPeaks2.Add(currentParmData[111]);
-                    sondPeaks2.Add(currentParmData[112]);
-                    fundPeaks2.Add(currentParmData[113]);
-                    fundPeaks2.Add(currentParmData[114]);
-                    fundPeaks2.Add(currentParmData[115]);
-                    fundPeaks2.Add(currentParmData[116]);
-                    aPeak = GetWaveVPeakY(sondPeaks2.ToArray(), fundPeaks2.ToArray(), num_pro, pro_squ, PrecisionCalculator.g_a_precision, 2);
+                    List<float> aPositivePeaks = new List<float>();
+                    List<float> aNegativePeaks = new List<float>();
+                    aPositivePeaks.Add(currentParmData[109]);
+                    aPositivePeaks.Add(currentParmData[110]);
+                    aPositivePeaks.Add(currentParmData[111]);
+                    aPositivePeaks.Add(currentParmData[112]);
+                    aNegativePeaks.Add(currentParmData[113]);
+                    aNegativePeaks.Add(currentParmData[114]);
+                    aNegativePeaks.Add(currentParmData[115]);
+                    aNegativePeaks.Add(currentParmData[116]);
+                    aPeak = GetWaveVPeakY(aPositivePeaks.ToArray(), aNegativePeaks.ToArray(), num_pro, pro_squ, PrecisionCalculator.g_a_precision, 2);
                     switch (PrecisionCalculator.g_clamp_sel[pro_squ])
                     {
                         case 0:
@@ -2124,9 +2123,9 @@ namespace Power_Quality_Analyser.ViewModels
         /// Returns the value shown on a legend chip: RMS in mode "0", THD in mode "1", CF in mode
         /// "2". For other modes or unknown names it returns an empty string.
         /// </summary>
-        private string GetCircleValue(string v)
+        private string GetCircleValue(string channel)
         {
-            switch (v)
+            switch (channel)
             {
                 case "U1":
                     if (CurrentRedioType == "0")
@@ -2291,33 +2290,33 @@ namespace Power_Quality_Analyser.ViewModels
         /// Builds the cursor readout: the time, then one value per drawn series at the sample under
         /// the cursor.
         /// </summary>
-        private void getCurrentXYValue(double v)
+        private void getCurrentXYValue(double cursorX)
         {
-            List<string> CurrentTemp = new List<string> { $"t={v.ToStringTruncate(1)}ms" };
+            List<string> readout = new List<string> { $"t={cursorX.ToStringTruncate(1)}ms" };
             // Truncates the cursor position to a sample index. Example: 10 / 0.078125 = 128. The
             // cursor is clamped to 0–19.9, so the index stays within 0–254.
-            int currentIndex = (int)(v / moveStep);
+            int currentIndex = (int)(cursorX / moveStep);
 
             for (int m = 0; m < PlotModel.Series.Count; m++)
             {
                 string seriesName = PlotModel.Series[m].Title;
                 // Series titles are channel names, so they double as keys into waveData.
-                float[] value = waveData[seriesName];
+                float[] samples = waveData[seriesName];
                 if (seriesName.IndexOf("A") >= 0)
                 {
-                    CurrentTemp.Add(seriesName + "=" +
-                        PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[seriesName], value[currentIndex], 1, 1, PrecisionCalculator.g_a_precision));
+                    readout.Add(seriesName + "=" +
+                        PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[seriesName], samples[currentIndex], 1, 1, PrecisionCalculator.g_a_precision));
                 }
                 else
                 {
-                    CurrentTemp.Add(seriesName + "=" +
-                        PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[seriesName], value[currentIndex], 1, 1, PrecisionCalculator.v_precision));
+                    readout.Add(seriesName + "=" +
+                        PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[seriesName], samples[currentIndex], 1, 1, PrecisionCalculator.v_precision));
                 }
             }
             // 使用 Dispatcher 更新 UI
             System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() =>
             {
-                CurrentChartData = new ObservableCollection<string>(CurrentTemp);
+                CurrentChartData = new ObservableCollection<string>(readout);
             }));
             PlotModel.InvalidatePlot(true);
         }
@@ -2423,29 +2422,29 @@ namespace Power_Quality_Analyser.ViewModels
                     {
                         pro++;
                     }
-                    var tempP = Math.Abs(peak_p[pro]);
-                    if (tempP > vPeak)
+                    var positivePeak = Math.Abs(peak_p[pro]);
+                    if (positivePeak > vPeak)
                     {
-                        vPeak = tempP;
+                        vPeak = positivePeak;
                     }
-                    var tempP2 = Math.Abs(peak_n[pro]);
-                    if (tempP2 > vPeak)
+                    var negativePeak = Math.Abs(peak_n[pro]);
+                    if (negativePeak > vPeak)
                     {
-                        vPeak = tempP2;
+                        vPeak = negativePeak;
                     }
                 }
             }
             else
             {
-                var tempP = Math.Abs(peak_p[pro_squ]);
-                var tempP2 = Math.Abs(peak_n[pro_squ]);
-                if (tempP > tempP2)
+                var positivePeak = Math.Abs(peak_p[pro_squ]);
+                var negativePeak = Math.Abs(peak_n[pro_squ]);
+                if (positivePeak > negativePeak)
                 {
-                    vPeak = tempP;
+                    vPeak = positivePeak;
                 }
                 else
                 {
-                    vPeak = tempP2;
+                    vPeak = negativePeak;
                 }
             }
             // Adds 10% headroom before the helper rounds the value to an axis range. Example: a
@@ -2464,7 +2463,7 @@ namespace Power_Quality_Analyser.ViewModels
         /// <summary>
         /// 数值归一化，最大值保持为100f
         /// </summary>
-        public float[] CalculateRelativeToMax(float[] numbers, float v = 100f)
+        public float[] CalculateRelativeToMax(float[] numbers, float fullScale = 100f)
         {
             if (numbers == null || numbers.Length == 0)
                 return Array.Empty<float>();
@@ -2475,7 +2474,7 @@ namespace Power_Quality_Analyser.ViewModels
                 return numbers.Select(_ => 0f).ToArray();
             float[] result = new float[numbers.Length];
             for (int i = 0; i < numbers.Length; i++)
-                result[i] = numbers[i] / max * v; // 最大值对应 90 或 100
+                result[i] = numbers[i] / max * fullScale; // 最大值对应 90 或 100
             return result;
         }
 

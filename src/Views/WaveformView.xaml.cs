@@ -43,9 +43,9 @@ namespace Power_Quality_Analyser.Views
 
             if (ViewModel.OptionType.Count > 0)
             {
-                // Restores the view model's oldType as the selection, which raises
+                // Restores the view model's drawnType as the selection, which raises
                 // SelectionChanged and so GenerateData.
-                listBox.SelectedValue = ViewModel.oldType;
+                listBox.SelectedValue = ViewModel.drawnType;
             }
             else
             {
