@@ -301,16 +301,16 @@ namespace Power_Quality_Analyser.ViewModels
 
         void SaveData()
         {
-            LoadData loadatadata = new LoadData();
-            loadatadata.type = "harm";
+            LoadData loadData = new LoadData();
+            loadData.type = "harm";
 
-            loadatadata.recodeData = harmData;
-            loadatadata.byteData = setBytes;
-            loadatadata.LineColors = mainViewModel.LineColors;
+            loadData.recodeData = harmData;
+            loadData.byteData = setBytes;
+            loadData.LineColors = mainViewModel.LineColors;
 
             string fileName = "harm" + DateTime.Now.ToString("yyyyMMdd_HHmmss");
 
-            DataService.SaveDataToLocalPqaf(loadatadata, "harm", fileName + ".pqaf",true);
+            DataService.SaveDataToLocalPqaf(loadData, "harm", fileName + ".pqaf",true);
         }
 
         public void loadImport()
@@ -327,7 +327,7 @@ namespace Power_Quality_Analyser.ViewModels
 
         private void OnWaveDataReceived(object sender, byte[] data)
         {
-            if (data[0] == 0x11 && data[1] == 0x01 && Convert.ToInt32(data[2]) == 0)
+            if (data[0] == 0x11 && data[1] == 0x01 && data[2] == 0)
             {
                 // 新数据填入新字典，填完再替换，界面线程绘制时不会读到半空的字典
                 var harmData = new Dictionary<string, float[]>();
@@ -343,60 +343,60 @@ namespace Power_Quality_Analyser.ViewModels
                         floats = Utils.ConvertBytesToFloatsFast(data, 3 + 1836 * j, 1836);
                     }
 
-                    List<float> d1 = new List<float>();
-                    List<float> d2 = new List<float>();
-                    List<float> d3 = new List<float>();
+                    List<float> l1Ratio = new List<float>();
+                    List<float> l2Ratio = new List<float>();
+                    List<float> l3Ratio = new List<float>();
 
-                    List<float> d4 = new List<float>();
-                    List<float> d5 = new List<float>();
-                    List<float> d6 = new List<float>();
+                    List<float> l1Rms = new List<float>();
+                    List<float> l2Rms = new List<float>();
+                    List<float> l3Rms = new List<float>();
 
-                    List<float> d7 = new List<float>();//相角
-                    List<float> d8 = new List<float>();//相角
-                    List<float> d9 = new List<float>();//相角
+                    List<float> l1Phase = new List<float>();//相角
+                    List<float> l2Phase = new List<float>();//相角
+                    List<float> l3Phase = new List<float>();//相角
 
-                    for (int a = 0; a < 51; a++)
+                    for (int order = 0; order < 51; order++)
                     {
                         if (j == 3)
                         {
-                            d1.Add(floats[6 * a + 0]);
-                            d7.Add(floats[6 * a + 1]);
-                            d2.Add(floats[6 * a + 2]);
+                            l1Ratio.Add(floats[6 * order + 0]);
+                            l1Phase.Add(floats[6 * order + 1]);
+                            l2Ratio.Add(floats[6 * order + 2]);
 
-                            d8.Add(floats[6 * a + 3]);
-                            d3.Add(floats[6 * a + 4]);
-                            d9.Add(floats[6 * a + 5]);
+                            l2Phase.Add(floats[6 * order + 3]);
+                            l3Ratio.Add(floats[6 * order + 4]);
+                            l3Phase.Add(floats[6 * order + 5]);
                         }
                         else
                         {
-                            d1.Add(floats[9 * a + 0]);
-                            d4.Add(floats[9 * a + 1]);
-                            d7.Add(floats[9 * a + 2]);
+                            l1Ratio.Add(floats[9 * order + 0]);
+                            l1Rms.Add(floats[9 * order + 1]);
+                            l1Phase.Add(floats[9 * order + 2]);
 
-                            d2.Add(floats[9 * a + 3]);
-                            d5.Add(floats[9 * a + 4]);
-                            d8.Add(floats[9 * a + 5]);
+                            l2Ratio.Add(floats[9 * order + 3]);
+                            l2Rms.Add(floats[9 * order + 4]);
+                            l2Phase.Add(floats[9 * order + 5]);
 
-                            d3.Add(floats[9 * a + 6]);
-                            d6.Add(floats[9 * a + 7]);
-                            d9.Add(floats[9 * a + 8]);
+                            l3Ratio.Add(floats[9 * order + 6]);
+                            l3Rms.Add(floats[9 * order + 7]);
+                            l3Phase.Add(floats[9 * order + 8]);
                         }
                     }
 
-                    harmData.Add(string.Format("{0}l1ratio", j), d1.ToArray());
-                    harmData.Add(string.Format("{0}l1phase", j), d7.ToArray());
+                    harmData.Add(string.Format("{0}l1ratio", j), l1Ratio.ToArray());
+                    harmData.Add(string.Format("{0}l1phase", j), l1Phase.ToArray());
 
-                    harmData.Add(string.Format("{0}l2ratio", j), d2.ToArray());
-                    harmData.Add(string.Format("{0}l2phase", j), d8.ToArray());
+                    harmData.Add(string.Format("{0}l2ratio", j), l2Ratio.ToArray());
+                    harmData.Add(string.Format("{0}l2phase", j), l2Phase.ToArray());
 
-                    harmData.Add(string.Format("{0}l3ratio", j), d3.ToArray());
-                    harmData.Add(string.Format("{0}l3phase", j), d9.ToArray());
+                    harmData.Add(string.Format("{0}l3ratio", j), l3Ratio.ToArray());
+                    harmData.Add(string.Format("{0}l3phase", j), l3Phase.ToArray());
 
                     if (j != 3)
                     {
-                        harmData.Add(string.Format("{0}l1rms", j), d4.ToArray());
-                        harmData.Add(string.Format("{0}l2rms", j), d5.ToArray());
-                        harmData.Add(string.Format("{0}l3rms", j), d6.ToArray());
+                        harmData.Add(string.Format("{0}l1rms", j), l1Rms.ToArray());
+                        harmData.Add(string.Format("{0}l2rms", j), l2Rms.ToArray());
+                        harmData.Add(string.Format("{0}l3rms", j), l3Rms.ToArray());
                     }
                 }
                 for (int j = 0; j < 3; j++)
@@ -470,9 +470,7 @@ namespace Power_Quality_Analyser.ViewModels
                 keys = new string[] { CurrentRedioType + currentType.ToLowerInvariant() + "ratio" };
             }
 
-            var yTitleStr = string.Copy(currentType);
-
-            DrawLineChart(yTitleStr, keys);
+            DrawLineChart(currentType, keys);
         }
 
         void DrawTable()
@@ -642,25 +640,24 @@ namespace Power_Quality_Analyser.ViewModels
         {
             for (int j = 0; j < Titles.Length; j++)
             {
-                var titleMap = Color.FromRgb(255, 255, 255);
-                var indexMatch = Regex.Match(Titles[j], @"\d+");
-                var index = Titles[j][2];
+                var channelColor = Color.FromRgb(255, 255, 255);
+                var phase = Titles[j][2];
 
                 if (CurrentRedioType != "2")
                 {
-                    titleMap = mainViewModel.LineColors["V" + index];
+                    channelColor = mainViewModel.LineColors["V" + phase];
                 }
                 else
                 {
-                    titleMap = mainViewModel.LineColors["A" + index];
+                    channelColor = mainViewModel.LineColors["A" + phase];
                 }
 
-                var brush = new SolidColorBrush(titleMap);
+                var brush = new SolidColorBrush(channelColor);
 
                 var color = OxyColor.FromArgb(brush.Color.A, brush.Color.R, brush.Color.G, brush.Color.B);
 
                 var values = harmData[Titles[j]];
-                var lineSerie = new BarSeries()
+                var barSeries = new BarSeries()
                 {
                     Title = Titles[j],
                     XAxisKey = "left",
@@ -670,16 +667,14 @@ namespace Power_Quality_Analyser.ViewModels
 
                 for (int i = 0; i < values.Length; i++)
                 {
-                    var value = (double)values[i];
-
-                    lineSerie.Items.Add(new BarItem
+                    barSeries.Items.Add(new BarItem
                     {
                         CategoryIndex = i,
-                        Value = value
+                        Value = values[i]
                     });
                 }
 
-                PlotModel.Series.Add(lineSerie);
+                PlotModel.Series.Add(barSeries);
             }
 
             
@@ -798,17 +793,16 @@ namespace Power_Quality_Analyser.ViewModels
 
                 token.ThrowIfCancellationRequested();
                 
-                DateTime timer = DateTime.Now;
+                DateTime lastReportTime = DateTime.Now;
                 for (int i = 0; i < TabelData.Count; i++)
                 {
                     token.ThrowIfCancellationRequested();
-                    if ((DateTime.Now - timer).TotalMilliseconds >= 100)
+                    if ((DateTime.Now - lastReportTime).TotalMilliseconds >= 100)
                     {
                         progressEx?.Report(($"正在处理第{8 + i}行", true));
-                        timer = DateTime.Now;
+                        lastReportTime = DateTime.Now;
                     }
-                    string line ="";
-                    line += TabelData[i].P1Num + "," + TabelData[i].P1Ratio + "," + TabelData[i].P1Rms + "," + TabelData[i].P1Phase
+                    string line = TabelData[i].P1Num + "," + TabelData[i].P1Ratio + "," + TabelData[i].P1Rms + "," + TabelData[i].P1Phase
                     + "," + TabelData[i].P2Num + "," + TabelData[i].P2Ratio + "," + TabelData[i].P2Rms + "," + TabelData[i].P2Phase
                     + "," + TabelData[i].P3Num + "," + TabelData[i].P3Ratio + "," + TabelData[i].P3Rms + "," + TabelData[i].P3Phase;
 
