@@ -34,7 +34,6 @@ namespace Power_Quality_Analyser.ViewModels
 
         public bool exportDataEnable { get; set; }
 
-        private OxyPlot.PlotModel _plotModel;
         private byte[] setBytes;
 
         private bool _isNoBegin = true;
@@ -264,7 +263,7 @@ namespace Power_Quality_Analyser.ViewModels
         {
             // Only frames whose first two bytes are 0x11, 0x02 and whose third byte is zero are
             // handled here. Every other frame on the shared port is ignored.
-            if (data[0] == 0x11 && data[1] == 0x02 && Convert.ToInt32(data[2]) == 0)
+            if (data[0] == 0x11 && data[1] == 0x02 && data[2] == 0)
             {
                 // The frame is built in a copy that replaces the dictionary only when complete, so
                 // the UI thread never reads it half filled or while it changes.
@@ -562,12 +561,12 @@ namespace Power_Quality_Analyser.ViewModels
                 // and set 2 always under produced.
                 int index1 = 13;
                 int index2 = 19;
-                String type = "2";
+                String otherSet = "2";
                 if (CurrentRedioType == "2")
                 {
                     index1 = 19;
                     index2 = 13;
-                    type = "1";
+                    otherSet = "1";
                 }
                 // Padding to 22 rows lets both energy blocks be placed by index. The highest index
                 // written is index2 + 2 = 21.
@@ -583,10 +582,10 @@ namespace Power_Quality_Analyser.ViewModels
                 rows[17] = "产生电能";
                 // The non-displayed set has no table rows, so it is formatted here straight from
                 // WInfoData with the same rules DrawTable uses.
-                string t_wh1 = PrecisionCalculator.TestDataToString(10, WInfoData[$"wh{type}"][0]);
-                string t_var_i1 = "感性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_i{type}"][0]);
-                string t_var_c1 = "容性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_c{type}"][0]);
-                string t_vah1 = PrecisionCalculator.TestDataToString(10, WInfoData[$"vah{type}"][0]);
+                string t_wh1 = PrecisionCalculator.TestDataToString(10, WInfoData[$"wh{otherSet}"][0]);
+                string t_var_i1 = "感性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_i{otherSet}"][0]);
+                string t_var_c1 = "容性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_c{otherSet}"][0]);
+                string t_vah1 = PrecisionCalculator.TestDataToString(10, WInfoData[$"vah{otherSet}"][0]);
 
                 string t_wh2 = "";
                 string t_wh3 = "";
@@ -602,21 +601,21 @@ namespace Power_Quality_Analyser.ViewModels
                 string t_vah4 = "";
                 if (mainViewModel.lintype < 2)//2相
                 {
-                    t_wh2 = PrecisionCalculator.TestDataToString(10, WInfoData[$"wh{type}"][1]);
-                    t_var_i2 = "感性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_i{type}"][1]);
-                    t_var_c2 = "容性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_c{type}"][1]);
-                    t_vah2 = PrecisionCalculator.TestDataToString(10, WInfoData[$"vah{type}"][1]);
+                    t_wh2 = PrecisionCalculator.TestDataToString(10, WInfoData[$"wh{otherSet}"][1]);
+                    t_var_i2 = "感性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_i{otherSet}"][1]);
+                    t_var_c2 = "容性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_c{otherSet}"][1]);
+                    t_vah2 = PrecisionCalculator.TestDataToString(10, WInfoData[$"vah{otherSet}"][1]);
                 }
                 if (mainViewModel.lintype < 3)//3相
                 {
-                    t_wh3 = PrecisionCalculator.TestDataToString(10, WInfoData[$"wh{type}"][2]);
-                    t_wh4 = PrecisionCalculator.TestDataToString(10, WInfoData[$"wh{type}"][3]);
-                    t_var_i3 = "感性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_i{type}"][2]);
-                    t_var_i4 = "感性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_i{type}"][3]);
-                    t_var_c3 = "容性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_c{type}"][2]);
-                    t_var_c4 = "容性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_c{type}"][3]);
-                    t_vah3 = PrecisionCalculator.TestDataToString(10, WInfoData[$"vah{type}"][2]);
-                    t_vah4 = PrecisionCalculator.TestDataToString(10, WInfoData[$"vah{type}"][3]);
+                    t_wh3 = PrecisionCalculator.TestDataToString(10, WInfoData[$"wh{otherSet}"][2]);
+                    t_wh4 = PrecisionCalculator.TestDataToString(10, WInfoData[$"wh{otherSet}"][3]);
+                    t_var_i3 = "感性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_i{otherSet}"][2]);
+                    t_var_i4 = "感性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_i{otherSet}"][3]);
+                    t_var_c3 = "容性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_c{otherSet}"][2]);
+                    t_var_c4 = "容性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_c{otherSet}"][3]);
+                    t_vah3 = PrecisionCalculator.TestDataToString(10, WInfoData[$"vah{otherSet}"][2]);
+                    t_vah4 = PrecisionCalculator.TestDataToString(10, WInfoData[$"vah{otherSet}"][3]);
                 }
                 rows[index2 - 1] = "Wh," + t_wh1 + "," + t_wh2 + "," + t_wh3 + "," + t_wh4 + ",";
                 rows[index2] = "VARh," + t_var_i1 + "," + t_var_i2 + "," + t_var_i3 + "," + t_var_i4 + ",";

@@ -51,8 +51,7 @@ namespace Power_Quality_Analyser.Views
                 if (radioButton.IsChecked == true && ViewModel != null)
                 {
                     // The XAML Tag (energy set "1" or "2") is passed on, not the displayed Content.
-                    string s = radioButton.Tag.ToString();
-                    ViewModel.checkTypeChange(s);
+                    ViewModel.checkTypeChange(radioButton.Tag.ToString());
                 }
             }
         }
