@@ -151,8 +151,8 @@ namespace Power_Quality_Analyser.Views
         {
             // 清理资源
             // A move button still held when the page goes would leave its timer ticking.
-            t?.Dispose();
-            t = null;
+            moveTimer?.Dispose();
+            moveTimer = null;
             ViewModel?.Dispose();
             ViewModel = null;
             DataContext = null;
@@ -167,19 +167,19 @@ namespace Power_Quality_Analyser.Views
         {
             IsLeftDown = true;
             // A press whose release was never seen leaves its timer here; it is stopped first.
-            t?.Dispose();
+            moveTimer?.Dispose();
             // 使用线程计时器
-            t = new Timer(o =>
+            moveTimer = new Timer(o =>
             {
                 // The callback runs on a thread-pool thread, not the UI thread. It rechecks the
                 // flag because mouse-up can happen between ticks.
-                if (t != null)
+                if (moveTimer != null)
                 {
                     if (!IsLeftDown)
                     {
                         // The field is taken and cleared in one step: mouse-up on the UI thread
                         // may null it between the check above and this line.
-                        Interlocked.Exchange(ref t, null)?.Dispose();
+                        Interlocked.Exchange(ref moveTimer, null)?.Dispose();
                     }
                     else
                     {
@@ -205,9 +205,9 @@ namespace Power_Quality_Analyser.Views
             IsLeftDown = false;
             // Stops further ticks. The flag was cleared first, so a tick already in progress also
             // sees the release.
-            t?.Dispose();
-            // 手动销毁t
-            t = null;
+            moveTimer?.Dispose();
+            // 手动销毁moveTimer
+            moveTimer = null;
         }
 
 
@@ -221,17 +221,17 @@ namespace Power_Quality_Analyser.Views
         {
             IsRightDown = true;
             // A press whose release was never seen leaves its timer here; it is stopped first.
-            t?.Dispose();
+            moveTimer?.Dispose();
             // 使用线程计时器
-            t = new Timer(o =>
+            moveTimer = new Timer(o =>
             {
-                if (t != null)
+                if (moveTimer != null)
                 {
                     if (!IsRightDown)
                     {
                         // The field is taken and cleared in one step: mouse-up on the UI thread
                         // may null it between the check above and this line.
-                        Interlocked.Exchange(ref t, null)?.Dispose();
+                        Interlocked.Exchange(ref moveTimer, null)?.Dispose();
                     }
                     else
                     {
@@ -257,12 +257,12 @@ namespace Power_Quality_Analyser.Views
         {
             IsRightDown = false;
             // Clears the flag before disposing, so a tick already running takes the stop branch.
-            t?.Dispose();
-            // 手动销毁t
-            t = null;
+            moveTimer?.Dispose();
+            // 手动销毁moveTimer
+            moveTimer = null;
         }
 
-        private System.Threading.Timer t;
+        private System.Threading.Timer moveTimer;
 
         private bool IsLeftDown;
 

@@ -106,8 +106,8 @@ namespace Power_Quality_Analyser.Views
         {
             // 清理资源
             // A move button still held when the page goes would leave its timer ticking.
-            t?.Dispose();
-            t = null;
+            moveTimer?.Dispose();
+            moveTimer = null;
             ViewModel?.Dispose();
             ViewModel = null;
             DataContext = null;
@@ -122,17 +122,17 @@ namespace Power_Quality_Analyser.Views
         {
             IsLeftDown = true;
             // A press whose release was never seen leaves its timer here; it is stopped first.
-            t?.Dispose();
+            moveTimer?.Dispose();
             // 使用线程计时器
-            t = new Timer(o =>
+            moveTimer = new Timer(o =>
             {
-                if (t != null)
+                if (moveTimer != null)
                 {
                     if (!IsLeftDown)
                     {
                         // The field is taken and cleared in one step: mouse-up on the UI thread
                         // may null it between the check above and this line.
-                        Interlocked.Exchange(ref t, null)?.Dispose();
+                        Interlocked.Exchange(ref moveTimer, null)?.Dispose();
                     }
                     else
                     {
@@ -159,9 +159,9 @@ namespace Power_Quality_Analyser.Views
         {
             // The flag is cleared before disposing so a tick already running stops itself.
             IsLeftDown = false;
-            t?.Dispose();
-            // 手动销毁t
-            t = null;
+            moveTimer?.Dispose();
+            // 手动销毁moveTimer
+            moveTimer = null;
         }
 
 
@@ -175,17 +175,17 @@ namespace Power_Quality_Analyser.Views
         {
             IsRightDown = true;
             // A press whose release was never seen leaves its timer here; it is stopped first.
-            t?.Dispose();
+            moveTimer?.Dispose();
             // 使用线程计时器
-            t = new Timer(o =>
+            moveTimer = new Timer(o =>
             {
-                if (t != null)
+                if (moveTimer != null)
                 {
                     if (!IsRightDown)
                     {
                         // The field is taken and cleared in one step: mouse-up on the UI thread
                         // may null it between the check above and this line.
-                        Interlocked.Exchange(ref t, null)?.Dispose();
+                        Interlocked.Exchange(ref moveTimer, null)?.Dispose();
                     }
                     else
                     {
@@ -209,16 +209,16 @@ namespace Power_Quality_Analyser.Views
         private void RightMoveButton_PreviewMouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             IsRightDown = false;
-            t?.Dispose();
+            moveTimer?.Dispose();
 
-            // 手动销毁t
-            t = null;
+            // 手动销毁moveTimer
+            moveTimer = null;
         }
 
 
 
 
-        private System.Threading.Timer t;
+        private System.Threading.Timer moveTimer;
 
         private bool IsLeftDown;
 
