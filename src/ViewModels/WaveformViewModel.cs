@@ -230,7 +230,7 @@ namespace Power_Quality_Analyser.ViewModels
                 new WaveData { Label = "", P1 = "(1)", P2 = "(2)", P3 = "(3)", P4="(N)"},
                 new WaveData(),new WaveData(),new WaveData(),new WaveData(),new WaveData(),new WaveData(),new WaveData()
             };
-            // Rows are addressed by fixed index in getMode and getAngle: rows 0 to 2 hold
+            // Rows are addressed by fixed index in getMagnitudes and getAngle: rows 0 to 2 hold
             // magnitudes, rows 4 to 6 hold angles and row 8 holds unbalance. Rows 3 and 7 are
             // spacers. Do not reorder them.
             PolarData = new ObservableCollection<WaveData>
@@ -1348,7 +1348,7 @@ namespace Power_Quality_Analyser.ViewModels
             PlotModel1.Series.Clear();
             PlotModel1.Annotations.Clear();
             // For types without a case here (such as "4V", "4A" and "N"), the V1/A1 default stays.
-            // getMode and getAngle then return null or an empty array.
+            // getMagnitudes and getAngle then return null or an empty array.
             var currentParams = new string[2] { "V1", "A1" };
 
             switch (type)
@@ -1380,23 +1380,23 @@ namespace Power_Quality_Analyser.ViewModels
                 default:
                     break;
             }
-            var modeArray = getMode(type);
+            var magnitudes = getMagnitudes(type);
             var angleArray = getAngle(type);
-            // getMode returns null for types it does not handle, and the method stops before
+            // getMagnitudes returns null for types it does not handle, and the method stops before
             // drawing.
-            if (modeArray == null || angleArray == null)
+            if (magnitudes == null || angleArray == null)
             {
                 return;
             }
             // An empty angle array from getAngle would still reach the loop below. The loop
             // indexes both arrays by currentParams.Length.
-            var minV = modeArray.Min();
+            var minV = magnitudes.Min();
             // With more than three magnitudes, only the first three are compared. For "2V" and
             // "2A" that includes the first value of the second group.
-            if (modeArray.Length > 3)
+            if (magnitudes.Length > 3)
             {
-                minV = modeArray[0] < modeArray[1] ? modeArray[0] : modeArray[1];
-                minV = minV < modeArray[2] ? minV : modeArray[2];
+                minV = magnitudes[0] < magnitudes[1] ? magnitudes[0] : magnitudes[1];
+                minV = minV < magnitudes[2] ? minV : magnitudes[2];
             }
             // Zero means some channel had no signal, since CalculateRelativeToMax returns zeros
             // when the maximum is 0. Nothing is drawn in that case.
@@ -1433,13 +1433,13 @@ namespace Power_Quality_Analyser.ViewModels
 
                 // 添加数据点
                 lineSeries.Points.Add(new DataPoint(0d, 0d));   // (0, 0)
-                lineSeries.Points.Add(new DataPoint(modeArray[j], angleArray[j]));
+                lineSeries.Points.Add(new DataPoint(magnitudes[j], angleArray[j]));
                 PlotModel1.Series.Add(lineSeries);
 
                 var textAnnotation = new TextAnnotation
                 {
                     Text = currentParams[j],
-                    TextPosition = new DataPoint(modeArray[j], angleArray[j]),
+                    TextPosition = new DataPoint(magnitudes[j], angleArray[j]),
                     TextColor = nowColor,
                     Background = OxyColors.Transparent,
                     Stroke = OxyColors.Transparent,//边框颜色
@@ -1568,12 +1568,12 @@ namespace Power_Quality_Analyser.ViewModels
         /// currents to 90 so the two groups are told apart, and fills the magnitude and unbalance
         /// rows. For types not listed it returns null.
         /// </summary>
-        private float[] getMode(string type)
+        private float[] getMagnitudes(string type)
         {
-            float[] modeArray = null;
+            float[] magnitudes = null;
             if (type == "3U")
             {
-                modeArray = CalculateRelativeToMax(new float[3] { currentParmData[0], currentParmData[1], currentParmData[2] });
+                magnitudes = CalculateRelativeToMax(new float[3] { currentParmData[0], currentParmData[1], currentParmData[2] });
                 PolarData[0].Label = "|U1|";
                 PolarData[0].P1 = PrecisionCalculator.VoltageDataToStr(0, currentParmData[0], 1, 1, PrecisionCalculator.v_precision);
                 PolarData[1].Label = "|U2|";
@@ -1583,7 +1583,7 @@ namespace Power_Quality_Analyser.ViewModels
                 PolarData[8].Label = "Uunb";
                 // Unbalance is hidden when the instrument flag forbids it or when any phase is
                 // zero.
-                if (PrecisionCalculator.vunb_notdis_flag == 0 && modeArray.Min() > 0)
+                if (PrecisionCalculator.vunb_notdis_flag == 0 && magnitudes.Min() > 0)
                 {
                     PolarData[8].P1 = PrecisionCalculator.TestDataToString(2, currentParmData[36]) + "%";
                 }
@@ -1601,7 +1601,7 @@ namespace Power_Quality_Analyser.ViewModels
                 PolarData[8] = new WaveData();
                 if (type == "2A")
                 {
-                    modeArray = CalculateRelativeToMax(new float[2] { currentParmData[89], currentParmData[91] }, 90)
+                    magnitudes = CalculateRelativeToMax(new float[2] { currentParmData[89], currentParmData[91] }, 90)
                     .Concat(CalculateRelativeToMax(new float[2] { currentParmData[37], currentParmData[39] })).ToArray();
                     PolarData[2].Label = "|A3|";
                     PolarData[2].P1 = PrecisionCalculator.CurrentDataToStr(2, currentParmData[91], 1, 1, PrecisionCalculator.g_a_precision);
@@ -1609,7 +1609,7 @@ namespace Power_Quality_Analyser.ViewModels
                 else
                 {
                     PolarData[8] = new WaveData();
-                    modeArray = CalculateRelativeToMax(new float[3] { currentParmData[89], currentParmData[90], currentParmData[91] }, 90)
+                    magnitudes = CalculateRelativeToMax(new float[3] { currentParmData[89], currentParmData[90], currentParmData[91] }, 90)
                       .Concat(CalculateRelativeToMax(new float[3] { currentParmData[37], currentParmData[38], currentParmData[39] })).ToArray();
                     PolarData[1].Label = "|A2|";
                     PolarData[1].P1 = PrecisionCalculator.CurrentDataToStr(1, currentParmData[90], 1, 1, PrecisionCalculator.g_a_precision);
@@ -1675,7 +1675,7 @@ namespace Power_Quality_Analyser.ViewModels
                 PolarData[8] = new WaveData();
                 if (type == "2V")
                 {
-                    modeArray = CalculateRelativeToMax(new float[2] { currentParmData[37], currentParmData[39] })
+                    magnitudes = CalculateRelativeToMax(new float[2] { currentParmData[37], currentParmData[39] })
                     .Concat(CalculateRelativeToMax(new float[2] { currentParmData[89], currentParmData[91] }, 90)).ToArray();
                     PolarData[2].Label = "|V3|";
                     PolarData[2].P1 = PrecisionCalculator.VoltageDataToStr(2, currentParmData[39], 1, 1, PrecisionCalculator.v_precision);
@@ -1683,14 +1683,14 @@ namespace Power_Quality_Analyser.ViewModels
                 else
                 {
 
-                    modeArray = CalculateRelativeToMax(new float[3] { currentParmData[37], currentParmData[38], currentParmData[39] })
+                    magnitudes = CalculateRelativeToMax(new float[3] { currentParmData[37], currentParmData[38], currentParmData[39] })
                       .Concat(CalculateRelativeToMax(new float[3] { currentParmData[89], currentParmData[90], currentParmData[91] }, 90)).ToArray();
                     PolarData[1].Label = "|V2|";
                     PolarData[1].P1 = PrecisionCalculator.VoltageDataToStr(1, currentParmData[38], 1, 1, PrecisionCalculator.v_precision);
                     PolarData[2].Label = "|V3|";
                     PolarData[2].P1 = PrecisionCalculator.VoltageDataToStr(2, currentParmData[39], 1, 1, PrecisionCalculator.v_precision);
                     PolarData[8].Label = "Vunb";
-                    if (PrecisionCalculator.vunb_notdis_flag == 0 && modeArray.Min() > 0)
+                    if (PrecisionCalculator.vunb_notdis_flag == 0 && magnitudes.Min() > 0)
                     {
                         PolarData[8].P1 = PrecisionCalculator.TestDataToString(2, currentParmData[88]) + "%";
                     }
@@ -1708,7 +1708,7 @@ namespace Power_Quality_Analyser.ViewModels
                 // The fixed lengths are 100 for V and 90 for A, since only one phasor pair exists.
                 // They stay zero unless both readings are positive, which makes DrawPolarChart
                 // skip drawing.
-                modeArray = new float[2] { 0, 0 };
+                magnitudes = new float[2] { 0, 0 };
                 if (type == "L1")
                 {
                     PolarData[0].Label = "|V1|";
@@ -1717,7 +1717,7 @@ namespace Power_Quality_Analyser.ViewModels
                     PolarData[1].P1 = PrecisionCalculator.CurrentDataToStr(0, currentParmData[89], 1, 1, PrecisionCalculator.g_a_precision);
                     if (currentParmData[37] > 0 && currentParmData[89] > 0)
                     {
-                        modeArray = new float[2] { 100, 90 };
+                        magnitudes = new float[2] { 100, 90 };
                     }
                 }
                 else if (type == "L2")
@@ -1728,7 +1728,7 @@ namespace Power_Quality_Analyser.ViewModels
                     PolarData[1].P1 = PrecisionCalculator.CurrentDataToStr(1, currentParmData[90], 1, 1, PrecisionCalculator.g_a_precision);
                     if (currentParmData[38] > 0 && currentParmData[90] > 0)
                     {
-                        modeArray = new float[2] { 100, 90 };
+                        magnitudes = new float[2] { 100, 90 };
                     }
                 }
                 else
@@ -1739,11 +1739,11 @@ namespace Power_Quality_Analyser.ViewModels
                     PolarData[1].P1 = PrecisionCalculator.CurrentDataToStr(2, currentParmData[91], 1, 1, PrecisionCalculator.g_a_precision);
                     if (currentParmData[39] > 0 && currentParmData[91] > 0)
                     {
-                        modeArray = new float[2] { 100, 90 };
+                        magnitudes = new float[2] { 100, 90 };
                     }
                 }
             }
-            return modeArray;
+            return magnitudes;
         }
         /// <summary>
         /// 绘制折线模式图表
