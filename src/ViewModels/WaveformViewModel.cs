@@ -1880,7 +1880,7 @@ namespace Power_Quality_Analyser.ViewModels
             4);
             // The presence of "A" in the type name picks current scaling (2). Every other type
             // uses voltage scaling (1).
-            int type_ = type.IndexOf("A") >= 0 ? 2 : 1;
+            int scaleType = type.IndexOf("A") >= 0 ? 2 : 1;
             if (type.IndexOf("U") >= 0)
             {
                 num_pro = 3;
@@ -1923,9 +1923,9 @@ namespace Power_Quality_Analyser.ViewModels
                 pro_squ = (byte)(type == "L1" ? 0 : type == "L2" ? 1 : type == "L3" ? 2 : type == "N" ? 3 : 0);
             }
             float vPeak = 0;
-            if (type_ == 1)
+            if (scaleType == 1)
             {
-                vPeak = GetWaveVPeakY(positivePeaks.ToArray(), negativePeaks.ToArray(), num_pro, pro_squ, PrecisionCalculator.v_precision, type_);
+                vPeak = GetWaveVPeakY(positivePeaks.ToArray(), negativePeaks.ToArray(), num_pro, pro_squ, PrecisionCalculator.v_precision, scaleType);
 
                 // The voltage axis never shrinks below ±8.
                 if (vPeak < 8)
@@ -1939,9 +1939,9 @@ namespace Power_Quality_Analyser.ViewModels
                     yAxis.Minimum = -vPeak;
                 }
             }
-            else if (type_ == 2)
+            else if (scaleType == 2)
             {
-                vPeak = GetWaveVPeakY(positivePeaks.ToArray(), negativePeaks.ToArray(), num_pro, pro_squ, PrecisionCalculator.g_a_precision, type_);
+                vPeak = GetWaveVPeakY(positivePeaks.ToArray(), negativePeaks.ToArray(), num_pro, pro_squ, PrecisionCalculator.g_a_precision, scaleType);
                 byte clampSelect = 0;
                 // Uses the largest clamp selection among the counted phases, so the axis fits the
                 // widest clamp range in use.
@@ -2043,7 +2043,7 @@ namespace Power_Quality_Analyser.ViewModels
                 }
             }
             string max = PrecisionCalculator.VoltageDataToStr(pro_squ, vPeak, 0, num_pro, PrecisionCalculator.v_precision);
-            if (type_ == 2)
+            if (scaleType == 2)
             {
                 max = PrecisionCalculator.CurrentDataToStr(pro_squ, vPeak, 0, num_pro, PrecisionCalculator.g_a_precision);
             }
@@ -2407,7 +2407,7 @@ namespace Power_Quality_Analyser.ViewModels
         /// Returns the y-axis peak for the chart. With several phases it takes the largest absolute
         /// positive or negative peak. With one phase it uses only pro_squ.
         /// </summary>
-        private float GetWaveVPeakY(float[] peak_p, float[] peak_n, byte num_pro, byte pro_squ, byte[] precision, int type)
+        private float GetWaveVPeakY(float[] peak_p, float[] peak_n, byte num_pro, byte pro_squ, byte[] precision, int scaleType)
         {
             float peak = 0;
             float vPeak;
@@ -2450,11 +2450,11 @@ namespace Power_Quality_Analyser.ViewModels
             // Adds 10% headroom before the helper rounds the value to an axis range. Example: a
             // peak of 120 passes 132.
             var chartVPeak = vPeak * 1.1f;
-            if (type == 1)
+            if (scaleType == 1)
             {
                 peak = PrecisionCalculator.GetVWavePeakY(pro_squ, num_pro, chartVPeak, precision);
             }
-            else if (type == 2)
+            else if (scaleType == 2)
             {
                 peak = PrecisionCalculator.GetAWavePeakY(pro_squ, num_pro, chartVPeak, precision);
             }
