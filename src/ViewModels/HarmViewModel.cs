@@ -760,8 +760,7 @@ namespace Power_Quality_Analyser.ViewModels
                     if (load == null)
                     {
                         load = new LoadingDialog("正在保存请不要关闭", -1, data.item1);
-                        bool close = (bool)load.ShowDialog();
-                        if (!close)
+                        if (!(bool)load.ShowDialog())
                         {
                             export.CancelExport();
                             return;
