@@ -582,45 +582,45 @@ namespace Power_Quality_Analyser.ViewModels
                 rows[17] = "产生电能";
                 // The non-displayed set has no table rows, so it is formatted here straight from
                 // WInfoData with the same rules DrawTable uses.
-                string t_wh1 = PrecisionCalculator.TestDataToString(10, WInfoData[$"wh{otherSet}"][0]);
-                string t_var_i1 = "感性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_i{otherSet}"][0]);
-                string t_var_c1 = "容性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_c{otherSet}"][0]);
-                string t_vah1 = PrecisionCalculator.TestDataToString(10, WInfoData[$"vah{otherSet}"][0]);
+                string t_wh_l1 = PrecisionCalculator.TestDataToString(10, WInfoData[$"wh{otherSet}"][0]);
+                string t_var_i_l1 = "感性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_i{otherSet}"][0]);
+                string t_var_c_l1 = "容性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_c{otherSet}"][0]);
+                string t_vah_l1 = PrecisionCalculator.TestDataToString(10, WInfoData[$"vah{otherSet}"][0]);
 
-                string t_wh2 = "";
-                string t_wh3 = "";
-                string t_wh4 = "";
-                string t_var_i2 = "";
-                string t_var_i3 = "";
-                string t_var_i4 = "";
-                string t_var_c2 = "";
-                string t_var_c3 = "";
-                string t_var_c4 = "";
-                string t_vah2 = "";
-                string t_vah3 = "";
-                string t_vah4 = "";
+                string t_wh_l2 = "";
+                string t_wh_l3 = "";
+                string t_wh_sum = "";
+                string t_var_i_l2 = "";
+                string t_var_i_l3 = "";
+                string t_var_i_sum = "";
+                string t_var_c_l2 = "";
+                string t_var_c_l3 = "";
+                string t_var_c_sum = "";
+                string t_vah_l2 = "";
+                string t_vah_l3 = "";
+                string t_vah_sum = "";
                 if (mainViewModel.lintype < 2)//2相
                 {
-                    t_wh2 = PrecisionCalculator.TestDataToString(10, WInfoData[$"wh{otherSet}"][1]);
-                    t_var_i2 = "感性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_i{otherSet}"][1]);
-                    t_var_c2 = "容性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_c{otherSet}"][1]);
-                    t_vah2 = PrecisionCalculator.TestDataToString(10, WInfoData[$"vah{otherSet}"][1]);
+                    t_wh_l2 = PrecisionCalculator.TestDataToString(10, WInfoData[$"wh{otherSet}"][1]);
+                    t_var_i_l2 = "感性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_i{otherSet}"][1]);
+                    t_var_c_l2 = "容性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_c{otherSet}"][1]);
+                    t_vah_l2 = PrecisionCalculator.TestDataToString(10, WInfoData[$"vah{otherSet}"][1]);
                 }
                 if (mainViewModel.lintype < 3)//3相
                 {
-                    t_wh3 = PrecisionCalculator.TestDataToString(10, WInfoData[$"wh{otherSet}"][2]);
-                    t_wh4 = PrecisionCalculator.TestDataToString(10, WInfoData[$"wh{otherSet}"][3]);
-                    t_var_i3 = "感性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_i{otherSet}"][2]);
-                    t_var_i4 = "感性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_i{otherSet}"][3]);
-                    t_var_c3 = "容性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_c{otherSet}"][2]);
-                    t_var_c4 = "容性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_c{otherSet}"][3]);
-                    t_vah3 = PrecisionCalculator.TestDataToString(10, WInfoData[$"vah{otherSet}"][2]);
-                    t_vah4 = PrecisionCalculator.TestDataToString(10, WInfoData[$"vah{otherSet}"][3]);
+                    t_wh_l3 = PrecisionCalculator.TestDataToString(10, WInfoData[$"wh{otherSet}"][2]);
+                    t_wh_sum = PrecisionCalculator.TestDataToString(10, WInfoData[$"wh{otherSet}"][3]);
+                    t_var_i_l3 = "感性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_i{otherSet}"][2]);
+                    t_var_i_sum = "感性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_i{otherSet}"][3]);
+                    t_var_c_l3 = "容性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_c{otherSet}"][2]);
+                    t_var_c_sum = "容性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_c{otherSet}"][3]);
+                    t_vah_l3 = PrecisionCalculator.TestDataToString(10, WInfoData[$"vah{otherSet}"][2]);
+                    t_vah_sum = PrecisionCalculator.TestDataToString(10, WInfoData[$"vah{otherSet}"][3]);
                 }
-                rows[index2 - 1] = "Wh," + t_wh1 + "," + t_wh2 + "," + t_wh3 + "," + t_wh4 + ",";
-                rows[index2] = "VARh," + t_var_i1 + "," + t_var_i2 + "," + t_var_i3 + "," + t_var_i4 + ",";
-                rows[index2 + 1] = "," + t_var_c1 + "," + t_var_c2 + "," + t_var_c3 + "," + t_var_c4 + ",";
-                rows[index2 + 2] = "VAh," + t_vah1 + "," + t_vah2 + "," + t_vah3 + "," + t_vah4 + ",";
+                rows[index2 - 1] = "Wh," + t_wh_l1 + "," + t_wh_l2 + "," + t_wh_l3 + "," + t_wh_sum + ",";
+                rows[index2] = "VARh," + t_var_i_l1 + "," + t_var_i_l2 + "," + t_var_i_l3 + "," + t_var_i_sum + ",";
+                rows[index2 + 1] = "," + t_var_c_l1 + "," + t_var_c_l2 + "," + t_var_c_l3 + "," + t_var_c_sum + ",";
+                rows[index2 + 2] = "VAh," + t_vah_l1 + "," + t_vah_l2 + "," + t_vah_l3 + "," + t_vah_sum + ",";
 
                 token.ThrowIfCancellationRequested();
 
