@@ -164,11 +164,11 @@ namespace Power_Quality_Analyser.ViewModels
             new string[]{"VN","AN"},
         };
         /// <summary>
-        /// This is the type last requested from the instrument. oldType is the type whose data is
+        /// This is the type last requested from the instrument. drawnType is the type whose data is
         /// actually drawn, and it only catches up when a reply carries the matching code.
         /// </summary>
         string currentType;
-        public string oldType="L1";
+        public string drawnType="L1";
         int currentCode;
         /// <summary>
         /// Guards Start and Stop so each sends its polling change only once, even if the button is
@@ -230,7 +230,7 @@ namespace Power_Quality_Analyser.ViewModels
                 new WaveData { Label = "", P1 = "(1)", P2 = "(2)", P3 = "(3)", P4="(N)"},
                 new WaveData(),new WaveData(),new WaveData(),new WaveData(),new WaveData(),new WaveData(),new WaveData()
             };
-            // Rows are addressed by fixed index in getMode and getAngle: rows 0 to 2 hold
+            // Rows are addressed by fixed index in getMagnitudes and getAngle: rows 0 to 2 hold
             // magnitudes, rows 4 to 6 hold angles and row 8 holds unbalance. Rows 3 and 7 are
             // spacers. Do not reorder them.
             PolarData = new ObservableCollection<WaveData>
@@ -409,7 +409,7 @@ namespace Power_Quality_Analyser.ViewModels
                 setBytes = mainViewModel.actualLoadData.byteData;
                 // The saved index points into the list the constructor chose for the file's
                 // connection type. A single-phase file has no list and saves -1; its view draws "L1".
-                oldType = actualViewData.currentTypeIndex >= 0 ? OptionType[actualViewData.currentTypeIndex] : "L1";
+                drawnType = actualViewData.currentTypeIndex >= 0 ? OptionType[actualViewData.currentTypeIndex] : "L1";
                 PrecisionCalculator.UpdataPrecision(setBytes);
             }
         }
@@ -649,15 +649,15 @@ namespace Power_Quality_Analyser.ViewModels
                 currentParmData = Utils.ConvertBytesToFloatsFast(data, 3, 564);
                 // A code of 0 gives -1 and is skipped without redrawing. The measurement floats
                 // above were still replaced.
-                int numWave = Convert.ToInt32(data[2] - 1);
-                if (numWave >= 0)
+                int groupIndex = data[2] - 1;
+                if (groupIndex >= 0)
                 {
                     // Only a reply to the last request is drawn, and it switches the drawn type.
                     // A late reply to an earlier request may carry another group's channels,
                     // which the drawn type would look up in vain, so it is dropped.
                     if (currentCode == data[2])
                     {
-                        oldType = string.Copy(currentType);
+                        drawnType = currentType;
                     }
                     else
                     {
@@ -669,15 +669,14 @@ namespace Power_Quality_Analyser.ViewModels
                     var waveData = new Dictionary<string, float[]>();
                     // The code in data[2] must be 1 to 7, matching optionParams. Any other value
                     // indexes past the list.
-                    var currentParams = optionParams[Convert.ToInt32(data[2]) - 1];
+                    var currentParams = optionParams[groupIndex];
                     for (int i = 0; i < currentParams.Length; i++)
                     {
                         // Sample blocks start at 569: 3 header bytes plus 564 bytes of floats
                         // gives 567, and 2 more bytes precede the first block. Each block is 1024
                         // bytes, so block i starts at 569 + 1024 * i. With three channels that
                         // gives 569, 1593 and 2617.
-                        float[] temp = Utils.ConvertBytesToFloatsFast(data, 569 + 1024 * i, 1024);
-                        waveData.Add(currentParams[i], temp);
+                        waveData.Add(currentParams[i], Utils.ConvertBytesToFloatsFast(data, 569 + 1024 * i, 1024));
                         // The setting bytes follow straight after the last sample block. This step
                         // runs only on the last channel, so its offset is 569 + 1024 * channel
                         // count.
@@ -697,7 +696,7 @@ namespace Power_Quality_Analyser.ViewModels
                     // model and bound collections.
                     System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                     {
-                        initChart(oldType);
+                        initChart(drawnType);
                     }));
                 }
             }
@@ -1233,42 +1232,42 @@ namespace Power_Quality_Analyser.ViewModels
                         TabelData[1] = new WaveData
                         {
                             Label = "RMS",
-                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[37 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])], 1, 1, PrecisionCalculator.v_precision),
+                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[37 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.v_precision),
                             P3 = "",
-                            P2 = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[89 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])], 1, 1, PrecisionCalculator.g_a_precision),
+                            P2 = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[89 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.g_a_precision),
                             P4 = ""
                         };
 
                         TabelData[2] = new WaveData
                         {
                             Label = "MAX",
-                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[69 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])], 1, 1, PrecisionCalculator.v_precision),
+                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[69 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.v_precision),
                             P3 = "",
-                            P2 = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[117 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])], 1, 1, PrecisionCalculator.g_a_precision),
+                            P2 = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[117 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.g_a_precision),
                             P4 = ""
                         };
                         TabelData[3] = new WaveData
                         {
                             Label = "MIN",
-                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[73 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])], 1, 1, PrecisionCalculator.v_precision),
+                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[73 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.v_precision),
                             P3 = "",
-                            P2 = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[121 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])], 1, 1, PrecisionCalculator.g_a_precision),
+                            P2 = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[121 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.g_a_precision),
                             P4 = ""
                         };
                         TabelData[4] = new WaveData
                         {
                             Label = "PK+",
-                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[77 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])], 1, 1, PrecisionCalculator.v_precision),
+                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[77 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.v_precision),
                             P3 = "",
-                            P2 = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[125 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])], 1, 1, PrecisionCalculator.g_a_precision),
+                            P2 = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[125 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.g_a_precision),
                             P4 = ""
                         };
                         TabelData[5] = new WaveData
                         {
                             Label = "PK-",
-                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[81 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])], 1, 1, PrecisionCalculator.v_precision),
+                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[81 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.v_precision),
                             P3 = "",
-                            P2 = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[129 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])], 1, 1, PrecisionCalculator.g_a_precision),
+                            P2 = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[129 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.g_a_precision),
                             P4 = ""
                         };
                     }
@@ -1277,15 +1276,15 @@ namespace Power_Quality_Analyser.ViewModels
                         TabelData[1] = new WaveData
                         {
                             Label = "RMS",
-                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[37 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])], 1, 1, PrecisionCalculator.v_precision),
+                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[37 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.v_precision),
                             P3 = "",
-                            P2 = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[89 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])], 1, 1, PrecisionCalculator.g_a_precision),
+                            P2 = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[89 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.g_a_precision),
                             P4 = ""
                         };
                         TabelData[2] = new WaveData
                         {
                             Label = "DC",
-                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[41 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])], 1, 1, PrecisionCalculator.v_precision),
+                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[41 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.v_precision),
                             P3 = "",
                             P2 = "",
                             P4 = ""
@@ -1297,31 +1296,31 @@ namespace Power_Quality_Analyser.ViewModels
                             TabelData[3] = new WaveData
                             {
                                 Label = "THD",
-                                P1 = PrecisionCalculator.TestDataToString(2, currentParmData[45 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])]) + "%",
+                                P1 = PrecisionCalculator.TestDataToString(2, currentParmData[45 + PrecisionCalculator.keyValuePairs[type]]) + "%",
                                 P3 = "",
-                                P2 = PrecisionCalculator.TestDataToString(2, currentParmData[93 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])]) + "%",
+                                P2 = PrecisionCalculator.TestDataToString(2, currentParmData[93 + PrecisionCalculator.keyValuePairs[type]]) + "%",
                                 P4 = ""
                             };
                             TabelData[4] = new WaveData
                             {
                                 Label = "DF",
-                                P1 = PrecisionCalculator.TestDataToString(2, currentParmData[49 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])]) + "%",
+                                P1 = PrecisionCalculator.TestDataToString(2, currentParmData[49 + PrecisionCalculator.keyValuePairs[type]]) + "%",
                                 P3 = "",
-                                P2 = PrecisionCalculator.TestDataToString(2, currentParmData[97 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])]) + "%",
+                                P2 = PrecisionCalculator.TestDataToString(2, currentParmData[97 + PrecisionCalculator.keyValuePairs[type]]) + "%",
                                 P4 = ""
                             };
                             TabelData[5] = new WaveData
                             {
                                 Label = "CF",
-                                P1 = PrecisionCalculator.TestDataToString(3, currentParmData[53 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])]),
+                                P1 = PrecisionCalculator.TestDataToString(3, currentParmData[53 + PrecisionCalculator.keyValuePairs[type]]),
                                 P3 = "",
-                                P2 = PrecisionCalculator.TestDataToString(3, currentParmData[101 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])]),
+                                P2 = PrecisionCalculator.TestDataToString(3, currentParmData[101 + PrecisionCalculator.keyValuePairs[type]]),
                                 P4 = ""
                             };
                             TabelData[6] = new WaveData
                             {
                                 Label = "PST",
-                                P1 = PrecisionCalculator.TestDataToString(3, currentParmData[57 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])]),
+                                P1 = PrecisionCalculator.TestDataToString(3, currentParmData[57 + PrecisionCalculator.keyValuePairs[type]]),
                                 P3 = "",
                                 P2 = "",
                                 P4 = ""
@@ -1331,7 +1330,7 @@ namespace Power_Quality_Analyser.ViewModels
                                 Label = "KF",
                                 P1 = "",
                                 P3 = "",
-                                P2 = PrecisionCalculator.TestDataToString(3, currentParmData[105 + Convert.ToInt32(PrecisionCalculator.keyValuePairs[type])]),
+                                P2 = PrecisionCalculator.TestDataToString(3, currentParmData[105 + PrecisionCalculator.keyValuePairs[type]]),
                                 P4 = ""
                             };
                         }
@@ -1349,7 +1348,7 @@ namespace Power_Quality_Analyser.ViewModels
             PlotModel1.Series.Clear();
             PlotModel1.Annotations.Clear();
             // For types without a case here (such as "4V", "4A" and "N"), the V1/A1 default stays.
-            // getMode and getAngle then return null or an empty array.
+            // getMagnitudes and getAngle then return null or an empty array.
             var currentParams = new string[2] { "V1", "A1" };
 
             switch (type)
@@ -1381,23 +1380,23 @@ namespace Power_Quality_Analyser.ViewModels
                 default:
                     break;
             }
-            var modeArray = getMode(type);
+            var magnitudes = getMagnitudes(type);
             var angleArray = getAngle(type);
-            // getMode returns null for types it does not handle, and the method stops before
+            // getMagnitudes returns null for types it does not handle, and the method stops before
             // drawing.
-            if (modeArray == null || angleArray == null)
+            if (magnitudes == null || angleArray == null)
             {
                 return;
             }
             // An empty angle array from getAngle would still reach the loop below. The loop
             // indexes both arrays by currentParams.Length.
-            var minV = modeArray.Min();
+            var minV = magnitudes.Min();
             // With more than three magnitudes, only the first three are compared. For "2V" and
             // "2A" that includes the first value of the second group.
-            if (modeArray.Length > 3)
+            if (magnitudes.Length > 3)
             {
-                minV = modeArray[0] < modeArray[1] ? modeArray[0] : modeArray[1];
-                minV = minV < modeArray[2] ? minV : modeArray[2];
+                minV = magnitudes[0] < magnitudes[1] ? magnitudes[0] : magnitudes[1];
+                minV = minV < magnitudes[2] ? minV : magnitudes[2];
             }
             // Zero means some channel had no signal, since CalculateRelativeToMax returns zeros
             // when the maximum is 0. Nothing is drawn in that case.
@@ -1407,19 +1406,19 @@ namespace Power_Quality_Analyser.ViewModels
             }
             for (int j = 0; j < currentParams.Length; j++)
             {
-                Color v = Colors.AliceBlue;
+                Color channelColor = Colors.AliceBlue;
                 if (type == "3U")
                 {
                     // Color keys exist only for V names, so U channels borrow the color of the
                     // matching V.
-                    v = mainViewModel.LineColors[currentParams[j].Replace('U', 'V')];
+                    channelColor = mainViewModel.LineColors[currentParams[j].Replace('U', 'V')];
                 }
                 else
                 {
-                    v = mainViewModel.LineColors[currentParams[j]];
+                    channelColor = mainViewModel.LineColors[currentParams[j]];
                 }
-                var _solidColorBrush = new System.Windows.Media.SolidColorBrush(v);
-                OxyColor nowColor = OxyColor.FromArgb(_solidColorBrush.Color.A, _solidColorBrush.Color.R, _solidColorBrush.Color.G, _solidColorBrush.Color.B);
+                var brush = new System.Windows.Media.SolidColorBrush(channelColor);
+                OxyColor nowColor = OxyColor.FromArgb(brush.Color.A, brush.Color.R, brush.Color.G, brush.Color.B);
 
                 var lineSeries = new LineSeries
                 {
@@ -1434,13 +1433,13 @@ namespace Power_Quality_Analyser.ViewModels
 
                 // 添加数据点
                 lineSeries.Points.Add(new DataPoint(0d, 0d));   // (0, 0)
-                lineSeries.Points.Add(new DataPoint(modeArray[j], angleArray[j]));
+                lineSeries.Points.Add(new DataPoint(magnitudes[j], angleArray[j]));
                 PlotModel1.Series.Add(lineSeries);
 
                 var textAnnotation = new TextAnnotation
                 {
                     Text = currentParams[j],
-                    TextPosition = new DataPoint(modeArray[j], angleArray[j]),
+                    TextPosition = new DataPoint(magnitudes[j], angleArray[j]),
                     TextColor = nowColor,
                     Background = OxyColors.Transparent,
                     Stroke = OxyColors.Transparent,//边框颜色
@@ -1569,12 +1568,12 @@ namespace Power_Quality_Analyser.ViewModels
         /// currents to 90 so the two groups are told apart, and fills the magnitude and unbalance
         /// rows. For types not listed it returns null.
         /// </summary>
-        private float[] getMode(string type)
+        private float[] getMagnitudes(string type)
         {
-            float[] modeArray = null;
+            float[] magnitudes = null;
             if (type == "3U")
             {
-                modeArray = CalculateRelativeToMax(new float[3] { currentParmData[0], currentParmData[1], currentParmData[2] });
+                magnitudes = CalculateRelativeToMax(new float[3] { currentParmData[0], currentParmData[1], currentParmData[2] });
                 PolarData[0].Label = "|U1|";
                 PolarData[0].P1 = PrecisionCalculator.VoltageDataToStr(0, currentParmData[0], 1, 1, PrecisionCalculator.v_precision);
                 PolarData[1].Label = "|U2|";
@@ -1584,7 +1583,7 @@ namespace Power_Quality_Analyser.ViewModels
                 PolarData[8].Label = "Uunb";
                 // Unbalance is hidden when the instrument flag forbids it or when any phase is
                 // zero.
-                if (PrecisionCalculator.vunb_notdis_flag == 0 && modeArray.Min() > 0)
+                if (PrecisionCalculator.vunb_notdis_flag == 0 && magnitudes.Min() > 0)
                 {
                     PolarData[8].P1 = PrecisionCalculator.TestDataToString(2, currentParmData[36]) + "%";
                 }
@@ -1602,7 +1601,7 @@ namespace Power_Quality_Analyser.ViewModels
                 PolarData[8] = new WaveData();
                 if (type == "2A")
                 {
-                    modeArray = CalculateRelativeToMax(new float[2] { currentParmData[89], currentParmData[91] }, 90)
+                    magnitudes = CalculateRelativeToMax(new float[2] { currentParmData[89], currentParmData[91] }, 90)
                     .Concat(CalculateRelativeToMax(new float[2] { currentParmData[37], currentParmData[39] })).ToArray();
                     PolarData[2].Label = "|A3|";
                     PolarData[2].P1 = PrecisionCalculator.CurrentDataToStr(2, currentParmData[91], 1, 1, PrecisionCalculator.g_a_precision);
@@ -1610,7 +1609,7 @@ namespace Power_Quality_Analyser.ViewModels
                 else
                 {
                     PolarData[8] = new WaveData();
-                    modeArray = CalculateRelativeToMax(new float[3] { currentParmData[89], currentParmData[90], currentParmData[91] }, 90)
+                    magnitudes = CalculateRelativeToMax(new float[3] { currentParmData[89], currentParmData[90], currentParmData[91] }, 90)
                       .Concat(CalculateRelativeToMax(new float[3] { currentParmData[37], currentParmData[38], currentParmData[39] })).ToArray();
                     PolarData[1].Label = "|A2|";
                     PolarData[1].P1 = PrecisionCalculator.CurrentDataToStr(1, currentParmData[90], 1, 1, PrecisionCalculator.g_a_precision);
@@ -1618,7 +1617,7 @@ namespace Power_Quality_Analyser.ViewModels
                     PolarData[2].P1 = PrecisionCalculator.CurrentDataToStr(2, currentParmData[91], 1, 1, PrecisionCalculator.g_a_precision);
                     PolarData[8].Label = "Aunb";
 
-                    byte showAunb = 0;
+                    byte hideAunb = 0;
                     // Current unbalance is shown only when all three currents reach a floor set by
                     // the clamp selection on phase 1: 10, 100, 1000, or 10000 for any other
                     // selection.
@@ -1628,36 +1627,36 @@ namespace Power_Quality_Analyser.ViewModels
                         {
                             if (currentParmData[89] < 10 || currentParmData[90] < 10 || currentParmData[91] < 10)
                             {
-                                showAunb = 1;
+                                hideAunb = 1;
                             }
                         }
                         else if (PrecisionCalculator.g_clamp_sel[0] == 1)
                         {
                             if (currentParmData[89] < 100 || currentParmData[90] < 100 || currentParmData[91] < 100)
                             {
-                                showAunb = 1;
+                                hideAunb = 1;
                             }
                         }
                         else if (PrecisionCalculator.g_clamp_sel[0] == 2)
                         {
                             if (currentParmData[89] < 1000 || currentParmData[90] < 1000 || currentParmData[91] < 1000)
                             {
-                                showAunb = 1;
+                                hideAunb = 1;
                             }
                         }
                         else
                         {
                             if (currentParmData[89] < 10000 || currentParmData[90] < 10000 || currentParmData[91] < 10000)
                             {
-                                showAunb = 1;
+                                hideAunb = 1;
                             }
                         }
                     }
                     else
                     {
-                        showAunb = 1;
+                        hideAunb = 1;
                     }
-                    if (showAunb == 0)
+                    if (hideAunb == 0)
                     {
                         PolarData[8].P1 = PrecisionCalculator.TestDataToString(2, currentParmData[136]) + "%";
                     }
@@ -1676,7 +1675,7 @@ namespace Power_Quality_Analyser.ViewModels
                 PolarData[8] = new WaveData();
                 if (type == "2V")
                 {
-                    modeArray = CalculateRelativeToMax(new float[2] { currentParmData[37], currentParmData[39] })
+                    magnitudes = CalculateRelativeToMax(new float[2] { currentParmData[37], currentParmData[39] })
                     .Concat(CalculateRelativeToMax(new float[2] { currentParmData[89], currentParmData[91] }, 90)).ToArray();
                     PolarData[2].Label = "|V3|";
                     PolarData[2].P1 = PrecisionCalculator.VoltageDataToStr(2, currentParmData[39], 1, 1, PrecisionCalculator.v_precision);
@@ -1684,14 +1683,14 @@ namespace Power_Quality_Analyser.ViewModels
                 else
                 {
 
-                    modeArray = CalculateRelativeToMax(new float[3] { currentParmData[37], currentParmData[38], currentParmData[39] })
+                    magnitudes = CalculateRelativeToMax(new float[3] { currentParmData[37], currentParmData[38], currentParmData[39] })
                       .Concat(CalculateRelativeToMax(new float[3] { currentParmData[89], currentParmData[90], currentParmData[91] }, 90)).ToArray();
                     PolarData[1].Label = "|V2|";
                     PolarData[1].P1 = PrecisionCalculator.VoltageDataToStr(1, currentParmData[38], 1, 1, PrecisionCalculator.v_precision);
                     PolarData[2].Label = "|V3|";
                     PolarData[2].P1 = PrecisionCalculator.VoltageDataToStr(2, currentParmData[39], 1, 1, PrecisionCalculator.v_precision);
                     PolarData[8].Label = "Vunb";
-                    if (PrecisionCalculator.vunb_notdis_flag == 0 && modeArray.Min() > 0)
+                    if (PrecisionCalculator.vunb_notdis_flag == 0 && magnitudes.Min() > 0)
                     {
                         PolarData[8].P1 = PrecisionCalculator.TestDataToString(2, currentParmData[88]) + "%";
                     }
@@ -1709,7 +1708,7 @@ namespace Power_Quality_Analyser.ViewModels
                 // The fixed lengths are 100 for V and 90 for A, since only one phasor pair exists.
                 // They stay zero unless both readings are positive, which makes DrawPolarChart
                 // skip drawing.
-                modeArray = new float[2] { 0, 0 };
+                magnitudes = new float[2] { 0, 0 };
                 if (type == "L1")
                 {
                     PolarData[0].Label = "|V1|";
@@ -1718,7 +1717,7 @@ namespace Power_Quality_Analyser.ViewModels
                     PolarData[1].P1 = PrecisionCalculator.CurrentDataToStr(0, currentParmData[89], 1, 1, PrecisionCalculator.g_a_precision);
                     if (currentParmData[37] > 0 && currentParmData[89] > 0)
                     {
-                        modeArray = new float[2] { 100, 90 };
+                        magnitudes = new float[2] { 100, 90 };
                     }
                 }
                 else if (type == "L2")
@@ -1729,7 +1728,7 @@ namespace Power_Quality_Analyser.ViewModels
                     PolarData[1].P1 = PrecisionCalculator.CurrentDataToStr(1, currentParmData[90], 1, 1, PrecisionCalculator.g_a_precision);
                     if (currentParmData[38] > 0 && currentParmData[90] > 0)
                     {
-                        modeArray = new float[2] { 100, 90 };
+                        magnitudes = new float[2] { 100, 90 };
                     }
                 }
                 else
@@ -1740,11 +1739,11 @@ namespace Power_Quality_Analyser.ViewModels
                     PolarData[1].P1 = PrecisionCalculator.CurrentDataToStr(2, currentParmData[91], 1, 1, PrecisionCalculator.g_a_precision);
                     if (currentParmData[39] > 0 && currentParmData[91] > 0)
                     {
-                        modeArray = new float[2] { 100, 90 };
+                        magnitudes = new float[2] { 100, 90 };
                     }
                 }
             }
-            return modeArray;
+            return magnitudes;
         }
         /// <summary>
         /// 绘制折线模式图表
@@ -1818,21 +1817,20 @@ namespace Power_Quality_Analyser.ViewModels
             for (int j = 0; j < currentParams.Length; j++)
             {
                 #region 折线图
-                Color v = Colors.AliceBlue;
+                Color channelColor = Colors.AliceBlue;
                 if (type == "3U")
                 {
-                    v = mainViewModel.LineColors[currentParams[j].Replace('U', 'V')];
+                    channelColor = mainViewModel.LineColors[currentParams[j].Replace('U', 'V')];
                 }
                 else
                 {
-                    v = mainViewModel.LineColors[currentParams[j]];
+                    channelColor = mainViewModel.LineColors[currentParams[j]];
                 }
-                var _solidColorBrush = new System.Windows.Media.SolidColorBrush(v); ;
-                OxyColor lineColor = OxyColor.FromArgb(_solidColorBrush.Color.A, _solidColorBrush.Color.R, _solidColorBrush.Color.G, _solidColorBrush.Color.B);
-                ItemModel tempItems = new ItemModel { CircleText = chartLabel[j], Color = _solidColorBrush };
-                string cValue = GetCircleValue(currentParams[j]);
-                tempItems.MainText = cValue;
-                System.Windows.Application.Current.Dispatcher.Invoke(new Action(() => { Items.Add(tempItems); }));
+                var brush = new System.Windows.Media.SolidColorBrush(channelColor);
+                OxyColor lineColor = OxyColor.FromArgb(brush.Color.A, brush.Color.R, brush.Color.G, brush.Color.B);
+                ItemModel legendItem = new ItemModel { CircleText = chartLabel[j], Color = brush };
+                legendItem.MainText = GetCircleValue(currentParams[j]);
+                System.Windows.Application.Current.Dispatcher.Invoke(new Action(() => { Items.Add(legendItem); }));
                 // Throws if the dictionary lacks this channel. The type being drawn must match the
                 // code of the last reply.
                 float[] currentData = waveData[currentParams[j]];
@@ -1860,22 +1858,21 @@ namespace Power_Quality_Analyser.ViewModels
                 // 添加数据点
                 for (int i = 0; i < currentData.Length; i++)
                 {
-                    double target = currentData[i];
                     // Sample i sits at i × 0.078125, so 256 samples cover 0 to 19.92. This is the
                     // same factor used by the cursor.
-                    lineSeries.Points.Add(new DataPoint(i * 0.078125, target));
+                    lineSeries.Points.Add(new DataPoint(i * moveStep, currentData[i]));
                 }
                 PlotModel.Series.Add(lineSeries);
                 #endregion
             }
             #region 设置坐标轴
-            List<float> sondPeaks = new List<float>();
-            List<float> fundPeaks = new List<float>();
+            List<float> positivePeaks = new List<float>();
+            List<float> negativePeaks = new List<float>();
             byte num_pro = 4;
             byte pro_squ = 0;
             // This counts the phases whose clamp setting is checked for current scaling. elecon 0
             // gives 4, elecon 1 gives 3, elecon 2 or 3 gives 2, and any other value gives 4.
-            byte numPro = (byte)(
+            byte clampPhaseCount = (byte)(
             PrecisionCalculator.macset_para.elecon == 0 ? 4 :
             PrecisionCalculator.macset_para.elecon == 1 ? 3 :
             PrecisionCalculator.macset_para.elecon == 2 ? 2 :
@@ -1883,53 +1880,52 @@ namespace Power_Quality_Analyser.ViewModels
             4);
             // The presence of "A" in the type name picks current scaling (2). Every other type
             // uses voltage scaling (1).
-            int type_ = type.IndexOf("A") >= 0 ? 2 : 1;
+            int scaleType = type.IndexOf("A") >= 0 ? 2 : 1;
             if (type.IndexOf("U") >= 0)
             {
                 num_pro = 3;
                 // Positive and negative peaks for the three U phases, at indexes 15 to 17 and 18
                 // to 20.
-                sondPeaks.Add(currentParmData[15]);
-                sondPeaks.Add(currentParmData[16]);
-                sondPeaks.Add(currentParmData[17]);
-                fundPeaks.Add(currentParmData[18]);
-                fundPeaks.Add(currentParmData[19]);
-                fundPeaks.Add(currentParmData[20]);
+                positivePeaks.Add(currentParmData[15]);
+                positivePeaks.Add(currentParmData[16]);
+                positivePeaks.Add(currentParmData[17]);
+                negativePeaks.Add(currentParmData[18]);
+                negativePeaks.Add(currentParmData[19]);
+                negativePeaks.Add(currentParmData[20]);
             }
             else if (type.IndexOf("A") >= 0)
             {
-                sondPeaks.Add(currentParmData[109]);
-                sondPeaks.Add(currentParmData[110]);
-                sondPeaks.Add(currentParmData[111]);
-                sondPeaks.Add(currentParmData[112]);
-                fundPeaks.Add(currentParmData[113]);
-                fundPeaks.Add(currentParmData[114]);
-                fundPeaks.Add(currentParmData[115]);
-                fundPeaks.Add(currentParmData[116]);
+                positivePeaks.Add(currentParmData[109]);
+                positivePeaks.Add(currentParmData[110]);
+                positivePeaks.Add(currentParmData[111]);
+                positivePeaks.Add(currentParmData[112]);
+                negativePeaks.Add(currentParmData[113]);
+                negativePeaks.Add(currentParmData[114]);
+                negativePeaks.Add(currentParmData[115]);
+                negativePeaks.Add(currentParmData[116]);
             }
             else
             {
-                sondPeaks.Add(currentParmData[61]);
-                sondPeaks.Add(currentParmData[62]);
-                sondPeaks.Add(currentParmData[63]);
-                sondPeaks.Add(currentParmData[64]);
-                fundPeaks.Add(currentParmData[65]);
-                fundPeaks.Add(currentParmData[66]);
-                fundPeaks.Add(currentParmData[67]);
-                fundPeaks.Add(currentParmData[68]);
+                positivePeaks.Add(currentParmData[61]);
+                positivePeaks.Add(currentParmData[62]);
+                positivePeaks.Add(currentParmData[63]);
+                positivePeaks.Add(currentParmData[64]);
+                negativePeaks.Add(currentParmData[65]);
+                negativePeaks.Add(currentParmData[66]);
+                negativePeaks.Add(currentParmData[67]);
+                negativePeaks.Add(currentParmData[68]);
             }
             if (type.IndexOf("L") >= 0 || type == "N")//单项图表时
             {
                 num_pro = 1;
-                var numMatch = Regex.Match(type, @"\d+");
                 // This is the phase index passed to the peak and formatting helpers: L1 gives 0,
                 // L2 gives 1, L3 gives 2 and N gives 3.
                 pro_squ = (byte)(type == "L1" ? 0 : type == "L2" ? 1 : type == "L3" ? 2 : type == "N" ? 3 : 0);
             }
             float vPeak = 0;
-            if (type_ == 1)
+            if (scaleType == 1)
             {
-                vPeak = GetWaveVPeakY(sondPeaks.ToArray(), fundPeaks.ToArray(), num_pro, pro_squ, PrecisionCalculator.v_precision, type_);
+                vPeak = GetWaveVPeakY(positivePeaks.ToArray(), negativePeaks.ToArray(), num_pro, pro_squ, PrecisionCalculator.v_precision, scaleType);
 
                 // The voltage axis never shrinks below ±8.
                 if (vPeak < 8)
@@ -1943,13 +1939,13 @@ namespace Power_Quality_Analyser.ViewModels
                     yAxis.Minimum = -vPeak;
                 }
             }
-            else if (type_ == 2)
+            else if (scaleType == 2)
             {
-                vPeak = GetWaveVPeakY(sondPeaks.ToArray(), fundPeaks.ToArray(), num_pro, pro_squ, PrecisionCalculator.g_a_precision, type_);
+                vPeak = GetWaveVPeakY(positivePeaks.ToArray(), negativePeaks.ToArray(), num_pro, pro_squ, PrecisionCalculator.g_a_precision, scaleType);
                 byte clampSelect = 0;
                 // Uses the largest clamp selection among the counted phases, so the axis fits the
                 // widest clamp range in use.
-                for (byte i = 0; i <= numPro - 1; i++)
+                for (byte i = 0; i <= clampPhaseCount - 1; i++)
                 {
                     if (PrecisionCalculator.g_clamp_sel[i] > clampSelect)
                     {
@@ -1999,17 +1995,17 @@ namespace Power_Quality_Analyser.ViewModels
                 // current scale is worked out for the right axis.
                 if (type.IndexOf("A") == -1)//修改电流坐标轴
                 {
-                    List<float> sondPeaks2 = new List<float>();
-                    List<float> fundPeaks2 = new List<float>();
-                    sondPeaks2.Add(currentParmData[109]);
-                    sondPeaks2.Add(currentParmData[110]);
-                    sondPeaks2.Add(currentParmData[111]);
-                    sondPeaks2.Add(currentParmData[112]);
-                    fundPeaks2.Add(currentParmData[113]);
-                    fundPeaks2.Add(currentParmData[114]);
-                    fundPeaks2.Add(currentParmData[115]);
-                    fundPeaks2.Add(currentParmData[116]);
-                    aPeak = GetWaveVPeakY(sondPeaks2.ToArray(), fundPeaks2.ToArray(), num_pro, pro_squ, PrecisionCalculator.g_a_precision, 2);
+                    List<float> aPositivePeaks = new List<float>();
+                    List<float> aNegativePeaks = new List<float>();
+                    aPositivePeaks.Add(currentParmData[109]);
+                    aPositivePeaks.Add(currentParmData[110]);
+                    aPositivePeaks.Add(currentParmData[111]);
+                    aPositivePeaks.Add(currentParmData[112]);
+                    aNegativePeaks.Add(currentParmData[113]);
+                    aNegativePeaks.Add(currentParmData[114]);
+                    aNegativePeaks.Add(currentParmData[115]);
+                    aNegativePeaks.Add(currentParmData[116]);
+                    aPeak = GetWaveVPeakY(aPositivePeaks.ToArray(), aNegativePeaks.ToArray(), num_pro, pro_squ, PrecisionCalculator.g_a_precision, 2);
                     switch (PrecisionCalculator.g_clamp_sel[pro_squ])
                     {
                         case 0:
@@ -2047,7 +2043,7 @@ namespace Power_Quality_Analyser.ViewModels
                 }
             }
             string max = PrecisionCalculator.VoltageDataToStr(pro_squ, vPeak, 0, num_pro, PrecisionCalculator.v_precision);
-            if (type_ == 2)
+            if (scaleType == 2)
             {
                 max = PrecisionCalculator.CurrentDataToStr(pro_squ, vPeak, 0, num_pro, PrecisionCalculator.g_a_precision);
             }
@@ -2057,16 +2053,11 @@ namespace Power_Quality_Analyser.ViewModels
                 max2 = PrecisionCalculator.CurrentDataToStr(pro_squ, aPeak, 0, num_pro, PrecisionCalculator.g_a_precision);
             }
 
-            double minLable = double.NaN;
             // Only the steps at index 0, 50 and 99 get labels: minus max, zero, and max. On
             // single-phase charts, steps 6 and 92 carry the current values so they sit near the
             // dashed guide lines.
             yAxis.LabelFormatter = value =>
             {
-                if (double.IsNaN(minLable))
-                {
-                    minLable = value;
-                }
                 int index = (int)Math.Round((value - yAxis.Minimum) / yAxis.MajorStep);
                 if (index == 0)
                 {
@@ -2132,9 +2123,9 @@ namespace Power_Quality_Analyser.ViewModels
         /// Returns the value shown on a legend chip: RMS in mode "0", THD in mode "1", CF in mode
         /// "2". For other modes or unknown names it returns an empty string.
         /// </summary>
-        private string GetCircleValue(string v)
+        private string GetCircleValue(string channel)
         {
-            switch (v)
+            switch (channel)
             {
                 case "U1":
                     if (CurrentRedioType == "0")
@@ -2299,33 +2290,33 @@ namespace Power_Quality_Analyser.ViewModels
         /// Builds the cursor readout: the time, then one value per drawn series at the sample under
         /// the cursor.
         /// </summary>
-        private void getCurrentXYValue(double v)
+        private void getCurrentXYValue(double cursorX)
         {
-            List<string> CurrentTemp = new List<string> { $"t={v.ToStringTruncate(1)}ms" };
+            List<string> readout = new List<string> { $"t={cursorX.ToStringTruncate(1)}ms" };
             // Truncates the cursor position to a sample index. Example: 10 / 0.078125 = 128. The
             // cursor is clamped to 0–19.9, so the index stays within 0–254.
-            int currentIndex = (int)(v / 0.078125);
+            int currentIndex = (int)(cursorX / moveStep);
 
             for (int m = 0; m < PlotModel.Series.Count; m++)
             {
                 string seriesName = PlotModel.Series[m].Title;
                 // Series titles are channel names, so they double as keys into waveData.
-                float[] value = waveData[seriesName];
+                float[] samples = waveData[seriesName];
                 if (seriesName.IndexOf("A") >= 0)
                 {
-                    CurrentTemp.Add(seriesName + "=" +
-                        PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[seriesName], value[currentIndex], 1, 1, PrecisionCalculator.g_a_precision));
+                    readout.Add(seriesName + "=" +
+                        PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[seriesName], samples[currentIndex], 1, 1, PrecisionCalculator.g_a_precision));
                 }
                 else
                 {
-                    CurrentTemp.Add(seriesName + "=" +
-                        PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[seriesName], value[currentIndex], 1, 1, PrecisionCalculator.v_precision));
+                    readout.Add(seriesName + "=" +
+                        PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[seriesName], samples[currentIndex], 1, 1, PrecisionCalculator.v_precision));
                 }
             }
             // 使用 Dispatcher 更新 UI
             System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() =>
             {
-                CurrentChartData = new ObservableCollection<string>(CurrentTemp);
+                CurrentChartData = new ObservableCollection<string>(readout);
             }));
             PlotModel.InvalidatePlot(true);
         }
@@ -2416,7 +2407,7 @@ namespace Power_Quality_Analyser.ViewModels
         /// Returns the y-axis peak for the chart. With several phases it takes the largest absolute
         /// positive or negative peak. With one phase it uses only pro_squ.
         /// </summary>
-        private float GetWaveVPeakY(float[] peak_p, float[] peak_n, byte num_pro, byte pro_squ, byte[] precision, int type)
+        private float GetWaveVPeakY(float[] peak_p, float[] peak_n, byte num_pro, byte pro_squ, byte[] precision, int scaleType)
         {
             float peak = 0;
             float vPeak;
@@ -2431,39 +2422,39 @@ namespace Power_Quality_Analyser.ViewModels
                     {
                         pro++;
                     }
-                    var tempP = Math.Abs(peak_p[pro]);
-                    if (tempP > vPeak)
+                    var positivePeak = Math.Abs(peak_p[pro]);
+                    if (positivePeak > vPeak)
                     {
-                        vPeak = tempP;
+                        vPeak = positivePeak;
                     }
-                    var tempP2 = Math.Abs(peak_n[pro]);
-                    if (tempP2 > vPeak)
+                    var negativePeak = Math.Abs(peak_n[pro]);
+                    if (negativePeak > vPeak)
                     {
-                        vPeak = tempP2;
+                        vPeak = negativePeak;
                     }
                 }
             }
             else
             {
-                var tempP = Math.Abs(peak_p[pro_squ]);
-                var tempP2 = Math.Abs(peak_n[pro_squ]);
-                if (tempP > tempP2)
+                var positivePeak = Math.Abs(peak_p[pro_squ]);
+                var negativePeak = Math.Abs(peak_n[pro_squ]);
+                if (positivePeak > negativePeak)
                 {
-                    vPeak = tempP;
+                    vPeak = positivePeak;
                 }
                 else
                 {
-                    vPeak = tempP2;
+                    vPeak = negativePeak;
                 }
             }
             // Adds 10% headroom before the helper rounds the value to an axis range. Example: a
             // peak of 120 passes 132.
             var chartVPeak = vPeak * 1.1f;
-            if (type == 1)
+            if (scaleType == 1)
             {
                 peak = PrecisionCalculator.GetVWavePeakY(pro_squ, num_pro, chartVPeak, precision);
             }
-            else if (type == 2)
+            else if (scaleType == 2)
             {
                 peak = PrecisionCalculator.GetAWavePeakY(pro_squ, num_pro, chartVPeak, precision);
             }
@@ -2472,7 +2463,7 @@ namespace Power_Quality_Analyser.ViewModels
         /// <summary>
         /// 数值归一化，最大值保持为100f
         /// </summary>
-        public float[] CalculateRelativeToMax(float[] numbers, float v = 100f)
+        public float[] CalculateRelativeToMax(float[] numbers, float fullScale = 100f)
         {
             if (numbers == null || numbers.Length == 0)
                 return Array.Empty<float>();
@@ -2483,7 +2474,7 @@ namespace Power_Quality_Analyser.ViewModels
                 return numbers.Select(_ => 0f).ToArray();
             float[] result = new float[numbers.Length];
             for (int i = 0; i < numbers.Length; i++)
-                result[i] = numbers[i] / max * v; // 最大值对应 90 或 100
+                result[i] = numbers[i] / max * fullScale; // 最大值对应 90 或 100
             return result;
         }
 
