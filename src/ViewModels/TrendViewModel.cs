@@ -32,7 +32,7 @@ namespace Power_Quality_Analyser.ViewModels
         private int _typeIndex = 0;
         private int _filledInType = 0;
         private bool isSaveAll = false;
-        private long allNum = 0; // 当前记录总包数
+        private long packetCount = 0; // 当前记录总包数
         private int maxPackageByte = 0;
 
         public TrendViewModel(ISerialPortService serialPortService, MainViewModel mainVM)
@@ -68,20 +68,20 @@ namespace Power_Quality_Analyser.ViewModels
             if (mainViewModel.TrendObjects.Count == 0) return;
             isSaveAll = true;
             isDataLoading = true;
-            int num = 0;
+            int row = 0;
             await Task.Run(() =>
             {
-                // RecordIsLoaded sets currentRecord and allNum for the first row that still needs
+                // RecordIsLoaded sets currentRecord and packetCount for the first row that still needs
                 // downloading, and the request and dialog below depend on that.
-                while (RecordIsLoaded(num))
-                    num++;
-                if (num < mainViewModel.TrendObjects.Count)
+                while (RecordIsLoaded(row))
+                    row++;
+                if (row < mainViewModel.TrendObjects.Count)
                 {
-                    byte[] sendBytes = new byte[] { 0XA5, 7, 35, 3, Convert.ToByte(num), 0x00, 0x00, 0x00, 0x00, 0x00 };
+                    byte[] sendBytes = new byte[] { 0XA5, 7, 35, 3, Convert.ToByte(row), 0x00, 0x00, 0x00, 0x00, 0x00 };
                     Application.Current.Dispatcher.Invoke(() =>
                     {
-                        loadingDialog = new LoadingDialog("正在传输数据", allNum,
-                            $"正在读取第{num + 1}条记录，已完成 ");
+                        loadingDialog = new LoadingDialog("正在传输数据", packetCount,
+                            $"正在读取第{row + 1}条记录，已完成 ");
                         recodeData = new Dictionary<string, float[]>();
                         getCurrentDataDictionary();
                         // The request goes out only now, so the first reply finds the dialog,
@@ -151,14 +151,14 @@ namespace Power_Quality_Analyser.ViewModels
                 }
                 int row = Convert.ToInt32(data[2]);
                 // Packet numbers on the wire are zero-based and big-endian in bytes 3..5; adding
-                // one makes pkgNum one-based, so it equals allNum on the last packet. Example:
+                // one makes pkgNum one-based, so it equals packetCount on the last packet. Example:
                 // bytes 00 01 2C give 300, so pkgNum is 301.
                 long pkgNum = ((data[3] << 16) | (data[4] << 8) | data[5]) + 1;
                 // Byte length of the final short packet. Example: 2 groups of 1000 dots at 4 bytes
                 // each is 8000 bytes; with a 1024-byte buffer the remainder is 832. Zero means
                 // every packet is full.
                 long remainder = (currentRecord.AllGroup * currentRecord.AllDots * 4) % maxPackageByte;
-                bool isFinalChunk = pkgNum == allNum;
+                bool isFinalChunk = pkgNum == packetCount;
                 // A reply is 8 bytes of framing plus payload. Only the last packet may be shorter
                 // than a full buffer, and then its payload must be exactly the remainder.
                 if (data.Length < maxPackageByte + 8)
@@ -187,7 +187,7 @@ namespace Power_Quality_Analyser.ViewModels
                 });
                 // The next request carries the one-based pkgNum, which is the zero-based number of
                 // the packet after this one.
-                if (pkgNum < allNum) // 不是最后一帧
+                if (pkgNum < packetCount) // 不是最后一帧
                 {
                     byte low = (byte)(pkgNum & 0xFF);
                     byte mid = (byte)((pkgNum >> 8) & 0xFF);
@@ -256,7 +256,7 @@ namespace Power_Quality_Analyser.ViewModels
                             getCurrentDataDictionary();
                             Application.Current.Dispatcher.Invoke(() =>
                             {
-                                loadingDialog.changeText($"正在读取第{row + 1}条记录，已完成 ", allNum);
+                                loadingDialog.changeText($"正在读取第{row + 1}条记录，已完成 ", packetCount);
                             });
                         }
                         else
@@ -303,7 +303,7 @@ namespace Power_Quality_Analyser.ViewModels
             }
             // Packet count is total floats divided by floats per packet, rounded up. Example: 2000
             // floats with 256 per packet gives 8 packets.
-            allNum = currentRecord.AllGroup * currentRecord.AllDots % (maxPackageByte / 4) == 0 ?
+            packetCount = currentRecord.AllGroup * currentRecord.AllDots % (maxPackageByte / 4) == 0 ?
                         currentRecord.AllGroup * currentRecord.AllDots / (maxPackageByte / 4) :
                         currentRecord.AllGroup * currentRecord.AllDots / (maxPackageByte / 4) + 1;
             LoadData saveData = DataService.LoadDataFromPqaf<LoadData>("trend", $"{row}.pqaf");
@@ -327,7 +327,7 @@ namespace Power_Quality_Analyser.ViewModels
             byte[] sendBytes = new byte[] { 0XA5, 7, 35, 3, Convert.ToByte(row), 0x00, 0x00, 0x00, 0x00, 0x00 };
             Application.Current.Dispatcher.Invoke(() =>
             {
-                loadingDialog = new LoadingDialog("正在传输数据", allNum, "请等待数据传送，传送已完成");
+                loadingDialog = new LoadingDialog("正在传输数据", packetCount, "请等待数据传送，传送已完成");
                 recodeData = new Dictionary<string, float[]>();
                 getCurrentDataDictionary();
                 // The request goes out only once the dialog, dictionary and Layout are ready for
@@ -347,22 +347,22 @@ namespace Power_Quality_Analyser.ViewModels
         /// <summary>
         /// Returns true for a row that needs no download: either it is empty (AllDots 0) or its
         /// cache exists, in which case it is also re-exported. Side effect: currentRecord and
-        /// allNum are left set for row num, and SaveAll and the handler rely on that for the next
+        /// packetCount are left set for that row, and SaveAll and the handler rely on that for the next
         /// download.
         /// </summary>
-        private bool RecordIsLoaded(int num)
+        private bool RecordIsLoaded(int row)
         {
-            if (num >= mainViewModel.TrendObjects.Count)
+            if (row >= mainViewModel.TrendObjects.Count)
                 return false;
-            currentRecord = mainViewModel.TrendObjects[num];
+            currentRecord = mainViewModel.TrendObjects[row];
             if (currentRecord.AllDots == 0)
             {
                 return true;
             }
-            allNum = currentRecord.AllGroup * currentRecord.AllDots % (maxPackageByte / 4) == 0 ?
+            packetCount = currentRecord.AllGroup * currentRecord.AllDots % (maxPackageByte / 4) == 0 ?
                         currentRecord.AllGroup * currentRecord.AllDots / (maxPackageByte / 4) :
                         currentRecord.AllGroup * currentRecord.AllDots / (maxPackageByte / 4) + 1;
-            LoadData saveData = DataService.LoadDataFromPqaf<LoadData>("trend", $"{num}.pqaf");
+            LoadData saveData = DataService.LoadDataFromPqaf<LoadData>("trend", $"{row}.pqaf");
             if (saveData != null && saveData.recodeData.Count > 0 && saveData.type == "trend")
             {
                 recodeData = saveData.recodeData;
