@@ -120,16 +120,14 @@ namespace Power_Quality_Analyser.ViewModels
             {
                 for (int i = 0; i < mainViewModel.TrendObjects.Count; i++)
                 {
-                    dynamic d = mainViewModel.TrendObjects[i];
+                    TrendRecord record = mainViewModel.TrendObjects[i];
                     if (i < 50)
                     {
-                        Item item = TrendData[i];
-                        item.Description = (string)(d.FileName + "  " + d.StartTime + ">" + d.EndTime);
+                        TrendData[i].Description = record.FileName + "  " + record.StartTime + ">" + record.EndTime;
                     }
                     else
                     {
-                        Item item1 = TrendData[i - 50];
-                        item1.Description2 = (string)(d.FileName + "  " + d.StartTime + ">" + d.EndTime);
+                        TrendData[i - 50].Description2 = record.FileName + "  " + record.StartTime + ">" + record.EndTime;
                     }
                 }
             }
@@ -394,7 +392,7 @@ namespace Power_Quality_Analyser.ViewModels
             {
                 // Each parameter holds its per-dot value count times AllDots floats, from
                 // Utils.paramsName.
-                int cnt = (int)Utils.paramsName[selected[i]] * (int)currentRecord.AllDots;
+                int cnt = Utils.paramsName[selected[i]] * (int)currentRecord.AllDots;
                 Layout[i] = (selected[i], cnt);
                 recodeData[selected[i]] = new float[cnt];
             }
@@ -410,7 +408,7 @@ namespace Power_Quality_Analyser.ViewModels
                         if (i % 2 == 0) i += 1;
                         string key = currentRecord.Xiebo0.Name + i.ToString("00");
                         // Each harmonic order stores 3 values per dot.
-                        int cnt = (int)currentRecord.AllDots * (int)3;
+                        int cnt = (int)currentRecord.AllDots * 3;
                         Layout[index] = (key, cnt);
                         recodeData[key] = new float[cnt];
                         index++;
@@ -422,7 +420,7 @@ namespace Power_Quality_Analyser.ViewModels
                     for (int i = currentRecord.Xiebo0.startCount; i <= currentRecord.Xiebo0.endCount; i++)
                     {
                         string key = currentRecord.Xiebo0.Name + i.ToString("00");
-                        int cnt = (int)currentRecord.AllDots * (int)3;
+                        int cnt = (int)currentRecord.AllDots * 3;
                         Layout[index] = (key, cnt);
                         recodeData[key] = new float[cnt];
                         index++;
@@ -438,7 +436,7 @@ namespace Power_Quality_Analyser.ViewModels
                     {
                         if (i % 2 == 0) i += 1;
                         string key = currentRecord.Xiebo1.Name + i.ToString("00");
-                        int cnt = (int)currentRecord.AllDots * (int)3;
+                        int cnt = (int)currentRecord.AllDots * 3;
                         Layout[index] = (key, cnt);
                         recodeData[key] = new float[cnt];
                         index++;
@@ -450,7 +448,7 @@ namespace Power_Quality_Analyser.ViewModels
                     for (int i = currentRecord.Xiebo1.startCount; i <= currentRecord.Xiebo1.endCount; i++)
                     {
                         string key = currentRecord.Xiebo1.Name + i.ToString("00");
-                        int cnt = (int)currentRecord.AllDots * (int)3;
+                        int cnt = (int)currentRecord.AllDots * 3;
                         Layout[index] = (key, cnt);
                         recodeData[key] = new float[cnt];
                         index++;
