@@ -87,7 +87,7 @@ namespace Power_Quality_Analyser.ViewModels
              new ObservableCollection<string>()
         };
 
-        private readonly List<ObservableCollection<string>> Type1Option = new List<ObservableCollection<string>>()
+        private readonly List<ObservableCollection<string>> NeutralLineTypeOption = new List<ObservableCollection<string>>()
         {
              new ObservableCollection<string>(){ "4L", "L1", "L2", "L3", "N" },
              new ObservableCollection<string> ( ){ "3L", "L1", "L2", "L3" },
@@ -95,7 +95,7 @@ namespace Power_Quality_Analyser.ViewModels
              new ObservableCollection<string>()
         };
 
-        private readonly List<ObservableCollection<string>> Type2Option = new List<ObservableCollection<string>>()
+        private readonly List<ObservableCollection<string>> SumLineTypeOption = new List<ObservableCollection<string>>()
         {
              new ObservableCollection<string>(){ "∑", "L1", "L2", "L3" },
              new ObservableCollection<string> (){ "∑", "L1", "L2", "L3" },
@@ -265,11 +265,11 @@ namespace Power_Quality_Analyser.ViewModels
             LType = TypeViewModel.TrendVM.currentRecord.LineType;
             ParamText = TypeViewModel.currentParam;
             // The stored series for one parameter is a run of per-phase blocks, each AllDots
-            // samples long. L1 starts at 0, L2 at half, L3 at 2×half, and N or ∑ at 3×half.
-            var half = (int)TypeViewModel.TrendVM.currentRecord.AllDots;
+            // samples long. L1 starts at 0, L2 at dots, L3 at 2×dots, and N or ∑ at 3×dots.
+            var dots = (int)TypeViewModel.TrendVM.currentRecord.AllDots;
             duration = TypeViewModel.TrendVM.currentRecord.Duration;
             moveStep = TypeViewModel.TrendVM.currentRecord.Duration;
-            var Data = TypeViewModel.TrendVM.recodeData[ParamText].ToList();
+            var samples = TypeViewModel.TrendVM.recodeData[ParamText].ToList();
             HaveSum = false;
             HaveMax = false;
             IsSumVisibel = Visibility.Collapsed;
@@ -277,12 +277,12 @@ namespace Power_Quality_Analyser.ViewModels
             {
                 case "Vrms":
                 case "Arms":
-                    OptionType = Type1Option[LType];
+                    OptionType = NeutralLineTypeOption[LType];
                     break;
                 case "W":
                 case "VAR":
                 case "VA":
-                    OptionType = Type2Option[LType];
+                    OptionType = SumLineTypeOption[LType];
                     HaveSum = true;
                     break;
                 case "Uunb":
@@ -295,7 +295,7 @@ namespace Power_Quality_Analyser.ViewModels
                     OptionType = NormalLineTypeOption[LType];
                     break;
             }
-            paramData.Add("L1", Data.GetRange(0, half).ToArray());
+            paramData.Add("L1", samples.GetRange(0, dots).ToArray());
             // The Data key keeps the raw samples for the life of the view. Max, Min and Avg start
             // as the same array and are replaced with bucketed arrays by RecalculateMaxMinAvg,
             // which ResetChartXLabel runs from InitChart.
@@ -305,7 +305,7 @@ namespace Power_Quality_Analyser.ViewModels
             paramData.Add("L1Avg", paramData["L1"]);
             if (OptionType.Contains("L2"))
             {
-                paramData.Add("L2", Data.GetRange(half, half).ToArray());
+                paramData.Add("L2", samples.GetRange(dots, dots).ToArray());
                 paramData.Add("L2Data", paramData["L2"]);
                 paramData.Add("L2Max", paramData["L2"]);
                 paramData.Add("L2Min", paramData["L2"]);
@@ -313,7 +313,7 @@ namespace Power_Quality_Analyser.ViewModels
             }
             if (OptionType.Contains("L3"))
             {
-                paramData.Add("L3", Data.GetRange(half * 2, half).ToArray());
+                paramData.Add("L3", samples.GetRange(dots * 2, dots).ToArray());
                 paramData.Add("L3Data", paramData["L3"]);
                 paramData.Add("L3Max", paramData["L3"]);
                 paramData.Add("L3Min", paramData["L3"]);
@@ -321,7 +321,7 @@ namespace Power_Quality_Analyser.ViewModels
             }
             if (OptionType.Contains("N"))
             {
-                paramData.Add("N", Data.GetRange(half * 3, half).ToArray());
+                paramData.Add("N", samples.GetRange(dots * 3, dots).ToArray());
                 paramData.Add("NData", paramData["N"]);
                 paramData.Add("NMax", paramData["N"]);
                 paramData.Add("NMin", paramData["N"]);
@@ -331,7 +331,7 @@ namespace Power_Quality_Analyser.ViewModels
             {
                 // N and ∑ share the fourth block, so a parameter carries at most one of them. The
                 // else-if matches the option lists, where no list holds both.
-                paramData.Add("∑", Data.GetRange(half * 3, half).ToArray());
+                paramData.Add("∑", samples.GetRange(dots * 3, dots).ToArray());
                 paramData.Add("∑Data", paramData["∑"]);
                 paramData.Add("∑Max", paramData["∑"]);
                 paramData.Add("∑Min", paramData["∑"]);
