@@ -467,9 +467,9 @@ namespace Power_Quality_Analyser.ViewModels
 
         private void GetMaxMoveStep()
         {
-            DateTime parsedTime1 = DateTime.ParseExact(TypeViewModel.TrendVM.currentRecord.StartTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
-            DateTime parsedTime2 = DateTime.ParseExact(TypeViewModel.TrendVM.currentRecord.EndTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
-            int loadSeconds = (int)(parsedTime2 - parsedTime1).TotalSeconds;
+            DateTime recordStart = DateTime.ParseExact(TypeViewModel.TrendVM.currentRecord.StartTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
+            DateTime recordEnd = DateTime.ParseExact(TypeViewModel.TrendVM.currentRecord.EndTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
+            int loadSeconds = (int)(recordEnd - recordStart).TotalSeconds;
             // 获取 moveStep 在 timeInterval 数组中的索引
             int idx = Array.IndexOf(Utils.timeInterval, moveStep);
             // This raises moveStep through Utils.timeInterval until a 60-step window, moveStep×60
@@ -489,7 +489,7 @@ namespace Power_Quality_Analyser.ViewModels
         private void ResetChartXLabel()
         {
             RecalculateMaxMinAvg();
-            long startTimeTicks = DateTimeOffset.ParseExact(TypeViewModel.TrendVM.currentRecord.StartTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture).ToUnixTimeSeconds();
+            long startSeconds = DateTimeOffset.ParseExact(TypeViewModel.TrendVM.currentRecord.StartTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture).ToUnixTimeSeconds();
             if (moveStep > duration)
             {
                 HaveMax = true;
@@ -500,7 +500,7 @@ namespace Power_Quality_Analyser.ViewModels
             switch (moveStep)
             {
                 case 1:
-                    MinValue = startTimeTicks;
+                    MinValue = startSeconds;
                     MaxValue = (MinValue + 60);
                     xAxis.MajorStep = 10;   // 主刻度间隔 
                     xAxis.MinorStep = 1;    // 次刻度间隔
@@ -510,7 +510,7 @@ namespace Power_Quality_Analyser.ViewModels
                     XUnit = "   s>";
                     break;
                 case 5:
-                    MinValue = startTimeTicks;
+                    MinValue = startSeconds;
                     MaxValue = MinValue + 300;
                     xAxis.MajorStep = 60;   // 主刻度间隔 
                     xAxis.MinorStep = 5;    // 次刻度间隔
@@ -520,7 +520,7 @@ namespace Power_Quality_Analyser.ViewModels
                     XUnit = " min>";
                     break;
                 case 20:
-                    MinValue = startTimeTicks;
+                    MinValue = startSeconds;
                     MaxValue = MinValue + 1200;
                     xAxis.MajorStep = 300;   // 主刻度间隔 
                     xAxis.MinorStep = 20;    // 次刻度间隔
@@ -528,7 +528,7 @@ namespace Power_Quality_Analyser.ViewModels
                     XUnit = " min>";
                     break;
                 case 60:
-                    MinValue = startTimeTicks;
+                    MinValue = startSeconds;
                     MaxValue = MinValue + 3600;
                     xAxis.MajorStep = 600;   // 主刻度间隔 
                     xAxis.MinorStep = 60;    // 次刻度间隔
@@ -536,7 +536,7 @@ namespace Power_Quality_Analyser.ViewModels
                     XUnit = " min>";
                     break;
                 case 120:
-                    MinValue = startTimeTicks;
+                    MinValue = startSeconds;
                     MaxValue = MinValue + 7200;
                     xAxis.MajorStep = 3600;   // 主刻度间隔 
                     xAxis.MinorStep = 120;    // 次刻度间隔
@@ -548,7 +548,7 @@ namespace Power_Quality_Analyser.ViewModels
                     XUnit = "hour>";
                     break;
                 case 300:
-                    MinValue = startTimeTicks;
+                    MinValue = startSeconds;
                     MaxValue = MinValue + 18000;
                     xAxis.MajorStep = 3600;   // 主刻度间隔 
                     xAxis.MinorStep = 300;    // 次刻度间隔
@@ -560,7 +560,7 @@ namespace Power_Quality_Analyser.ViewModels
                     XUnit = "hour>";
                     break;
                 case 600:
-                    MinValue = startTimeTicks;
+                    MinValue = startSeconds;
                     MaxValue = MinValue + 36000;
                     xAxis.MajorStep = 7200;   // 主刻度间隔 
                     xAxis.MinorStep = 600;    // 次刻度间隔
@@ -572,7 +572,7 @@ namespace Power_Quality_Analyser.ViewModels
                     XUnit = "hour>";
                     break;
                 case 900:
-                    MinValue = startTimeTicks;
+                    MinValue = startSeconds;
                     MaxValue = MinValue + 54000;
                     xAxis.MajorStep = 10800;   // 主刻度间隔 
                     xAxis.MinorStep = 900;    // 次刻度间隔
@@ -584,7 +584,7 @@ namespace Power_Quality_Analyser.ViewModels
                     XUnit = "hour>";
                     break;
                 case 3600:
-                    MinValue = startTimeTicks;
+                    MinValue = startSeconds;
                     MaxValue = MinValue + 216000;
                     xAxis.MajorStep = 86400;   // 主刻度间隔 
                     xAxis.MinorStep = 3600;    // 次刻度间隔
@@ -638,9 +638,9 @@ namespace Power_Quality_Analyser.ViewModels
             if (PlotModel.Series[0] is RectangleBarSeries && rectangleAnnotation.MinimumX > xAxis.Minimum && rectangleAnnotation.MinimumX <= xAxis.Maximum - moveStep)
             {
                 var series = PlotModel.Series[0] as RectangleBarSeries;
-                var parseStartTime = DateTime.ParseExact(StartTime, "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
-                var startTime2 = DateTime.ParseExact(TypeViewModel.TrendVM.currentRecord.StartTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
-                var annoStartX = (parseStartTime - startTime2).TotalSeconds + xAxis.Minimum;
+                var anchorTime = DateTime.ParseExact(StartTime, "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
+                var recordStart = DateTime.ParseExact(TypeViewModel.TrendVM.currentRecord.StartTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
+                var annoStartX = (anchorTime - recordStart).TotalSeconds + xAxis.Minimum;
                 if (IsClickSum)
                 {
                     // In sum mode the cursor may not move left of the anchor bucket, so the summed
@@ -734,9 +734,9 @@ namespace Power_Quality_Analyser.ViewModels
             if (xAxis != null)
             {
                 int currentXRange = (int)(MaxValue - MinValue);
-                DateTime time1 = DateTime.ParseExact(TypeViewModel.TrendVM.currentRecord.StartTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
-                DateTime time2 = DateTime.ParseExact(TypeViewModel.TrendVM.currentRecord.EndTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
-                int loadSeconds = (int)(time2 - time1).TotalSeconds;
+                DateTime recordStart = DateTime.ParseExact(TypeViewModel.TrendVM.currentRecord.StartTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
+                DateTime recordEnd = DateTime.ParseExact(TypeViewModel.TrendVM.currentRecord.EndTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
+                int loadSeconds = (int)(recordEnd - recordStart).TotalSeconds;
 
                 if (step < moveStep)
                 {
@@ -1649,8 +1649,8 @@ namespace Power_Quality_Analyser.ViewModels
             // This finds the bucket index from the axis start. For example, with step 5 and v =
             // Min+17, idx is 3 and the shown time is start + 15 s.
             int idx = (int)((v - xAxis.Minimum) / moveStep);
-            DateTime startTime2 = DateTime.ParseExact(TypeViewModel.TrendVM.currentRecord.StartTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
-            DateTime newTime = startTime2.AddSeconds(moveStep * idx);
+            DateTime recordStart = DateTime.ParseExact(TypeViewModel.TrendVM.currentRecord.StartTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
+            DateTime newTime = recordStart.AddSeconds(moveStep * idx);
             this.StartTime = newTime.ToString("yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
             for (int i = 0; i < PlotModel.Series.Count; i++)
             {
@@ -1772,12 +1772,12 @@ namespace Power_Quality_Analyser.ViewModels
                 PlotModel.Annotations.RemoveAt(PlotModel.Annotations.Count - 1);
             }
 
-            var parseStartTime = DateTime.ParseExact(StartTime, "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
-            var startTime2 = DateTime.ParseExact(TypeViewModel.TrendVM.currentRecord.StartTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
+            var anchorTime = DateTime.ParseExact(StartTime, "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
+            var recordStart = DateTime.ParseExact(TypeViewModel.TrendVM.currentRecord.StartTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
             // StartTime holds the anchor bucket where summing began, so idx1 is the anchor bucket
             // and idx2, below, is the cursor bucket. The shaded span and the energy total both run
             // from idx1 up to and including idx2.
-            var idx1 = (int)(parseStartTime - startTime2).TotalSeconds / moveStep;
+            var idx1 = (int)(anchorTime - recordStart).TotalSeconds / moveStep;
             var xValue = (int)rectangleAnnotation.MinimumX;
             var idx2 = (xValue - (int)xAxis.Minimum) / moveStep;
             if (PlotModel.Series[0] is RectangleBarSeries && xValue > xAxis.Minimum)
@@ -1807,7 +1807,7 @@ namespace Power_Quality_Analyser.ViewModels
             var time = moveStep;
             // EndTime marks the end of the cursor bucket, which is one step past its start, hence
             // idx2 + 1.
-            DateTime newTime = startTime2.AddSeconds(time * (idx2 + 1));
+            DateTime newTime = recordStart.AddSeconds(time * (idx2 + 1));
             this.EndTime = newTime.ToString("yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
 
             #region 计算总和
