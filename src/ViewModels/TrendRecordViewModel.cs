@@ -455,7 +455,7 @@ namespace Power_Quality_Analyser.ViewModels
             }
             // This is the finest window, 60 steps at the sample interval. Zoom uses it as the
             // lower bound for zooming in.
-            _originalXRange = duration * 60 * 1;
+            _originalXRange = duration * 60;
             // Parameters without phase options are drawn at once as L1. Others wait for a
             // selection to call GenerateData.
             if (OptionType.Count() == 0)
@@ -779,19 +779,19 @@ namespace Power_Quality_Analyser.ViewModels
                     }
                 }
                 int xrange = (int)(MaxValue - MinValue);
-                double _xCurrent = 0;
+                double cursorX = 0;
                 if (new string[] { "W", "VAR", "VA" }.Contains(ParamText))
                 {
-                    _xCurrent = rectangleAnnotation.MaximumX; //新增：保持原点位置不变
+                    cursorX = rectangleAnnotation.MaximumX; //新增：保持原点位置不变
                 }
                 else
                 {
-                    _xCurrent = xCurrent.X; //新增：保持原点位置不变
+                    cursorX = xCurrent.X; //新增：保持原点位置不变
                 }
                 // The view is centred on the cursor. If it would overshoot an end, it shifts back
                 // so that it keeps its width.
-                double newMin = _xCurrent - xrange / 2;         //设置可视范围
-                double newMax = _xCurrent + xrange / 2;
+                double newMin = cursorX - xrange / 2;         //设置可视范围
+                double newMax = cursorX + xrange / 2;
                 // 边界检查
                 if (newMin < xAxis.Minimum)
                 {
@@ -1804,10 +1804,9 @@ namespace Power_Quality_Analyser.ViewModels
                 }
             }
             // 更新时间显示
-            var time = moveStep;
             // EndTime marks the end of the cursor bucket, which is one step past its start, hence
             // idx2 + 1.
-            DateTime newTime = recordStart.AddSeconds(time * (idx2 + 1));
+            DateTime newTime = recordStart.AddSeconds(moveStep * (idx2 + 1));
             this.EndTime = newTime.ToString("yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
 
             #region 计算总和
@@ -1818,18 +1817,17 @@ namespace Power_Quality_Analyser.ViewModels
             // 计算idx2在秒数上是相当于几个点，做计算意义
             // The samples per bucket may be fractional (900 s over 600 s is 1.5), as in
             // CalculateFloatStepStatistics, and the last bucket can end past the data.
-            var newIdx2 = Math.Min((int)((idx2 + 1) * ((float)moveStep / duration)), data.Length);
-            var newIdx1 = (int)(idx1 * ((float)moveStep / duration));
+            var endSample = Math.Min((int)((idx2 + 1) * ((float)moveStep / duration)), data.Length);
+            var firstSample = (int)(idx1 * ((float)moveStep / duration));
             float sum = 0;
-            for (int i = newIdx1; i < newIdx2; i++)
+            for (int i = firstSample; i < endSample; i++)
             {
                 // Each raw sample is a power value held for duration seconds, so multiplying by
                 // duration/3600 adds its energy in hour units. For example, 15 samples of 100 at
                 // duration 1 give 15 × 100 / 3600 ≈ 0.417, shown with an "h" suffix.
                 sum += data[i] * (duration / 3600.0f);
             }
-            string dataString = "";
-            dataString = PrecisionCalculator.PowerDataToStr(param_type, 0, sum, 1) + "h";
+            string dataString = PrecisionCalculator.PowerDataToStr(param_type, 0, sum, 1) + "h";
             #endregion
             Items[0].MainText = dataString;
             var startTime = xAxis.ActualMinimum;
