@@ -1359,31 +1359,31 @@ namespace Power_Quality_Analyser.ViewModels
 
             // The single-phase index picks a precision entry. Group selections use 0 and rely on
             // line_num to merge precisions.
-            byte pow_precisions = new string[] { "L1", "L2", "L3", "N", "∑" }.Contains(type) ? PrecisionCalculator.keyValuePairs[type] : (byte)0;
+            byte l_no = new string[] { "L1", "L2", "L3", "N", "∑" }.Contains(type) ? PrecisionCalculator.keyValuePairs[type] : (byte)0;
             // A single phase counts as one line even when it is L3. The peak routines then read
             // that phase's precision through l_no.
             byte line_num = new string[] { "L1", "L2", "L3", "N" }.Contains(type) ? (byte)1 : (byte)groupsType.Length;
             for (int i = 0; i < groupsType.Length; i++)
             {
-                var tmpColor = (colors[ColType[groupsType[i]]]);
+                var color = colors[ColType[groupsType[i]]];
                 if (OptionType.Count == 0)
                 {
                     // Parameters without a phase choice use palette entry 2, and power uses entry
                     // 7, whatever the phase.
-                    tmpColor = colors[2];
+                    color = colors[2];
                     if (new string[] { "W", "VAR", "VA" }.Contains(ParamText))
                     {
-                        tmpColor = colors[7];
+                        color = colors[7];
                     }
                 }
                 // Current parameters (ParamText starting with "A") and KF use the palette 4
                 // entries further along from the phase colour.
                 if (ParamText.IndexOf("A") == 0 || ParamText == "KF")
                 {
-                    tmpColor = colors[ColType[groupsType[i]] + 4];
+                    color = colors[ColType[groupsType[i]] + 4];
                 }
-                SolidColorBrush brush = new SolidColorBrush(tmpColor);
-                OxyColor oxyColor = OxyColor.FromArgb(tmpColor.A, tmpColor.R, tmpColor.G, tmpColor.B);
+                SolidColorBrush brush = new SolidColorBrush(color);
+                OxyColor oxyColor = OxyColor.FromArgb(color.A, color.R, color.G, color.B);
                 var data = paramData[groupsType[i]];
                 string dataString = "";
                 if (param_type == 7 || param_type == 8 || param_type == 9)
@@ -1446,7 +1446,7 @@ namespace Power_Quality_Analyser.ViewModels
                     else
                         peak_min_data = (float)peak_min_data + (float)peak_min_data * 0.1f;
 
-                    CalTrendPowerPeakY(pow_precision[pow_precisions], ref peak_max_data, ref peak_min_data, ref peak_centre_data);
+                    CalTrendPowerPeakY(pow_precision[l_no], ref peak_max_data, ref peak_min_data, ref peak_centre_data);
                     var plotPoints = new RectangleBarSeries
                     {
                         Title = groupsType[i],
@@ -1549,7 +1549,7 @@ namespace Power_Quality_Analyser.ViewModels
             {
                 peak_max_data = (float)maxValue;
                 peak_min_data = (float)minValue;
-                JudgeTrendParaYpeak(param_type, TypeViewModel.TrendVM.currentRecord.a_precision, TypeViewModel.TrendVM.currentRecord.v_precision, line_num, pow_precisions, ref peak_max_data, ref peak_min_data);
+                JudgeTrendParaYpeak(param_type, TypeViewModel.TrendVM.currentRecord.a_precision, TypeViewModel.TrendVM.currentRecord.v_precision, line_num, l_no, ref peak_max_data, ref peak_min_data);
                 if (peak_max_data > 0)
                     peak_max_data = (float)peak_max_data + (float)peak_max_data * 0.1f;
                 else
@@ -1573,22 +1573,22 @@ namespace Power_Quality_Analyser.ViewModels
             string cent_text = "";
             if (param_type == 7 || param_type == 8 || param_type == 9)
             {
-                max_text = PrecisionCalculator.PowerDataToStr(param_type, pow_precision[pow_precisions], (float)peak_max_data, 1);
-                min_text = PrecisionCalculator.PowerDataToStr(param_type, pow_precision[pow_precisions], (float)peak_min_data, 1);
-                cent_text = PrecisionCalculator.PowerDataToStr(param_type, pow_precision[pow_precisions], (float)peak_centre_data, 1);
+                max_text = PrecisionCalculator.PowerDataToStr(param_type, pow_precision[l_no], (float)peak_max_data, 1);
+                min_text = PrecisionCalculator.PowerDataToStr(param_type, pow_precision[l_no], (float)peak_min_data, 1);
+                cent_text = PrecisionCalculator.PowerDataToStr(param_type, pow_precision[l_no], (float)peak_centre_data, 1);
             }
             else if (param_type == 1)
             {
-                max_text = PrecisionCalculator.CurrentDataToStr(pow_precisions, (float)peak_max_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.a_precision);
-                min_text = PrecisionCalculator.CurrentDataToStr(pow_precisions, (float)peak_min_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.a_precision);
-                cent_text = PrecisionCalculator.CurrentDataToStr(pow_precisions, (float)peak_centre_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.a_precision);
+                max_text = PrecisionCalculator.CurrentDataToStr(l_no, (float)peak_max_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.a_precision);
+                min_text = PrecisionCalculator.CurrentDataToStr(l_no, (float)peak_min_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.a_precision);
+                cent_text = PrecisionCalculator.CurrentDataToStr(l_no, (float)peak_centre_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.a_precision);
 
             }
             else if (param_type == 0)
             {
-                max_text = PrecisionCalculator.VoltageDataToStr(pow_precisions, (float)peak_max_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.v_precision);
-                min_text = PrecisionCalculator.VoltageDataToStr(pow_precisions, (float)peak_min_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.v_precision);
-                cent_text = PrecisionCalculator.VoltageDataToStr(pow_precisions, (float)peak_centre_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.v_precision);
+                max_text = PrecisionCalculator.VoltageDataToStr(l_no, (float)peak_max_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.v_precision);
+                min_text = PrecisionCalculator.VoltageDataToStr(l_no, (float)peak_min_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.v_precision);
+                cent_text = PrecisionCalculator.VoltageDataToStr(l_no, (float)peak_centre_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.v_precision);
 
             }
             else
