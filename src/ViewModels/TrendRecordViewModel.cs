@@ -948,7 +948,7 @@ namespace Power_Quality_Analyser.ViewModels
                         if (peak_min_data >= 1000)
                             _peak_min_data = 800;
                         else
-                            _peak_min_data = (float)peak_min_data * 0.8f;
+                            _peak_min_data = peak_min_data * 0.8f;
                     }
                     else
                     {
@@ -986,7 +986,7 @@ namespace Power_Quality_Analyser.ViewModels
                             if (peak_min_data > 32.768f)      //最小值大于32.768
                                 _peak_min_data = 26.2144f;
                             else
-                                _peak_min_data = (float)peak_min_data * 0.8f;
+                                _peak_min_data = peak_min_data * 0.8f;
                         }
                         else
                         {
@@ -1007,7 +1007,7 @@ namespace Power_Quality_Analyser.ViewModels
                             if (peak_max_data < -32.768f)     //最大值小于-32.768   
                                 _peak_max_data = -26.2144f;
                             else
-                                _peak_max_data = (float)peak_max_data * 0.8f;
+                                _peak_max_data = peak_max_data * 0.8f;
                         }
                         else
                         {
@@ -1079,8 +1079,8 @@ namespace Power_Quality_Analyser.ViewModels
         private void GetTrendVWavePeakY(byte l_no, byte line_num, ref float peak_max_data, ref float peak_min_data, byte[] vprecision)
         {
             byte best_preision_no = 0;
-            float _peak_max_data = (float)peak_max_data;
-            float _peak_min_data = (float)peak_min_data;
+            float _peak_max_data = peak_max_data;
+            float _peak_min_data = peak_min_data;
             float temp;
             if (line_num > 1)
             {
@@ -1097,8 +1097,8 @@ namespace Power_Quality_Analyser.ViewModels
             else
                 best_preision_no = vprecision[l_no];
             //乘以1.2移动到 临界值之前	最大值取不小于0.1误差的值
-            _peak_max_data = (float)(_peak_max_data) * 1.2f;
-            _peak_min_data = (float)(_peak_min_data) * 0.8f;
+            _peak_max_data = _peak_max_data * 1.2f;
+            _peak_min_data = _peak_min_data * 0.8f;
             //最大值过滤
             temp = PrecisionCalculator.vratio_dif_precision_data[best_preision_no];
             // The top is at least one unit, and one unit is then added. The count is rounded up to
@@ -1111,7 +1111,7 @@ namespace Power_Quality_Analyser.ViewModels
             if (tmp % 2 != 0)
                 tmp = tmp + 1;
             temp = tmp * PrecisionCalculator.vratio_dif_precision_data[best_preision_no];
-            peak_max_data = (float)temp;
+            peak_max_data = temp;
             //最小值过滤
             if (_peak_min_data >= PrecisionCalculator.vratio_dif_precision_data[best_preision_no])
                 temp = _peak_min_data - PrecisionCalculator.vratio_dif_precision_data[best_preision_no];
@@ -1121,7 +1121,7 @@ namespace Power_Quality_Analyser.ViewModels
             if (tmp % 2 != 0)
                 tmp = tmp - 1;
             temp = tmp * PrecisionCalculator.vratio_dif_precision_data[best_preision_no];
-            peak_min_data = (float)temp;
+            peak_min_data = temp;
         }
 
         /// <summary>
@@ -1131,8 +1131,8 @@ namespace Power_Quality_Analyser.ViewModels
         private void GetTrendAWavePeakY(byte l_no, byte line_num, ref float peak_max_data, ref float peak_min_data, byte[] aprecision)
         {
             byte best_preision_no = 0;
-            float _peak_max_data = (float)peak_max_data;
-            float _peak_min_data = (float)peak_min_data;
+            float _peak_max_data = peak_max_data;
+            float _peak_min_data = peak_min_data;
             float temp;
             if (line_num > 1)
             {
@@ -1147,8 +1147,8 @@ namespace Power_Quality_Analyser.ViewModels
             else
                 best_preision_no = aprecision[l_no];
             //乘以1.2移动到 临界值之前	最大值取不小于0.1误差的值
-            _peak_max_data = (float)(_peak_max_data) * 1.2f;
-            _peak_min_data = (float)(_peak_min_data) * 0.8f;
+            _peak_max_data = _peak_max_data * 1.2f;
+            _peak_min_data = _peak_min_data * 0.8f;
             //最大值过滤
             temp = PrecisionCalculator.clamp_dif_precision_data[best_preision_no];
             if (_peak_max_data >= temp)
@@ -1158,7 +1158,7 @@ namespace Power_Quality_Analyser.ViewModels
             if (tmp % 2 != 0)
                 tmp = tmp + 1;
             temp = tmp * PrecisionCalculator.clamp_dif_precision_data[best_preision_no];
-            peak_max_data = (float)temp;
+            peak_max_data = temp;
             //最小值过滤
             if (_peak_min_data >= PrecisionCalculator.clamp_dif_precision_data[best_preision_no])
                 temp = _peak_min_data - PrecisionCalculator.clamp_dif_precision_data[best_preision_no];
@@ -1168,7 +1168,7 @@ namespace Power_Quality_Analyser.ViewModels
             if (tmp % 2 != 0)
                 tmp = tmp - 1;
             temp = tmp * PrecisionCalculator.clamp_dif_precision_data[best_preision_no];
-            peak_min_data = (float)temp;
+            peak_min_data = temp;
         }
         #endregion
 
@@ -1432,19 +1432,19 @@ namespace Power_Quality_Analyser.ViewModels
                     var result = GetValidRangeWithContext(paramData[groupsType[i] + "Data"], param_type);
                     minValue = result.min;
                     maxValue = result.max;
-                    peak_max_data = (float)maxValue;
-                    peak_min_data = (float)minValue;
+                    peak_max_data = maxValue;
+                    peak_min_data = minValue;
                     // Each end moves out by 10 % of its own magnitude when positive. Otherwise the
                     // 0.1 factor applies to the signed value. For example, 100 becomes 110, 50
                     // becomes 45, and -50 becomes -55.
                     if (peak_max_data > 0)
-                        peak_max_data = (float)peak_max_data + (float)peak_max_data * 0.1f;
+                        peak_max_data = peak_max_data + peak_max_data * 0.1f;
                     else
-                        peak_max_data = (float)peak_max_data - (float)peak_max_data * 0.1f;
+                        peak_max_data = peak_max_data - peak_max_data * 0.1f;
                     if (peak_min_data > 0)
-                        peak_min_data = (float)peak_min_data - (float)peak_min_data * 0.1f;
+                        peak_min_data = peak_min_data - peak_min_data * 0.1f;
                     else
-                        peak_min_data = (float)peak_min_data + (float)peak_min_data * 0.1f;
+                        peak_min_data = peak_min_data + peak_min_data * 0.1f;
 
                     CalTrendPowerPeakY(pow_precision[l_no], ref peak_max_data, ref peak_min_data, ref peak_centre_data);
                     var plotPoints = new RectangleBarSeries
@@ -1527,9 +1527,9 @@ namespace Power_Quality_Analyser.ViewModels
                             maxPointSeries.Points.Add(new DataPoint(x, paramData[groupsType[i] + "Max"][j]));
                             minPointSeries.Points.Add(new DataPoint(x, paramData[groupsType[i] + "Min"][j]));
                         }
-                        if (p > maxValue || float.IsNaN((float)maxValue))
+                        if (p > maxValue || float.IsNaN(maxValue))
                             maxValue = p;
-                        if (p < minValue || float.IsNaN((float)minValue))
+                        if (p < minValue || float.IsNaN(minValue))
                             minValue = p;
                     }
                     if (groupsType.Length == 1 && IsClickMax)
@@ -1547,23 +1547,23 @@ namespace Power_Quality_Analyser.ViewModels
             }
             if (!new string[] { "W", "VAR", "VA" }.Contains(ParamText))
             {
-                peak_max_data = (float)maxValue;
-                peak_min_data = (float)minValue;
+                peak_max_data = maxValue;
+                peak_min_data = minValue;
                 JudgeTrendParaYpeak(param_type, TypeViewModel.TrendVM.currentRecord.a_precision, TypeViewModel.TrendVM.currentRecord.v_precision, line_num, l_no, ref peak_max_data, ref peak_min_data);
                 if (peak_max_data > 0)
-                    peak_max_data = (float)peak_max_data + (float)peak_max_data * 0.1f;
+                    peak_max_data = peak_max_data + peak_max_data * 0.1f;
                 else
-                    peak_max_data = (float)peak_max_data - (float)peak_max_data * 0.1f;
+                    peak_max_data = peak_max_data - peak_max_data * 0.1f;
                 if (peak_min_data > 0)
-                    peak_min_data = (float)peak_min_data - (float)peak_min_data * 0.1f;
+                    peak_min_data = peak_min_data - peak_min_data * 0.1f;
                 else
-                    peak_min_data = (float)peak_min_data + (float)peak_min_data * 0.1f;
-                peak_centre_data = ((float)peak_max_data + (float)peak_min_data) / 2;
+                    peak_min_data = peak_min_data + peak_min_data * 0.1f;
+                peak_centre_data = (peak_max_data + peak_min_data) / 2;
             }
-            yAxis.Maximum = (float)peak_max_data;
-            yAxis.Minimum = (float)peak_min_data;
+            yAxis.Maximum = peak_max_data;
+            yAxis.Minimum = peak_min_data;
             //(max - min) 为 0或者max+min为0       设置为自动  否则除以0会出问题
-            if ((float)peak_max_data != 0 || ((float)peak_min_data != 0))
+            if (peak_max_data != 0 || peak_min_data != 0)
                 yAxis.MajorStep = Math.Abs(yAxis.Maximum - yAxis.Minimum) / 100;
             else
                 yAxis.MajorStep = double.NaN;
@@ -1573,29 +1573,29 @@ namespace Power_Quality_Analyser.ViewModels
             string cent_text = "";
             if (param_type == 7 || param_type == 8 || param_type == 9)
             {
-                max_text = PrecisionCalculator.PowerDataToStr(param_type, pow_precision[l_no], (float)peak_max_data, 1);
-                min_text = PrecisionCalculator.PowerDataToStr(param_type, pow_precision[l_no], (float)peak_min_data, 1);
-                cent_text = PrecisionCalculator.PowerDataToStr(param_type, pow_precision[l_no], (float)peak_centre_data, 1);
+                max_text = PrecisionCalculator.PowerDataToStr(param_type, pow_precision[l_no], peak_max_data, 1);
+                min_text = PrecisionCalculator.PowerDataToStr(param_type, pow_precision[l_no], peak_min_data, 1);
+                cent_text = PrecisionCalculator.PowerDataToStr(param_type, pow_precision[l_no], peak_centre_data, 1);
             }
             else if (param_type == 1)
             {
-                max_text = PrecisionCalculator.CurrentDataToStr(l_no, (float)peak_max_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.a_precision);
-                min_text = PrecisionCalculator.CurrentDataToStr(l_no, (float)peak_min_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.a_precision);
-                cent_text = PrecisionCalculator.CurrentDataToStr(l_no, (float)peak_centre_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.a_precision);
+                max_text = PrecisionCalculator.CurrentDataToStr(l_no, peak_max_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.a_precision);
+                min_text = PrecisionCalculator.CurrentDataToStr(l_no, peak_min_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.a_precision);
+                cent_text = PrecisionCalculator.CurrentDataToStr(l_no, peak_centre_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.a_precision);
 
             }
             else if (param_type == 0)
             {
-                max_text = PrecisionCalculator.VoltageDataToStr(l_no, (float)peak_max_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.v_precision);
-                min_text = PrecisionCalculator.VoltageDataToStr(l_no, (float)peak_min_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.v_precision);
-                cent_text = PrecisionCalculator.VoltageDataToStr(l_no, (float)peak_centre_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.v_precision);
+                max_text = PrecisionCalculator.VoltageDataToStr(l_no, peak_max_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.v_precision);
+                min_text = PrecisionCalculator.VoltageDataToStr(l_no, peak_min_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.v_precision);
+                cent_text = PrecisionCalculator.VoltageDataToStr(l_no, peak_centre_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.v_precision);
 
             }
             else
             {
-                max_text = PrecisionCalculator.TestDataToString(param_type, (float)peak_max_data);
-                min_text = PrecisionCalculator.TestDataToString(param_type, (float)peak_min_data);
-                cent_text = PrecisionCalculator.TestDataToString(param_type, (float)peak_centre_data);
+                max_text = PrecisionCalculator.TestDataToString(param_type, peak_max_data);
+                min_text = PrecisionCalculator.TestDataToString(param_type, peak_min_data);
+                cent_text = PrecisionCalculator.TestDataToString(param_type, peak_centre_data);
                 if (param_type == 2)
                 {
                     max_text += "%";
