@@ -921,19 +921,19 @@ namespace Power_Quality_Analyser.ViewModels
             byte valid_flag = 1;
             switch (para_type)
             {
-                case 0:
+                case PrecisionCalculator.PARA_TYPE_VOLTAGE:
                     _peak_max_data = peak_max_data;
                     _peak_min_data = peak_min_data;
                     GetTrendVWavePeakY(l_no, line_num, ref _peak_max_data, ref _peak_min_data, vprecision);
                     valid_flag = 0;
                     break;
-                case 1:
+                case PrecisionCalculator.PARA_TYPE_CURRENT:
                     _peak_max_data = peak_max_data;
                     _peak_min_data = peak_min_data;
                     GetTrendAWavePeakY(l_no, line_num, ref _peak_max_data, ref _peak_min_data, aprecision);
                     valid_flag = 0;
                     break;
-                case 2:
+                case PrecisionCalculator.PARA_TYPE_PERCENT:
                     // For type 2, a max below 2 gives a fixed 0 to 2 scale. Otherwise the range
                     // widens to max×1.2 and min×0.8, with the top capped at 1000. For example, 50
                     // and 40 become 60 and 32.
@@ -957,7 +957,7 @@ namespace Power_Quality_Analyser.ViewModels
                     }
                     valid_flag = 0;
                     break;
-                case 3:
+                case PrecisionCalculator.PARA_TYPE_FACTOR:
                     if (peak_max_data < 2)
                     {
                         _peak_max_data = 2f;
@@ -972,7 +972,7 @@ namespace Power_Quality_Analyser.ViewModels
                     break;
                 // For type 5, the data is split into three cases: all positive, all negative, or
                 // crossing zero. The extremes are ±32.768 and the smallest span is 0.2.
-                case 5:
+                case PrecisionCalculator.PARA_TYPE_PF:
                     if (peak_min_data > 0)      //最小值大于0
                     {
                         if (peak_max_data < 0.2f)
@@ -1048,7 +1048,7 @@ namespace Power_Quality_Analyser.ViewModels
                     break;
                 // For type 6, the margin is 10 % instead of 20 %. For example, 50 and 49 become 55
                 // and 44.1.
-                case 6:
+                case PrecisionCalculator.PARA_TYPE_FREQ:
                     if (peak_max_data < 2)
                     {
                         _peak_max_data = 2f;
@@ -1235,43 +1235,43 @@ namespace Power_Quality_Analyser.ViewModels
 
             switch (para_type)
             {
-                case 0:
+                case PrecisionCalculator.PARA_TYPE_VOLTAGE:
                     if ((flo_data < 0) || (flo_data > 9999000000000))
                         valid = false;
                     break;
-                case 1:
+                case PrecisionCalculator.PARA_TYPE_CURRENT:
                     if ((flo_data < 0F) || (flo_data > 9999000000))
                         valid = false;
                     break;
-                case 2:
+                case PrecisionCalculator.PARA_TYPE_PERCENT:
                     if ((flo_data < 0) || (flo_data >= 100))
                         valid = false;
                     break;
-                case 3:
+                case PrecisionCalculator.PARA_TYPE_FACTOR:
                     if (flo_data < 0)
                         valid = false;
                     break;
-                case 4:
+                case PrecisionCalculator.PARA_TYPE_PHASE:
                     if ((flo_data < -360) || (flo_data > 360))
                         valid = false;
                     break;
-                case 5:
+                case PrecisionCalculator.PARA_TYPE_PF:
                     if ((flo_data < -32.768) || (flo_data > 32.768))
                         valid = false;
                     break;
-                case 6:
+                case PrecisionCalculator.PARA_TYPE_FREQ:
                     if ((flo_data < 0) || (flo_data > 999.9))
                         valid = false;
                     break;
-                case 7:
+                case PrecisionCalculator.PARA_TYPE_W:
                     if ((flo_data < -9999000000000) || (flo_data > 9999000000000))
                         valid = false;
                     break;
-                case 8:
+                case PrecisionCalculator.PARA_TYPE_VAR:
                     if ((flo_data < -9999000000000) || (flo_data > 9999000000000))
                         valid = false;
                     break;
-                case 9:
+                case PrecisionCalculator.PARA_TYPE_VA:
                     if ((flo_data < 0) || (flo_data > 9999000000000))
                         valid = false;
                     break;
@@ -1386,7 +1386,7 @@ namespace Power_Quality_Analyser.ViewModels
                 OxyColor oxyColor = OxyColor.FromArgb(color.A, color.R, color.G, color.B);
                 var data = paramData[groupsType[i]];
                 string dataString = "";
-                if (param_type == 7 || param_type == 8 || param_type == 9)
+                if (param_type == PrecisionCalculator.PARA_TYPE_W || param_type == PrecisionCalculator.PARA_TYPE_VAR || param_type == PrecisionCalculator.PARA_TYPE_VA)
                 {
                     // The sum series formats with power precision index 3. Single phases look up
                     // their own index.
@@ -1395,22 +1395,22 @@ namespace Power_Quality_Analyser.ViewModels
                     else
                         dataString = PrecisionCalculator.PowerDataToStr(param_type, pow_precision[PrecisionCalculator.keyValuePairs[groupsType[i]]], data[0], 1);
                 }
-                else if (param_type == 1)
+                else if (param_type == PrecisionCalculator.PARA_TYPE_CURRENT)
                 {
                     dataString = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[groupsType[i]], data[0], 1, 1, TypeViewModel.TrendVM.currentRecord.a_precision);
                 }
-                else if (param_type == 0)
+                else if (param_type == PrecisionCalculator.PARA_TYPE_VOLTAGE)
                 {
                     dataString = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[groupsType[i]], data[0], 1, 1, TypeViewModel.TrendVM.currentRecord.v_precision);
                 }
                 else
                 {
                     dataString = PrecisionCalculator.TestDataToString(param_type, data[0]);
-                    if (param_type == 2)
+                    if (param_type == PrecisionCalculator.PARA_TYPE_PERCENT)
                     {
                         dataString += "%";
                     }
-                    if (param_type == 6)
+                    if (param_type == PrecisionCalculator.PARA_TYPE_FREQ)
                     {
                         dataString += "Hz";
                     }
@@ -1571,20 +1571,20 @@ namespace Power_Quality_Analyser.ViewModels
             string max_text = "";
             string min_text = "";
             string cent_text = "";
-            if (param_type == 7 || param_type == 8 || param_type == 9)
+            if (param_type == PrecisionCalculator.PARA_TYPE_W || param_type == PrecisionCalculator.PARA_TYPE_VAR || param_type == PrecisionCalculator.PARA_TYPE_VA)
             {
                 max_text = PrecisionCalculator.PowerDataToStr(param_type, pow_precision[l_no], peak_max_data, 1);
                 min_text = PrecisionCalculator.PowerDataToStr(param_type, pow_precision[l_no], peak_min_data, 1);
                 cent_text = PrecisionCalculator.PowerDataToStr(param_type, pow_precision[l_no], peak_centre_data, 1);
             }
-            else if (param_type == 1)
+            else if (param_type == PrecisionCalculator.PARA_TYPE_CURRENT)
             {
                 max_text = PrecisionCalculator.CurrentDataToStr(l_no, peak_max_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.a_precision);
                 min_text = PrecisionCalculator.CurrentDataToStr(l_no, peak_min_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.a_precision);
                 cent_text = PrecisionCalculator.CurrentDataToStr(l_no, peak_centre_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.a_precision);
 
             }
-            else if (param_type == 0)
+            else if (param_type == PrecisionCalculator.PARA_TYPE_VOLTAGE)
             {
                 max_text = PrecisionCalculator.VoltageDataToStr(l_no, peak_max_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.v_precision);
                 min_text = PrecisionCalculator.VoltageDataToStr(l_no, peak_min_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.v_precision);
@@ -1596,13 +1596,13 @@ namespace Power_Quality_Analyser.ViewModels
                 max_text = PrecisionCalculator.TestDataToString(param_type, peak_max_data);
                 min_text = PrecisionCalculator.TestDataToString(param_type, peak_min_data);
                 cent_text = PrecisionCalculator.TestDataToString(param_type, peak_centre_data);
-                if (param_type == 2)
+                if (param_type == PrecisionCalculator.PARA_TYPE_PERCENT)
                 {
                     max_text += "%";
                     min_text += "%";
                     cent_text += "%";
                 }
-                if (param_type == 6)
+                if (param_type == PrecisionCalculator.PARA_TYPE_FREQ)
                 {
                     max_text += "Hz";
                     min_text += "Hz";
@@ -1666,29 +1666,29 @@ namespace Power_Quality_Analyser.ViewModels
 
                 string dataString = "";
 
-                if (param_type == 7 || param_type == 8 || param_type == 9)
+                if (param_type == PrecisionCalculator.PARA_TYPE_W || param_type == PrecisionCalculator.PARA_TYPE_VAR || param_type == PrecisionCalculator.PARA_TYPE_VA)
                 {
                     if (groupsTemp == "∑")
                         dataString = PrecisionCalculator.PowerDataToStr(param_type, 0, data[idx], 1);
                     else
                         dataString = PrecisionCalculator.PowerDataToStr(param_type, pow_precision[PrecisionCalculator.keyValuePairs[groupsTemp]], data[idx], 1);
                 }
-                else if (param_type == 1)
+                else if (param_type == PrecisionCalculator.PARA_TYPE_CURRENT)
                 {
                     dataString = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[groupsTemp], data[idx], 1, 1, TypeViewModel.TrendVM.currentRecord.a_precision);
                 }
-                else if (param_type == 0)
+                else if (param_type == PrecisionCalculator.PARA_TYPE_VOLTAGE)
                 {
                     dataString = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[groupsTemp], data[idx], 1, 1, TypeViewModel.TrendVM.currentRecord.v_precision);
                 }
                 else
                 {
                     dataString = PrecisionCalculator.TestDataToString(param_type, data[idx]);
-                    if (param_type == 2)
+                    if (param_type == PrecisionCalculator.PARA_TYPE_PERCENT)
                     {
                         dataString += "%";
                     }
-                    if (param_type == 6)
+                    if (param_type == PrecisionCalculator.PARA_TYPE_FREQ)
                     {
                         dataString += "Hz";
                     }
@@ -1707,7 +1707,7 @@ namespace Power_Quality_Analyser.ViewModels
                     }
                     else if (groupsType.Contains("Max"))
                     {
-                        if (param_type == 7 || param_type == 8 || param_type == 9)
+                        if (param_type == PrecisionCalculator.PARA_TYPE_W || param_type == PrecisionCalculator.PARA_TYPE_VAR || param_type == PrecisionCalculator.PARA_TYPE_VA)
                         {
                             Items[i].MainText = dataString;
                         }
