@@ -87,16 +87,15 @@ namespace Power_Quality_Analyser.ViewModels
             // and the start time with '/', ':' and whitespace removed. Because StartTime has no
             // seconds, "00" is appended. For example, record 0 "REC" started "24/05/01 12:30"
             // gives "01REC_240501123000".
-            string FileName = (TrendVM.currentRecord.No+1).ToString("00")+ TrendVM.currentRecord.FileName + "_"+ Regex.Replace(TrendVM.currentRecord.StartTime, @"[/:\s]", "")+"00";
-            DataService.SaveDataToLocalPqaf(loadData, "trend", FileName+".pqaf", true);
+            string fileName = (TrendVM.currentRecord.No+1).ToString("00")+ TrendVM.currentRecord.FileName + "_"+ Regex.Replace(TrendVM.currentRecord.StartTime, @"[/:\s]", "")+"00";
+            DataService.SaveDataToLocalPqaf(loadData, "trend", fileName+".pqaf", true);
         }
 
         private void ButtonClick(object parameter)
         {
             // A non-string parameter leaves currentParam null. TrendRecordView is built from this
             // instance, so currentParam must be set before the view is created.
-            string param = parameter as string;
-            currentParam = param;
+            currentParam = parameter as string;
             TreeItem treeItem = new TreeItem
             {
                 Name = "",
@@ -328,7 +327,7 @@ namespace Power_Quality_Analyser.ViewModels
 
                 // StartTime has no seconds, so ":00" is appended to match the "yy/MM/dd HH:mm:ss"
                 // format. A StartTime in any other shape makes ParseExact throw.
-                DateTime lastTime = DateTime.ParseExact(TrendVM.currentRecord.StartTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
+                DateTime startTime = DateTime.ParseExact(TrendVM.currentRecord.StartTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
                 var beginTime = DateTime.Now;
                 // Cancellation is checked once per data row, so the export stops before the next
                 // row is written.
@@ -347,7 +346,7 @@ namespace Power_Quality_Analyser.ViewModels
                     List<string> line = new List<string>();
                     // Each row's time is the start time plus Duration × i seconds. The value is
                     // quoted so it stays a single CSV field.
-                    line.Add($"\"{lastTime.AddSeconds(TrendVM.currentRecord.Duration * i).ToString("yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture)}\"");
+                    line.Add($"\"{startTime.AddSeconds(TrendVM.currentRecord.Duration * i).ToString("yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture)}\"");
                     line.Add("");
                     // 数据行处理
                     for (int j = 0; j < TrendVM.currentRecord.ParamList.Count; j++)
@@ -400,8 +399,8 @@ namespace Power_Quality_Analyser.ViewModels
                         // before it.
                         if (Xiebo0Name == "Ah" && TrendVM.Xiebo0Num[j] != 1)
                         {
-                            float A2 = TrendVM.recodeData[typeName][i] * TrendVM.recodeData[Xiebo0Name + "01"][i] / 100;
-                            line.Add(PrecisionCalculator.CurrentDataToStr((byte)0, A2, 1, 1, TrendVM.currentRecord.a_precision));
+                            float harmonicAmps = TrendVM.recodeData[typeName][i] * TrendVM.recodeData[Xiebo0Name + "01"][i] / 100;
+                            line.Add(PrecisionCalculator.CurrentDataToStr(0, harmonicAmps, 1, 1, TrendVM.currentRecord.a_precision));
                         }
                         if (TrendVM.currentRecord.LineType <= (byte)NormalLineType.三相3线)
                         {
@@ -410,8 +409,8 @@ namespace Power_Quality_Analyser.ViewModels
                             {
                                 // Phase 2 data starts at AllDots in the flat array. For example,
                                 // with AllDots 100, dot 5 of L2 is at index 105.
-                                float A2 = TrendVM.recodeData[typeName][TrendVM.currentRecord.AllDots+i] * TrendVM.recodeData[Xiebo0Name + "01"][TrendVM.currentRecord.AllDots + i] / 100;
-                                line.Add(PrecisionCalculator.CurrentDataToStr((byte)1, A2, 1, 1, TrendVM.currentRecord.a_precision));
+                                float harmonicAmps = TrendVM.recodeData[typeName][TrendVM.currentRecord.AllDots+i] * TrendVM.recodeData[Xiebo0Name + "01"][TrendVM.currentRecord.AllDots + i] / 100;
+                                line.Add(PrecisionCalculator.CurrentDataToStr(1, harmonicAmps, 1, 1, TrendVM.currentRecord.a_precision));
                             }
                         }
                         if (TrendVM.currentRecord.LineType <= (byte)NormalLineType.三相4线)
@@ -421,8 +420,8 @@ namespace Power_Quality_Analyser.ViewModels
                             {
                                 // Phase 3 data starts at 2 × AllDots. With AllDots 100, dot 5 of
                                 // L3 is at index 205.
-                                float A2 = TrendVM.recodeData[typeName][TrendVM.currentRecord.AllDots *2+ i] * TrendVM.recodeData[Xiebo0Name + "01"][TrendVM.currentRecord.AllDots * 2 + i] / 100;
-                                line.Add(PrecisionCalculator.CurrentDataToStr((byte)2, A2, 1, 1, TrendVM.currentRecord.a_precision));
+                                float harmonicAmps = TrendVM.recodeData[typeName][TrendVM.currentRecord.AllDots *2+ i] * TrendVM.recodeData[Xiebo0Name + "01"][TrendVM.currentRecord.AllDots * 2 + i] / 100;
+                                line.Add(PrecisionCalculator.CurrentDataToStr(2, harmonicAmps, 1, 1, TrendVM.currentRecord.a_precision));
                             }
                         }
                         line.Add("");
@@ -434,16 +433,16 @@ namespace Power_Quality_Analyser.ViewModels
                         line.Add(getTrendCellValue(param_type, "L1", 0, typeName, i));
                         if (Xiebo1Name == "Ah" && TrendVM.Xiebo1Num[j] != 1)
                         {
-                            float A2 = TrendVM.recodeData[typeName][i] * TrendVM.recodeData[Xiebo1Name + "01"][i] / 100;
-                            line.Add(PrecisionCalculator.CurrentDataToStr((byte)0, A2, 1, 1, TrendVM.currentRecord.a_precision));
+                            float harmonicAmps = TrendVM.recodeData[typeName][i] * TrendVM.recodeData[Xiebo1Name + "01"][i] / 100;
+                            line.Add(PrecisionCalculator.CurrentDataToStr(0, harmonicAmps, 1, 1, TrendVM.currentRecord.a_precision));
                         }
                         if (TrendVM.currentRecord.LineType <= (byte)NormalLineType.三相3线)
                         {
                             line.Add(getTrendCellValue(param_type, "L2", 1, typeName, i));
                             if (Xiebo1Name == "Ah" && TrendVM.Xiebo1Num[j] != 1)
                             {
-                                float A2 = TrendVM.recodeData[typeName][TrendVM.currentRecord.AllDots + i] * TrendVM.recodeData[Xiebo1Name + "01"][TrendVM.currentRecord.AllDots + i] / 100;
-                                line.Add(PrecisionCalculator.CurrentDataToStr((byte)1, A2, 1, 1, TrendVM.currentRecord.a_precision));
+                                float harmonicAmps = TrendVM.recodeData[typeName][TrendVM.currentRecord.AllDots + i] * TrendVM.recodeData[Xiebo1Name + "01"][TrendVM.currentRecord.AllDots + i] / 100;
+                                line.Add(PrecisionCalculator.CurrentDataToStr(1, harmonicAmps, 1, 1, TrendVM.currentRecord.a_precision));
                             }
                         }
                         if (TrendVM.currentRecord.LineType <= (byte)NormalLineType.三相4线)
@@ -451,8 +450,8 @@ namespace Power_Quality_Analyser.ViewModels
                             line.Add(getTrendCellValue(param_type, "L3", 2, typeName, i));
                             if (Xiebo1Name == "Ah" && TrendVM.Xiebo1Num[j] != 1)
                             {
-                                float A2 = TrendVM.recodeData[typeName][TrendVM.currentRecord.AllDots * 2 + i] * TrendVM.recodeData[Xiebo1Name + "01"][TrendVM.currentRecord.AllDots * 2 + i] / 100;
-                                line.Add(PrecisionCalculator.CurrentDataToStr((byte)2, A2, 1, 1, TrendVM.currentRecord.a_precision));
+                                float harmonicAmps = TrendVM.recodeData[typeName][TrendVM.currentRecord.AllDots * 2 + i] * TrendVM.recodeData[Xiebo1Name + "01"][TrendVM.currentRecord.AllDots * 2 + i] / 100;
+                                line.Add(PrecisionCalculator.CurrentDataToStr(2, harmonicAmps, 1, 1, TrendVM.currentRecord.a_precision));
                             }
                         }
                         line.Add("");
