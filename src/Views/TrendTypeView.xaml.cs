@@ -51,10 +51,10 @@ namespace Power_Quality_Analyser.Views
             // digits, so "H" and 3 become "H03". Text that is not a number sends nothing.
             if (sender is Button button)
             {
-                string button1 = button.Content.ToString()!;
+                string groupName = button.Content.ToString()!;
                 if (int.TryParse(Xiebo0Num.Text, out int value))
                 {
-                    ViewModel.ButtonClickCommand.Execute(button1 + value.ToString("00")); // 实际处理逻辑
+                    ViewModel.ButtonClickCommand.Execute(groupName + value.ToString("00")); // 实际处理逻辑
                 }
             }
         }
@@ -63,10 +63,10 @@ namespace Power_Quality_Analyser.Views
         {
             if (sender is Button button)
             {
-                string button1 = button.Content.ToString()!;
+                string groupName = button.Content.ToString()!;
                 if (int.TryParse(Xiebo1Num.Text, out int value))
                 {
-                    ViewModel.ButtonClickCommand.Execute(button1 + value.ToString("00")); // 实际处理逻辑
+                    ViewModel.ButtonClickCommand.Execute(groupName + value.ToString("00")); // 实际处理逻辑
                 }
             }
         }
@@ -86,11 +86,7 @@ namespace Power_Quality_Analyser.Views
                     return;
                 }
                 var bitmap = DataService.CaptureWindow(parentWindow);
-                string filename;
-                {
-                    string now = "trend" + DateTime.Now.ToString("yyyyMMdd_HHmmss");
-                    filename = now;
-                }
+                string filename = "trend" + DateTime.Now.ToString("yyyyMMdd_HHmmss");
                 DataService.SaveBitmapSource(bitmap, "trend", filename, true, false);
             }
             catch (Exception ex)
