@@ -20,7 +20,7 @@ namespace Power_Quality_Analyser.Views
         /// <summary>
         /// One timer is shared by both move buttons; a new press replaces the reference held here.
         /// </summary>
-        System.Threading.Timer t;
+        System.Threading.Timer repeatTimer;
         bool IsLeftDown;
         bool IsRightDown;
         public TrendRecordView(TrendTypeViewModel VM)
@@ -70,17 +70,17 @@ namespace Power_Quality_Analyser.Views
             IsLeftDown = true;
             // The callback runs on a thread-pool thread, not the UI thread.
             System.Threading.Timer own = null;
-            t = own = new System.Threading.Timer(o =>
+            repeatTimer = own = new System.Threading.Timer(o =>
             {
                 // The callback can still run after MouseUp has disposed the timer; the null and
                 // flag checks stop it from moving further. It disposes only its own timer, never
-                // one that a later press of the other button put in t.
-                if (t != null)
+                // one that a later press of the other button put in repeatTimer.
+                if (repeatTimer != null)
                 {
                     if (!IsLeftDown)
                     {
                         own.Dispose();
-                        Interlocked.CompareExchange(ref t, null, own);
+                        Interlocked.CompareExchange(ref repeatTimer, null, own);
                         return;
                     }
                     if (ViewModel?.LeftMoveCommand?.CanExecute(null) == true)
@@ -94,22 +94,22 @@ namespace Power_Quality_Analyser.Views
         private void LeftMoveButton_PreviewMouseUp(object sender, MouseButtonEventArgs e)
         {
             IsLeftDown = false;
-            t?.Dispose();
-            t = null;
+            repeatTimer?.Dispose();
+            repeatTimer = null;
         }
 
         private void RightMoveButton_PreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
             IsRightDown = true;
             System.Threading.Timer own = null;
-            t = own = new System.Threading.Timer(o =>
+            repeatTimer = own = new System.Threading.Timer(o =>
             {
-                if (t != null)
+                if (repeatTimer != null)
                 {
                     if (!IsRightDown)
                     {
                         own.Dispose();
-                        Interlocked.CompareExchange(ref t, null, own);
+                        Interlocked.CompareExchange(ref repeatTimer, null, own);
                         return;
                     }
                     if (ViewModel?.RightMoveCommand?.CanExecute(null) == true)
@@ -123,8 +123,8 @@ namespace Power_Quality_Analyser.Views
         private void RightMoveButton_PreviewMouseUp(object sender, MouseButtonEventArgs e)
         {
             IsRightDown = false;
-            t?.Dispose();
-            t = null;
+            repeatTimer?.Dispose();
+            repeatTimer = null;
         }
         #region 求和功能
         private void SumButton_Click(object sender, RoutedEventArgs e)
