@@ -1654,32 +1654,32 @@ namespace Power_Quality_Analyser.ViewModels
             this.StartTime = newTime.ToString("yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
             for (int i = 0; i < PlotModel.Series.Count; i++)
             {
-                string groupsType = PlotModel.Series[i].Title;
+                string seriesTitle = PlotModel.Series[i].Title;
                 // A series Title must match a paramData key, such as "L1", "L1Max" or "L1Avg". The
                 // series are named that way in GenerateData.
-                var data = paramData[groupsType];
-                string groupsTemp = groupsType;
+                var data = paramData[seriesTitle];
+                string phase = seriesTitle;
                 if (IsClickMax)
                 {
-                    groupsTemp = groupsTemp.Replace("Avg", "").Replace("Max", "").Replace("Min", "");
+                    phase = phase.Replace("Avg", "").Replace("Max", "").Replace("Min", "");
                 }
 
                 string dataString = "";
 
                 if (param_type == PrecisionCalculator.PARA_TYPE_W || param_type == PrecisionCalculator.PARA_TYPE_VAR || param_type == PrecisionCalculator.PARA_TYPE_VA)
                 {
-                    if (groupsTemp == "∑")
+                    if (phase == "∑")
                         dataString = PrecisionCalculator.PowerDataToStr(param_type, 0, data[idx], 1);
                     else
-                        dataString = PrecisionCalculator.PowerDataToStr(param_type, pow_precision[PrecisionCalculator.keyValuePairs[groupsTemp]], data[idx], 1);
+                        dataString = PrecisionCalculator.PowerDataToStr(param_type, pow_precision[PrecisionCalculator.keyValuePairs[phase]], data[idx], 1);
                 }
                 else if (param_type == PrecisionCalculator.PARA_TYPE_CURRENT)
                 {
-                    dataString = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[groupsTemp], data[idx], 1, 1, TypeViewModel.TrendVM.currentRecord.a_precision);
+                    dataString = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[phase], data[idx], 1, 1, TypeViewModel.TrendVM.currentRecord.a_precision);
                 }
                 else if (param_type == PrecisionCalculator.PARA_TYPE_VOLTAGE)
                 {
-                    dataString = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[groupsTemp], data[idx], 1, 1, TypeViewModel.TrendVM.currentRecord.v_precision);
+                    dataString = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[phase], data[idx], 1, 1, TypeViewModel.TrendVM.currentRecord.v_precision);
                 }
                 else
                 {
@@ -1695,17 +1695,17 @@ namespace Power_Quality_Analyser.ViewModels
                 }
                 if (IsClickMax)
                 {
-                    if (groupsType.Contains("Avg"))
+                    if (seriesTitle.Contains("Avg"))
                     {
                         // One channel shows Min, Avg, Max in items 0 to 2; with several channels
                         // only the Avg series are drawn, each with its own item.
                         Items[new string[] { "2L", "3L", "4L" }.Contains(currentType) ? i : 1].MainText = dataString;
                     }
-                    else if (groupsType.Contains("Min"))
+                    else if (seriesTitle.Contains("Min"))
                     {
                         Items[0].MainText = dataString + "≤";
                     }
-                    else if (groupsType.Contains("Max"))
+                    else if (seriesTitle.Contains("Max"))
                     {
                         if (param_type == PrecisionCalculator.PARA_TYPE_W || param_type == PrecisionCalculator.PARA_TYPE_VAR || param_type == PrecisionCalculator.PARA_TYPE_VA)
                         {
