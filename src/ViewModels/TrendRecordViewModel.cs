@@ -1107,20 +1107,20 @@ namespace Power_Quality_Analyser.ViewModels
             if (_peak_max_data >= temp)
                 temp = _peak_max_data;
             temp = temp + PrecisionCalculator.vratio_dif_precision_data[best_preision_no];
-            long tmp = (long)(temp / PrecisionCalculator.vratio_dif_precision_data[best_preision_no]);
-            if (tmp % 2 != 0)
-                tmp = tmp + 1;
-            temp = tmp * PrecisionCalculator.vratio_dif_precision_data[best_preision_no];
+            long units = (long)(temp / PrecisionCalculator.vratio_dif_precision_data[best_preision_no]);
+            if (units % 2 != 0)
+                units = units + 1;
+            temp = units * PrecisionCalculator.vratio_dif_precision_data[best_preision_no];
             peak_max_data = temp;
             //最小值过滤
             if (_peak_min_data >= PrecisionCalculator.vratio_dif_precision_data[best_preision_no])
                 temp = _peak_min_data - PrecisionCalculator.vratio_dif_precision_data[best_preision_no];
             else
                 temp = 0;
-            tmp = (long)(temp / PrecisionCalculator.vratio_dif_precision_data[best_preision_no]);
-            if (tmp % 2 != 0)
-                tmp = tmp - 1;
-            temp = tmp * PrecisionCalculator.vratio_dif_precision_data[best_preision_no];
+            units = (long)(temp / PrecisionCalculator.vratio_dif_precision_data[best_preision_no]);
+            if (units % 2 != 0)
+                units = units - 1;
+            temp = units * PrecisionCalculator.vratio_dif_precision_data[best_preision_no];
             peak_min_data = temp;
         }
 
@@ -1154,20 +1154,20 @@ namespace Power_Quality_Analyser.ViewModels
             if (_peak_max_data >= temp)
                 temp = _peak_max_data;
             temp = temp + PrecisionCalculator.clamp_dif_precision_data[best_preision_no];
-            long tmp = (long)(temp / PrecisionCalculator.clamp_dif_precision_data[best_preision_no]);
-            if (tmp % 2 != 0)
-                tmp = tmp + 1;
-            temp = tmp * PrecisionCalculator.clamp_dif_precision_data[best_preision_no];
+            long units = (long)(temp / PrecisionCalculator.clamp_dif_precision_data[best_preision_no]);
+            if (units % 2 != 0)
+                units = units + 1;
+            temp = units * PrecisionCalculator.clamp_dif_precision_data[best_preision_no];
             peak_max_data = temp;
             //最小值过滤
             if (_peak_min_data >= PrecisionCalculator.clamp_dif_precision_data[best_preision_no])
                 temp = _peak_min_data - PrecisionCalculator.clamp_dif_precision_data[best_preision_no];
             else
                 temp = 0;
-            tmp = (long)(temp / PrecisionCalculator.clamp_dif_precision_data[best_preision_no]);
-            if (tmp % 2 != 0)
-                tmp = tmp - 1;
-            temp = tmp * PrecisionCalculator.clamp_dif_precision_data[best_preision_no];
+            units = (long)(temp / PrecisionCalculator.clamp_dif_precision_data[best_preision_no]);
+            if (units % 2 != 0)
+                units = units - 1;
+            temp = units * PrecisionCalculator.clamp_dif_precision_data[best_preision_no];
             peak_min_data = temp;
         }
         #endregion
@@ -1192,14 +1192,14 @@ namespace Power_Quality_Analyser.ViewModels
                 // 10: 140 is 14 units (even), 60 is 6 units (even), and the centre is 100.
                 _peak_max_data = _tem_peak_max_data * 2 - _tem_peak_min_data;
                 _peak_min_data = _tem_peak_min_data;
-                long tmp = (long)(_peak_max_data / PrecisionCalculator.power_dif_precision_data[pow_precision_no]);
-                if (tmp % 2 != 0)
-                    tmp = tmp + 1;
-                _peak_max_data = tmp * PrecisionCalculator.power_dif_precision_data[pow_precision_no];
-                tmp = (long)(_peak_min_data / PrecisionCalculator.power_dif_precision_data[pow_precision_no]);
-                if (tmp % 2 != 0)
-                    tmp = tmp - 1;
-                _peak_min_data = tmp * PrecisionCalculator.power_dif_precision_data[pow_precision_no];
+                long units = (long)(_peak_max_data / PrecisionCalculator.power_dif_precision_data[pow_precision_no]);
+                if (units % 2 != 0)
+                    units = units + 1;
+                _peak_max_data = units * PrecisionCalculator.power_dif_precision_data[pow_precision_no];
+                units = (long)(_peak_min_data / PrecisionCalculator.power_dif_precision_data[pow_precision_no]);
+                if (units % 2 != 0)
+                    units = units - 1;
+                _peak_min_data = units * PrecisionCalculator.power_dif_precision_data[pow_precision_no];
                 Value_Cen = (_peak_max_data + _peak_min_data) / 2;
             }
             else//符号不一致
