@@ -387,7 +387,7 @@ namespace Power_Quality_Analyser.ViewModels
                 Title = null,
                 FontSize = 12,
                 AxislineColor = OxyColors.Black,
-                // 新增网格线配置
+                // 网格线配置
                 MajorGridlineColor = OxyColors.LightGray,  // 主网格线颜色
                 MajorGridlineThickness = 1,                // 主网格线粗细
                 MajorGridlineStyle = LineStyle.Solid,       // 主网格线样式
@@ -782,11 +782,11 @@ namespace Power_Quality_Analyser.ViewModels
                 double cursorX = 0;
                 if (new string[] { "W", "VAR", "VA" }.Contains(ParamText))
                 {
-                    cursorX = rectangleAnnotation.MaximumX; //新增：保持原点位置不变
+                    cursorX = rectangleAnnotation.MaximumX; //保持原点位置不变
                 }
                 else
                 {
-                    cursorX = xCurrent.X; //新增：保持原点位置不变
+                    cursorX = xCurrent.X; //保持原点位置不变
                 }
                 // The view is centred on the cursor. If it would overshoot an end, it shifts back
                 // so that it keeps its width.
