@@ -53,16 +53,16 @@ namespace Power_Quality_Analyser.Views
 
             var cellInfo = dataGrid.SelectedCells[0];
             int columnIndex = dataGrid.Columns.IndexOf(cellInfo.Column);
-            int RowIndex = dataGrid.Items.IndexOf(cellInfo.Item);
-            // Column 1 loads record RowIndex and column 3 loads record RowIndex+50; a cell with an
+            int rowIndex = dataGrid.Items.IndexOf(cellInfo.Item);
+            // Column 1 loads record rowIndex and column 3 loads record rowIndex+50; a cell with an
             // empty description does nothing.
-            if (columnIndex == 1 && !string.IsNullOrEmpty(ViewModel.TrendData[RowIndex].Description))
+            if (columnIndex == 1 && !string.IsNullOrEmpty(ViewModel.TrendData[rowIndex].Description))
             { 
-                ViewModel.getRecordData(RowIndex);
+                ViewModel.getRecordData(rowIndex);
             }
-            else if (columnIndex == 3 && !string.IsNullOrEmpty(ViewModel.TrendData[RowIndex].Description2))
+            else if (columnIndex == 3 && !string.IsNullOrEmpty(ViewModel.TrendData[rowIndex].Description2))
             {  
-                ViewModel.getRecordData(RowIndex + 50);
+                ViewModel.getRecordData(rowIndex + 50);
             }
             // The selection is cleared so that clicking the same cell again fires this handler
             // once more.
