@@ -87,7 +87,7 @@ namespace Power_Quality_Analyser.ViewModels
              new ObservableCollection<string>()
         };
 
-        private readonly List<ObservableCollection<string>> Type1Option = new List<ObservableCollection<string>>()
+        private readonly List<ObservableCollection<string>> NeutralLineTypeOption = new List<ObservableCollection<string>>()
         {
              new ObservableCollection<string>(){ "4L", "L1", "L2", "L3", "N" },
              new ObservableCollection<string> ( ){ "3L", "L1", "L2", "L3" },
@@ -95,7 +95,7 @@ namespace Power_Quality_Analyser.ViewModels
              new ObservableCollection<string>()
         };
 
-        private readonly List<ObservableCollection<string>> Type2Option = new List<ObservableCollection<string>>()
+        private readonly List<ObservableCollection<string>> SumLineTypeOption = new List<ObservableCollection<string>>()
         {
              new ObservableCollection<string>(){ "∑", "L1", "L2", "L3" },
              new ObservableCollection<string> (){ "∑", "L1", "L2", "L3" },
@@ -265,11 +265,11 @@ namespace Power_Quality_Analyser.ViewModels
             LType = TypeViewModel.TrendVM.currentRecord.LineType;
             ParamText = TypeViewModel.currentParam;
             // The stored series for one parameter is a run of per-phase blocks, each AllDots
-            // samples long. L1 starts at 0, L2 at half, L3 at 2×half, and N or ∑ at 3×half.
-            var half = (int)TypeViewModel.TrendVM.currentRecord.AllDots;
+            // samples long. L1 starts at 0, L2 at dots, L3 at 2×dots, and N or ∑ at 3×dots.
+            var dots = (int)TypeViewModel.TrendVM.currentRecord.AllDots;
             duration = TypeViewModel.TrendVM.currentRecord.Duration;
             moveStep = TypeViewModel.TrendVM.currentRecord.Duration;
-            var Data = TypeViewModel.TrendVM.recodeData[ParamText].ToList();
+            var samples = TypeViewModel.TrendVM.recodeData[ParamText].ToList();
             HaveSum = false;
             HaveMax = false;
             IsSumVisibel = Visibility.Collapsed;
@@ -277,12 +277,12 @@ namespace Power_Quality_Analyser.ViewModels
             {
                 case "Vrms":
                 case "Arms":
-                    OptionType = Type1Option[LType];
+                    OptionType = NeutralLineTypeOption[LType];
                     break;
                 case "W":
                 case "VAR":
                 case "VA":
-                    OptionType = Type2Option[LType];
+                    OptionType = SumLineTypeOption[LType];
                     HaveSum = true;
                     break;
                 case "Uunb":
@@ -295,7 +295,7 @@ namespace Power_Quality_Analyser.ViewModels
                     OptionType = NormalLineTypeOption[LType];
                     break;
             }
-            paramData.Add("L1", Data.GetRange(0, half).ToArray());
+            paramData.Add("L1", samples.GetRange(0, dots).ToArray());
             // The Data key keeps the raw samples for the life of the view. Max, Min and Avg start
             // as the same array and are replaced with bucketed arrays by RecalculateMaxMinAvg,
             // which ResetChartXLabel runs from InitChart.
@@ -305,7 +305,7 @@ namespace Power_Quality_Analyser.ViewModels
             paramData.Add("L1Avg", paramData["L1"]);
             if (OptionType.Contains("L2"))
             {
-                paramData.Add("L2", Data.GetRange(half, half).ToArray());
+                paramData.Add("L2", samples.GetRange(dots, dots).ToArray());
                 paramData.Add("L2Data", paramData["L2"]);
                 paramData.Add("L2Max", paramData["L2"]);
                 paramData.Add("L2Min", paramData["L2"]);
@@ -313,7 +313,7 @@ namespace Power_Quality_Analyser.ViewModels
             }
             if (OptionType.Contains("L3"))
             {
-                paramData.Add("L3", Data.GetRange(half * 2, half).ToArray());
+                paramData.Add("L3", samples.GetRange(dots * 2, dots).ToArray());
                 paramData.Add("L3Data", paramData["L3"]);
                 paramData.Add("L3Max", paramData["L3"]);
                 paramData.Add("L3Min", paramData["L3"]);
@@ -321,7 +321,7 @@ namespace Power_Quality_Analyser.ViewModels
             }
             if (OptionType.Contains("N"))
             {
-                paramData.Add("N", Data.GetRange(half * 3, half).ToArray());
+                paramData.Add("N", samples.GetRange(dots * 3, dots).ToArray());
                 paramData.Add("NData", paramData["N"]);
                 paramData.Add("NMax", paramData["N"]);
                 paramData.Add("NMin", paramData["N"]);
@@ -331,7 +331,7 @@ namespace Power_Quality_Analyser.ViewModels
             {
                 // N and ∑ share the fourth block, so a parameter carries at most one of them. The
                 // else-if matches the option lists, where no list holds both.
-                paramData.Add("∑", Data.GetRange(half * 3, half).ToArray());
+                paramData.Add("∑", samples.GetRange(dots * 3, dots).ToArray());
                 paramData.Add("∑Data", paramData["∑"]);
                 paramData.Add("∑Max", paramData["∑"]);
                 paramData.Add("∑Min", paramData["∑"]);
@@ -387,7 +387,7 @@ namespace Power_Quality_Analyser.ViewModels
                 Title = null,
                 FontSize = 12,
                 AxislineColor = OxyColors.Black,
-                // 新增网格线配置
+                // 网格线配置
                 MajorGridlineColor = OxyColors.LightGray,  // 主网格线颜色
                 MajorGridlineThickness = 1,                // 主网格线粗细
                 MajorGridlineStyle = LineStyle.Solid,       // 主网格线样式
@@ -455,7 +455,7 @@ namespace Power_Quality_Analyser.ViewModels
             }
             // This is the finest window, 60 steps at the sample interval. Zoom uses it as the
             // lower bound for zooming in.
-            _originalXRange = duration * 60 * 1;
+            _originalXRange = duration * 60;
             // Parameters without phase options are drawn at once as L1. Others wait for a
             // selection to call GenerateData.
             if (OptionType.Count() == 0)
@@ -467,9 +467,9 @@ namespace Power_Quality_Analyser.ViewModels
 
         private void GetMaxMoveStep()
         {
-            DateTime parsedTime1 = DateTime.ParseExact(TypeViewModel.TrendVM.currentRecord.StartTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
-            DateTime parsedTime2 = DateTime.ParseExact(TypeViewModel.TrendVM.currentRecord.EndTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
-            int loadSeconds = (int)(parsedTime2 - parsedTime1).TotalSeconds;
+            DateTime recordStart = DateTime.ParseExact(TypeViewModel.TrendVM.currentRecord.StartTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
+            DateTime recordEnd = DateTime.ParseExact(TypeViewModel.TrendVM.currentRecord.EndTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
+            int loadSeconds = (int)(recordEnd - recordStart).TotalSeconds;
             // 获取 moveStep 在 timeInterval 数组中的索引
             int idx = Array.IndexOf(Utils.timeInterval, moveStep);
             // This raises moveStep through Utils.timeInterval until a 60-step window, moveStep×60
@@ -489,7 +489,7 @@ namespace Power_Quality_Analyser.ViewModels
         private void ResetChartXLabel()
         {
             RecalculateMaxMinAvg();
-            long startTimeTicks = DateTimeOffset.ParseExact(TypeViewModel.TrendVM.currentRecord.StartTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture).ToUnixTimeSeconds();
+            long startSeconds = DateTimeOffset.ParseExact(TypeViewModel.TrendVM.currentRecord.StartTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture).ToUnixTimeSeconds();
             if (moveStep > duration)
             {
                 HaveMax = true;
@@ -500,7 +500,7 @@ namespace Power_Quality_Analyser.ViewModels
             switch (moveStep)
             {
                 case 1:
-                    MinValue = startTimeTicks;
+                    MinValue = startSeconds;
                     MaxValue = (MinValue + 60);
                     xAxis.MajorStep = 10;   // 主刻度间隔 
                     xAxis.MinorStep = 1;    // 次刻度间隔
@@ -510,7 +510,7 @@ namespace Power_Quality_Analyser.ViewModels
                     XUnit = "   s>";
                     break;
                 case 5:
-                    MinValue = startTimeTicks;
+                    MinValue = startSeconds;
                     MaxValue = MinValue + 300;
                     xAxis.MajorStep = 60;   // 主刻度间隔 
                     xAxis.MinorStep = 5;    // 次刻度间隔
@@ -520,7 +520,7 @@ namespace Power_Quality_Analyser.ViewModels
                     XUnit = " min>";
                     break;
                 case 20:
-                    MinValue = startTimeTicks;
+                    MinValue = startSeconds;
                     MaxValue = MinValue + 1200;
                     xAxis.MajorStep = 300;   // 主刻度间隔 
                     xAxis.MinorStep = 20;    // 次刻度间隔
@@ -528,7 +528,7 @@ namespace Power_Quality_Analyser.ViewModels
                     XUnit = " min>";
                     break;
                 case 60:
-                    MinValue = startTimeTicks;
+                    MinValue = startSeconds;
                     MaxValue = MinValue + 3600;
                     xAxis.MajorStep = 600;   // 主刻度间隔 
                     xAxis.MinorStep = 60;    // 次刻度间隔
@@ -536,7 +536,7 @@ namespace Power_Quality_Analyser.ViewModels
                     XUnit = " min>";
                     break;
                 case 120:
-                    MinValue = startTimeTicks;
+                    MinValue = startSeconds;
                     MaxValue = MinValue + 7200;
                     xAxis.MajorStep = 3600;   // 主刻度间隔 
                     xAxis.MinorStep = 120;    // 次刻度间隔
@@ -548,7 +548,7 @@ namespace Power_Quality_Analyser.ViewModels
                     XUnit = "hour>";
                     break;
                 case 300:
-                    MinValue = startTimeTicks;
+                    MinValue = startSeconds;
                     MaxValue = MinValue + 18000;
                     xAxis.MajorStep = 3600;   // 主刻度间隔 
                     xAxis.MinorStep = 300;    // 次刻度间隔
@@ -560,7 +560,7 @@ namespace Power_Quality_Analyser.ViewModels
                     XUnit = "hour>";
                     break;
                 case 600:
-                    MinValue = startTimeTicks;
+                    MinValue = startSeconds;
                     MaxValue = MinValue + 36000;
                     xAxis.MajorStep = 7200;   // 主刻度间隔 
                     xAxis.MinorStep = 600;    // 次刻度间隔
@@ -572,7 +572,7 @@ namespace Power_Quality_Analyser.ViewModels
                     XUnit = "hour>";
                     break;
                 case 900:
-                    MinValue = startTimeTicks;
+                    MinValue = startSeconds;
                     MaxValue = MinValue + 54000;
                     xAxis.MajorStep = 10800;   // 主刻度间隔 
                     xAxis.MinorStep = 900;    // 次刻度间隔
@@ -584,7 +584,7 @@ namespace Power_Quality_Analyser.ViewModels
                     XUnit = "hour>";
                     break;
                 case 3600:
-                    MinValue = startTimeTicks;
+                    MinValue = startSeconds;
                     MaxValue = MinValue + 216000;
                     xAxis.MajorStep = 86400;   // 主刻度间隔 
                     xAxis.MinorStep = 3600;    // 次刻度间隔
@@ -638,9 +638,9 @@ namespace Power_Quality_Analyser.ViewModels
             if (PlotModel.Series[0] is RectangleBarSeries && rectangleAnnotation.MinimumX > xAxis.Minimum && rectangleAnnotation.MinimumX <= xAxis.Maximum - moveStep)
             {
                 var series = PlotModel.Series[0] as RectangleBarSeries;
-                var parseStartTime = DateTime.ParseExact(StartTime, "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
-                var startTime2 = DateTime.ParseExact(TypeViewModel.TrendVM.currentRecord.StartTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
-                var annoStartX = (parseStartTime - startTime2).TotalSeconds + xAxis.Minimum;
+                var anchorTime = DateTime.ParseExact(StartTime, "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
+                var recordStart = DateTime.ParseExact(TypeViewModel.TrendVM.currentRecord.StartTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
+                var annoStartX = (anchorTime - recordStart).TotalSeconds + xAxis.Minimum;
                 if (IsClickSum)
                 {
                     // In sum mode the cursor may not move left of the anchor bucket, so the summed
@@ -734,9 +734,9 @@ namespace Power_Quality_Analyser.ViewModels
             if (xAxis != null)
             {
                 int currentXRange = (int)(MaxValue - MinValue);
-                DateTime time1 = DateTime.ParseExact(TypeViewModel.TrendVM.currentRecord.StartTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
-                DateTime time2 = DateTime.ParseExact(TypeViewModel.TrendVM.currentRecord.EndTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
-                int loadSeconds = (int)(time2 - time1).TotalSeconds;
+                DateTime recordStart = DateTime.ParseExact(TypeViewModel.TrendVM.currentRecord.StartTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
+                DateTime recordEnd = DateTime.ParseExact(TypeViewModel.TrendVM.currentRecord.EndTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
+                int loadSeconds = (int)(recordEnd - recordStart).TotalSeconds;
 
                 if (step < moveStep)
                 {
@@ -779,19 +779,19 @@ namespace Power_Quality_Analyser.ViewModels
                     }
                 }
                 int xrange = (int)(MaxValue - MinValue);
-                double _xCurrent = 0;
+                double cursorX = 0;
                 if (new string[] { "W", "VAR", "VA" }.Contains(ParamText))
                 {
-                    _xCurrent = rectangleAnnotation.MaximumX; //新增：保持原点位置不变
+                    cursorX = rectangleAnnotation.MaximumX; //保持原点位置不变
                 }
                 else
                 {
-                    _xCurrent = xCurrent.X; //新增：保持原点位置不变
+                    cursorX = xCurrent.X; //保持原点位置不变
                 }
                 // The view is centred on the cursor. If it would overshoot an end, it shifts back
                 // so that it keeps its width.
-                double newMin = _xCurrent - xrange / 2;         //设置可视范围
-                double newMax = _xCurrent + xrange / 2;
+                double newMin = cursorX - xrange / 2;         //设置可视范围
+                double newMax = cursorX + xrange / 2;
                 // 边界检查
                 if (newMin < xAxis.Minimum)
                 {
@@ -921,19 +921,19 @@ namespace Power_Quality_Analyser.ViewModels
             byte valid_flag = 1;
             switch (para_type)
             {
-                case 0:
+                case PrecisionCalculator.PARA_TYPE_VOLTAGE:
                     _peak_max_data = peak_max_data;
                     _peak_min_data = peak_min_data;
                     GetTrendVWavePeakY(l_no, line_num, ref _peak_max_data, ref _peak_min_data, vprecision);
                     valid_flag = 0;
                     break;
-                case 1:
+                case PrecisionCalculator.PARA_TYPE_CURRENT:
                     _peak_max_data = peak_max_data;
                     _peak_min_data = peak_min_data;
                     GetTrendAWavePeakY(l_no, line_num, ref _peak_max_data, ref _peak_min_data, aprecision);
                     valid_flag = 0;
                     break;
-                case 2:
+                case PrecisionCalculator.PARA_TYPE_PERCENT:
                     // For type 2, a max below 2 gives a fixed 0 to 2 scale. Otherwise the range
                     // widens to max×1.2 and min×0.8, with the top capped at 1000. For example, 50
                     // and 40 become 60 and 32.
@@ -948,7 +948,7 @@ namespace Power_Quality_Analyser.ViewModels
                         if (peak_min_data >= 1000)
                             _peak_min_data = 800;
                         else
-                            _peak_min_data = (float)peak_min_data * 0.8f;
+                            _peak_min_data = peak_min_data * 0.8f;
                     }
                     else
                     {
@@ -957,7 +957,7 @@ namespace Power_Quality_Analyser.ViewModels
                     }
                     valid_flag = 0;
                     break;
-                case 3:
+                case PrecisionCalculator.PARA_TYPE_FACTOR:
                     if (peak_max_data < 2)
                     {
                         _peak_max_data = 2f;
@@ -972,7 +972,7 @@ namespace Power_Quality_Analyser.ViewModels
                     break;
                 // For type 5, the data is split into three cases: all positive, all negative, or
                 // crossing zero. The extremes are ±32.768 and the smallest span is 0.2.
-                case 5:
+                case PrecisionCalculator.PARA_TYPE_PF:
                     if (peak_min_data > 0)      //最小值大于0
                     {
                         if (peak_max_data < 0.2f)
@@ -986,7 +986,7 @@ namespace Power_Quality_Analyser.ViewModels
                             if (peak_min_data > 32.768f)      //最小值大于32.768
                                 _peak_min_data = 26.2144f;
                             else
-                                _peak_min_data = (float)peak_min_data * 0.8f;
+                                _peak_min_data = peak_min_data * 0.8f;
                         }
                         else
                         {
@@ -1007,7 +1007,7 @@ namespace Power_Quality_Analyser.ViewModels
                             if (peak_max_data < -32.768f)     //最大值小于-32.768   
                                 _peak_max_data = -26.2144f;
                             else
-                                _peak_max_data = (float)peak_max_data * 0.8f;
+                                _peak_max_data = peak_max_data * 0.8f;
                         }
                         else
                         {
@@ -1048,7 +1048,7 @@ namespace Power_Quality_Analyser.ViewModels
                     break;
                 // For type 6, the margin is 10 % instead of 20 %. For example, 50 and 49 become 55
                 // and 44.1.
-                case 6:
+                case PrecisionCalculator.PARA_TYPE_FREQ:
                     if (peak_max_data < 2)
                     {
                         _peak_max_data = 2f;
@@ -1079,8 +1079,8 @@ namespace Power_Quality_Analyser.ViewModels
         private void GetTrendVWavePeakY(byte l_no, byte line_num, ref float peak_max_data, ref float peak_min_data, byte[] vprecision)
         {
             byte best_preision_no = 0;
-            float _peak_max_data = (float)peak_max_data;
-            float _peak_min_data = (float)peak_min_data;
+            float _peak_max_data = peak_max_data;
+            float _peak_min_data = peak_min_data;
             float temp;
             if (line_num > 1)
             {
@@ -1097,8 +1097,8 @@ namespace Power_Quality_Analyser.ViewModels
             else
                 best_preision_no = vprecision[l_no];
             //乘以1.2移动到 临界值之前	最大值取不小于0.1误差的值
-            _peak_max_data = (float)(_peak_max_data) * 1.2f;
-            _peak_min_data = (float)(_peak_min_data) * 0.8f;
+            _peak_max_data = _peak_max_data * 1.2f;
+            _peak_min_data = _peak_min_data * 0.8f;
             //最大值过滤
             temp = PrecisionCalculator.vratio_dif_precision_data[best_preision_no];
             // The top is at least one unit, and one unit is then added. The count is rounded up to
@@ -1107,21 +1107,21 @@ namespace Power_Quality_Analyser.ViewModels
             if (_peak_max_data >= temp)
                 temp = _peak_max_data;
             temp = temp + PrecisionCalculator.vratio_dif_precision_data[best_preision_no];
-            long tmp = (long)(temp / PrecisionCalculator.vratio_dif_precision_data[best_preision_no]);
-            if (tmp % 2 != 0)
-                tmp = tmp + 1;
-            temp = tmp * PrecisionCalculator.vratio_dif_precision_data[best_preision_no];
-            peak_max_data = (float)temp;
+            long units = (long)(temp / PrecisionCalculator.vratio_dif_precision_data[best_preision_no]);
+            if (units % 2 != 0)
+                units = units + 1;
+            temp = units * PrecisionCalculator.vratio_dif_precision_data[best_preision_no];
+            peak_max_data = temp;
             //最小值过滤
             if (_peak_min_data >= PrecisionCalculator.vratio_dif_precision_data[best_preision_no])
                 temp = _peak_min_data - PrecisionCalculator.vratio_dif_precision_data[best_preision_no];
             else
                 temp = 0;
-            tmp = (long)(temp / PrecisionCalculator.vratio_dif_precision_data[best_preision_no]);
-            if (tmp % 2 != 0)
-                tmp = tmp - 1;
-            temp = tmp * PrecisionCalculator.vratio_dif_precision_data[best_preision_no];
-            peak_min_data = (float)temp;
+            units = (long)(temp / PrecisionCalculator.vratio_dif_precision_data[best_preision_no]);
+            if (units % 2 != 0)
+                units = units - 1;
+            temp = units * PrecisionCalculator.vratio_dif_precision_data[best_preision_no];
+            peak_min_data = temp;
         }
 
         /// <summary>
@@ -1131,8 +1131,8 @@ namespace Power_Quality_Analyser.ViewModels
         private void GetTrendAWavePeakY(byte l_no, byte line_num, ref float peak_max_data, ref float peak_min_data, byte[] aprecision)
         {
             byte best_preision_no = 0;
-            float _peak_max_data = (float)peak_max_data;
-            float _peak_min_data = (float)peak_min_data;
+            float _peak_max_data = peak_max_data;
+            float _peak_min_data = peak_min_data;
             float temp;
             if (line_num > 1)
             {
@@ -1147,28 +1147,28 @@ namespace Power_Quality_Analyser.ViewModels
             else
                 best_preision_no = aprecision[l_no];
             //乘以1.2移动到 临界值之前	最大值取不小于0.1误差的值
-            _peak_max_data = (float)(_peak_max_data) * 1.2f;
-            _peak_min_data = (float)(_peak_min_data) * 0.8f;
+            _peak_max_data = _peak_max_data * 1.2f;
+            _peak_min_data = _peak_min_data * 0.8f;
             //最大值过滤
             temp = PrecisionCalculator.clamp_dif_precision_data[best_preision_no];
             if (_peak_max_data >= temp)
                 temp = _peak_max_data;
             temp = temp + PrecisionCalculator.clamp_dif_precision_data[best_preision_no];
-            long tmp = (long)(temp / PrecisionCalculator.clamp_dif_precision_data[best_preision_no]);
-            if (tmp % 2 != 0)
-                tmp = tmp + 1;
-            temp = tmp * PrecisionCalculator.clamp_dif_precision_data[best_preision_no];
-            peak_max_data = (float)temp;
+            long units = (long)(temp / PrecisionCalculator.clamp_dif_precision_data[best_preision_no]);
+            if (units % 2 != 0)
+                units = units + 1;
+            temp = units * PrecisionCalculator.clamp_dif_precision_data[best_preision_no];
+            peak_max_data = temp;
             //最小值过滤
             if (_peak_min_data >= PrecisionCalculator.clamp_dif_precision_data[best_preision_no])
                 temp = _peak_min_data - PrecisionCalculator.clamp_dif_precision_data[best_preision_no];
             else
                 temp = 0;
-            tmp = (long)(temp / PrecisionCalculator.clamp_dif_precision_data[best_preision_no]);
-            if (tmp % 2 != 0)
-                tmp = tmp - 1;
-            temp = tmp * PrecisionCalculator.clamp_dif_precision_data[best_preision_no];
-            peak_min_data = (float)temp;
+            units = (long)(temp / PrecisionCalculator.clamp_dif_precision_data[best_preision_no]);
+            if (units % 2 != 0)
+                units = units - 1;
+            temp = units * PrecisionCalculator.clamp_dif_precision_data[best_preision_no];
+            peak_min_data = temp;
         }
         #endregion
 
@@ -1192,14 +1192,14 @@ namespace Power_Quality_Analyser.ViewModels
                 // 10: 140 is 14 units (even), 60 is 6 units (even), and the centre is 100.
                 _peak_max_data = _tem_peak_max_data * 2 - _tem_peak_min_data;
                 _peak_min_data = _tem_peak_min_data;
-                long tmp = (long)(_peak_max_data / PrecisionCalculator.power_dif_precision_data[pow_precision_no]);
-                if (tmp % 2 != 0)
-                    tmp = tmp + 1;
-                _peak_max_data = tmp * PrecisionCalculator.power_dif_precision_data[pow_precision_no];
-                tmp = (long)(_peak_min_data / PrecisionCalculator.power_dif_precision_data[pow_precision_no]);
-                if (tmp % 2 != 0)
-                    tmp = tmp - 1;
-                _peak_min_data = tmp * PrecisionCalculator.power_dif_precision_data[pow_precision_no];
+                long units = (long)(_peak_max_data / PrecisionCalculator.power_dif_precision_data[pow_precision_no]);
+                if (units % 2 != 0)
+                    units = units + 1;
+                _peak_max_data = units * PrecisionCalculator.power_dif_precision_data[pow_precision_no];
+                units = (long)(_peak_min_data / PrecisionCalculator.power_dif_precision_data[pow_precision_no]);
+                if (units % 2 != 0)
+                    units = units - 1;
+                _peak_min_data = units * PrecisionCalculator.power_dif_precision_data[pow_precision_no];
                 Value_Cen = (_peak_max_data + _peak_min_data) / 2;
             }
             else//符号不一致
@@ -1235,43 +1235,43 @@ namespace Power_Quality_Analyser.ViewModels
 
             switch (para_type)
             {
-                case 0:
+                case PrecisionCalculator.PARA_TYPE_VOLTAGE:
                     if ((flo_data < 0) || (flo_data > 9999000000000))
                         valid = false;
                     break;
-                case 1:
+                case PrecisionCalculator.PARA_TYPE_CURRENT:
                     if ((flo_data < 0F) || (flo_data > 9999000000))
                         valid = false;
                     break;
-                case 2:
+                case PrecisionCalculator.PARA_TYPE_PERCENT:
                     if ((flo_data < 0) || (flo_data >= 100))
                         valid = false;
                     break;
-                case 3:
+                case PrecisionCalculator.PARA_TYPE_FACTOR:
                     if (flo_data < 0)
                         valid = false;
                     break;
-                case 4:
+                case PrecisionCalculator.PARA_TYPE_PHASE:
                     if ((flo_data < -360) || (flo_data > 360))
                         valid = false;
                     break;
-                case 5:
+                case PrecisionCalculator.PARA_TYPE_PF:
                     if ((flo_data < -32.768) || (flo_data > 32.768))
                         valid = false;
                     break;
-                case 6:
+                case PrecisionCalculator.PARA_TYPE_FREQ:
                     if ((flo_data < 0) || (flo_data > 999.9))
                         valid = false;
                     break;
-                case 7:
+                case PrecisionCalculator.PARA_TYPE_W:
                     if ((flo_data < -9999000000000) || (flo_data > 9999000000000))
                         valid = false;
                     break;
-                case 8:
+                case PrecisionCalculator.PARA_TYPE_VAR:
                     if ((flo_data < -9999000000000) || (flo_data > 9999000000000))
                         valid = false;
                     break;
-                case 9:
+                case PrecisionCalculator.PARA_TYPE_VA:
                     if ((flo_data < 0) || (flo_data > 9999000000000))
                         valid = false;
                     break;
@@ -1359,34 +1359,34 @@ namespace Power_Quality_Analyser.ViewModels
 
             // The single-phase index picks a precision entry. Group selections use 0 and rely on
             // line_num to merge precisions.
-            byte pow_precisions = new string[] { "L1", "L2", "L3", "N", "∑" }.Contains(type) ? PrecisionCalculator.keyValuePairs[type] : (byte)0;
+            byte l_no = new string[] { "L1", "L2", "L3", "N", "∑" }.Contains(type) ? PrecisionCalculator.keyValuePairs[type] : (byte)0;
             // A single phase counts as one line even when it is L3. The peak routines then read
             // that phase's precision through l_no.
             byte line_num = new string[] { "L1", "L2", "L3", "N" }.Contains(type) ? (byte)1 : (byte)groupsType.Length;
             for (int i = 0; i < groupsType.Length; i++)
             {
-                var tmpColor = (colors[ColType[groupsType[i]]]);
+                var color = colors[ColType[groupsType[i]]];
                 if (OptionType.Count == 0)
                 {
                     // Parameters without a phase choice use palette entry 2, and power uses entry
                     // 7, whatever the phase.
-                    tmpColor = colors[2];
+                    color = colors[2];
                     if (new string[] { "W", "VAR", "VA" }.Contains(ParamText))
                     {
-                        tmpColor = colors[7];
+                        color = colors[7];
                     }
                 }
                 // Current parameters (ParamText starting with "A") and KF use the palette 4
                 // entries further along from the phase colour.
                 if (ParamText.IndexOf("A") == 0 || ParamText == "KF")
                 {
-                    tmpColor = colors[ColType[groupsType[i]] + 4];
+                    color = colors[ColType[groupsType[i]] + 4];
                 }
-                SolidColorBrush brush = new SolidColorBrush(tmpColor);
-                OxyColor oxyColor = OxyColor.FromArgb(tmpColor.A, tmpColor.R, tmpColor.G, tmpColor.B);
+                SolidColorBrush brush = new SolidColorBrush(color);
+                OxyColor oxyColor = OxyColor.FromArgb(color.A, color.R, color.G, color.B);
                 var data = paramData[groupsType[i]];
                 string dataString = "";
-                if (param_type == 7 || param_type == 8 || param_type == 9)
+                if (param_type == PrecisionCalculator.PARA_TYPE_W || param_type == PrecisionCalculator.PARA_TYPE_VAR || param_type == PrecisionCalculator.PARA_TYPE_VA)
                 {
                     // The sum series formats with power precision index 3. Single phases look up
                     // their own index.
@@ -1395,22 +1395,22 @@ namespace Power_Quality_Analyser.ViewModels
                     else
                         dataString = PrecisionCalculator.PowerDataToStr(param_type, pow_precision[PrecisionCalculator.keyValuePairs[groupsType[i]]], data[0], 1);
                 }
-                else if (param_type == 1)
+                else if (param_type == PrecisionCalculator.PARA_TYPE_CURRENT)
                 {
                     dataString = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[groupsType[i]], data[0], 1, 1, TypeViewModel.TrendVM.currentRecord.a_precision);
                 }
-                else if (param_type == 0)
+                else if (param_type == PrecisionCalculator.PARA_TYPE_VOLTAGE)
                 {
                     dataString = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[groupsType[i]], data[0], 1, 1, TypeViewModel.TrendVM.currentRecord.v_precision);
                 }
                 else
                 {
                     dataString = PrecisionCalculator.TestDataToString(param_type, data[0]);
-                    if (param_type == 2)
+                    if (param_type == PrecisionCalculator.PARA_TYPE_PERCENT)
                     {
                         dataString += "%";
                     }
-                    if (param_type == 6)
+                    if (param_type == PrecisionCalculator.PARA_TYPE_FREQ)
                     {
                         dataString += "Hz";
                     }
@@ -1432,21 +1432,21 @@ namespace Power_Quality_Analyser.ViewModels
                     var result = GetValidRangeWithContext(paramData[groupsType[i] + "Data"], param_type);
                     minValue = result.min;
                     maxValue = result.max;
-                    peak_max_data = (float)maxValue;
-                    peak_min_data = (float)minValue;
+                    peak_max_data = maxValue;
+                    peak_min_data = minValue;
                     // Each end moves out by 10 % of its own magnitude when positive. Otherwise the
                     // 0.1 factor applies to the signed value. For example, 100 becomes 110, 50
                     // becomes 45, and -50 becomes -55.
                     if (peak_max_data > 0)
-                        peak_max_data = (float)peak_max_data + (float)peak_max_data * 0.1f;
+                        peak_max_data = peak_max_data + peak_max_data * 0.1f;
                     else
-                        peak_max_data = (float)peak_max_data - (float)peak_max_data * 0.1f;
+                        peak_max_data = peak_max_data - peak_max_data * 0.1f;
                     if (peak_min_data > 0)
-                        peak_min_data = (float)peak_min_data - (float)peak_min_data * 0.1f;
+                        peak_min_data = peak_min_data - peak_min_data * 0.1f;
                     else
-                        peak_min_data = (float)peak_min_data + (float)peak_min_data * 0.1f;
+                        peak_min_data = peak_min_data + peak_min_data * 0.1f;
 
-                    CalTrendPowerPeakY(pow_precision[pow_precisions], ref peak_max_data, ref peak_min_data, ref peak_centre_data);
+                    CalTrendPowerPeakY(pow_precision[l_no], ref peak_max_data, ref peak_min_data, ref peak_centre_data);
                     var plotPoints = new RectangleBarSeries
                     {
                         Title = groupsType[i],
@@ -1527,9 +1527,9 @@ namespace Power_Quality_Analyser.ViewModels
                             maxPointSeries.Points.Add(new DataPoint(x, paramData[groupsType[i] + "Max"][j]));
                             minPointSeries.Points.Add(new DataPoint(x, paramData[groupsType[i] + "Min"][j]));
                         }
-                        if (p > maxValue || float.IsNaN((float)maxValue))
+                        if (p > maxValue || float.IsNaN(maxValue))
                             maxValue = p;
-                        if (p < minValue || float.IsNaN((float)minValue))
+                        if (p < minValue || float.IsNaN(minValue))
                             minValue = p;
                     }
                     if (groupsType.Length == 1 && IsClickMax)
@@ -1547,23 +1547,23 @@ namespace Power_Quality_Analyser.ViewModels
             }
             if (!new string[] { "W", "VAR", "VA" }.Contains(ParamText))
             {
-                peak_max_data = (float)maxValue;
-                peak_min_data = (float)minValue;
-                JudgeTrendParaYpeak(param_type, TypeViewModel.TrendVM.currentRecord.a_precision, TypeViewModel.TrendVM.currentRecord.v_precision, line_num, pow_precisions, ref peak_max_data, ref peak_min_data);
+                peak_max_data = maxValue;
+                peak_min_data = minValue;
+                JudgeTrendParaYpeak(param_type, TypeViewModel.TrendVM.currentRecord.a_precision, TypeViewModel.TrendVM.currentRecord.v_precision, line_num, l_no, ref peak_max_data, ref peak_min_data);
                 if (peak_max_data > 0)
-                    peak_max_data = (float)peak_max_data + (float)peak_max_data * 0.1f;
+                    peak_max_data = peak_max_data + peak_max_data * 0.1f;
                 else
-                    peak_max_data = (float)peak_max_data - (float)peak_max_data * 0.1f;
+                    peak_max_data = peak_max_data - peak_max_data * 0.1f;
                 if (peak_min_data > 0)
-                    peak_min_data = (float)peak_min_data - (float)peak_min_data * 0.1f;
+                    peak_min_data = peak_min_data - peak_min_data * 0.1f;
                 else
-                    peak_min_data = (float)peak_min_data + (float)peak_min_data * 0.1f;
-                peak_centre_data = ((float)peak_max_data + (float)peak_min_data) / 2;
+                    peak_min_data = peak_min_data + peak_min_data * 0.1f;
+                peak_centre_data = (peak_max_data + peak_min_data) / 2;
             }
-            yAxis.Maximum = (float)peak_max_data;
-            yAxis.Minimum = (float)peak_min_data;
+            yAxis.Maximum = peak_max_data;
+            yAxis.Minimum = peak_min_data;
             //(max - min) 为 0或者max+min为0       设置为自动  否则除以0会出问题
-            if ((float)peak_max_data != 0 || ((float)peak_min_data != 0))
+            if (peak_max_data != 0 || peak_min_data != 0)
                 yAxis.MajorStep = Math.Abs(yAxis.Maximum - yAxis.Minimum) / 100;
             else
                 yAxis.MajorStep = double.NaN;
@@ -1571,38 +1571,38 @@ namespace Power_Quality_Analyser.ViewModels
             string max_text = "";
             string min_text = "";
             string cent_text = "";
-            if (param_type == 7 || param_type == 8 || param_type == 9)
+            if (param_type == PrecisionCalculator.PARA_TYPE_W || param_type == PrecisionCalculator.PARA_TYPE_VAR || param_type == PrecisionCalculator.PARA_TYPE_VA)
             {
-                max_text = PrecisionCalculator.PowerDataToStr(param_type, pow_precision[pow_precisions], (float)peak_max_data, 1);
-                min_text = PrecisionCalculator.PowerDataToStr(param_type, pow_precision[pow_precisions], (float)peak_min_data, 1);
-                cent_text = PrecisionCalculator.PowerDataToStr(param_type, pow_precision[pow_precisions], (float)peak_centre_data, 1);
+                max_text = PrecisionCalculator.PowerDataToStr(param_type, pow_precision[l_no], peak_max_data, 1);
+                min_text = PrecisionCalculator.PowerDataToStr(param_type, pow_precision[l_no], peak_min_data, 1);
+                cent_text = PrecisionCalculator.PowerDataToStr(param_type, pow_precision[l_no], peak_centre_data, 1);
             }
-            else if (param_type == 1)
+            else if (param_type == PrecisionCalculator.PARA_TYPE_CURRENT)
             {
-                max_text = PrecisionCalculator.CurrentDataToStr(pow_precisions, (float)peak_max_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.a_precision);
-                min_text = PrecisionCalculator.CurrentDataToStr(pow_precisions, (float)peak_min_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.a_precision);
-                cent_text = PrecisionCalculator.CurrentDataToStr(pow_precisions, (float)peak_centre_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.a_precision);
+                max_text = PrecisionCalculator.CurrentDataToStr(l_no, peak_max_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.a_precision);
+                min_text = PrecisionCalculator.CurrentDataToStr(l_no, peak_min_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.a_precision);
+                cent_text = PrecisionCalculator.CurrentDataToStr(l_no, peak_centre_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.a_precision);
 
             }
-            else if (param_type == 0)
+            else if (param_type == PrecisionCalculator.PARA_TYPE_VOLTAGE)
             {
-                max_text = PrecisionCalculator.VoltageDataToStr(pow_precisions, (float)peak_max_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.v_precision);
-                min_text = PrecisionCalculator.VoltageDataToStr(pow_precisions, (float)peak_min_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.v_precision);
-                cent_text = PrecisionCalculator.VoltageDataToStr(pow_precisions, (float)peak_centre_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.v_precision);
+                max_text = PrecisionCalculator.VoltageDataToStr(l_no, peak_max_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.v_precision);
+                min_text = PrecisionCalculator.VoltageDataToStr(l_no, peak_min_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.v_precision);
+                cent_text = PrecisionCalculator.VoltageDataToStr(l_no, peak_centre_data, 1, line_num, TypeViewModel.TrendVM.currentRecord.v_precision);
 
             }
             else
             {
-                max_text = PrecisionCalculator.TestDataToString(param_type, (float)peak_max_data);
-                min_text = PrecisionCalculator.TestDataToString(param_type, (float)peak_min_data);
-                cent_text = PrecisionCalculator.TestDataToString(param_type, (float)peak_centre_data);
-                if (param_type == 2)
+                max_text = PrecisionCalculator.TestDataToString(param_type, peak_max_data);
+                min_text = PrecisionCalculator.TestDataToString(param_type, peak_min_data);
+                cent_text = PrecisionCalculator.TestDataToString(param_type, peak_centre_data);
+                if (param_type == PrecisionCalculator.PARA_TYPE_PERCENT)
                 {
                     max_text += "%";
                     min_text += "%";
                     cent_text += "%";
                 }
-                if (param_type == 6)
+                if (param_type == PrecisionCalculator.PARA_TYPE_FREQ)
                 {
                     max_text += "Hz";
                     min_text += "Hz";
@@ -1649,65 +1649,65 @@ namespace Power_Quality_Analyser.ViewModels
             // This finds the bucket index from the axis start. For example, with step 5 and v =
             // Min+17, idx is 3 and the shown time is start + 15 s.
             int idx = (int)((v - xAxis.Minimum) / moveStep);
-            DateTime startTime2 = DateTime.ParseExact(TypeViewModel.TrendVM.currentRecord.StartTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
-            DateTime newTime = startTime2.AddSeconds(moveStep * idx);
+            DateTime recordStart = DateTime.ParseExact(TypeViewModel.TrendVM.currentRecord.StartTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
+            DateTime newTime = recordStart.AddSeconds(moveStep * idx);
             this.StartTime = newTime.ToString("yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
             for (int i = 0; i < PlotModel.Series.Count; i++)
             {
-                string groupsType = PlotModel.Series[i].Title;
+                string seriesTitle = PlotModel.Series[i].Title;
                 // A series Title must match a paramData key, such as "L1", "L1Max" or "L1Avg". The
                 // series are named that way in GenerateData.
-                var data = paramData[groupsType];
-                string groupsTemp = groupsType;
+                var data = paramData[seriesTitle];
+                string phase = seriesTitle;
                 if (IsClickMax)
                 {
-                    groupsTemp = groupsTemp.Replace("Avg", "").Replace("Max", "").Replace("Min", "");
+                    phase = phase.Replace("Avg", "").Replace("Max", "").Replace("Min", "");
                 }
 
                 string dataString = "";
 
-                if (param_type == 7 || param_type == 8 || param_type == 9)
+                if (param_type == PrecisionCalculator.PARA_TYPE_W || param_type == PrecisionCalculator.PARA_TYPE_VAR || param_type == PrecisionCalculator.PARA_TYPE_VA)
                 {
-                    if (groupsTemp == "∑")
+                    if (phase == "∑")
                         dataString = PrecisionCalculator.PowerDataToStr(param_type, 0, data[idx], 1);
                     else
-                        dataString = PrecisionCalculator.PowerDataToStr(param_type, pow_precision[PrecisionCalculator.keyValuePairs[groupsTemp]], data[idx], 1);
+                        dataString = PrecisionCalculator.PowerDataToStr(param_type, pow_precision[PrecisionCalculator.keyValuePairs[phase]], data[idx], 1);
                 }
-                else if (param_type == 1)
+                else if (param_type == PrecisionCalculator.PARA_TYPE_CURRENT)
                 {
-                    dataString = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[groupsTemp], data[idx], 1, 1, TypeViewModel.TrendVM.currentRecord.a_precision);
+                    dataString = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[phase], data[idx], 1, 1, TypeViewModel.TrendVM.currentRecord.a_precision);
                 }
-                else if (param_type == 0)
+                else if (param_type == PrecisionCalculator.PARA_TYPE_VOLTAGE)
                 {
-                    dataString = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[groupsTemp], data[idx], 1, 1, TypeViewModel.TrendVM.currentRecord.v_precision);
+                    dataString = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[phase], data[idx], 1, 1, TypeViewModel.TrendVM.currentRecord.v_precision);
                 }
                 else
                 {
                     dataString = PrecisionCalculator.TestDataToString(param_type, data[idx]);
-                    if (param_type == 2)
+                    if (param_type == PrecisionCalculator.PARA_TYPE_PERCENT)
                     {
                         dataString += "%";
                     }
-                    if (param_type == 6)
+                    if (param_type == PrecisionCalculator.PARA_TYPE_FREQ)
                     {
                         dataString += "Hz";
                     }
                 }
                 if (IsClickMax)
                 {
-                    if (groupsType.Contains("Avg"))
+                    if (seriesTitle.Contains("Avg"))
                     {
                         // One channel shows Min, Avg, Max in items 0 to 2; with several channels
                         // only the Avg series are drawn, each with its own item.
                         Items[new string[] { "2L", "3L", "4L" }.Contains(currentType) ? i : 1].MainText = dataString;
                     }
-                    else if (groupsType.Contains("Min"))
+                    else if (seriesTitle.Contains("Min"))
                     {
                         Items[0].MainText = dataString + "≤";
                     }
-                    else if (groupsType.Contains("Max"))
+                    else if (seriesTitle.Contains("Max"))
                     {
-                        if (param_type == 7 || param_type == 8 || param_type == 9)
+                        if (param_type == PrecisionCalculator.PARA_TYPE_W || param_type == PrecisionCalculator.PARA_TYPE_VAR || param_type == PrecisionCalculator.PARA_TYPE_VA)
                         {
                             Items[i].MainText = dataString;
                         }
@@ -1772,12 +1772,12 @@ namespace Power_Quality_Analyser.ViewModels
                 PlotModel.Annotations.RemoveAt(PlotModel.Annotations.Count - 1);
             }
 
-            var parseStartTime = DateTime.ParseExact(StartTime, "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
-            var startTime2 = DateTime.ParseExact(TypeViewModel.TrendVM.currentRecord.StartTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
+            var anchorTime = DateTime.ParseExact(StartTime, "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
+            var recordStart = DateTime.ParseExact(TypeViewModel.TrendVM.currentRecord.StartTime + ":00", "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
             // StartTime holds the anchor bucket where summing began, so idx1 is the anchor bucket
             // and idx2, below, is the cursor bucket. The shaded span and the energy total both run
             // from idx1 up to and including idx2.
-            var idx1 = (int)(parseStartTime - startTime2).TotalSeconds / moveStep;
+            var idx1 = (int)(anchorTime - recordStart).TotalSeconds / moveStep;
             var xValue = (int)rectangleAnnotation.MinimumX;
             var idx2 = (xValue - (int)xAxis.Minimum) / moveStep;
             if (PlotModel.Series[0] is RectangleBarSeries && xValue > xAxis.Minimum)
@@ -1804,10 +1804,9 @@ namespace Power_Quality_Analyser.ViewModels
                 }
             }
             // 更新时间显示
-            var time = moveStep;
             // EndTime marks the end of the cursor bucket, which is one step past its start, hence
             // idx2 + 1.
-            DateTime newTime = startTime2.AddSeconds(time * (idx2 + 1));
+            DateTime newTime = recordStart.AddSeconds(moveStep * (idx2 + 1));
             this.EndTime = newTime.ToString("yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
 
             #region 计算总和
@@ -1818,18 +1817,17 @@ namespace Power_Quality_Analyser.ViewModels
             // 计算idx2在秒数上是相当于几个点，做计算意义
             // The samples per bucket may be fractional (900 s over 600 s is 1.5), as in
             // CalculateFloatStepStatistics, and the last bucket can end past the data.
-            var newIdx2 = Math.Min((int)((idx2 + 1) * ((float)moveStep / duration)), data.Length);
-            var newIdx1 = (int)(idx1 * ((float)moveStep / duration));
+            var endSample = Math.Min((int)((idx2 + 1) * ((float)moveStep / duration)), data.Length);
+            var firstSample = (int)(idx1 * ((float)moveStep / duration));
             float sum = 0;
-            for (int i = newIdx1; i < newIdx2; i++)
+            for (int i = firstSample; i < endSample; i++)
             {
                 // Each raw sample is a power value held for duration seconds, so multiplying by
                 // duration/3600 adds its energy in hour units. For example, 15 samples of 100 at
                 // duration 1 give 15 × 100 / 3600 ≈ 0.417, shown with an "h" suffix.
                 sum += data[i] * (duration / 3600.0f);
             }
-            string dataString = "";
-            dataString = PrecisionCalculator.PowerDataToStr(param_type, 0, sum, 1) + "h";
+            string dataString = PrecisionCalculator.PowerDataToStr(param_type, 0, sum, 1) + "h";
             #endregion
             Items[0].MainText = dataString;
             var startTime = xAxis.ActualMinimum;
