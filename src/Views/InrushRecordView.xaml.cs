@@ -15,7 +15,7 @@ namespace Power_Quality_Analyser.Views
         /// <summary>
         /// One timer is shared by both move buttons; a new press replaces the reference held here.
         /// </summary>
-        System.Threading.Timer t;
+        System.Threading.Timer moveTimer;
         bool IsLeftDown;
         bool IsRightDown;
         public InrushRecordView(InrushViewModel VM)
@@ -77,16 +77,16 @@ namespace Power_Quality_Analyser.Views
         private void LeftMoveButton_PreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
             IsLeftDown = true;
-            t = new System.Threading.Timer(o =>
+            moveTimer = new System.Threading.Timer(o =>
             {
                 // Read once: a mouse-up on the UI thread may null the field during this tick.
-                var timer = t;
+                var timer = moveTimer;
                 if (timer != null)
                 {
                     if (!IsLeftDown)
                     {
                         timer.Dispose();
-                        t = null;
+                        moveTimer = null;
                         return;
                     }
                     // Gated on LeftMoveCommand's CanExecute, while LeftBigMoveCommand runs the
@@ -102,23 +102,23 @@ namespace Power_Quality_Analyser.Views
         private void LeftMoveButton_PreviewMouseUp(object sender, MouseButtonEventArgs e)
         {
             IsLeftDown = false;
-            t?.Dispose();
-            t = null;
+            moveTimer?.Dispose();
+            moveTimer = null;
         }
 
         private void RightMoveButton_PreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
             IsRightDown = true;
-            t = new System.Threading.Timer(o =>
+            moveTimer = new System.Threading.Timer(o =>
             {
                 // Read once: a mouse-up on the UI thread may null the field during this tick.
-                var timer = t;
+                var timer = moveTimer;
                 if (timer != null)
                 {
                     if (!IsRightDown)
                     {
                         timer.Dispose();
-                        t = null;
+                        moveTimer = null;
                         return;
                     }
                     // Gated on RightMoveCommand's CanExecute, while RightBigMoveCommand runs the
@@ -134,8 +134,8 @@ namespace Power_Quality_Analyser.Views
         private void RightMoveButton_PreviewMouseUp(object sender, MouseButtonEventArgs e)
         {
             IsRightDown = false;
-            t?.Dispose();
-            t = null;
+            moveTimer?.Dispose();
+            moveTimer = null;
         }
 
         /// <summary>

@@ -14,7 +14,7 @@ namespace Power_Quality_Analyser.Views
         /// </summary>
         public TransientViewModel transientViewModel;
         public TranRecordViewModel ViewModel { get; set; }
-        private System.Threading.Timer? t;
+        private System.Threading.Timer? moveTimer;
         bool IsLeftDown = false;
         bool IsRightDown = false;
 
@@ -53,8 +53,8 @@ namespace Power_Quality_Analyser.Views
         private void UserControl_Unloaded(object sender, RoutedEventArgs e)
         {
             //清理资源
-            t?.Dispose();
-            t = null;
+            moveTimer?.Dispose();
+            moveTimer = null;
             ViewModel?.Dispose();
             ViewModel = null;
             this.DataContext = null;
@@ -79,16 +79,16 @@ namespace Power_Quality_Analyser.Views
             // One shared timer serves both move buttons: the first move fires 500 ms after the
             // press, then one every 1000 ms while the button stays down. The callback runs on a
             // pool thread, so it rechecks the flag and the field each time.
-            t = new System.Threading.Timer(s =>
+            moveTimer = new System.Threading.Timer(s =>
             {
                 // Read once: a mouse-up on the UI thread may null the field during this tick.
-                var timer = t;
+                var timer = moveTimer;
                 if (timer != null)
                 {
                     if (!IsLeftDown)
                     {
                         timer.Dispose();
-                        t = null;
+                        moveTimer = null;
                         return;
                     }
                     if (ViewModel?.LeftMoveCommand?.CanExecute(null) == true)
@@ -108,23 +108,23 @@ namespace Power_Quality_Analyser.Views
         private void LeftMoveButton_PreviewMouseUp(object sender, MouseButtonEventArgs e)
         {
             IsLeftDown = false;
-            t?.Dispose();
-            t = null;
+            moveTimer?.Dispose();
+            moveTimer = null;
         }
 
         private void RightMoveButton_PreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
             IsRightDown = true;
-            t = new System.Threading.Timer(s =>
+            moveTimer = new System.Threading.Timer(s =>
             {
                 // Read once: a mouse-up on the UI thread may null the field during this tick.
-                var timer = t;
+                var timer = moveTimer;
                 if (timer != null)
                 {
                     if (!IsRightDown)
                     {
                         timer.Dispose();
-                        t = null;
+                        moveTimer = null;
                         return;
                     }
                     if (ViewModel?.RightMoveCommand?.CanExecute(null) == true)
@@ -138,8 +138,8 @@ namespace Power_Quality_Analyser.Views
         private void RightMoveButton_PreviewMouseUp(object sender, MouseButtonEventArgs e)
         {
             IsRightDown = false;
-            t?.Dispose();
-            t = null;
+            moveTimer?.Dispose();
+            moveTimer = null;
         }
 
         /// <summary>

@@ -20,7 +20,7 @@ namespace Power_Quality_Analyser.Views
         /// <summary>
         /// One timer is shared by both move buttons; a new press replaces the reference held here.
         /// </summary>
-        System.Threading.Timer repeatTimer;
+        System.Threading.Timer moveTimer;
         bool IsLeftDown;
         bool IsRightDown;
         public TrendRecordView(TrendTypeViewModel VM)
@@ -70,17 +70,17 @@ namespace Power_Quality_Analyser.Views
             IsLeftDown = true;
             // The callback runs on a thread-pool thread, not the UI thread.
             System.Threading.Timer own = null;
-            repeatTimer = own = new System.Threading.Timer(o =>
+            moveTimer = own = new System.Threading.Timer(o =>
             {
                 // The callback can still run after MouseUp has disposed the timer; the null and
                 // flag checks stop it from moving further. It disposes only its own timer, never
-                // one that a later press of the other button put in repeatTimer.
-                if (repeatTimer != null)
+                // one that a later press of the other button put in moveTimer.
+                if (moveTimer != null)
                 {
                     if (!IsLeftDown)
                     {
                         own.Dispose();
-                        Interlocked.CompareExchange(ref repeatTimer, null, own);
+                        Interlocked.CompareExchange(ref moveTimer, null, own);
                         return;
                     }
                     if (ViewModel?.LeftMoveCommand?.CanExecute(null) == true)
@@ -94,22 +94,22 @@ namespace Power_Quality_Analyser.Views
         private void LeftMoveButton_PreviewMouseUp(object sender, MouseButtonEventArgs e)
         {
             IsLeftDown = false;
-            repeatTimer?.Dispose();
-            repeatTimer = null;
+            moveTimer?.Dispose();
+            moveTimer = null;
         }
 
         private void RightMoveButton_PreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
             IsRightDown = true;
             System.Threading.Timer own = null;
-            repeatTimer = own = new System.Threading.Timer(o =>
+            moveTimer = own = new System.Threading.Timer(o =>
             {
-                if (repeatTimer != null)
+                if (moveTimer != null)
                 {
                     if (!IsRightDown)
                     {
                         own.Dispose();
-                        Interlocked.CompareExchange(ref repeatTimer, null, own);
+                        Interlocked.CompareExchange(ref moveTimer, null, own);
                         return;
                     }
                     if (ViewModel?.RightMoveCommand?.CanExecute(null) == true)
@@ -123,8 +123,8 @@ namespace Power_Quality_Analyser.Views
         private void RightMoveButton_PreviewMouseUp(object sender, MouseButtonEventArgs e)
         {
             IsRightDown = false;
-            repeatTimer?.Dispose();
-            repeatTimer = null;
+            moveTimer?.Dispose();
+            moveTimer = null;
         }
         #region 求和功能
         private void SumButton_Click(object sender, RoutedEventArgs e)
