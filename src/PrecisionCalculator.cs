@@ -10,7 +10,7 @@ namespace Power_Quality_Analyser
     /// <summary>
     /// Static holder for the meter's setup data and the per-channel display precisions derived from
     /// it. The arrays are indexed 0 to 2 for the phases and 3 for the fourth channel. Each
-    /// UpdataPrecision call overwrites them all.
+    /// UpdatePrecision call overwrites them all.
     /// </summary>
     public class PrecisionCalculator
     {
@@ -18,7 +18,7 @@ namespace Power_Quality_Analyser
         public const byte CLAMP008 = 0;//008
         /// <summary>
         /// Clamp model codes. They are read from the first of each channel's five clamp bytes.
-        /// UpdataPrecision turns any code above 3 into CLAMP068, so only 0 to 3 reach the precision
+        /// UpdatePrecision turns any code above 3 into CLAMP068, so only 0 to 3 reach the precision
         /// rules.
         /// </summary>
         public const byte CLAMP040 = 1;//040
@@ -100,7 +100,7 @@ namespace Power_Quality_Analyser
 
         //key表示参数代码，如U1，A1，L1，N，∑ value为对应的序号
         //前3，参数对应的线序号
-        public static Dictionary<string, byte> keyValuePairs = new Dictionary<string, byte>()
+        public static Dictionary<string, byte> lineIndex = new Dictionary<string, byte>()
         {
             { "U1", 0}, { "U2", 1 }, { "U3", 2 },//系统测试
             { "V1", 0 }, { "V2", 1 }, { "V3", 2 }, { "VN", 3 },//电压
@@ -166,7 +166,7 @@ namespace Power_Quality_Analyser
         /// hold five bytes per clamp channel. That makes 111 the minimum length. A shorter block is
         /// ignored and leaves all previous values unchanged.
         /// </summary>
-        public static void UpdataPrecision(byte[] bytes)
+        public static void UpdatePrecision(byte[] bytes)
         {
             if (bytes.Length < 111)
             {

@@ -320,7 +320,7 @@ namespace Power_Quality_Analyser.ViewModels
                 exportDataEnable = false;
                 harmData = mainViewModel.actualLoadData.recodeData;
                 setBytes = mainViewModel.actualLoadData.byteData;
-                PrecisionCalculator.UpdataPrecision(setBytes);
+                PrecisionCalculator.UpdatePrecision(setBytes);
             }
         }
         #endregion
@@ -409,7 +409,7 @@ namespace Power_Quality_Analyser.ViewModels
                 setBytes = new byte[111];
                 Array.Copy(data, 6801, setBytes, 0, 111);
 
-                PrecisionCalculator.UpdataPrecision(setBytes);
+                PrecisionCalculator.UpdatePrecision(setBytes);
 
                 mainViewModel.UpdateDeviceInfo(setBytes);
 

@@ -710,11 +710,11 @@ namespace Power_Quality_Analyser.ViewModels
                 {
                     if (Datakey[i].IndexOf("A") >= 0)
                     {
-                        maxString = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[Datakey[i]], minMax[Datakey[i]], 1, 1, inrushViewModel.mainViewModel.InrushObjects.a_precision);
+                        maxString = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.lineIndex[Datakey[i]], minMax[Datakey[i]], 1, 1, inrushViewModel.mainViewModel.InrushObjects.a_precision);
                     }
                     else
                     {
-                        maxString = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[Datakey[i]], minMax[Datakey[i]], 1, 1, inrushViewModel.mainViewModel.InrushObjects.v_precision);
+                        maxString = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.lineIndex[Datakey[i]], minMax[Datakey[i]], 1, 1, inrushViewModel.mainViewModel.InrushObjects.v_precision);
                     }
                     Items.Add(new ItemModel() { CircleText = Textkey[i], MainText = maxString, Color = sBrush });
                 }
@@ -849,7 +849,7 @@ namespace Power_Quality_Analyser.ViewModels
 
             // For line views, channelNo is the channel code and lineCount is 1. For group views,
             // channelNo is 0 and lineCount is the channel count.
-            byte channelNo = type.IndexOf("L") != -1 || type == "N" ? PrecisionCalculator.keyValuePairs[type] : (byte)0;
+            byte channelNo = type.IndexOf("L") != -1 || type == "N" ? PrecisionCalculator.lineIndex[type] : (byte)0;
             byte lineCount = type.IndexOf("L") != -1 || type == "N" ? (byte)1 : (byte)Datakey.Length;
             if (checkType == "PEAK")
             {
@@ -1040,7 +1040,7 @@ namespace Power_Quality_Analyser.ViewModels
                 {
                     if (sampleIndex < values.Length)
                     {
-                        readout.Add(key + "=" + PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[key], values[sampleIndex], 1, 1, inrushViewModel.mainViewModel.InrushObjects.a_precision));
+                        readout.Add(key + "=" + PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.lineIndex[key], values[sampleIndex], 1, 1, inrushViewModel.mainViewModel.InrushObjects.a_precision));
                     }
                 }
                 else
@@ -1053,7 +1053,7 @@ namespace Power_Quality_Analyser.ViewModels
                         }
                         else
                         {
-                            readout.Add(key + "=" + PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[key], values[sampleIndex], 1, 1, inrushViewModel.mainViewModel.InrushObjects.v_precision));
+                            readout.Add(key + "=" + PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.lineIndex[key], values[sampleIndex], 1, 1, inrushViewModel.mainViewModel.InrushObjects.v_precision));
                         }
                     }
                 }

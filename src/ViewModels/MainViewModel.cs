@@ -547,7 +547,7 @@ namespace Power_Quality_Analyser.ViewModels
                         // ImportDataFile read this same buffer without the type byte, which is why
                         // their offsets sit one lower (byteData[19] here is data[20]).
                         Array.Copy(data, 1, setByte, 0, 111);
-                        PrecisionCalculator.UpdataPrecision(setByte);
+                        PrecisionCalculator.UpdatePrecision(setByte);
                         // Only while loading does the reply move the sequence on, after 10 ms.
                         if (isGetInfo) { _timer.Change(10, t_interval); }
                         break;
@@ -908,7 +908,7 @@ namespace Power_Quality_Analyser.ViewModels
                 navigationViewModel.ClearHistoryPage();
                 LineColors = loadreport.LineColors;
                 setByte = loadreport.byteData;
-                PrecisionCalculator.UpdataPrecision(setByte);
+                PrecisionCalculator.UpdatePrecision(setByte);
                 var actualLoad = new TreeItem();
                 switch (loadreport.type)
                 {

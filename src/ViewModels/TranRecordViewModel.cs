@@ -488,7 +488,7 @@ namespace Power_Quality_Analyser.ViewModels
             }
             float resultYmaxV = float.NaN, resultYmaxA=float.NaN;
             //暂态没有通道一说，直接看波形的最大最小值确定量程
-            byte channelNo = type.IndexOf("L")!=-1||type=="N"? PrecisionCalculator.keyValuePairs[type]: (byte)0;
+            byte channelNo = type.IndexOf("L")!=-1||type=="N"? PrecisionCalculator.lineIndex[type]: (byte)0;
             byte lineCount = type.IndexOf("L") != -1 || type == "N" ? (byte)1 :(byte)circleText.Length;
             // The peak with the larger magnitude sets a symmetric range. It is padded by 10%
             // before being rounded by the calculator, so the waveform never touches the frame.
@@ -743,12 +743,12 @@ namespace Power_Quality_Analyser.ViewModels
                 float[] dataY= transientViewModel.recodeData[key];
                 if (key.IndexOf("A") >= 0)
                 {
-                    CurrentChartData.Add(key + "=" + PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[key], dataY[index], 1, 1, transientViewModel.currentRecord.a_precision));
+                    CurrentChartData.Add(key + "=" + PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.lineIndex[key], dataY[index], 1, 1, transientViewModel.currentRecord.a_precision));
                 }
                 else
                 {
                     CurrentChartData.Add(key + "=" +
-                        PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[key], dataY[index], 1, 1,transientViewModel.currentRecord.v_precision));
+                        PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.lineIndex[key], dataY[index], 1, 1,transientViewModel.currentRecord.v_precision));
                 }
             }
             double leftValue = xAxis.ActualMinimum;    // 获取当前最小值

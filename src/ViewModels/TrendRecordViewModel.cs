@@ -1359,7 +1359,7 @@ namespace Power_Quality_Analyser.ViewModels
 
             // The single-phase index picks a precision entry. Group selections use 0 and rely on
             // line_num to merge precisions.
-            byte l_no = new string[] { "L1", "L2", "L3", "N", "∑" }.Contains(type) ? PrecisionCalculator.keyValuePairs[type] : (byte)0;
+            byte l_no = new string[] { "L1", "L2", "L3", "N", "∑" }.Contains(type) ? PrecisionCalculator.lineIndex[type] : (byte)0;
             // A single phase counts as one line even when it is L3. The peak routines then read
             // that phase's precision through l_no.
             byte line_num = new string[] { "L1", "L2", "L3", "N" }.Contains(type) ? (byte)1 : (byte)groupsType.Length;
@@ -1393,15 +1393,15 @@ namespace Power_Quality_Analyser.ViewModels
                     if (groupsType[i] == "∑")
                         dataString = PrecisionCalculator.PowerDataToStr(param_type, pow_precision[3], data[0], 1);
                     else
-                        dataString = PrecisionCalculator.PowerDataToStr(param_type, pow_precision[PrecisionCalculator.keyValuePairs[groupsType[i]]], data[0], 1);
+                        dataString = PrecisionCalculator.PowerDataToStr(param_type, pow_precision[PrecisionCalculator.lineIndex[groupsType[i]]], data[0], 1);
                 }
                 else if (param_type == PrecisionCalculator.PARA_TYPE_CURRENT)
                 {
-                    dataString = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[groupsType[i]], data[0], 1, 1, TypeViewModel.TrendVM.currentRecord.a_precision);
+                    dataString = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.lineIndex[groupsType[i]], data[0], 1, 1, TypeViewModel.TrendVM.currentRecord.a_precision);
                 }
                 else if (param_type == PrecisionCalculator.PARA_TYPE_VOLTAGE)
                 {
-                    dataString = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[groupsType[i]], data[0], 1, 1, TypeViewModel.TrendVM.currentRecord.v_precision);
+                    dataString = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.lineIndex[groupsType[i]], data[0], 1, 1, TypeViewModel.TrendVM.currentRecord.v_precision);
                 }
                 else
                 {
@@ -1671,15 +1671,15 @@ namespace Power_Quality_Analyser.ViewModels
                     if (phase == "∑")
                         dataString = PrecisionCalculator.PowerDataToStr(param_type, 0, data[idx], 1);
                     else
-                        dataString = PrecisionCalculator.PowerDataToStr(param_type, pow_precision[PrecisionCalculator.keyValuePairs[phase]], data[idx], 1);
+                        dataString = PrecisionCalculator.PowerDataToStr(param_type, pow_precision[PrecisionCalculator.lineIndex[phase]], data[idx], 1);
                 }
                 else if (param_type == PrecisionCalculator.PARA_TYPE_CURRENT)
                 {
-                    dataString = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[phase], data[idx], 1, 1, TypeViewModel.TrendVM.currentRecord.a_precision);
+                    dataString = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.lineIndex[phase], data[idx], 1, 1, TypeViewModel.TrendVM.currentRecord.a_precision);
                 }
                 else if (param_type == PrecisionCalculator.PARA_TYPE_VOLTAGE)
                 {
-                    dataString = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[phase], data[idx], 1, 1, TypeViewModel.TrendVM.currentRecord.v_precision);
+                    dataString = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.lineIndex[phase], data[idx], 1, 1, TypeViewModel.TrendVM.currentRecord.v_precision);
                 }
                 else
                 {

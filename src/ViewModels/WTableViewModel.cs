@@ -215,7 +215,7 @@ namespace Power_Quality_Analyser.ViewModels
                 EndTime = currentRecord.EndTime;
                 // The saved settings bytes must restore the precision before DrawTable formats any
                 // values.
-                PrecisionCalculator.UpdataPrecision(setBytes);
+                PrecisionCalculator.UpdatePrecision(setBytes);
                 DrawTable();
             }
         }
@@ -349,7 +349,7 @@ namespace Power_Quality_Analyser.ViewModels
                 Array.Copy(data, 249, setBytes, 0, 111);
                 // The precision must be refreshed before the table is redrawn, because the power
                 // columns are formatted with pow_precision.
-                PrecisionCalculator.UpdataPrecision(setBytes);
+                PrecisionCalculator.UpdatePrecision(setBytes);
                 mainViewModel.UpdateDeviceInfo(setBytes);
 
 

@@ -410,7 +410,7 @@ namespace Power_Quality_Analyser.ViewModels
                 // The saved index points into the list the constructor chose for the file's
                 // connection type. A single-phase file has no list and saves -1; its view draws "L1".
                 drawnType = actualViewData.currentTypeIndex >= 0 ? OptionType[actualViewData.currentTypeIndex] : "L1";
-                PrecisionCalculator.UpdataPrecision(setBytes);
+                PrecisionCalculator.UpdatePrecision(setBytes);
             }
         }
         /// <summary>
@@ -603,11 +603,11 @@ namespace Power_Quality_Analyser.ViewModels
                         // with the current precision. All other keys use voltage formatting.
                         if (key.IndexOf("A") >= 0)
                         {
-                            writer.Write(PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[key], waveData[key][i], 1, 1, PrecisionCalculator.g_a_precision));
+                            writer.Write(PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.lineIndex[key], waveData[key][i], 1, 1, PrecisionCalculator.g_a_precision));
                         }
                         else
                         {
-                            writer.Write(PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[key], waveData[key][i], 1, 1, PrecisionCalculator.v_precision));
+                            writer.Write(PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.lineIndex[key], waveData[key][i], 1, 1, PrecisionCalculator.v_precision));
                         }
                     }
                     writer.WriteLine();
@@ -687,7 +687,7 @@ namespace Power_Quality_Analyser.ViewModels
                             Array.Copy(data, 569 + 1024 * (i + 1), setBytes, 0, 111);
                             // Precision must be updated before the redraw is queued, because every
                             // value string below reads these tables.
-                            PrecisionCalculator.UpdataPrecision(setBytes);
+                            PrecisionCalculator.UpdatePrecision(setBytes);
                             mainViewModel.UpdateDeviceInfo(setBytes);
                         }
                     }
@@ -1226,48 +1226,48 @@ namespace Power_Quality_Analyser.ViewModels
                     TabelData[0].P4 = "";
                     if (CurrentRedioType == "3")
                     {
-                        // keyValuePairs maps the phase name to its 0-based index, so L1 reads V at
+                        // lineIndex maps the phase name to its 0-based index, so L1 reads V at
                         // 37 and A at 89, L2 reads 38 and 90, and so on. Column P2 holds current
                         // here, not phase 2.
                         TabelData[1] = new WaveData
                         {
                             Label = "RMS",
-                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[37 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.v_precision),
+                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.lineIndex[type], currentParmData[37 + PrecisionCalculator.lineIndex[type]], 1, 1, PrecisionCalculator.v_precision),
                             P3 = "",
-                            P2 = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[89 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.g_a_precision),
+                            P2 = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.lineIndex[type], currentParmData[89 + PrecisionCalculator.lineIndex[type]], 1, 1, PrecisionCalculator.g_a_precision),
                             P4 = ""
                         };
 
                         TabelData[2] = new WaveData
                         {
                             Label = "MAX",
-                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[69 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.v_precision),
+                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.lineIndex[type], currentParmData[69 + PrecisionCalculator.lineIndex[type]], 1, 1, PrecisionCalculator.v_precision),
                             P3 = "",
-                            P2 = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[117 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.g_a_precision),
+                            P2 = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.lineIndex[type], currentParmData[117 + PrecisionCalculator.lineIndex[type]], 1, 1, PrecisionCalculator.g_a_precision),
                             P4 = ""
                         };
                         TabelData[3] = new WaveData
                         {
                             Label = "MIN",
-                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[73 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.v_precision),
+                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.lineIndex[type], currentParmData[73 + PrecisionCalculator.lineIndex[type]], 1, 1, PrecisionCalculator.v_precision),
                             P3 = "",
-                            P2 = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[121 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.g_a_precision),
+                            P2 = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.lineIndex[type], currentParmData[121 + PrecisionCalculator.lineIndex[type]], 1, 1, PrecisionCalculator.g_a_precision),
                             P4 = ""
                         };
                         TabelData[4] = new WaveData
                         {
                             Label = "PK+",
-                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[77 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.v_precision),
+                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.lineIndex[type], currentParmData[77 + PrecisionCalculator.lineIndex[type]], 1, 1, PrecisionCalculator.v_precision),
                             P3 = "",
-                            P2 = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[125 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.g_a_precision),
+                            P2 = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.lineIndex[type], currentParmData[125 + PrecisionCalculator.lineIndex[type]], 1, 1, PrecisionCalculator.g_a_precision),
                             P4 = ""
                         };
                         TabelData[5] = new WaveData
                         {
                             Label = "PK-",
-                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[81 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.v_precision),
+                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.lineIndex[type], currentParmData[81 + PrecisionCalculator.lineIndex[type]], 1, 1, PrecisionCalculator.v_precision),
                             P3 = "",
-                            P2 = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[129 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.g_a_precision),
+                            P2 = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.lineIndex[type], currentParmData[129 + PrecisionCalculator.lineIndex[type]], 1, 1, PrecisionCalculator.g_a_precision),
                             P4 = ""
                         };
                     }
@@ -1276,51 +1276,51 @@ namespace Power_Quality_Analyser.ViewModels
                         TabelData[1] = new WaveData
                         {
                             Label = "RMS",
-                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[37 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.v_precision),
+                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.lineIndex[type], currentParmData[37 + PrecisionCalculator.lineIndex[type]], 1, 1, PrecisionCalculator.v_precision),
                             P3 = "",
-                            P2 = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[89 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.g_a_precision),
+                            P2 = PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.lineIndex[type], currentParmData[89 + PrecisionCalculator.lineIndex[type]], 1, 1, PrecisionCalculator.g_a_precision),
                             P4 = ""
                         };
                         TabelData[2] = new WaveData
                         {
                             Label = "DC",
-                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[type], currentParmData[41 + PrecisionCalculator.keyValuePairs[type]], 1, 1, PrecisionCalculator.v_precision),
+                            P1 = PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.lineIndex[type], currentParmData[41 + PrecisionCalculator.lineIndex[type]], 1, 1, PrecisionCalculator.v_precision),
                             P3 = "",
                             P2 = "",
                             P4 = ""
                         };
                         // Index 3 is N. For N only the RMS and DC rows are filled, and rows 3 to 5
                         // are cleared like rows 6 and 7.
-                        if (PrecisionCalculator.keyValuePairs[type] != 3)
+                        if (PrecisionCalculator.lineIndex[type] != 3)
                         {
                             TabelData[3] = new WaveData
                             {
                                 Label = "THD",
-                                P1 = PrecisionCalculator.TestDataToString(2, currentParmData[45 + PrecisionCalculator.keyValuePairs[type]]) + "%",
+                                P1 = PrecisionCalculator.TestDataToString(2, currentParmData[45 + PrecisionCalculator.lineIndex[type]]) + "%",
                                 P3 = "",
-                                P2 = PrecisionCalculator.TestDataToString(2, currentParmData[93 + PrecisionCalculator.keyValuePairs[type]]) + "%",
+                                P2 = PrecisionCalculator.TestDataToString(2, currentParmData[93 + PrecisionCalculator.lineIndex[type]]) + "%",
                                 P4 = ""
                             };
                             TabelData[4] = new WaveData
                             {
                                 Label = "DF",
-                                P1 = PrecisionCalculator.TestDataToString(2, currentParmData[49 + PrecisionCalculator.keyValuePairs[type]]) + "%",
+                                P1 = PrecisionCalculator.TestDataToString(2, currentParmData[49 + PrecisionCalculator.lineIndex[type]]) + "%",
                                 P3 = "",
-                                P2 = PrecisionCalculator.TestDataToString(2, currentParmData[97 + PrecisionCalculator.keyValuePairs[type]]) + "%",
+                                P2 = PrecisionCalculator.TestDataToString(2, currentParmData[97 + PrecisionCalculator.lineIndex[type]]) + "%",
                                 P4 = ""
                             };
                             TabelData[5] = new WaveData
                             {
                                 Label = "CF",
-                                P1 = PrecisionCalculator.TestDataToString(3, currentParmData[53 + PrecisionCalculator.keyValuePairs[type]]),
+                                P1 = PrecisionCalculator.TestDataToString(3, currentParmData[53 + PrecisionCalculator.lineIndex[type]]),
                                 P3 = "",
-                                P2 = PrecisionCalculator.TestDataToString(3, currentParmData[101 + PrecisionCalculator.keyValuePairs[type]]),
+                                P2 = PrecisionCalculator.TestDataToString(3, currentParmData[101 + PrecisionCalculator.lineIndex[type]]),
                                 P4 = ""
                             };
                             TabelData[6] = new WaveData
                             {
                                 Label = "PST",
-                                P1 = PrecisionCalculator.TestDataToString(3, currentParmData[57 + PrecisionCalculator.keyValuePairs[type]]),
+                                P1 = PrecisionCalculator.TestDataToString(3, currentParmData[57 + PrecisionCalculator.lineIndex[type]]),
                                 P3 = "",
                                 P2 = "",
                                 P4 = ""
@@ -1330,7 +1330,7 @@ namespace Power_Quality_Analyser.ViewModels
                                 Label = "KF",
                                 P1 = "",
                                 P3 = "",
-                                P2 = PrecisionCalculator.TestDataToString(3, currentParmData[105 + PrecisionCalculator.keyValuePairs[type]]),
+                                P2 = PrecisionCalculator.TestDataToString(3, currentParmData[105 + PrecisionCalculator.lineIndex[type]]),
                                 P4 = ""
                             };
                         }
@@ -2305,12 +2305,12 @@ namespace Power_Quality_Analyser.ViewModels
                 if (seriesName.IndexOf("A") >= 0)
                 {
                     readout.Add(seriesName + "=" +
-                        PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.keyValuePairs[seriesName], samples[currentIndex], 1, 1, PrecisionCalculator.g_a_precision));
+                        PrecisionCalculator.CurrentDataToStr(PrecisionCalculator.lineIndex[seriesName], samples[currentIndex], 1, 1, PrecisionCalculator.g_a_precision));
                 }
                 else
                 {
                     readout.Add(seriesName + "=" +
-                        PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.keyValuePairs[seriesName], samples[currentIndex], 1, 1, PrecisionCalculator.v_precision));
+                        PrecisionCalculator.VoltageDataToStr(PrecisionCalculator.lineIndex[seriesName], samples[currentIndex], 1, 1, PrecisionCalculator.v_precision));
                 }
             }
             // 使用 Dispatcher 更新 UI
