@@ -27,7 +27,7 @@ namespace Power_Quality_Analyser.ViewModels
         public Dictionary<string, float[]> recodeData { get; set; }
 
         //当前记录
-        public dynamic currentRecord { get; set; }
+        public PhotoRecord currentRecord { get; set; }
 
         // 标识是否正在接收数据
         private bool isDataLoading = true;

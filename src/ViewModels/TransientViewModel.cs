@@ -136,7 +136,7 @@ namespace Power_Quality_Analyser.ViewModels
             {
                 for (int i = 0; i < mainViewModel.TranObjects.Count; i++)
                 {
-                    dynamic tran = mainViewModel.TranObjects[i];
+                    TranRecord tran = mainViewModel.TranObjects[i];
                     // The first 75 records fill the left column, and the rest fill the right one
                     // at i - 75. This assumes at most 150 records, because index 150 would fall
                     // outside TranData.
