@@ -390,7 +390,7 @@ namespace Power_Quality_Analyser.ViewModels
             TabelData[0].L3 = "";
             TabelData[0].Sum = "";
             TabelData[0].Average = "";
-            TabelData[1].L1 = PrecisionCalculator.TestDataToString(10, WInfoData[$"wh{CurrentRedioType}"][0]);
+            TabelData[1].L1 = PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_WH, WInfoData[$"wh{CurrentRedioType}"][0]);
             TabelData[1].L2 = "";
             TabelData[1].L3 = "";
             TabelData[1].Sum = "";
@@ -400,12 +400,12 @@ namespace Power_Quality_Analyser.ViewModels
             TabelData[2].L3 = "";
             TabelData[2].Sum = "";
             TabelData[2].Average = "";
-            TabelData[3].L1 = "感性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_i{CurrentRedioType}"][0]);
+            TabelData[3].L1 = "感性" + PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_WH, WInfoData[$"varh_i{CurrentRedioType}"][0]);
             TabelData[3].L2 = "";
             TabelData[3].L3 = "";
             TabelData[3].Sum = "";
             TabelData[3].Average = "";
-            TabelData[4].L1 = "容性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_c{CurrentRedioType}"][0]);
+            TabelData[4].L1 = "容性" + PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_WH, WInfoData[$"varh_c{CurrentRedioType}"][0]);
             TabelData[4].L2 = "";
             TabelData[4].L3 = "";
             TabelData[4].Sum = "";
@@ -415,7 +415,7 @@ namespace Power_Quality_Analyser.ViewModels
             TabelData[5].L3 = "";
             TabelData[5].Sum = "";
             TabelData[5].Average = "";
-            TabelData[6].L1 = PrecisionCalculator.TestDataToString(10, WInfoData[$"vah{CurrentRedioType}"][0]);
+            TabelData[6].L1 = PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_WH, WInfoData[$"vah{CurrentRedioType}"][0]);
             TabelData[6].L2 = "";
             TabelData[6].L3 = "";
             TabelData[6].Sum = "";
@@ -447,18 +447,18 @@ namespace Power_Quality_Analyser.ViewModels
                 JudgeCapInc(WInfoData["w"][3], WInfoData["var"][3], out byte cap_flag_sum, out byte consume_flag_sum);
                 TabelData[0].L3 = PrecisionCalculator.PowerDataToStr(7, PrecisionCalculator.pow_precision[2], WInfoData["w"][2]); //"W"
                 TabelData[0].Sum = PrecisionCalculator.PowerDataToStr(7, PrecisionCalculator.pow_precision[3], WInfoData["w"][3]);
-                TabelData[1].L3 = PrecisionCalculator.TestDataToString(10, WInfoData[$"wh{CurrentRedioType}"][2]);
-                TabelData[1].Sum = PrecisionCalculator.TestDataToString(10, WInfoData[$"wh{CurrentRedioType}"][3]);
+                TabelData[1].L3 = PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_WH, WInfoData[$"wh{CurrentRedioType}"][2]);
+                TabelData[1].Sum = PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_WH, WInfoData[$"wh{CurrentRedioType}"][3]);
                 TabelData[2].L3 = (cap_flag_L3 == 0 ? "感性" : "容性") + PrecisionCalculator.PowerDataToStr(7, PrecisionCalculator.pow_precision[2], WInfoData["var"][2]);
                 TabelData[2].Sum = (cap_flag_sum == 0 ? "感性" : "容性") + PrecisionCalculator.PowerDataToStr(7, PrecisionCalculator.pow_precision[3], WInfoData["var"][3]);
-                TabelData[3].L3 = "感性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_i{CurrentRedioType}"][2]);
-                TabelData[3].Sum = "感性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_i{CurrentRedioType}"][3]);
-                TabelData[4].L3 = "容性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_c{CurrentRedioType}"][2]);
-                TabelData[4].Sum = "容性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_c{CurrentRedioType}"][3]);
+                TabelData[3].L3 = "感性" + PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_WH, WInfoData[$"varh_i{CurrentRedioType}"][2]);
+                TabelData[3].Sum = "感性" + PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_WH, WInfoData[$"varh_i{CurrentRedioType}"][3]);
+                TabelData[4].L3 = "容性" + PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_WH, WInfoData[$"varh_c{CurrentRedioType}"][2]);
+                TabelData[4].Sum = "容性" + PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_WH, WInfoData[$"varh_c{CurrentRedioType}"][3]);
                 TabelData[5].L3 = PrecisionCalculator.PowerDataToStr(7, PrecisionCalculator.pow_precision[2], WInfoData["va"][2]);
                 TabelData[5].Sum = PrecisionCalculator.PowerDataToStr(7, PrecisionCalculator.pow_precision[3], WInfoData["va"][3]);
-                TabelData[6].L3 = PrecisionCalculator.TestDataToString(10, WInfoData[$"vah{CurrentRedioType}"][2]);
-                TabelData[6].Sum = PrecisionCalculator.TestDataToString(10, WInfoData[$"vah{CurrentRedioType}"][3]);
+                TabelData[6].L3 = PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_WH, WInfoData[$"vah{CurrentRedioType}"][2]);
+                TabelData[6].Sum = PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_WH, WInfoData[$"vah{CurrentRedioType}"][3]);
 
                 TabelData[8].L3 = PrecisionCalculator.TestDataToString(5, WInfoData["pf"][2]);
                 // For PF, cosɸ and tanɸ the fourth value goes in the Average column, while for the
@@ -476,12 +476,12 @@ namespace Power_Quality_Analyser.ViewModels
             {
                 JudgeCapInc(WInfoData["w"][1], WInfoData["var"][1], out byte cap_flag_L2, out byte consume_flag_L2);
                 TabelData[0].L2 = PrecisionCalculator.PowerDataToStr(7, PrecisionCalculator.pow_precision[1], WInfoData["w"][1]); //"W"
-                TabelData[1].L2 = PrecisionCalculator.TestDataToString(10, WInfoData[$"wh{CurrentRedioType}"][1]);
+                TabelData[1].L2 = PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_WH, WInfoData[$"wh{CurrentRedioType}"][1]);
                 TabelData[2].L2 = (cap_flag_L2 == 0 ? "感性" : "容性") + PrecisionCalculator.PowerDataToStr(7, PrecisionCalculator.pow_precision[1], WInfoData["var"][1]);
-                TabelData[3].L2 = "感性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_i{CurrentRedioType}"][1]);
-                TabelData[4].L2 = "容性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_c{CurrentRedioType}"][1]);
+                TabelData[3].L2 = "感性" + PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_WH, WInfoData[$"varh_i{CurrentRedioType}"][1]);
+                TabelData[4].L2 = "容性" + PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_WH, WInfoData[$"varh_c{CurrentRedioType}"][1]);
                 TabelData[5].L2 = PrecisionCalculator.PowerDataToStr(7, PrecisionCalculator.pow_precision[1], WInfoData["va"][1]);
-                TabelData[6].L2 = PrecisionCalculator.TestDataToString(10, WInfoData[$"vah{CurrentRedioType}"][1]);
+                TabelData[6].L2 = PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_WH, WInfoData[$"vah{CurrentRedioType}"][1]);
                 TabelData[8].L2 = PrecisionCalculator.TestDataToString(5, WInfoData["pf"][1]);
                 TabelData[9].L2 = PrecisionCalculator.TestDataToString(5, WInfoData["cos"][1]);
                 TabelData[10].L2 = PrecisionCalculator.TestDataToString(5, WInfoData["tan"][1]);
@@ -582,10 +582,10 @@ namespace Power_Quality_Analyser.ViewModels
                 rows[17] = "产生电能";
                 // The non-displayed set has no table rows, so it is formatted here straight from
                 // WInfoData with the same rules DrawTable uses.
-                string t_wh_l1 = PrecisionCalculator.TestDataToString(10, WInfoData[$"wh{otherSet}"][0]);
-                string t_var_i_l1 = "感性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_i{otherSet}"][0]);
-                string t_var_c_l1 = "容性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_c{otherSet}"][0]);
-                string t_vah_l1 = PrecisionCalculator.TestDataToString(10, WInfoData[$"vah{otherSet}"][0]);
+                string t_wh_l1 = PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_WH, WInfoData[$"wh{otherSet}"][0]);
+                string t_var_i_l1 = "感性" + PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_WH, WInfoData[$"varh_i{otherSet}"][0]);
+                string t_var_c_l1 = "容性" + PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_WH, WInfoData[$"varh_c{otherSet}"][0]);
+                string t_vah_l1 = PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_WH, WInfoData[$"vah{otherSet}"][0]);
 
                 string t_wh_l2 = "";
                 string t_wh_l3 = "";
@@ -601,21 +601,21 @@ namespace Power_Quality_Analyser.ViewModels
                 string t_vah_sum = "";
                 if (mainViewModel.lintype < 2)//2相
                 {
-                    t_wh_l2 = PrecisionCalculator.TestDataToString(10, WInfoData[$"wh{otherSet}"][1]);
-                    t_var_i_l2 = "感性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_i{otherSet}"][1]);
-                    t_var_c_l2 = "容性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_c{otherSet}"][1]);
-                    t_vah_l2 = PrecisionCalculator.TestDataToString(10, WInfoData[$"vah{otherSet}"][1]);
+                    t_wh_l2 = PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_WH, WInfoData[$"wh{otherSet}"][1]);
+                    t_var_i_l2 = "感性" + PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_WH, WInfoData[$"varh_i{otherSet}"][1]);
+                    t_var_c_l2 = "容性" + PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_WH, WInfoData[$"varh_c{otherSet}"][1]);
+                    t_vah_l2 = PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_WH, WInfoData[$"vah{otherSet}"][1]);
                 }
                 if (mainViewModel.lintype < 3)//3相
                 {
-                    t_wh_l3 = PrecisionCalculator.TestDataToString(10, WInfoData[$"wh{otherSet}"][2]);
-                    t_wh_sum = PrecisionCalculator.TestDataToString(10, WInfoData[$"wh{otherSet}"][3]);
-                    t_var_i_l3 = "感性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_i{otherSet}"][2]);
-                    t_var_i_sum = "感性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_i{otherSet}"][3]);
-                    t_var_c_l3 = "容性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_c{otherSet}"][2]);
-                    t_var_c_sum = "容性" + PrecisionCalculator.TestDataToString(10, WInfoData[$"varh_c{otherSet}"][3]);
-                    t_vah_l3 = PrecisionCalculator.TestDataToString(10, WInfoData[$"vah{otherSet}"][2]);
-                    t_vah_sum = PrecisionCalculator.TestDataToString(10, WInfoData[$"vah{otherSet}"][3]);
+                    t_wh_l3 = PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_WH, WInfoData[$"wh{otherSet}"][2]);
+                    t_wh_sum = PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_WH, WInfoData[$"wh{otherSet}"][3]);
+                    t_var_i_l3 = "感性" + PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_WH, WInfoData[$"varh_i{otherSet}"][2]);
+                    t_var_i_sum = "感性" + PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_WH, WInfoData[$"varh_i{otherSet}"][3]);
+                    t_var_c_l3 = "容性" + PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_WH, WInfoData[$"varh_c{otherSet}"][2]);
+                    t_var_c_sum = "容性" + PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_WH, WInfoData[$"varh_c{otherSet}"][3]);
+                    t_vah_l3 = PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_WH, WInfoData[$"vah{otherSet}"][2]);
+                    t_vah_sum = PrecisionCalculator.TestDataToString(PrecisionCalculator.PARA_TYPE_WH, WInfoData[$"vah{otherSet}"][3]);
                 }
                 rows[index2 - 1] = "Wh," + t_wh_l1 + "," + t_wh_l2 + "," + t_wh_l3 + "," + t_wh_sum + ",";
                 rows[index2] = "VARh," + t_var_i_l1 + "," + t_var_i_l2 + "," + t_var_i_l3 + "," + t_var_i_sum + ",";
